@@ -1,0 +1,5 @@
+using RetailERP.Application.Dtos.Products;
+
+namespace RetailERP.Application.UseCases.Products;
+
+public sealed record CreateProductCommand(CreateProductDto Dto);

@@ -1,0 +1,40 @@
+using RetailERP.Application.Abstractions.Persistence;
+using RetailERP.Application.Dtos.Products;
+using RetailERP.Application.UseCases.Audit;
+
+namespace RetailERP.Application.UseCases.Products;
+
+public sealed class CreateProductUseCase
+{
+    private readonly IProductRepository _products;
+    private readonly IUnitOfWork _uow;
+    private readonly AuditRecorder? _audit;
+
+    public CreateProductUseCase(IProductRepository products, IUnitOfWork uow, AuditRecorder? audit = null)
+    {
+        _products = products;
+        _uow = uow;
+        _audit = audit;
+    }
+
+    public async Task<ProductDto> ExecuteAsync(CreateProductDto dto, CancellationToken cancellationToken = default)
+    {
+        var created = await _products.CreateAsync(dto, cancellationToken).ConfigureAwait(false);
+
+        if (_audit is not null)
+        {
+            await _audit.RecordAsync(
+                action: "Created",
+                entityType: "Product",
+                entityId: created.Id.ToString(),
+                entityDisplay: created.Sku,
+                message: $"Product {created.Name} created",
+                metadata: null,
+                occurredAtUtc: null,
+                ct: cancellationToken).ConfigureAwait(false);
+        }
+
+        await _uow.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        return created;
+    }
+}

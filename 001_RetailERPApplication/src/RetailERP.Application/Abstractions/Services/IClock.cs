@@ -1,0 +1,6 @@
+namespace RetailERP.Application.Abstractions.Services;
+
+public interface IClock
+{
+    DateTime UtcNow { get; }
+}

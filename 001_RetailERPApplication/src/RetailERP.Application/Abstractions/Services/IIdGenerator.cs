@@ -1,0 +1,6 @@
+namespace RetailERP.Application.Abstractions.Services;
+
+public interface IIdGenerator
+{
+    Guid NewGuid();
+}

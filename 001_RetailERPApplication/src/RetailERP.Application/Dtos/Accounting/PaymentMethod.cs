@@ -1,0 +1,8 @@
+namespace RetailERP.Application.Dtos.Accounting;
+
+public enum PaymentMethod
+{
+    CASH = 1,
+    CARD = 2,
+    BANK = 3
+}

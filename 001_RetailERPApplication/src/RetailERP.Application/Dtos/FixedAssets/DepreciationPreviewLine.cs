@@ -1,0 +1,10 @@
+using System;
+
+namespace RetailERP.Application.Dtos.FixedAssets;
+
+public sealed record DepreciationPreviewLine(
+    Guid AssetId,
+    string AssetNumber,
+    string Description,
+    decimal Amount,
+    string Reason);

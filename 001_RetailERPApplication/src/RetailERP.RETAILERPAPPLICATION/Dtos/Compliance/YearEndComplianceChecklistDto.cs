@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace RetailERP.Application.Dtos.Compliance;
+
+public sealed record YearEndComplianceChecklistDto(
+    int FinancialYear,
+    string CompanyName,
+    bool AllPassed,
+    IReadOnlyList<YearEndComplianceChecklistItemDto> Items);

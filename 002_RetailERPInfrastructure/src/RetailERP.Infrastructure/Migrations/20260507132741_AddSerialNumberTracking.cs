@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace RetailERP.Infrastructure.Migrations
+{
+    public partial class AddSerialNumberTracking : Migration
+    {
+        public AddSerialNumberTracking()
+        {
+        }
+    }
+}

@@ -1,0 +1,376 @@
+using Microsoft.EntityFrameworkCore;
+using RetailERP.Application.Abstractions.Persistence;
+using RetailERP.Application.Dtos.Accounting;
+using RetailERP.Application.Dtos.Compliance;
+using RetailERP.Infrastructure.Persistence.Entities;
+
+namespace RetailERP.Infrastructure.Persistence;
+
+public sealed partial class AccountingRepository : IAccountingRepository
+{
+    public async Task<IReadOnlyList<AccountBalanceDto>> GetTrialBalanceAsync(int financialYear, CancellationToken cancellationToken)
+    {
+        if (financialYear <= 0)
+        {
+            throw new ArgumentOutOfRangeException(nameof(financialYear));
+        }
+
+        var periods = await _db.FinancialPeriods
+            .AsNoTracking()
+            .Where(x => x.FinancialYear == financialYear)
+            .OrderBy(x => x.PeriodNumber)
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+
+        if (periods.Count == 0) return Array.Empty<AccountBalanceDto>();
+
+        var fromDate = periods.Min(x => x.StartDate);
+        var toDate = periods.Max(x => x.EndDate);
+
+        return await (from line in _db.JournalEntryLines.AsNoTracking()
+            join account in _db.Accounts.AsNoTracking() on line.AccountId equals account.Id
+            where line.JournalEntry!.EntryDateUtc.Date >= fromDate.Date
+                  && line.JournalEntry.EntryDateUtc.Date <= toDate.Date
+            group new { line, account } by new { line.AccountId, account.Code, account.Name }
+            into g
+            orderby g.Key.Code
+            select new AccountBalanceDto(
+                g.Key.AccountId,
+                g.Key.Code,
+                g.Key.Name,
+                g.Sum(x => x.line.Debit),
+                g.Sum(x => x.line.Credit)))
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+    }
+
+    public async Task<IReadOnlyList<VatInputScheduleLineDto>> GetVatInputScheduleAsync(
+        DateTime fromUtc,
+        DateTime toUtc,
+        CancellationToken cancellationToken)
+    {
+        // Link purchase journals to purchase invoice -> supplier -> SARS VAT category taxable supply %.
+        var rows = await (
+                from line in _db.JournalEntryLines.AsNoTracking()
+                join je in _db.JournalEntries.AsNoTracking() on line.JournalEntryId equals je.Id
+                join pi in _db.PurchaseInvoices.AsNoTracking() on je.DocumentNumber equals pi.Number
+                join s in _db.Suppliers.AsNoTracking() on pi.SupplierId equals s.Id
+                where je.EntryDateUtc >= fromUtc
+                      && je.EntryDateUtc <= toUtc
+                      && line.TaxCode == "STD"
+                      && line.Debit > 0m
+                select new
+                {
+                    je.EntryDateUtc,
+                    PurchaseInvoiceNumber = pi.Number,
+                    pi.InternalReference,
+                    SupplierName = s.Name,
+                    s.VatNumber,
+                    s.SarsVatCategoryId,
+                    line.Debit,
+                    line.Credit,
+                    VatAmount = line.Debit - line.Credit
+                })
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+
+        var catIds = rows.Select(x => x.SarsVatCategoryId).Where(x => x.HasValue).Select(x => x!.Value).Distinct().ToList();
+        var pctById = await _db.SarsVatCategories
+            .AsNoTracking()
+            .Where(x => catIds.Contains(x.Id))
+            .Select(x => new { x.Id, x.TaxablePercentage })
+            .ToDictionaryAsync(x => x.Id, x => x.TaxablePercentage, cancellationToken)
+            .ConfigureAwait(false);
+
+        return rows.Select(r =>
+        {
+            decimal? pct = r.SarsVatCategoryId is Guid id && pctById.TryGetValue(id, out var p) ? p : null;
+            return new VatInputScheduleLineDto(
+                r.EntryDateUtc,
+                r.PurchaseInvoiceNumber,
+                r.InternalReference,
+                r.SupplierName,
+                r.VatNumber,
+                r.SarsVatCategoryId,
+                pct,
+                r.Debit,
+                r.Credit,
+                r.VatAmount);
+        }).ToArray();
+    }
+
+    public async Task<IReadOnlyList<VatOutputScheduleLineDto>> GetVatOutputScheduleAsync(
+        DateTime fromUtc,
+        DateTime toUtc,
+        CancellationToken cancellationToken)
+    {
+        // Link sales to either:
+        // - cash sale -> customer -> SARS category (zero-rated can be 0%)
+        // - invoice -> customer -> SARS category (zero-rated can be 0%)
+        return await GetVatOutputScheduleUsingCreditNoteAwareAllocationAsync(fromUtc, toUtc, cancellationToken);
+    }
+
+    public async Task<IReadOnlyList<VatSalesCategoryTotalDto>> GetVatSalesTotalsByCategoryAsync(
+        DateTime fromUtc,
+        DateTime toUtc,
+        CancellationToken cancellationToken)
+    {
+        // Total sales (incl. VAT) per SARS category using BOTH invoices and cash sales.
+
+        var invTotals = await (
+                from inv in _db.Invoices.AsNoTracking()
+                where inv.InvoiceDateUtc.HasValue
+                      && inv.InvoiceDateUtc.Value >= fromUtc
+                      && inv.InvoiceDateUtc.Value <= toUtc
+                      && inv.Status == "Issued"
+                      && (inv.DocumentType == "SalesInvoice" || inv.DocumentType == "CreditNote")
+                      && inv.CustomerId != null
+                      && inv.ArAllocationPreset != null
+                      && inv.ArAllocationPreset != ""
+                group inv by inv.CustomerId into g
+                select new
+                {
+                    CustomerId = g.Key,
+                    TotalSales = g.Sum(x => x.DocumentType == "CreditNote" ? -x.Total : x.Total)
+                })
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+
+        var cashTotals = await (
+                from cs in _db.CashSales.AsNoTracking()
+                where cs.IssuedAtUtc >= fromUtc
+                      && cs.IssuedAtUtc <= toUtc
+                      && cs.CustomerId != null
+                group cs by cs.CustomerId into g
+                select new
+                {
+                    CustomerId = g.Key,
+                    TotalSales = g.Sum(x => x.Total)
+                })
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+
+        var merged = invTotals
+            .Concat(cashTotals.Select(x => new { x.CustomerId, x.TotalSales }))
+            .GroupBy(x => x.CustomerId)
+            .Select(g => new { CustomerId = g.Key, TotalSales = g.Sum(x => x.TotalSales) })
+            .ToList();
+
+        if (merged.Count == 0) return Array.Empty<VatSalesCategoryTotalDto>();
+
+        var customers = await _db.Customers.AsNoTracking()
+            .Where(c => merged.Select(x => x.CustomerId).Contains(c.Id))
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+
+        var catIds = customers.Select(c => c.SarsVatCategoryId).Where(id => id != null).Select(id => id!.Value).Distinct().ToList();
+
+        var cats = catIds.Count == 0
+            ? new List<SarsVatCategory>()
+            : await _db.SarsVatCategories.AsNoTracking().Where(c => catIds.Contains(c.Id)).ToListAsync(cancellationToken).ConfigureAwait(false);
+
+        var catById = cats.ToDictionary(c => c.Id, c => c);
+
+        static string DisplayLabel(string code)
+        {
+            return code switch
+            {
+                "0" => "Zero",
+                "O" => "Exempt",
+                "A" => "Standard",
+                "X" => "Zero (export)",
+                _ => code
+            };
+        }
+
+        var byCategory = new Dictionary<decimal, (decimal Total, string Label)>();
+
+        foreach (var x in merged)
+        {
+            var customer = customers.FirstOrDefault(c => c.Id == x.CustomerId);
+            SarsVatCategory? cat = null;
+            if (customer?.SarsVatCategoryId is Guid cid && catById.TryGetValue(cid, out var found))
+            {
+                cat = found;
+            }
+
+            // No SARS category linked (common: cash sales without customer pick, or unmapped AR) — include as Standard so
+            // aggregate VAT matches invoices; otherwise documents disappear from the five-category table and VAT (16% of a
+            // total that excludes them) looks wrong vs. reality.
+            var rate = cat?.TaxablePercentage ?? 16m;
+            var label = cat?.Code is { Length: > 0 } code ? DisplayLabel(code) : "Standard";
+
+            if (!byCategory.TryGetValue(rate, out var existing))
+            {
+                byCategory[rate] = (0m, label);
+            }
+
+            byCategory[rate] = (existing.Total + x.TotalSales, label);
+        }
+
+        return byCategory
+            .Select(kvp => new VatSalesCategoryTotalDto(kvp.Key, kvp.Value.Total, kvp.Value.Label))
+            .OrderByDescending(x => x.TaxablePercentage)
+            .ToArray();
+    }
+
+    public async Task<IReadOnlyList<VatOutputScheduleLineDto>> GetVatOutputScheduleUsingCreditNoteAwareAllocationAsync(
+        DateTime fromUtc,
+        DateTime toUtc,
+        CancellationToken cancellationToken)
+    {
+        // Credit-note-aware supplement: use ToBePaid nominal amounts per customer
+        var customerToBePaid = await _db.Invoices.AsNoTracking()
+            .Where(inv => inv.InvoiceDateUtc.HasValue
+                          && inv.InvoiceDateUtc.Value >= fromUtc
+                          && inv.InvoiceDateUtc.Value <= toUtc
+                          && inv.Status == "Issued"
+                          && (inv.DocumentType == "SalesInvoice" || inv.DocumentType == "CreditNote")
+                          && inv.CustomerId != null
+                          && inv.ArAllocationPreset != null
+                          && inv.ArAllocationPreset != "")
+            .Select(inv => new
+            {
+                CustomerId = inv.CustomerId!.Value,
+                ArPreset = inv.ArAllocationPreset!.Trim(),
+                inv.Total,
+                inv.DocumentType
+            })
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+
+        var customerAgg = customerToBePaid
+            .GroupBy(x => x.CustomerId)
+            .Select(g =>
+            {
+                decimal toBePaid = 0m;
+                foreach (var inv in g)
+                {
+                    if (inv.DocumentType == "CreditNote")
+                    {
+                        // Credit notes remove amount from ToBePaid
+                        if (inv.ArPreset == "10_in_30")
+                        {
+                            toBePaid -= inv.Total * 0.10m;
+                        }
+                        else if (inv.ArPreset == "5_in_90")
+                        {
+                            toBePaid -= inv.Total * 0.05m;
+                        }
+                        else if (inv.ArPreset == "remaining_plus_5_after_90:20")
+                        {
+                            toBePaid -= inv.Total;
+                        }
+                    }
+                    else
+                    {
+                        // regular invoice adds to ToBePaid
+                        if (inv.ArPreset == "10_in_30")
+                        {
+                            toBePaid += inv.Total * 0.10m;
+                        }
+                        else if (inv.ArPreset == "5_in_90")
+                        {
+                            toBePaid += inv.Total * 0.05m;
+                        }
+                        else if (inv.ArPreset == "remaining_plus_5_after_90:20")
+                        {
+                            toBePaid += inv.Total;
+                        }
+                    }
+                }
+
+                return new
+                {
+                    CustomerId = g.Key,
+                    ToBePaid = toBePaid
+                };
+            })
+            .Where(x => x.ToBePaid > 0m)
+            .ToList();
+
+        if (customerAgg.Count == 0) return Array.Empty<VatOutputScheduleLineDto>();
+
+        var customerIds = customerAgg.Select(x => x.CustomerId).ToList();
+        var customers = await _db.Customers.AsNoTracking()
+            .Where(c => customerIds.Contains(c.Id))
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+
+        var catIds = customers.Select(c => c.SarsVatCategoryId).Where(id => id != null).Select(id => id!.Value).Distinct().ToList();
+        var cats = catIds.Count == 0
+            ? new List<SarsVatCategory>()
+            : await _db.SarsVatCategories.AsNoTracking().Where(c => catIds.Contains(c.Id)).ToListAsync(cancellationToken).ConfigureAwait(false);
+        var catById = cats.ToDictionary(c => c.Id, c => c);
+
+        var lines = new List<VatOutputScheduleLineDto>();
+        var cashSaleRows = await _db.CashSales.AsNoTracking()
+            .Where(cs => cs.IssuedAtUtc >= fromUtc && cs.IssuedAtUtc <= toUtc && cs.CustomerId != null)
+            .Select(cs => new { cs.Id, cs.CustomerId, cs.CashSaleNumber, cs.Subtotal, cs.TaxTotal, cs.Total, cs.IssuedAtUtc })
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+
+        foreach (var cs in cashSaleRows)
+        {
+            if (cs.CustomerId == null) continue;
+            var customer = customers.FirstOrDefault(c => c.Id == cs.CustomerId.Value);
+
+            SarsVatCategory? cat = null;
+            if (customer?.SarsVatCategoryId is Guid cid && catById.TryGetValue(cid, out var found))
+            {
+                cat = found;
+            }
+
+            // Customers with no SARS category still get lines at 16% taxable supply % so total VAT matches cash sale TaxTotal.
+            var vatPct = cat?.TaxablePercentage ?? 16m;
+            lines.Add(new VatOutputScheduleLineDto(
+                cs.IssuedAtUtc,
+                cs.CashSaleNumber,
+                cs.Id.ToString("N"),
+                customer?.Name,
+                customer?.VatNumber,
+                cat?.Id,
+                cat?.Code,
+                vatPct,
+                cs.Subtotal,
+                cs.TaxTotal,
+                cs.Total));
+        }
+
+        var invoiceRows = await _db.Invoices.AsNoTracking()
+            .Where(inv => inv.InvoiceDateUtc.HasValue
+                          && inv.InvoiceDateUtc.Value >= fromUtc
+                          && inv.InvoiceDateUtc.Value <= toUtc
+                          && inv.Status == "Issued"
+                          && inv.DocumentType == "SalesInvoice"
+                          && inv.CustomerId != null
+                          && inv.TaxTotal > 0m)
+            .OrderBy(inv => inv.InvoiceDateUtc)
+            .Select(inv => new { inv.Id, inv.CustomerId, inv.Number, inv.InternalReference, inv.InvoiceDateUtc, inv.Subtotal, inv.TaxTotal, inv.Total })
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+
+        foreach (var inv in invoiceRows)
+        {
+            if (inv.CustomerId == null) continue;
+            var customer = customers.FirstOrDefault(c => c.Id == inv.CustomerId.Value);
+            if (customer?.SarsVatCategoryId is not Guid catId) continue;
+            if (!catById.TryGetValue(catId, out var cat)) continue;
+
+            lines.Add(new VatOutputScheduleLineDto(
+                inv.InvoiceDateUtc.Value,
+                inv.Number,
+                inv.InternalReference,
+                customer?.Name,
+                customer?.VatNumber,
+                cat.Id,
+                cat.Code,
+                cat.TaxablePercentage,
+                inv.Subtotal,
+                inv.TaxTotal,
+                inv.Total));
+        }
+
+        return lines;
+    }
+}

@@ -1,0 +1,26 @@
+namespace RetailERP.Infrastructure.Persistence;
+
+public sealed class JournalEntryLineEntity
+{
+    public Guid Id { get; set; }
+
+    public Guid JournalEntryId { get; set; }
+
+    public Guid CompanyId { get; set; }
+
+    public Guid AccountId { get; set; }
+
+    public string? Description { get; set; }
+
+    public decimal Debit { get; set; }
+
+    public decimal Credit { get; set; }
+
+    public int? TargetKind { get; set; }
+
+    public string? TargetCode { get; set; }
+
+    public string? TargetName { get; set; }
+
+    public JournalEntryEntity JournalEntry { get; set; } = null!;
+}

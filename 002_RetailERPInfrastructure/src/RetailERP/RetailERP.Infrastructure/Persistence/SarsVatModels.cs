@@ -1,0 +1,11 @@
+using RetailERP.Application.Accounting;
+
+namespace RetailERP.Infrastructure.Persistence.Entities;
+
+public enum SarsVatCategory
+{
+    StandardRated,
+    ZeroRated,
+    Exempt,
+    OutOfScope
+}

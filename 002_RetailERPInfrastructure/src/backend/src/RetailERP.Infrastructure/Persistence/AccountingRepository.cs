@@ -1,0 +1,931 @@
+using Microsoft.EntityFrameworkCore;
+using RetailERP.Application.Abstractions.Persistence;
+using RetailERP.Application.Dtos.Accounting;
+using RetailERP.Application.Dtos.Compliance;
+using RetailERP.Domain.Entities;
+using RetailERP.Domain.Enums;
+
+namespace RetailERP.Infrastructure.Persistence;
+
+public sealed partial class AccountingRepository : IAccountingRepository
+{
+    public async Task<IReadOnlyDictionary<Guid, (decimal Debit, decimal Credit)>> GetAccountTotalsAsync(
+        DateTime? fromUtc = null,
+        DateTime? toUtc = null,
+        CancellationToken cancellationToken = default)
+    {
+        var lines = _db.JournalEntryLines
+            .AsNoTracking()
+            .AsQueryable();
+
+        if (fromUtc.HasValue)
+        {
+            var from = fromUtc.Value.Date;
+            lines = lines.Where(x => x.JournalEntry.EntryDateUtc >= from);
+        }
+
+        if (toUtc.HasValue)
+        {
+            var toExclusive = toUtc.Value.Date.AddDays(1);
+            lines = lines.Where(x => x.JournalEntry.EntryDateUtc < toExclusive);
+        }
+
+        var grouped = await lines
+            .GroupBy(x => x.AccountId)
+            .Select(g => new
+            {
+                AccountId = g.Key,
+                Debit = g.Sum(x => x.Debit),
+                Credit = g.Sum(x => x.Credit)
+            })
+            .ToListAsync(cancellationToken);
+
+        return grouped
+            .ToDictionary(
+                x => x.AccountId,
+                x => (x.Debit, x.Credit));
+    }
+
+    public async Task<IReadOnlyDictionary<string, (decimal Debit, decimal Credit)>?> GetTrialBalanceByCodesAsync(
+        DateTime? fromUtc = null,
+        DateTime? toUtc = null,
+        CancellationToken cancellationToken = default)
+    {
+        var lines = _db.JournalEntryLines
+            .AsNoTracking()
+            .AsQueryable();
+
+        if (fromUtc.HasValue)
+        {
+            var from = fromUtc.Value.Date;
+            lines = lines.Where(x => x.JournalEntry.EntryDateUtc >= from);
+        }
+
+        if (toUtc.HasValue)
+        {
+            var toExclusive = toUtc.Value.Date.AddDays(1);
+            lines = lines.Where(x => x.JournalEntry.EntryDateUtc < toExclusive);
+        }
+
+        var grouped = await lines
+            .GroupBy(x => new { x.Account.Code, x.Account.Name })
+            .Select(g => new
+            {
+                g.Key.Code,
+                Debit = g.Sum(x => x.Debit),
+                Credit = g.Sum(x => x.Credit)
+            })
+            .ToDictionaryAsync(
+                x => x.Code ?? string.Empty,
+                x => (x.Debit, x.Credit),
+                cancellationToken);
+
+        return grouped;
+    }
+
+    public async Task<decimal> GetBalanceByCodePrefixAsync(
+        string accountCodePrefix,
+        DateTime? fromUtc = null,
+        DateTime? toUtc = null,
+        int naturalSign = -1,
+        CancellationToken cancellationToken = default)
+    {
+        if (string.IsNullOrWhiteSpace(accountCodePrefix))
+        {
+            throw new ArgumentException("Account code prefix is required.", nameof(accountCodePrefix));
+        }
+
+        var prefix = accountCodePrefix.Trim();
+        var lines = _db.JournalEntryLines
+            .AsNoTracking()
+            .Where(x => x.Account.IsActive && x.Account.Code != null && x.Account.Code.StartsWith(prefix))
+            .AsQueryable();
+
+        if (fromUtc.HasValue)
+        {
+            var from = fromUtc.Value.Date;
+            lines = lines.Where(x => x.JournalEntry.EntryDateUtc >= from);
+        }
+
+        if (toUtc.HasValue)
+        {
+            var toExclusive = toUtc.Value.Date.AddDays(1);
+            lines = lines.Where(x => x.JournalEntry.EntryDateUtc < toExclusive);
+        }
+
+        var totals = await lines
+            .GroupBy(x => x.AccountId)
+            .Select(g => new
+            {
+                Debit = g.Sum(x => x.Debit),
+                Credit = g.Sum(x => x.Credit)
+            })
+            .ToListAsync(cancellationToken);
+
+        var sum = totals.Sum(t => t.Debit - t.Credit);
+        return naturalSign >= 0 ? sum : -sum;
+    }
+
+    public async Task<IReadOnlyList<VatSalesCategoryTotalDto>> GetVatTotalsFromPostedOutputLinesAsync(
+        DateTime fromUtc,
+        DateTime toUtc,
+        CancellationToken cancellationToken = default)
+    {
+        var taxRates = await _db.TaxCategories
+            .AsNoTracking()
+            .Select(t => new { t.Id, t.RatePercent, t.SarsVatCategory })
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+        var taxRateById = taxRates.ToDictionary(t => t.Id);
+
+        var lineSnapshotsFromJournals = await _db.JournalEntries
+            .AsNoTracking()
+            .Where(e =>
+                e.EntryDateUtc >= fromUtc &&
+                e.EntryDateUtc <= toUtc &&
+                e.Lines.Any(l => l.Account.SubLedgerType == "Customer"))
+            .SelectMany(e => e.Lines
+                .Where(l => l.Account.SubLedgerType == "Customer")
+                .Select(l => new
+                {
+                    l.LineTotal,
+                    VatCodeId = l.TaxCategory != null ? (Guid?)l.TaxCategory.Id : null
+                }))
+            .ToListAsync(cancellationToken);
+
+        var lineSnapshots = lineSnapshotsFromJournals;
+
+        if (lineSnapshots.Count == 0)
+        {
+            var legacyPosted = await _db.Invoices
+                .AsNoTracking()
+                .Where(i => i.InvoiceDate >= fromUtc && i.InvoiceDate <= toUtc)
+                .SelectMany(i => i.Lines.Select(l => new
+                {
+                    l.LineTotal,
+                    VatCodeId = (Guid?)null
+                }))
+                .ToListAsync(cancellationToken);
+
+            lineSnapshots = legacyPosted;
+        }
+
+        if (lineSnapshots.Count == 0)
+        {
+            return Array.Empty<VatSalesCategoryTotalDto>();
+        }
+
+        var grouped = lineSnapshots
+            .Select(line =>
+            {
+                var category = "StandardRated";
+                if (line.VatCodeId.HasValue && taxRateById.TryGetValue(line.VatCodeId.Value, out var tax))
+                {
+                    category = tax.SarsVatCategory.ToString();
+                }
+
+                return new { CategoryKey = category, line.LineTotal };
+            })
+            .GroupBy(x => x.CategoryKey)
+            .Select(g =>
+            {
+                var category = g.Key;
+                var defaultRate = 15m;
+                var taxRate = taxRates.FirstOrDefault(t => t.SarsVatCategory.ToString() == category)?.RatePercent;
+                if (taxRate.HasValue) defaultRate = taxRate.Value;
+
+                var rateMultiplier = defaultRate == 0m ? 1m : 1m + defaultRate / 100m;
+                var grossTotal = g.Sum(x => x.LineTotal);
+                var output = grossTotal / rateMultiplier;
+                var vat = grossTotal - output;
+
+                return new VatSalesCategoryTotalDto(
+                    category,
+                    Math.Round(output, 2, MidpointRounding.AwayFromZero),
+                    Math.Round(vat, 2, MidpointRounding.AwayFromZero),
+                    Math.Round(grossTotal, 2, MidpointRounding.AwayFromZero));
+            })
+            .ToList();
+
+        return grouped;
+    }
+
+    public async Task<(Guid Id, string Code, Guid AccountId)?> ResolveFinancialPeriodAsync(
+        DateTime? postingDateUtc,
+        CancellationToken cancellationToken = default)
+    {
+        var date = postingDateUtc?.Date ?? DateTime.UtcNow.Date;
+
+        var period = await _db.FinancialPeriods
+            .Where(p => !p.IsClosed && p.StartDate <= date && p.EndDate >= date)
+            .OrderBy(p => p.StartDate)
+            .FirstOrDefaultAsync(cancellationToken);
+        if (period is not null)
+        {
+            return (period.Id, period.Code, period.RetainedEarningsAccountId);
+        }
+
+        period = await _db.FinancialPeriods
+            .Where(p => !p.IsClosed)
+            .OrderByDescending(p => p.StartDate)
+            .FirstOrDefaultAsync(cancellationToken);
+
+        return period is null
+            ? null
+            : (period.Id, period.Code, period.RetainedEarningsAccountId);
+    }
+
+    public async Task<IReadOnlyList<VatOutputScheduleLineDto>> GetVatOutputScheduleAsync(
+        DateTime fromUtc,
+        DateTime toUtc,
+        CancellationToken cancellationToken = default)
+    {
+        var taxRates = await _db.TaxCategories
+            .AsNoTracking()
+            .Select(t => new { t.Id, t.RatePercent, t.SarsVatCategory })
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+        var taxRateById = taxRates.ToDictionary(t => t.Id);
+
+        var rows = await _db.JournalEntries
+            .AsNoTracking()
+            .Where(e =>
+                e.EntryDateUtc >= fromUtc &&
+                e.EntryDateUtc <= toUtc &&
+                !string.IsNullOrWhiteSpace(e.ReferenceNumber) &&
+                e.ReferenceNumber!.StartsWith(ExternalJournalLedgerPrefixes.SalesInvoicePrefix) &&
+                e.Lines.Any(l => l.Account.SubLedgerType == "Customer"))
+            .SelectMany(e => e.Lines
+                .Where(l => l.Account.SubLedgerType == "Customer")
+                .Select(l => new
+                {
+                    InvoiceDate = e.EntryDateUtc,
+                    InvoiceNumber = (e.ReferenceNumber ?? $"JE-{e.Id}"),
+                    CustomerName = l.Account.Name,
+                    l.ProductCode,
+                    Description = string.IsNullOrWhiteSpace(l.Description)
+                        ? (e.Description ?? string.Empty)
+                        : l.Description,
+                    VatCodeId = l.TaxCategory != null ? (Guid?)l.TaxCategory.Id : null,
+                    l.LineTotal
+                })
+                .Select(x => new
+                {
+                    x.InvoiceDate,
+                    x.InvoiceNumber,
+                    x.CustomerName,
+                    ProductCode = x.ProductCode ?? string.Empty,
+                    x.Description,
+                    x.VatCodeId,
+                    x.LineTotal
+                }))
+            .OrderBy(x => x.InvoiceDate)
+            .ThenBy(x => x.InvoiceNumber)
+            .ThenBy(x => x.CustomerName)
+            .ThenBy(x => x.ProductCode)
+            .ToListAsync(cancellationToken);
+
+        if (rows.Count == 0)
+        {
+            var legacyInvoiceRows = await _db.Invoices
+                .AsNoTracking()
+                .Where(i => i.InvoiceDate >= fromUtc && i.InvoiceDate <= toUtc)
+                .SelectMany(i => i.Lines.Select(l => new
+                {
+                    InvoiceDate = i.InvoiceDate,
+                    InvoiceNumber = i.InvoiceNumber ?? (i.Id.ToString()),
+                    CustomerName = i.Customer != null ? i.Customer.TradingName : string.Empty,
+                    ProductCode = l.ProductCode ?? string.Empty,
+                    Description = string.IsNullOrWhiteSpace(l.Description) ? (l.Product != null ? l.Product.SKU + " - " + l.Product.Name : string.Empty) : l.Description,
+                    VatCodeId = (Guid?)null,
+                    LineTotal = l.LineTotal
+                }))
+                .OrderBy(x => x.InvoiceDate)
+                .ThenBy(x => x.InvoiceNumber)
+                .ThenBy(x => x.CustomerName)
+                .ThenBy(x => x.ProductCode)
+                .ToListAsync(cancellationToken);
+
+            rows = legacyInvoiceRows;
+        }
+
+        return rows
+            .Select(row =>
+            {
+                var category = "StandardRated";
+                var ratePercent = 15m;
+
+                if (row.VatCodeId.HasValue && taxRateById.TryGetValue(row.VatCodeId.Value, out var tax))
+                {
+                    category = tax.SarsVatCategory.ToString();
+                    ratePercent = tax.RatePercent;
+                }
+
+                var rateMultiplier = ratePercent == 0m ? 1m : 1m + ratePercent / 100m;
+                var gross = row.LineTotal;
+                var output = gross / rateMultiplier;
+                var vat = gross - output;
+
+                return new VatOutputScheduleLineDto(
+                    row.InvoiceDate,
+                    row.InvoiceNumber,
+                    row.CustomerName,
+                    row.ProductCode,
+                    row.Description,
+                    category,
+                    Math.Round(output, 2, MidpointRounding.AwayFromZero),
+                    Math.Round(vat, 2, MidpointRounding.AwayFromZero),
+                    Math.Round(gross, 2, MidpointRounding.AwayFromZero));
+            })
+            .ToList();
+    }
+
+    public async Task<IReadOnlyList<VatInputScheduleLineDto>> GetVatInputScheduleAsync(
+        DateTime fromUtc,
+        DateTime toUtc,
+        CancellationToken cancellationToken = default)
+    {
+        var taxRates = await _db.TaxCategories
+            .AsNoTracking()
+            .Select(t => new { t.Id, t.SarsVatCategory })
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+        var taxRateById = taxRates.ToDictionary(t => t.Id);
+
+        var rows = await _db.JournalEntries
+            .AsNoTracking()
+            .Where(e =>
+                e.EntryDateUtc >= fromUtc &&
+                e.EntryDateUtc <= toUtc &&
+                e.Lines.Any(l => l.Account.SubLedgerType == "Supplier" && l.Credit > 0))
+            .SelectMany(e => e.Lines
+                .Where(l => l.Account.SubLedgerType == "Supplier" && l.Credit > 0)
+                .Select(l => new
+                {
+                    Date = e.EntryDateUtc,
+                    GrvNumber = e.ReferenceNumber ?? $"JE-{e.Id}",
+                    SupplierName = l.Account.Name,
+                    ProductCode = l.ProductCode ?? string.Empty,
+                    Description = string.IsNullOrWhiteSpace(l.Description)
+                        ? (e.Description ?? string.Empty)
+                        : l.Description,
+                    VatCodeId = l.TaxCategory != null ? (Guid?)l.TaxCategory.Id : null,
+                    CostExVat = l.Credit - l.TaxAmount,
+                    VatAmount = l.TaxAmount,
+                    CostInclVat = l.Credit
+                }))
+            .OrderBy(x => x.Date)
+            .ThenBy(x => x.GrvNumber)
+            .ThenBy(x => x.SupplierName)
+            .ThenBy(x => x.ProductCode)
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+
+        return rows
+            .Select(row =>
+            {
+                var category = "StandardRated";
+                if (row.VatCodeId.HasValue && taxRateById.TryGetValue(row.VatCodeId.Value, out var tax))
+                {
+                    category = tax.SarsVatCategory.ToString();
+                }
+
+                return new VatInputScheduleLineDto(
+                    row.Date,
+                    row.GrvNumber,
+                    row.SupplierName,
+                    row.ProductCode,
+                    row.Description,
+                    category,
+                    Math.Round(row.CostExVat, 2, MidpointRounding.AwayFromZero),
+                    Math.Round(row.VatAmount, 2, MidpointRounding.AwayFromZero),
+                    Math.Round(row.CostInclVat, 2, MidpointRounding.AwayFromZero));
+            })
+            .ToList();
+    }
+
+    public async Task<IReadOnlyDictionary<Guid, decimal>> GetCustomerOutstandingByInvoiceAsync(
+        Guid customerId,
+        DateTime? asOfUtc = null,
+        CancellationToken cancellationToken = default)
+    {
+        var invoiceIds = await _db.Invoices
+            .Where(x => x.CustomerId == customerId && x.InvoiceDate <= (asOfUtc ?? DateTime.UtcNow))
+            .Select(x => x.Id)
+            .ToListAsync(cancellationToken);
+
+        if (invoiceIds.Count == 0)
+        {
+            return new Dictionary<Guid, decimal>();
+        }
+
+        var invoiceIdStrings = invoiceIds.Select(id => id.ToString()).ToHashSet();
+
+        var lines = (await _db.JournalEntryLines
+            .AsNoTracking()
+            .Where(x => x.JournalEntry.Reference != null
+                && invoiceIdStrings.Contains(x.JournalEntry.Reference))
+            .Where(x => (x.Account.SubLedgerType == null || x.Account.SubLedgerType == "Customer")
+                && (x.Account.Code != null
+                    && (x.Account.Code.StartsWith(ExternalJournalLedgerPrefixes.AccountsReceivablePrefix)
+                        || x.Account.Code.StartsWith(ExternalJournalLedgerPrefixes.ControlAccountArPrefix))))
+            .Select(x => new
+            {
+                x.JournalEntry.Reference,
+                x.Debit,
+                x.Credit
+            })
+            .ToListAsync(cancellationToken))
+            .Select(x => new
+            {
+                InvoiceId = Guid.TryParse(x.Reference, out var invoiceId) ? invoiceId : Guid.Empty,
+                x.Debit,
+                x.Credit
+            })
+            .Where(x => x.InvoiceId != Guid.Empty)
+            .ToList();
+
+        return lines
+            .GroupBy(x => x.InvoiceId)
+            .Select(g => new
+            {
+                InvoiceId = g.Key,
+                Debit = g.Sum(x => x.Debit),
+                Credit = g.Sum(x => x.Credit)
+            })
+            .ToDictionary(
+                x => x.InvoiceId,
+                x => Math.Max(x.Debit - x.Credit, 0m));
+    }
+
+    public async Task<IReadOnlyList<CustomerOutstandingInvoiceDto>> GetCustomerOutstandingInvoicesAsync(
+        Guid customerId,
+        DateTime asOfUtc,
+        CancellationToken cancellationToken = default)
+    {
+        var asOfDate = asOfUtc.Date;
+        var invoices = await _db.Invoices
+            .AsNoTracking()
+            .Where(x => x.CustomerId == customerId && x.InvoiceDate.Date <= asOfDate)
+            .Select(x => new { x.Id, x.InvoiceNumber, x.InvoiceDate, x.TotalAmount })
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+
+        var invoiceIds = invoices.Select(i => i.Id).ToList();
+        if (invoiceIds.Count == 0)
+        {
+            return Array.Empty<CustomerOutstandingInvoiceDto>();
+        }
+
+        var invoiceIdStrings = invoiceIds.Select(id => id.ToString()).ToHashSet();
+        var invoiceById = invoices.ToDictionary(i => i.Id);
+
+        var lines = (await _db.JournalEntryLines
+            .AsNoTracking()
+            .Where(x => x.JournalEntry.Reference != null
+                && invoiceIdStrings.Contains(x.JournalEntry.Reference))
+            .Where(x => (x.Account.SubLedgerType == null || x.Account.SubLedgerType == "Customer")
+                && (x.Account.Code != null
+                    && (x.Account.Code.StartsWith(ExternalJournalLedgerPrefixes.AccountsReceivablePrefix)
+                        || x.Account.Code.StartsWith(ExternalJournalLedgerPrefixes.ControlAccountArPrefix))))
+            .Select(x => new
+            {
+                x.JournalEntry.Reference,
+                x.Debit,
+                x.Credit
+            })
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false))
+            .Select(x => new
+            {
+                InvoiceId = Guid.TryParse(x.Reference, out var invoiceId) ? invoiceId : Guid.Empty,
+                x.Debit,
+                x.Credit
+            })
+            .Where(x => x.InvoiceId != Guid.Empty)
+            .ToList();
+
+        return lines
+            .GroupBy(x => x.InvoiceId)
+            .Select(g =>
+            {
+                var balance = Math.Max(g.Sum(x => x.Debit) - g.Sum(x => x.Credit), 0m);
+                if (!invoiceById.TryGetValue(g.Key, out var inv))
+                {
+                    return new { InvoiceId = g.Key, Dto = default(CustomerOutstandingInvoiceDto)!, Balance = 0m };
+                }
+                var dto = new CustomerOutstandingInvoiceDto(
+                    inv.Id,
+                    string.IsNullOrWhiteSpace(inv.InvoiceNumber) ? inv.Id.ToString("N")[..8] : inv.InvoiceNumber!,
+                    inv.InvoiceDate,
+                    Math.Round(inv.TotalAmount, 2, MidpointRounding.AwayFromZero),
+                    Math.Round(balance, 2, MidpointRounding.AwayFromZero));
+                return new { InvoiceId = g.Key, Dto = dto, Balance = balance };
+            })
+            .Where(x => x.Dto is not null)
+            .OrderByDescending(x => x.Dto!.InvoiceDate)
+            .Select(x => x.Dto!)
+            .ToList();
+    }
+
+    public async Task<IReadOnlyDictionary<Guid, decimal>> GetSupplierOutstandingByInvoiceAsync(
+        Guid supplierId,
+        DateTime? asOfUtc = null,
+        CancellationToken cancellationToken = default)
+    {
+        var invoiceIds = await _db.SupplierInvoices
+            .Where(x => x.SupplierId == supplierId && x.InvoiceDate <= (asOfUtc ?? DateTime.UtcNow))
+            .Select(x => x.Id)
+            .ToListAsync(cancellationToken);
+
+        if (invoiceIds.Count == 0)
+        {
+            return new Dictionary<Guid, decimal>();
+        }
+
+        var invoiceIdStrings = invoiceIds.Select(id => id.ToString()).ToHashSet();
+
+        var lines = (await _db.JournalEntryLines
+            .AsNoTracking()
+            .Where(x => x.JournalEntry.Reference != null
+                && invoiceIdStrings.Contains(x.JournalEntry.Reference))
+            .Where(x => (x.Account.SubLedgerType == null || x.Account.SubLedgerType == "Supplier")
+                && (x.Account.Code != null
+                    && x.Account.Code.StartsWith(ExternalJournalLedgerPrefixes.AccountsPayablePrefix)))
+            .Select(x => new
+            {
+                x.JournalEntry.Reference,
+                x.Debit,
+                x.Credit
+            })
+            .ToListAsync(cancellationToken))
+            .Select(x => new
+            {
+                InvoiceId = Guid.TryParse(x.Reference, out var invoiceId) ? invoiceId : Guid.Empty,
+                x.Debit,
+                x.Credit
+            })
+            .Where(x => x.InvoiceId != Guid.Empty)
+            .ToList();
+
+        return lines
+            .GroupBy(x => x.InvoiceId)
+            .Select(g => new
+            {
+                InvoiceId = g.Key,
+                Debit = g.Sum(x => x.Debit),
+                Credit = g.Sum(x => x.Credit)
+            })
+            .ToDictionary(
+                x => x.InvoiceId,
+                x => Math.Max(x.Credit - x.Debit, 0m));
+    }
+
+    public async Task<IReadOnlyList<CustomerReceiptAllocationDto>> AllocateCustomerReceiptAsync(
+        Guid customerId,
+        decimal amount,
+        Guid actorUserId,
+        DateTime? asOfUtc = null,
+        Guid? receiptId = null,
+        CancellationToken cancellationToken = default)
+    {
+        if (amount <= 0)
+        {
+            throw new ArgumentException("Amount must be positive.", nameof(amount));
+        }
+
+        if (actorUserId == Guid.Empty)
+        {
+            throw new ArgumentException("Actor user is required.", nameof(actorUserId));
+        }
+
+        var openInvoices = await GetCustomerOutstandingByInvoiceAsync(customerId, asOfUtc, cancellationToken);
+        if (openInvoices.Count == 0)
+        {
+            return Array.Empty<CustomerReceiptAllocationDto>();
+        }
+
+        var remaining = amount;
+        var allocations = new List<CustomerReceiptAllocationDto>();
+
+        var invoiceNumbers = await _db.Invoices
+            .Where(i => openInvoices.Keys.Contains(i.Id))
+            .Select(i => new { i.Id, i.InvoiceNumber })
+            .ToListAsync(cancellationToken);
+
+        var invoiceNumberById = invoiceNumbers.ToDictionary(i => i.Id, i => string.IsNullOrWhiteSpace(i.InvoiceNumber) ? i.Id.ToString("N")[..8] : i.InvoiceNumber!);
+
+        // Allocate to oldest outstanding invoices first (chronological).
+        var invoiceIdsOrdered = await _db.Invoices
+            .Where(i => openInvoices.Keys.Contains(i.Id))
+            .OrderBy(i => i.InvoiceDate)
+            .Select(i => i.Id)
+            .ToListAsync(cancellationToken);
+
+        foreach (var invoiceId in invoiceIdsOrdered)
+        {
+            if (remaining <= 0)
+            {
+                break;
+            }
+
+            if (!openInvoices.TryGetValue(invoiceId, out var outstanding))
+            {
+                continue;
+            }
+
+            var toApply = Math.Min(outstanding, remaining);
+            if (toApply <= 0)
+            {
+                continue;
+            }
+
+            allocations.Add(new CustomerReceiptAllocationDto(
+                invoiceId,
+                invoiceNumberById.TryGetValue(invoiceId, out var invNum) ? invNum : invoiceId.ToString("N")[..8],
+                asOfUtc ?? DateTime.UtcNow,
+                0m,
+                Math.Round(toApply, 2, MidpointRounding.AwayFromZero),
+                0m));
+
+            remaining -= toApply;
+        }
+
+        if (allocations.Count == 0)
+        {
+            return allocations;
+        }
+
+        var usageEntry = new JournalEntryEntity
+        {
+            EntryDateUtc = asOfUtc?.Date ?? DateTime.UtcNow,
+            ReferenceNumber = receiptId.HasValue ? $"CR-{receiptId.Value:N}" : $"CR-{Guid.NewGuid():N}",
+            Description = "Customer receipt allocation",
+            TotalDebit = amount,
+            TotalCredit = amount,
+            CreatedByUserId = actorUserId,
+            Status = DocumentStatus.Posted,
+            ApprovedByUserId = actorUserId,
+            ApprovedAtUtc = asOfUtc ?? DateTime.UtcNow,
+            Source = "System"
+        };
+
+        var period = await _db.FinancialPeriods
+            .Where(x => !x.IsClosed && x.StartDate <= usageEntry.EntryDateUtc.Date && x.EndDate >= usageEntry.EntryDateUtc.Date)
+            .OrderBy(x => x.StartDate)
+            .FirstOrDefaultAsync(cancellationToken);
+
+        var fallbackPeriod = period ?? await _db.FinancialPeriods
+            .Where(x => !x.IsClosed)
+            .OrderByDescending(x => x.StartDate)
+            .FirstOrDefaultAsync(cancellationToken)
+            ?? throw new DomainRuleException("No open financial period is available for receipt allocation.");
+
+        var workingPeriodId = receiptId.HasValue
+            ? await _db.CustomerReceipts.Where(r => r.Id == receiptId.Value).Select(r => r.FinancialPeriodId).FirstOrDefaultAsync(cancellationToken)
+            : (Guid?)null;
+
+        if (!workingPeriodId.HasValue || workingPeriodId == Guid.Empty)
+        {
+            var openPeriodId = await _db.OpenWorkingDays
+                .OrderByDescending(x => x.CreatedAtUtc)
+                .Select(x => x.FinancialPeriodId)
+                .FirstOrDefaultAsync(cancellationToken);
+            workingPeriodId = openPeriodId == Guid.Empty ? null : openPeriodId;
+        }
+
+        usageEntry.FinancialPeriodId = workingPeriodId ?? fallbackPeriod.Id;
+
+        var arControlId = await _db.ChartAccounts
+            .Where(a => a.IsActive && a.Code == "AR-CTRL-1000" && a.ControlAccountGroup == "AR_CONTROL")
+            .Select(a => (Guid?)a.Id)
+            .FirstOrDefaultAsync(cancellationToken);
+
+        if (arControlId is null)
+        {
+            throw new DomainRuleException("AR control account is not configured for customer receipt allocation.");
+        }
+
+        usageEntry.PostedAtUtc = usageEntry.EntryDateUtc;
+        var hasTxn = await _db.InventoryTransactions
+            .AnyAsync(transaction => transaction.CreatedAtUtc >= fallbackPeriod.StartDate && transaction.CreatedAtUtc <= fallbackPeriod.EndDate, cancellationToken);
+        if (!hasTxn)
+        {
+            usageEntry.FinancialPeriodId = fallbackPeriod.Id;
+        }
+
+        _db.JournalEntries.Add(usageEntry);
+
+        var paidByInvoice = new Dictionary<Guid, decimal>();
+
+        foreach (var allocation in allocations)
+        {
+            var amountToApply = decimal.Round(allocation.PaidAmount, 2, MidpointRounding.AwayFromZero);
+            paidByInvoice[allocation.InvoiceId] = paidByInvoice.TryGetValue(allocation.InvoiceId, out var current)
+                ? current + amountToApply
+                : amountToApply;
+        }
+
+        await ApplyInvoiceSettlementAmountsAsync(customerId, paidByInvoice, cancellationToken);
+
+        await _db.SaveChangesAsync(cancellationToken);
+
+        return allocations
+            .Select(a => new CustomerReceiptAllocationDto(
+                a.InvoiceId,
+                a.InvoiceNumber ?? string.Empty,
+                a.ReceiptDateUtc,
+                0m,
+                Math.Round(a.PaidAmount, 2, MidpointRounding.AwayFromZero),
+                Math.Round(a.DiscountAmount, 2, MidpointRounding.AwayFromZero)))
+            .ToList();
+    }
+
+    public async Task<IReadOnlyList<SupplierPaymentAllocationDto>> AllocateSupplierPaymentAsync(
+        Guid supplierId,
+        decimal amount,
+        Guid actorUserId,
+        DateTime? asOfUtc = null,
+        Guid? paymentId = null,
+        CancellationToken cancellationToken = default)
+    {
+        if (amount <= 0)
+        {
+            throw new ArgumentException("Amount must be positive.", nameof(amount));
+        }
+
+        if (actorUserId == Guid.Empty)
+        {
+            throw new ArgumentException("Actor user is required.", nameof(actorUserId));
+        }
+
+        var openInvoices = await GetSupplierOutstandingByInvoiceAsync(supplierId, asOfUtc, cancellationToken);
+        if (openInvoices.Count == 0)
+        {
+            return Array.Empty<SupplierPaymentAllocationDto>();
+        }
+
+        var remaining = amount;
+        var allocations = new List<SupplierPaymentAllocationDto>();
+
+        var invoiceNumbers = await _db.SupplierInvoices
+            .Where(i => openInvoices.Keys.Contains(i.Id))
+            .Select(i => new { i.Id, i.InvoiceNumber })
+            .ToListAsync(cancellationToken);
+
+        var invoiceNumberById = invoiceNumbers.ToDictionary(i => i.Id, i => string.IsNullOrWhiteSpace(i.InvoiceNumber) ? i.Id.ToString("N")[..8] : i.InvoiceNumber!);
+
+        var orderedInvoiceIds = await _db.SupplierInvoices
+            .Where(i => openInvoices.Keys.Contains(i.Id))
+            .OrderBy(i => i.InvoiceDate)
+            .Select(i => i.Id)
+            .ToListAsync(cancellationToken);
+
+        foreach (var invoiceId in orderedInvoiceIds)
+        {
+            if (remaining <= 0)
+            {
+                break;
+            }
+
+            if (!openInvoices.TryGetValue(invoiceId, out var outstanding))
+            {
+                continue;
+            }
+
+            var toApply = Math.Min(outstanding, remaining);
+            if (toApply <= 0)
+            {
+                continue;
+            }
+
+            allocations.Add(new SupplierPaymentAllocationDto(
+                invoiceId,
+                invoiceNumberById.TryGetValue(invoiceId, out var invNum) ? invNum : invoiceId.ToString("N")[..8],
+                asOfUtc ?? DateTime.UtcNow,
+                0m,
+                Math.Round(toApply, 2, MidpointRounding.AwayFromZero),
+                0m));
+
+            remaining -= toApply;
+        }
+
+        if (allocations.Count == 0)
+        {
+            return allocations;
+        }
+
+        var p = paymentId is not Guid paymentPeriodKnown || paymentPeriodKnown == Guid.Empty;
+        if (p)
+        {
+            var openWorkingDayPeriodId = await _db.OpenWorkingDays
+                .OrderByDescending(x => x.CreatedAtUtc ?? DateTime.MinValue)
+                .Select(x => (Guid?)x.FinancialPeriodId)
+                .FirstOrDefaultAsync(cancellationToken);
+            if (!openWorkingDayPeriodId.HasValue || openWorkingDayPeriodId.Value == Guid.Empty)
+            {
+                throw new DomainRuleException("Supplier remittance requires an open working day.");
+            }
+        }
+        else
+        {
+            var paymentPeriodId = await _db.SupplierPayments
+                .Where(x => x.Id == paymentId!.Value)
+                .Select(x => (Guid?)x.FinancialPeriodId)
+                .FirstOrDefaultAsync(cancellationToken);
+            if (!paymentPeriodId.HasValue || paymentPeriodId == Guid.Empty)
+            {
+                throw new DomainRuleException("Supplier remittance record is missing a financial period.");
+            }
+        }
+
+        var usageEntry = new JournalEntryEntity
+        {
+            EntryDateUtc = asOfUtc?.Date ?? DateTime.UtcNow,
+            ReferenceNumber = paymentId.HasValue ? $"SP-{paymentId.Value:N}" : $"SP-{Guid.NewGuid():N}",
+            Description = "Supplier payment allocation",
+            TotalDebit = amount,
+            TotalCredit = amount,
+            CreatedByUserId = actorUserId,
+            Status = DocumentStatus.Posted,
+            ApprovedByUserId = actorUserId,
+            ApprovedAtUtc = asOfUtc ?? DateTime.UtcNow,
+            Source = "System"
+        };
+
+        var period = await _db.FinancialPeriods
+            .Where(x => !x.IsClosed && x.StartDate <= usageEntry.EntryDateUtc.Date && x.EndDate >= usageEntry.EntryDateUtc.Date)
+            .OrderBy(x => x.StartDate)
+            .FirstOrDefaultAsync(cancellationToken);
+
+        var fallbackPeriod = period ?? await _db.FinancialPeriods
+            .Where(x => !x.IsClosed)
+            .OrderByDescending(x => x.StartDate)
+            .FirstOrDefaultAsync(cancellationToken)
+            ?? throw new DomainRuleException("No open financial period is available for payment allocation.");
+
+        var workingPeriodId = paymentId.HasValue
+            ? await _db.SupplierPayments
+                .Where(p => p.Id == paymentId.Value)
+                .Select(p => (Guid?)p.FinancialPeriodId)
+                .FirstOrDefaultAsync(cancellationToken)
+            : (Guid?)null;
+
+        if (!workingPeriodId.HasValue || workingPeriodId == Guid.Empty)
+        {
+            var openPeriodId = await _db.OpenWorkingDays
+                .OrderByDescending(x => x.CreatedAtUtc ?? DateTime.MinValue)
+                .Select(x => (Guid?)x.FinancialPeriodId)
+                .FirstOrDefaultAsync(cancellationToken);
+
+            workingPeriodId = openPeriodId is null || openPeriodId == Guid.Empty
+                ? null
+                : openPeriodId;
+        }
+
+        usageEntry.FinancialPeriodId = workingPeriodId ?? fallbackPeriod.Id;
+
+        var apControlId = await _db.ChartAccounts
+            .Where(a => a.IsActive && a.Code == "AP-CTRL-2000" && a.ControlAccountGroup == "AP_CONTROL")
+            .Select(a => (Guid?)a.Id)
+            .FirstOrDefaultAsync(cancellationToken);
+
+        if (apControlId is null)
+        {
+            throw new DomainRuleException("AP control account is not configured for supplier payment allocation.");
+        }
+
+        usageEntry.PostedAtUtc = usageEntry.EntryDateUtc;
+        var hasTxn = await _db.InventoryTransactions
+            .AnyAsync(transaction => transaction.CreatedAtUtc >= fallbackPeriod.StartDate && transaction.CreatedAtUtc <= fallbackPeriod.EndDate, cancellationToken);
+        if (!hasTxn)
+        {
+            usageEntry.FinancialPeriodId = fallbackPeriod.Id;
+        }
+
+        _db.JournalEntries.Add(usageEntry);
+
+        var paidBySupplierInvoice = new Dictionary<Guid, decimal>();
+        foreach (var allocation in allocations)
+        {
+            var amountToApply = decimal.Round(allocation.PaidAmount, 2, MidpointRounding.AwayFromZero);
+            paidBySupplierInvoice[allocation.InvoiceId] = paidBySupplierInvoice.TryGetValue(allocation.InvoiceId, out var current)
+                ? current + amountToApply
+                : amountToApply;
+        }
+
+        await ApplySupplierInvoiceSettlementAsync(supplierId, paidBySupplierInvoice, cancellationToken);
+
+        await _db.SaveChangesAsync(cancellationToken);
+
+        return allocations
+            .Select(a => new SupplierPaymentAllocationDto(
+                a.InvoiceId,
+                a.InvoiceNumber ?? string.Empty,
+                a.PaymentDateUtc,
+                0m,
+                Math.Round(a.PaidAmount, 2, MidpointRounding.AwayFromZero),
+                Math.Round(a.DiscountAmount, 2, MidpointRounding.AwayFromZero)))
+            .ToList();
+    }
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace RetailERP.Presentation.BackOffice.Views.Sales;
+
+public partial class SalesInvoiceView : UserControl
+{
+    public SalesInvoiceView()
+    {
+        InitializeComponent();
+    }
+}

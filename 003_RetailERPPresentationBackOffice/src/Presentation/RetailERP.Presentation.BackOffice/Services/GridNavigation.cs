@@ -1,0 +1,4 @@
+namespace RetailERP.Presentation.BackOffice.Services;
+
+/// <summary>Keyboard-navigation directions for grid cell movement.</summary>
+public enum GridNavDirection { Forward, Backward, Up, Down }

@@ -1,0 +1,7 @@
+namespace RetailERP.Domain.Common
+{
+    public interface IClock
+    {
+        DateTime UtcNow { get; }
+    }
+}

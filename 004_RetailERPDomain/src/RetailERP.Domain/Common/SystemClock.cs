@@ -1,0 +1,7 @@
+namespace RetailERP.Domain.Common
+{
+    public sealed class SystemClock : IClock
+    {
+        public DateTime UtcNow => DateTime.UtcNow;
+    }
+}
