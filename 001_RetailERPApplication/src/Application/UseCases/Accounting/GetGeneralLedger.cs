@@ -185,7 +185,7 @@ public sealed class GetGeneralLedger
         while (true)
         {
             var batch = await _accounting
-                .SearchAccountsAsync(search: null, skip: skip, take: AccountPageSize, ct)
+                .SearchAccountsAsync(searchTerm: null, skip: skip, take: AccountPageSize, ct)
                 .ConfigureAwait(false);
 
             if (batch is null || batch.Count == 0)
@@ -213,7 +213,7 @@ public sealed class GetGeneralLedger
         var skip = 0;
         while (true)
         {
-            var batch = await _accounting.SearchJournalEntriesAsync(fromUtc, toUtc, search: null, skip, JournalPageSize, ct)
+            var batch = await _accounting.SearchJournalEntriesAsync(fromUtc, toUtc, reference: null, skip, JournalPageSize, ct)
                 .ConfigureAwait(false);
 
             if (batch is null || batch.Count == 0)

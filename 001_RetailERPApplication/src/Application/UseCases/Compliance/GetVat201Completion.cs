@@ -123,10 +123,10 @@ public sealed class GetVat201Completion
             var page = await _accounting.SearchJournalEntriesAsync(
                     fromUtc: fromUtc,
                     toUtc: toUtc,
-                    query: null,
+                    reference: null,
                     skip: skip,
                     take: JournalPageSize,
-                    ct: ct)
+                    cancellationToken: ct)
                 .ConfigureAwait(false);
             if (page is null || page.Count == 0)
                 yield break;

@@ -25,12 +25,12 @@ public sealed class CreateProductUseCase
         {
             await _audit.RecordAsync(
                 action: "Created",
-                entityType: "Product",
+                entityName: "Product",
                 entityId: created.Id.ToString(),
-                entityDisplay: created.Sku,
-                message: $"Product {created.Name} created",
-                metadata: null,
-                occurredAtUtc: null,
+                reference: created.Sku,
+                description: $"Product {created.Name} created",
+                extraDetails: null,
+                occurredUtc: null,
                 ct: cancellationToken).ConfigureAwait(false);
         }
 

@@ -32,12 +32,12 @@ public sealed class DeleteProductUseCase
         {
             await _audit.RecordAsync(
                 action: "Deleted",
-                entityType: "Product",
+                entityName: "Product",
                 entityId: productId.ToString(),
-                entityDisplay: existing?.Sku,
-                message: existing is null ? $"Product {productId} deleted" : $"Product {existing.Name} deleted",
-                metadata: null,
-                occurredAtUtc: null,
+                reference: existing?.Sku,
+                description: existing is null ? $"Product {productId} deleted" : $"Product {existing.Name} deleted",
+                extraDetails: null,
+                occurredUtc: null,
                 ct: ct).ConfigureAwait(false);
         }
 

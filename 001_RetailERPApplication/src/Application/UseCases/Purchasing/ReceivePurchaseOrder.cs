@@ -148,9 +148,9 @@ public sealed class ReceivePurchaseOrder
             {
                 await _purchasing.AddPurchaseOrderLineAsync(
                     purchaseOrderId: purchaseOrderId,
-                    productSkuSnapshot: line.ProductSku.Trim(),
-                    quantityOrdered: line.Quantity,
-                    unitCostInclVat: line.UnitCostInclVat,
+                    productSku: line.ProductSku.Trim(),
+                    quantity: line.Quantity,
+                    unitCost: line.UnitCostInclVat,
                     notes: line.Notes,
                     ct).ConfigureAwait(false);
             }
@@ -159,8 +159,8 @@ public sealed class ReceivePurchaseOrder
             var dto = new StockMovementDto(
                 Id: Guid.NewGuid(),
                 ProductId: line.ProductId,
-                Quantity: line.Quantity,
-                MovedAt: moveUtc,
+                QuantityDelta: line.Quantity,
+                MovedUtc: moveUtc,
                 Reason: "PurchaseReceipt",
                 Reference: BuildReference(supplierCode, purchaseOrderId, line.ProductSku, reference)
             );
@@ -215,17 +215,16 @@ public sealed class ReceivePurchaseOrder
             await _postGrvJournalEntry.ExecuteAsync(
                 purchaseOrderId: purchaseOrderId,
                 supplierCode: supplierCode.Trim(),
-                totalNetAmount: totalNetRounded,
+                totalCostNetVatExclusive: totalNetRounded,
                 postedUtc: postedUtc == default ? DateTime.UtcNow : postedUtc,
                 reference: reference,
 
-                inventoryCode: CompanyGlCodes.Inventory(company),
-                vatInputCode: CompanyGlCodes.VatInput(company),
-                supplierControlCode: CompanyGlCodes.AccountsPayable(company),
+                inventoryAccountCode: CompanyGlCodes.Inventory(company),
+                vatInputAccountCode: CompanyGlCodes.VatInput(company),
+                accountsPayableAccountCode: CompanyGlCodes.AccountsPayable(company),
                 vatRate: vatRate,
 
-                ct: ct,
-                commit: false).ConfigureAwait(false);
+                ct: ct).ConfigureAwait(false);
     }
 
     private static decimal DecimalRound2(decimal value)

@@ -37,8 +37,8 @@ public sealed class ReceiveStockFromSupplier
         var dto = new StockMovementDto(
             Id: Guid.NewGuid(),
             ProductId: productId,
-            Quantity: quantityReceived,
-            MovedAt: movedUtc == default ? DateTime.UtcNow : movedUtc,
+            QuantityDelta: quantityReceived,
+            MovedUtc: movedUtc == default ? DateTime.UtcNow : movedUtc,
             Reason: reason,
             Reference: reference2);
 

@@ -32,7 +32,7 @@ public interface IAccountingRepository
     Task PrepareFinancialYearForSeedingAsync(int financialYear, CancellationToken cancellationToken = default);
     Task SetCurrentFinancialPeriodAsync(int financialYear, int periodNumber, CancellationToken cancellationToken = default);
     Task CloseFinancialYearAsync(int closingFinancialYear, int nextFinancialYear, CancellationToken cancellationToken = default);
-    Task<IReadOnlyDictionary<Guid, (decimal TotalDebits, decimal TotalCredits)>> GetAccountJournalTotalsByDateRangeAsync(DateTime? fromUtc, DateTime? toUtc, CancellationToken cancellationToken = default);
+    Task<IReadOnlyDictionary<Guid, (decimal TotalDebit, decimal TotalCredit)>> GetAccountJournalTotalsByDateRangeAsync(DateTime? fromUtc, DateTime? toUtc, CancellationToken cancellationToken = default);
     Task<IReadOnlyList<AccountBalanceDto>> GetTrialBalanceForFinancialYearAsync(int financialYear, CancellationToken cancellationToken = default);
 
     Task<IReadOnlyList<VatSalesCategoryTotalDto>> GetVatSalesByCategoryAsync(DateTime fromUtc, DateTime toUtc, CancellationToken cancellationToken = default);

@@ -13,12 +13,12 @@ public interface IPurchasingRepository
     {
         var ids = await SearchPurchaseOrdersAsync(searchText, skip, take, ct).ConfigureAwait(false);
         return ids.Select(id => new PurchaseOrderListItemDto(
-                PurchaseOrderId: id,
+                Id: id,
                 PurchaseOrderNumber: "(pending)",
                 OrderDateUtc: DateTime.MinValue,
                 SupplierCode: "(pending)",
                 Status: "OPEN",
-                Notes: null,
+                SupplierReference: null,
                 SupplierName: "(pending)"))
             .ToList();
     }

@@ -67,11 +67,11 @@ public sealed class CloseFinancialPeriod
         {
             await _audit.RecordAsync(
                     action: "Closed",
-                    entityType: "FinancialPeriod",
+                    entityName: "FinancialPeriod",
                     entityId: nextPeriod.Id.ToString(),
-                    entityCode: $"FY{currentPeriod.FinancialYear} P{currentPeriod.PeriodNumber}",
+                    reference: $"FY{currentPeriod.FinancialYear} P{currentPeriod.PeriodNumber}",
                     description: $"Closed FY {currentPeriod.FinancialYear} period {currentPeriod.PeriodNumber}; activated period {nextPeriod.PeriodNumber}.",
-                    cancellationToken: cancellationToken)
+                    ct: cancellationToken)
                 .ConfigureAwait(false);
             await _unitOfWork.SaveChangesAsync(cancellationToken);
         }

@@ -25,7 +25,7 @@ public sealed class CreateAccountUseCase
         if (_audit is not null)
             await _audit.RecordAsync("Created", "Account", created.Id.ToString(),
                     created.Code, $"Account {created.Code} — {created.Name} created",
-                    cancellationToken: cancellationToken)
+                    ct: cancellationToken)
                 .ConfigureAwait(false);
 
         await _uow.SaveChangesAsync(cancellationToken)

@@ -90,7 +90,7 @@ public sealed class GenerateYearEndClosingEntries
                 AccountId: balance.AccountId,
                 Debit: net > 0 ? net : 0m,
                 Credit: net < 0 ? Math.Abs(net) : 0m,
-                Description: "Year-end closing"));
+                Memo: "Year-end closing"));
         }
 
         if (pnlNet != 0)
@@ -99,7 +99,7 @@ public sealed class GenerateYearEndClosingEntries
                 AccountId: retained.Id,
                 Debit: pnlNet < 0 ? Math.Abs(pnlNet) : 0m,
                 Credit: pnlNet > 0 ? pnlNet : 0m,
-                Description: "Retained earnings"));
+                Memo: "Retained earnings"));
         }
 
         if (closingLines.Count == 0)
@@ -116,7 +116,7 @@ public sealed class GenerateYearEndClosingEntries
         var closingRequest = new JournalEntryDto(
             Id: Guid.NewGuid(),
             JournalNumber: $"YEC-{closingYear}",
-            PostedOnUtc: closingPostedUtc,
+            PostedUtc: closingPostedUtc,
             Reference: $"YEAR-END:{closingYear}",
             Lines: closingLines,
             TotalDebit: closingJournalTotalDebit,
@@ -140,7 +140,7 @@ public sealed class GenerateYearEndClosingEntries
                 AccountId: balance.AccountId,
                 Debit: net > 0 ? net : 0m,
                 Credit: net < 0 ? Math.Abs(net) : 0m,
-                Description: "Opening balance"));
+                Memo: "Opening balance"));
         }
 
         if (pnlNet != 0)
@@ -149,7 +149,7 @@ public sealed class GenerateYearEndClosingEntries
                 AccountId: retained.Id,
                 Debit: pnlNet < 0 ? Math.Abs(pnlNet) : 0m,
                 Credit: pnlNet > 0 ? pnlNet : 0m,
-                Description: "Opening retained earnings"));
+                Memo: "Opening retained earnings"));
         }
 
         if (openingLines.Count == 0)
@@ -166,7 +166,7 @@ public sealed class GenerateYearEndClosingEntries
         var openingRequest = new JournalEntryDto(
             Id: Guid.NewGuid(),
             JournalNumber: $"YEO-{openingYear}",
-            PostedOnUtc: openingPostedUtc,
+            PostedUtc: openingPostedUtc,
             Reference: $"OPENING:{openingYear}",
             Lines: openingLines,
             TotalDebit: openingJournalTotalDebit,

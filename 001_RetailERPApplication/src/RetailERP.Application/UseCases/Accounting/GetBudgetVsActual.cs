@@ -63,8 +63,8 @@ public sealed class GetBudgetVsActual
             var revenue = IsRevenueAccount(acc.Code);
             var drawings = IsDrawingsOrDirectorsLoanAccount(acc.Code);
             var actual = revenue
-                ? dc.Credit - dc.Debit
-                : dc.Debit - dc.Credit; // Expenses / drawings / director's loan: net debits
+                ? dc.TotalCredit - dc.TotalDebit
+                : dc.TotalDebit - dc.TotalCredit; // Expenses / drawings / director's loan: net debits
             if (b == 0 && actual == 0)
                 continue;
             var variance = actual - b;

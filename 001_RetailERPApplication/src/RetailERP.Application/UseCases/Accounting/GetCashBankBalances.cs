@@ -54,13 +54,13 @@ public sealed class GetCashBankBalances
         // Opening = everything strictly before the period start.
         var openingBefore = from.AddDays(-1);
         var openingTotals = await _accounting.GetAccountJournalTotalsByDateRangeAsync(
-            fromDate: null,
-            toDate: openingBefore,
+            fromUtc: null,
+            toUtc: openingBefore,
             ct).ConfigureAwait(false);
 
         var periodTotals = await _accounting.GetAccountJournalTotalsByDateRangeAsync(
-            fromDate: from,
-            toDate: to,
+            fromUtc: from,
+            toUtc: to,
             ct).ConfigureAwait(false);
 
         var rows = new List<Row>(accounts.Count);
@@ -115,7 +115,7 @@ public sealed class GetCashBankBalances
 
         while (true)
         {
-            var page = await _accounting.SearchAccountsAsync(query: null, skip: skip, take: pageSize, ct).ConfigureAwait(false);
+            var page = await _accounting.SearchAccountsAsync(searchTerm: null, skip: skip, take: pageSize, ct).ConfigureAwait(false);
             if (page is null || page.Count == 0)
             {
                 break;

@@ -142,7 +142,7 @@ public sealed class GetCustomerAccountsReceivableAging
 
         // Guard: only compute aging if the control account exists in Chart of Accounts.
 
-        ChartOfAccountDto? ar = await _accounting.GetAccountByCodeAsync(arCode, ct).ConfigureAwait(false);
+        AccountDto? ar = await _accounting.GetAccountByCodeAsync(arCode, ct).ConfigureAwait(false);
 
         if (ar == null)
 

@@ -83,7 +83,7 @@ public sealed class GetCustomerAccountsReceivableLedger
         var entries = await _accounting.SearchJournalEntriesAsync(
             fromUtc,
             toUtc,
-            referenceContains: marker,
+            reference: marker,
             skip: 0,
             take: 2000,
             ct).ConfigureAwait(false);

@@ -179,10 +179,10 @@ namespace RetailERP.Application.UseCases.Accounting
                 var page = await _accounting.SearchJournalEntriesAsync(
                         fromUtc: fromUtc,
                         toUtc: toUtc,
-                        accountId: null,
+                        reference: null,
                         skip: skip,
                         take: JournalPageSize,
-                        ct: ct)
+                        cancellationToken: ct)
                     .ConfigureAwait(false);
 
                 if (page is null || page.Count == 0)

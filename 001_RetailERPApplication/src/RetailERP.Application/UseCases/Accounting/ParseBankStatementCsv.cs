@@ -113,7 +113,7 @@ namespace RetailERP.Application.UseCases.Accounting
 
         private static BankStatementCsvParseResultDto EmptyResult(
             string presetKey, string presetName, IReadOnlyList<string> errors) =>
-            new(Array.Empty<BankStatementImportLineDto>(), errors, IsFatal: true, presetKey, presetName);
+            new(Array.Empty<BankStatementImportLineDto>(), errors, HasErrors: true, presetKey, presetName);
 
         /// <summary>
         /// Derives a signed amount (positive = money in, negative = money out) from either a

@@ -170,10 +170,10 @@ public sealed class PostSaleJournalEntry
         return ProductPriceResolver.ResolveUnitCostEx(new ProductPriceInput(
             product.CostExVat,
             product.CostInclVat,
-            UnitCost: null,
-            PurchasePriceExcludingVat: null,
-            StartingSellPrice: 0m,
-            VatApplicable: product.VatApplicable),
+            SellExVat: null,
+            SellInclVat: null,
+            LegacyPrice: 0m,
+            ProductVatApplicable: product.VatApplicable),
             companyVatRegistered,
             vatRateDecimal);
     }

@@ -127,12 +127,12 @@ public sealed class PostSrvJournalEntry
 
         var dto = new JournalEntryDto(
             Id: journalId,
-            Number: number,
-            DateUtc: whenUtc,
+            JournalNumber: number,
+            PostedUtc: whenUtc,
             Reference: reference,
             Lines: lines,
-            TotalDebits: DecimalRound2(net + vat),
-            TotalCredits: gross);
+            TotalDebit: DecimalRound2(net + vat),
+            TotalCredit: gross);
 
         await _uow.Accounting.AddJournalEntryAsync(dto, ct).ConfigureAwait(false);
         if (_audit is not null)

@@ -99,9 +99,9 @@ public sealed class PostSupplierPaymentJournalEntry
 
         var entry = new JournalEntryDto(
             Id: id,
-            EntryNo: entryNo,
+            JournalNumber: entryNo,
             PostedUtc: effectivePostedUtc,
-            Memo: supplierTag,
+            Reference: supplierTag,
             Lines: new[]
             {
                 // Debit AP Control to reduce liability.
@@ -134,15 +134,15 @@ public sealed class PostSupplierPaymentJournalEntry
 
         if (_audit is not null)
             await _audit.RecordAsync(
-                actionType: "Paid", entityType: "SupplierPayment",
-                entityId: id.ToString(), entityNumber: payRef,
+                action: "Paid", entityName: "SupplierPayment",
+                entityId: id.ToString(), reference: payRef,
                 description: $"Supplier payment {payment.TotalAmount:N2} to {sup}",
-                metadata: new Dictionary<string, string>
+                extraDetails: new Dictionary<string, string>
                 {
                     ["amount"] = payment.TotalAmount.ToString("N2"),
                     ["method"] = payment.PaymentMethod.ToString()
                 },
-                postingDateUtc: effectivePostedUtc,
+                occurredUtc: effectivePostedUtc,
                 ct: ct).ConfigureAwait(false);
 
         await _uow.SaveChangesAsync(ct).ConfigureAwait(false);

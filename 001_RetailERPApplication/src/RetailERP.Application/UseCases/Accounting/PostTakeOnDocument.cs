@@ -62,10 +62,10 @@ public sealed class PostTakeOnDocument
         var existing = await _accounting.SearchJournalEntriesAsync(
             fromUtc: null,
             toUtc: null,
-            search: TakeOnDocuments.DocumentFilter(partyFilter, documentNumber, request.IsCredit),
+            reference: TakeOnDocuments.DocumentFilter(partyFilter, documentNumber, request.IsCredit),
             skip: 0,
             take: 1,
-            ct: ct).ConfigureAwait(false);
+            cancellationToken: ct).ConfigureAwait(false);
         if (existing.Count > 0)
             throw new InvalidOperationException(
                 $"Take-on {kind} {documentNumber} has already been posted for {request.PartyCode}.");
@@ -98,13 +98,13 @@ public sealed class PostTakeOnDocument
         var lines = debitOnControl
             ? new List<JournalEntryLineDto>
             {
-                new(control.Id, amount, 0m, memo, partyAccountCode: partyCode, partyName: request.PartyName),
+                new(control.Id, amount, 0m, memo, TargetCode: partyCode, TargetName: request.PartyName),
                 new(suspense.Id, 0m, amount, memo),
             }
             : new List<JournalEntryLineDto>
             {
                 new(suspense.Id, amount, 0m, memo),
-                new(control.Id, 0m, amount, memo, partyAccountCode: partyCode, partyName: request.PartyName),
+                new(control.Id, 0m, amount, memo, TargetCode: partyCode, TargetName: request.PartyName),
             };
 
         var journalNumber = await NextJournalNumberAsync(ct).ConfigureAwait(false);
@@ -154,7 +154,7 @@ public sealed class PostTakeOnDocument
         // Take-on documents are numbered TO000001…
         const string prefix = "TO";
         var existing = await _accounting.SearchJournalEntriesAsync(
-            fromUtc: null, toUtc: null, search: "TAKEON|", skip: 0, take: 100000, ct: ct).ConfigureAwait(false);
+            fromUtc: null, toUtc: null, reference: "TAKEON|", skip: 0, take: 100000, cancellationToken: ct).ConfigureAwait(false);
         var max = existing.Select(j => j.JournalNumber ?? string.Empty)
             .Where(n => n.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
             .Select(n => int.TryParse(n[prefix.Length..], out var n1) ? n1 : 0)

@@ -130,16 +130,16 @@ public sealed class ReverseCustomerReceiptJournalEntry
         {
             await _audit.RecordAsync(
                 action: "Reversed",
-                entity: "CustomerReceipt",
+                entityName: "CustomerReceipt",
                 entityId: journalId.ToString(),
-                documentNo: receiptRef,
-                details: $"Reversed customer receipt {amount:N2} from {custCode}",
-                values: new Dictionary<string, string>
+                reference: receiptRef,
+                description: $"Reversed customer receipt {amount:N2} from {custCode}",
+                extraDetails: new Dictionary<string, string>
                 {
                     ["amount"] = amount.ToString("N2"),
                     ["reference"] = receiptRef
                 },
-                businessDateUtc: whenUtc,
+                occurredUtc: whenUtc,
                 ct: ct).ConfigureAwait(false);
         }
 

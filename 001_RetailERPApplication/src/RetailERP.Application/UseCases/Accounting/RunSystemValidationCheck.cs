@@ -332,12 +332,12 @@ public sealed class RunSystemValidationCheck
         while (true)
         {
             var entries = await _accountingRepository.SearchJournalEntriesAsync(
-                fromDateUtc: null,
-                toDateUtc: toUtc,
+                fromUtc: null,
+                toUtc: toUtc,
                 reference: null,
                 skip: skip,
                 take: JournalPageSize,
-                ct: ct);
+                cancellationToken: ct);
 
             if (entries.Count == 0)
             {
@@ -469,7 +469,7 @@ public sealed class RunSystemValidationCheck
         {
             GetVatSummary.Result vatSummary =
                 await _vatSummary.ExecuteAsync(
-                    cancellationToken: cancellationToken);
+                    null, null, ct: cancellationToken);
 
             decimal calculatedNetVat =
                 (vatSummary.VatOutputNet - vatSummary.VatInputNet);
@@ -581,12 +581,12 @@ public sealed class RunSystemValidationCheck
         DateTime toDate = currentPeriod.EndDate;
 
         var entries = await _accountingRepository.SearchJournalEntriesAsync(
-            fromDateUtc: fromDate,
-            toDateUtc: toDate,
+            fromUtc: fromDate,
+            toUtc: toDate,
             reference: null,
             skip: 0,
             take: 10000,
-            ct: ct);
+            cancellationToken: ct);
 
         foreach (JournalEntryDto entry in entries)
         {

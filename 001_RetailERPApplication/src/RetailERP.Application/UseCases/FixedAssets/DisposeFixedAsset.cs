@@ -74,7 +74,7 @@ public sealed class DisposeFixedAsset(
                 request.ProceedsAccountId,
                 proceeds,
                 0m,
-                Description: $"Disposal proceeds — {asset.AssetNumber}"));
+                Memo: $"Disposal proceeds — {asset.AssetNumber}"));
         }
 
         // Clear accumulated depreciation
@@ -84,7 +84,7 @@ public sealed class DisposeFixedAsset(
                 asset.AccumulatedDepreciationAccountId,
                 accDep,
                 0m,
-                Description: $"Clear accumulated depreciation — {asset.AssetNumber}"));
+                Memo: $"Clear accumulated depreciation — {asset.AssetNumber}"));
         }
 
         // Gain (credit) or loss (debit)
@@ -94,7 +94,7 @@ public sealed class DisposeFixedAsset(
                 request.GainLossAccountId,
                 0m,
                 gainOrLoss,
-                Description: $"Gain on disposal — {asset.AssetNumber}"));
+                Memo: $"Gain on disposal — {asset.AssetNumber}"));
         }
         else if (gainOrLoss < 0m)
         {
@@ -102,7 +102,7 @@ public sealed class DisposeFixedAsset(
                 request.GainLossAccountId,
                 Math.Abs(gainOrLoss),
                 0m,
-                Description: $"Loss on disposal — {asset.AssetNumber}"));
+                Memo: $"Loss on disposal — {asset.AssetNumber}"));
         }
 
         // Credit asset account for original cost (removes balance)
@@ -110,7 +110,7 @@ public sealed class DisposeFixedAsset(
             asset.AssetAccountId,
             0m,
             cost,
-            Description: $"Remove asset cost — {asset.AssetNumber}"));
+            Memo: $"Remove asset cost — {asset.AssetNumber}"));
 
         var totalDebit = proceeds + accDep + (gainOrLoss < 0m ? Math.Abs(gainOrLoss) : 0m);
         var totalCredit = cost + (gainOrLoss > 0m ? gainOrLoss : 0m);
@@ -146,18 +146,18 @@ public sealed class DisposeFixedAsset(
         {
             await _audit.RecordAsync(
                     action: "Posted",
-                    entityType: "FixedAsset",
-                    entityKey: asset.Id.ToString(),
-                    entityDisplay: asset.AssetNumber,
-                    summary: $"Disposed fixed asset {asset.AssetNumber}",
-                    detail: new Dictionary<string, string>
+                    entityName: "FixedAsset",
+                    entityId: asset.Id.ToString(),
+                    reference: asset.AssetNumber,
+                    description: $"Disposed fixed asset {asset.AssetNumber}",
+                    extraDetails: new Dictionary<string, string>
                     {
                         ["proceeds"] = proceeds.ToString("N2"),
                         ["nbv"] = nbv.ToString("N2"),
                         ["gainOrLoss"] = gainOrLoss.ToString("N2"),
                         ["journalId"] = journalId.ToString()
                     },
-                    whenUtc: whenUtc,
+                    occurredUtc: whenUtc,
                     ct: ct)
                 .ConfigureAwait(false);
         }

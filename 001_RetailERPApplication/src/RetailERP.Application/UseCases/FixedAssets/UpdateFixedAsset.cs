@@ -86,11 +86,10 @@ public sealed class UpdateFixedAsset
         {
             await _audit.RecordAsync(
                 action: "Updated",
-                entityType: "FixedAsset",
+                entityName: "FixedAsset",
                 entityId: existing.Id.ToString(),
-                entityNumberOrCode: existing.AssetNumber,
+                reference: existing.AssetNumber,
                 description: $"Updated fixed asset {existing.AssetNumber}",
-                userId: null,
                 occurredUtc: DateTime.UtcNow,
                 ct: ct).ConfigureAwait(false);
         }

@@ -108,7 +108,7 @@ public sealed class CreateGrv
                 throw new InvalidOperationException($"Product not found: {line.ProductId}");
             }
 
-            if (product.Class == ItemClass.Class1Phone && line.CostInclVat <= 0m)
+            if (product.Class == (int)ProductClass.Stock && line.CostInclVat <= 0m)
             {
                 throw new InvalidOperationException("Class 1 items may not have zero cost on a GRV.");
             }
@@ -130,7 +130,7 @@ public sealed class CreateGrv
                     ct)
                 .ConfigureAwait(false);
 
-            if (product.Class == ItemClass.Class1Phone && product.TrackSerialNumbers)
+            if (product.Class == (int)ProductClass.Stock && product.TrackSerialNumbers)
             {
                 int unitsPerLine = checked((int)line.Quantity);
                 if (line.SerialNumbers is null || line.SerialNumbers.Count != unitsPerLine)
@@ -145,7 +145,7 @@ public sealed class CreateGrv
                         grvLineId,
                         line.ProductId,
                         line.SerialNumbers,
-                        supplierId: null,
+                        performedBy: null,
                         line.ComponentsBySerial,
                         ct)
                     .ConfigureAwait(false);
@@ -193,8 +193,7 @@ public sealed class CreateGrv
                 CompanyGlCodes.VatInput(settings),
                 CompanyGlCodes.AccountsPayable(settings),
                 vatRate,
-                ct,
-                debitVatExcluded: false).ConfigureAwait(false);
+                ct).ConfigureAwait(false);
         }
 
         if (_audit is not null)

@@ -64,7 +64,7 @@ public sealed class AcceptInvoice
             when,
             orderReference,
             cancellationToken,
-            idempotent: false).ConfigureAwait(false);
+            allowDuplicatePosting: false).ConfigureAwait(false);
 
         await _uow.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
         return new Result(created.Id, journalId, created.SaleNumber);

@@ -245,7 +245,7 @@ public sealed class SeedComprehensiveAnnualTestData
             CompanyRegistrationNumber: existing?.CompanyRegistrationNumber,
             VatNumber: null,
             IsVatRegistered: false,
-            VatRate: 0m,
+            StandardVatRate: 0m,
             ChartTemplateKey: existing?.ChartTemplateKey ?? "DEFAULT",
             Telephone: existing?.Telephone,
             Email: existing?.Email,

@@ -27,7 +27,7 @@ public sealed class AddTimeEntryHandler
 
         var dto = new WorkshopTimeEntryDto(
             Id: Guid.Empty,
-            WorkshopJobId: command.JobId,
+            JobId: command.JobId,
             EmployeeId: command.EmployeeId,
             StartedUtc: command.StartedUtc,
             EndedUtc: command.EndedUtc,

@@ -21,7 +21,7 @@ public sealed class CreateWorkshopQuoteHandler
 
         var dto = new WorkshopQuoteDto(
             Id: Guid.Empty,
-            WorkshopJobId: command.JobId,
+            JobId: command.JobId,
             QuoteNumber: command.QuoteNumber.Trim(),
             CreatedUtc: command.CreatedUtc == default ? DateTime.UtcNow : command.CreatedUtc,
             ValidUntilUtc: command.ValidUntilUtc,

@@ -34,9 +34,9 @@ public sealed class UpdateCustomerUseCase
                 "Updated",
                 "Customer",
                 updated.Id.ToString(),
-                documentNumber: updated.CustomerCode,
-                summary: $"Customer {updated.DisplayName} updated",
-                cancellationToken: cancellationToken).ConfigureAwait(false);
+                reference: updated.CustomerCode,
+                description: $"Customer {updated.DisplayName} updated",
+                ct: cancellationToken).ConfigureAwait(false);
         }
 
         await _uow.SaveChangesAsync(cancellationToken).ConfigureAwait(false);

@@ -30,9 +30,9 @@ public sealed class CreateSupplierUseCase
                 "Created",
                 "Supplier",
                 created.Id.ToString(),
-                documentNumber: created.SupplierCode,
-                summary: $"Supplier {created.DisplayName} created",
-                cancellationToken: cancellationToken).ConfigureAwait(false);
+                reference: created.SupplierCode,
+                description: $"Supplier {created.DisplayName} created",
+                ct: cancellationToken).ConfigureAwait(false);
         }
 
         await _uow.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
