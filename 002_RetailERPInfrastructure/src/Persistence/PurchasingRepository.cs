@@ -6,9 +6,7 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using RetailERP.Application.Abstractions.Persistence;
 using RetailERP.Application.Dtos;
-using RetailErp.Modularity.Contracts;
 using RetailERP.Application.Dtos.Accounting;
-using RetailERP.Infrastructure.Persistence.Entities.Accounting;
 using RetailERP.Infrastructure.Persistence.Entities.Purchasing;
 
 namespace RetailERP.Infrastructure.Persistence
@@ -386,30 +384,23 @@ namespace RetailERP.Infrastructure.Persistence
                     x => x.products.DefaultIfEmpty(),
                     (x, product) => new { x.line, product })
                 .Select(x => new PurchaseOrderLineDto(
-                    x.line.Id,
+                    x.product != null ? x.product.Id : Guid.Empty,
                     x.line.ProductSku,
+                    x.line.Quantity,
+                    x.line.UnitCost,
                     string.IsNullOrWhiteSpace(x.line.Notes)
                         ? (x.product != null ? x.product.Name : x.line.ProductSku)
-                        : x.line.Notes,
-                    x.line.Quantity,
-                    x.line.UnitCost))
+                        : x.line.Notes))
                 .ToListAsync(ct)
                 .ConfigureAwait(false);
 
             var supplierCode = po.SupplierCode ?? string.Empty;
 
-            var supplier = new PurchaseOrderSupplierDto(
-                supplierCode,
-                supplierCode,
-                string.Empty);
-
             return new PurchaseOrderDetailsDto(
                 po.Id,
-                po.PurchaseOrderNumber,
+                supplierCode,
                 po.OrderDateUtc,
-                po.Status,
                 po.Notes,
-                supplier,
                 lines);
         }
         // ---------------------------------------------------------------------

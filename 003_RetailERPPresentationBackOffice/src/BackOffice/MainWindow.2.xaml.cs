@@ -7,17 +7,8 @@ using RetailERP.Infrastructure.Persistence;
 using RetailERP.Presentation.BackOffice.Views.Accounting;
 using RetailERP.Presentation.BackOffice.Views.Sales;
 using RetailERP.Presentation.BackOffice.Views.Purchasing;
-using RetailERP.Presentation.BackOffice.Views.Purchasing.Widgets;
-using RetailERP.Presentation.BackOffice.Views.Documents;
 using RetailERP.Presentation.BackOffice.Views.Compliance;
-using RetailERP.Presentation.BackOffice.Views.Stock.Widgets;
-using RetailERP.Presentation.BackOffice.Views.SystemSetup;
 using RetailERP.Presentation.BackOffice.Security;
-using RetailERP.Presentation.BackOffice.ViewModels.Sales;
-using RetailERP.Presentation.BackOffice.ViewModels.Purchasing;
-using RetailERP.Presentation.BackOffice.ViewModels.Setup;
-using RetailERP.Application.Abstractions.Auth;
-using RetailERP.Application.Configuration;
 
 using System;
 using System.Linq;
@@ -33,8 +24,6 @@ using ClosedPdfDocument = PdfSharpCore.Pdf.PdfDocument;
 using PdfPigDocument = UglyToad.PdfPig.PdfDocument;
 using System.Security.Cryptography;
 using ClosedXML.Excel;
-using RetailERP.Presentation.BackOffice.Dialogs;
-using RetailERP.Application.Abstractions.Purchasing;
 
 namespace RetailERP.Presentation.BackOffice;
 

@@ -13,15 +13,12 @@ using RetailERP.Application.Security;
 using RetailERP.Presentation.BackOffice.Security;
 using RetailERP.Presentation.BackOffice.Services;
 using RetailERP.Presentation.BackOffice.ViewModels;
-using RetailERP.Presentation.BackOffice.ViewModels.Accounting;
-using RetailERP.Presentation.BackOffice.ViewModels.Sales;
 using RetailERP.Presentation.BackOffice.Views.Accounting;
 using RetailERP.Presentation.BackOffice.Views.Sales;
 using RetailERP.Presentation.BackOffice.Views.MasterData;
 using RetailERP.Presentation.BackOffice.Views.Inventory;
 using RetailERP.Presentation.BackOffice.Views.Purchasing;
 using RetailERP.Presentation.BackOffice.Views.Reporting;
-using RetailERP.Domain.Sales.Entities;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace RetailERP.Presentation.BackOffice;

@@ -9,9 +9,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using RetailERP.Application.Abstractions.Persistence;
 using RetailERP.Application.Accounting;
-using RetailERP.Application.Accounting.ChartOfAccounts;
 using RetailERP.Application.Companies;
-using RetailERP.Application.Licence;
 using RetailERP.Application.Security;
 using RetailERP.Application.UseCases.Audit;
 using RetailERP.Domain.Enums;
@@ -24,7 +22,6 @@ using RetailERP.Presentation.BackOffice.Modules;
 using RetailERP.Presentation.BackOffice.Security;
 using RetailERP.Presentation.BackOffice.Services;
 using RetailERP.Presentation.BackOffice.Setup;
-using RetailERP.Infrastructure.Updates;
 using RetailERP.Presentation.BackOffice.Views;
 using RetailERP.Presentation.BackOffice.Views.Accounting;
 using RetailERP.Presentation.BackOffice.Views.Purchasing;
@@ -227,12 +224,12 @@ public partial class App : System.Windows.Application
                     var sp = scope.ServiceProvider;
 
                     var dialog = new ReceivePurchaseOrderDialog(
-                        productRepository: sp.GetRequiredService<RetailERP.Application.Abstractions.Persistence.IProductRepository>(),
-                        receivePurchaseOrder: sp.GetRequiredService<RetailERP.Application.UseCases.Purchasing.ReceivePurchaseOrder>(),
+                        productsRepo: sp.GetRequiredService<RetailERP.Application.Abstractions.Persistence.IProductRepository>(),
+                        receive: sp.GetRequiredService<RetailERP.Application.UseCases.Purchasing.ReceivePurchaseOrder>(),
                         createGrv: sp.GetRequiredService<RetailERP.Application.UseCases.Purchasing.CreateGrv>(),
                         registerFixedAsset: sp.GetRequiredService<RetailERP.Application.UseCases.FixedAssets.RegisterFixedAsset>(),
-                        initialPurchaseOrderId: null,
-                        productPurposeChecker: null)
+                        existingPurchaseOrderId: null,
+                        existingSupplierCode: null)
                     {
                         Owner = owner
                     };
@@ -254,8 +251,8 @@ public partial class App : System.Windows.Application
                 try
                 {
                     var dialog = new ReceiveSrvDialog(
-                        productRepository: scope.ServiceProvider.GetRequiredService<RetailERP.Application.Abstractions.Persistence.IProductRepository>(),
-                        postSrvJournalEntry: scope.ServiceProvider.GetRequiredService<RetailERP.Application.UseCases.Accounting.PostSrvJournalEntry>())
+                        productsRepo: scope.ServiceProvider.GetRequiredService<RetailERP.Application.Abstractions.Persistence.IProductRepository>(),
+                        postSrv: scope.ServiceProvider.GetRequiredService<RetailERP.Application.UseCases.Accounting.PostSrvJournalEntry>())
                     {
                         Owner = owner
                     };
@@ -301,7 +298,8 @@ public partial class App : System.Windows.Application
                             scope.ServiceProvider.GetRequiredService<RetailERP.Application.Abstractions.Persistence.IAccountingRepository>(),
                             scope.ServiceProvider.GetRequiredService<RetailERP.Application.UseCases.Accounting.GetCustomerAccountsReceivableAging>(),
                             scope.ServiceProvider.GetRequiredService<RetailERP.Application.Abstractions.Persistence.ICustomerRepository>(),
-                            amendCustomerReceiptJournalEntry: scope.ServiceProvider.GetRequiredService<RetailERP.Application.UseCases.Accounting.AmendCustomerReceiptJournalEntry>())
+                            customerCode: null,
+                            amendReceipt: scope.ServiceProvider.GetRequiredService<RetailERP.Application.UseCases.Accounting.AmendCustomerReceiptJournalEntry>())
                         {
                             Owner = owner,
                         };
@@ -435,8 +433,8 @@ public partial class App : System.Windows.Application
             }
 
             var setupResult = await MandatoryCompanySetupRunner.RunAsync(Services!).ConfigureAwait(true);
-            var continueToMain = setupResult.ContinueToMain;
-            var setupWasRun = setupResult.SetupWasRun;
+            var continueToMain = setupResult.Success;
+            var setupWasRun = setupResult.CompletedNow;
 
             if (!continueToMain)
             {

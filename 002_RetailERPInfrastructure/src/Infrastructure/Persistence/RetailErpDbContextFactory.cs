@@ -16,4 +16,12 @@ public sealed class RetailErpDbContextFactory : IDesignTimeDbContextFactory<Reta
         optionsBuilder.UseBooks(cs);
         return new RetailErpDbContext(optionsBuilder.Options);
     }
+
+    /// <summary>Opens the books in the given SQLite file.</summary>
+    public static RetailErpDbContext CreateForMainFile(string path)
+    {
+        var optionsBuilder = new DbContextOptionsBuilder<RetailErpDbContext>();
+        optionsBuilder.UseBooks(path);
+        return new RetailErpDbContext(optionsBuilder.Options);
+    }
 }

@@ -507,7 +507,7 @@ public sealed class CustomerRepository : ICustomerRepository
         var filtered = receipts
             .Where(s => s.TotalAmount > 0m)
             .Where(s => !fromUtc.HasValue || s.LatestAllocationDateUtc >= fromUtc.Value)
-            .Where(s => !cashOnly || string.Equals(s.PaymentMethod, PaymentMethod.Cash.ToString(), StringComparison.OrdinalIgnoreCase))
+            .Where(s => !cashOnly || string.Equals(s.PaymentMethod, PaymentMethod.CASH.ToString(), StringComparison.OrdinalIgnoreCase))
             .ToList();
 
         var customerIds = filtered.Select(x => x.CustomerId).Distinct().ToList();
@@ -639,7 +639,7 @@ public sealed class CustomerRepository : ICustomerRepository
                 x.InvoiceId,
                 x.InvoiceNumber,
                 x.ReceiptDateUtc,
-                Amount: 0m,
+                OutstandingAmount: 0m,
                 x.PaidAmount,
                 x.DiscountAmount))
             .ToList();

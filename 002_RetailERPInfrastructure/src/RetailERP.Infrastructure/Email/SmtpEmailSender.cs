@@ -1,7 +1,6 @@
 using System.IO;
 using System.Net;
 using System.Net.Mail;
-using RetailERP.Application.Abstractions.Email;
 using RetailERP.Infrastructure.Configuration;
 
 namespace RetailERP.Infrastructure.Email;

@@ -8,7 +8,7 @@ using RetailERP.Infrastructure.Persistence.Entities.Purchasing;
 namespace RetailERP.Infrastructure.Persistence;
 public sealed partial class AccountingRepository : IAccountingRepository
 {
-    public async Task<decimal> GetAccountsPayableBalanceBySupplierCodeAsync(string supplierCode, CancellationToken cancellationToken)
+    public async Task<decimal> GetSupplierBalanceAsync(string supplierCode, CancellationToken cancellationToken = default)
     {
         // CRITICAL: reconcile with GL (JournalEntryLines). Do NOT use stored SupplierBalanceEntity as authoritative AP.
         if (string.IsNullOrWhiteSpace(supplierCode))
@@ -29,7 +29,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
         return await apLines.Select(l => l.Credit - l.Debit).SumAsync(cancellationToken).ConfigureAwait(false);
     }
 
-    public async Task<IReadOnlyList<CustomerReceiptAllocationDto>> GetActiveCustomerReceiptAllocationsForAgingAsync(DateTime asOfUtc, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<CustomerReceiptAllocationDto>> GetCustomerReceiptAllocationsAsync(DateTime asOfUtc, CancellationToken cancellationToken = default)
     {
         var asOfDate = asOfUtc.Date;
         var rows = await _db.CustomerReceiptAllocations.AsNoTracking()
@@ -49,7 +49,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
             .ToList();
     }
 
-    public async Task<IReadOnlyList<SupplierPaymentAllocationDto>> GetActiveSupplierPaymentAllocationsForAgingAsync(DateTime asOfUtc, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<SupplierPaymentAllocationDto>> GetSupplierPaymentAllocationsAsync(DateTime asOfUtc, CancellationToken cancellationToken = default)
     {
         var asOfDate = asOfUtc.Date;
         var rows = await _db.Set<SupplierPaymentAllocationEntity>().AsNoTracking()

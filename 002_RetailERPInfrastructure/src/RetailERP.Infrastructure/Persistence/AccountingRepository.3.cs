@@ -44,72 +44,6 @@ public sealed partial class AccountingRepository : IAccountingRepository
             .ConfigureAwait(false);
     }
 
-    public async Task<IReadOnlyList<VatInputScheduleLineDto>> GetVatInputScheduleAsync(
-        DateTime fromUtc,
-        DateTime toUtc,
-        CancellationToken cancellationToken)
-    {
-        // Link purchase journals to purchase invoice -> supplier -> SARS VAT category taxable supply %.
-        var rows = await (
-                from line in _db.JournalEntryLines.AsNoTracking()
-                join je in _db.JournalEntries.AsNoTracking() on line.JournalEntryId equals je.Id
-                join pi in _db.PurchaseInvoices.AsNoTracking() on je.DocumentNumber equals pi.Number
-                join s in _db.Suppliers.AsNoTracking() on pi.SupplierId equals s.Id
-                where je.EntryDateUtc >= fromUtc
-                      && je.EntryDateUtc <= toUtc
-                      && line.TaxCode == "STD"
-                      && line.Debit > 0m
-                select new
-                {
-                    je.EntryDateUtc,
-                    PurchaseInvoiceNumber = pi.Number,
-                    pi.InternalReference,
-                    SupplierName = s.Name,
-                    s.VatNumber,
-                    s.SarsVatCategoryId,
-                    line.Debit,
-                    line.Credit,
-                    VatAmount = line.Debit - line.Credit
-                })
-            .ToListAsync(cancellationToken)
-            .ConfigureAwait(false);
-
-        var catIds = rows.Select(x => x.SarsVatCategoryId).Where(x => x.HasValue).Select(x => x!.Value).Distinct().ToList();
-        var pctById = await _db.SarsVatCategories
-            .AsNoTracking()
-            .Where(x => catIds.Contains(x.Id))
-            .Select(x => new { x.Id, x.TaxablePercentage })
-            .ToDictionaryAsync(x => x.Id, x => x.TaxablePercentage, cancellationToken)
-            .ConfigureAwait(false);
-
-        return rows.Select(r =>
-        {
-            decimal? pct = r.SarsVatCategoryId is Guid id && pctById.TryGetValue(id, out var p) ? p : null;
-            return new VatInputScheduleLineDto(
-                r.EntryDateUtc,
-                r.PurchaseInvoiceNumber,
-                r.InternalReference,
-                r.SupplierName,
-                r.VatNumber,
-                r.SarsVatCategoryId,
-                pct,
-                r.Debit,
-                r.Credit,
-                r.VatAmount);
-        }).ToArray();
-    }
-
-    public async Task<IReadOnlyList<VatOutputScheduleLineDto>> GetVatOutputScheduleAsync(
-        DateTime fromUtc,
-        DateTime toUtc,
-        CancellationToken cancellationToken)
-    {
-        // Link sales to either:
-        // - cash sale -> customer -> SARS category (zero-rated can be 0%)
-        // - invoice -> customer -> SARS category (zero-rated can be 0%)
-        return await GetVatOutputScheduleUsingCreditNoteAwareAllocationAsync(fromUtc, toUtc, cancellationToken);
-    }
-
     public async Task<IReadOnlyList<VatSalesCategoryTotalDto>> GetVatSalesTotalsByCategoryAsync(
         DateTime fromUtc,
         DateTime toUtc,
@@ -119,12 +53,11 @@ public sealed partial class AccountingRepository : IAccountingRepository
 
         var invTotals = await (
                 from inv in _db.Invoices.AsNoTracking()
-                where inv.InvoiceDateUtc.HasValue
-                      && inv.InvoiceDateUtc.Value >= fromUtc
-                      && inv.InvoiceDateUtc.Value <= toUtc
+                where inv.InvoiceDate >= fromUtc
+                      && inv.InvoiceDate <= toUtc
                       && inv.Status == "Issued"
                       && (inv.DocumentType == "SalesInvoice" || inv.DocumentType == "CreditNote")
-                      && inv.CustomerId != null
+                      && inv.CustomerId != Guid.Empty
                       && inv.ArAllocationPreset != null
                       && inv.ArAllocationPreset != ""
                 group inv by inv.CustomerId into g
@@ -137,10 +70,10 @@ public sealed partial class AccountingRepository : IAccountingRepository
             .ConfigureAwait(false);
 
         var cashTotals = await (
-                from cs in _db.CashSales.AsNoTracking()
-                where cs.IssuedAtUtc >= fromUtc
-                      && cs.IssuedAtUtc <= toUtc
-                      && cs.CustomerId != null
+                from cs in _db.Sales.AsNoTracking()
+                where cs.CreatedUtc >= fromUtc
+                      && cs.CreatedUtc <= toUtc
+                      && cs.CustomerId != Guid.Empty
                 group cs by cs.CustomerId into g
                 select new
                 {
@@ -166,8 +99,8 @@ public sealed partial class AccountingRepository : IAccountingRepository
         var catIds = customers.Select(c => c.SarsVatCategoryId).Where(id => id != null).Select(id => id!.Value).Distinct().ToList();
 
         var cats = catIds.Count == 0
-            ? new List<SarsVatCategory>()
-            : await _db.SarsVatCategories.AsNoTracking().Where(c => catIds.Contains(c.Id)).ToListAsync(cancellationToken).ConfigureAwait(false);
+            ? new List<TaxRateEntity>()
+            : await _db.TaxRates.AsNoTracking().Where(c => catIds.Contains(c.Id)).ToListAsync(cancellationToken).ConfigureAwait(false);
 
         var catById = cats.ToDictionary(c => c.Id, c => c);
 
@@ -188,7 +121,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
         foreach (var x in merged)
         {
             var customer = customers.FirstOrDefault(c => c.Id == x.CustomerId);
-            SarsVatCategory? cat = null;
+            TaxRateEntity? cat = null;
             if (customer?.SarsVatCategoryId is Guid cid && catById.TryGetValue(cid, out var found))
             {
                 cat = found;
@@ -197,7 +130,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
             // No SARS category linked (common: cash sales without customer pick, or unmapped AR) — include as Standard so
             // aggregate VAT matches invoices; otherwise documents disappear from the five-category table and VAT (16% of a
             // total that excludes them) looks wrong vs. reality.
-            var rate = cat?.TaxablePercentage ?? 16m;
+            var rate = cat?.RatePercent ?? 16m;
             var label = cat?.Code is { Length: > 0 } code ? DisplayLabel(code) : "Standard";
 
             if (!byCategory.TryGetValue(rate, out var existing))
@@ -209,8 +142,12 @@ public sealed partial class AccountingRepository : IAccountingRepository
         }
 
         return byCategory
-            .Select(kvp => new VatSalesCategoryTotalDto(kvp.Key, kvp.Value.Total, kvp.Value.Label))
-            .OrderByDescending(x => x.TaxablePercentage)
+            .OrderByDescending(kvp => kvp.Key)
+            .Select(kvp => new VatSalesCategoryTotalDto(
+                kvp.Value.Label,
+                kvp.Value.Total * 100m / (100m + kvp.Key),
+                kvp.Value.Total * kvp.Key / (100m + kvp.Key),
+                kvp.Value.Total))
             .ToArray();
     }
 
@@ -221,17 +158,16 @@ public sealed partial class AccountingRepository : IAccountingRepository
     {
         // Credit-note-aware supplement: use ToBePaid nominal amounts per customer
         var customerToBePaid = await _db.Invoices.AsNoTracking()
-            .Where(inv => inv.InvoiceDateUtc.HasValue
-                          && inv.InvoiceDateUtc.Value >= fromUtc
-                          && inv.InvoiceDateUtc.Value <= toUtc
+            .Where(inv => inv.InvoiceDate >= fromUtc
+                          && inv.InvoiceDate <= toUtc
                           && inv.Status == "Issued"
                           && (inv.DocumentType == "SalesInvoice" || inv.DocumentType == "CreditNote")
-                          && inv.CustomerId != null
+                          && inv.CustomerId != Guid.Empty
                           && inv.ArAllocationPreset != null
                           && inv.ArAllocationPreset != "")
             .Select(inv => new
             {
-                CustomerId = inv.CustomerId!.Value,
+                CustomerId = inv.CustomerId,
                 ArPreset = inv.ArAllocationPreset!.Trim(),
                 inv.Total,
                 inv.DocumentType
@@ -299,73 +235,66 @@ public sealed partial class AccountingRepository : IAccountingRepository
 
         var catIds = customers.Select(c => c.SarsVatCategoryId).Where(id => id != null).Select(id => id!.Value).Distinct().ToList();
         var cats = catIds.Count == 0
-            ? new List<SarsVatCategory>()
-            : await _db.SarsVatCategories.AsNoTracking().Where(c => catIds.Contains(c.Id)).ToListAsync(cancellationToken).ConfigureAwait(false);
+            ? new List<TaxRateEntity>()
+            : await _db.TaxRates.AsNoTracking().Where(c => catIds.Contains(c.Id)).ToListAsync(cancellationToken).ConfigureAwait(false);
         var catById = cats.ToDictionary(c => c.Id, c => c);
 
         var lines = new List<VatOutputScheduleLineDto>();
-        var cashSaleRows = await _db.CashSales.AsNoTracking()
-            .Where(cs => cs.IssuedAtUtc >= fromUtc && cs.IssuedAtUtc <= toUtc && cs.CustomerId != null)
-            .Select(cs => new { cs.Id, cs.CustomerId, cs.CashSaleNumber, cs.Subtotal, cs.TaxTotal, cs.Total, cs.IssuedAtUtc })
+        var cashSaleRows = await _db.Sales.AsNoTracking()
+            .Where(cs => cs.CreatedUtc >= fromUtc && cs.CreatedUtc <= toUtc && cs.CustomerId != Guid.Empty)
+            .Select(cs => new { cs.Id, cs.CustomerId, cs.Total, cs.CreatedUtc })
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
 
         foreach (var cs in cashSaleRows)
         {
-            if (cs.CustomerId == null) continue;
-            var customer = customers.FirstOrDefault(c => c.Id == cs.CustomerId.Value);
+            var customer = customers.FirstOrDefault(c => c.Id == cs.CustomerId);
 
-            SarsVatCategory? cat = null;
+            TaxRateEntity? cat = null;
             if (customer?.SarsVatCategoryId is Guid cid && catById.TryGetValue(cid, out var found))
             {
                 cat = found;
             }
 
             // Customers with no SARS category still get lines at 16% taxable supply % so total VAT matches cash sale TaxTotal.
-            var vatPct = cat?.TaxablePercentage ?? 16m;
+            var vatPct = cat?.RatePercent ?? 16m;
             lines.Add(new VatOutputScheduleLineDto(
-                cs.IssuedAtUtc,
-                cs.CashSaleNumber,
+                cs.CreatedUtc,
                 cs.Id.ToString("N"),
-                customer?.Name,
-                customer?.VatNumber,
-                cat?.Id,
+                customer?.DisplayName,
+                null,
+                string.Empty,
                 cat?.Code,
-                vatPct,
-                cs.Subtotal,
-                cs.TaxTotal,
+                cs.Total * 100m / (100m + vatPct),
+                cs.Total * vatPct / (100m + vatPct),
                 cs.Total));
         }
 
         var invoiceRows = await _db.Invoices.AsNoTracking()
-            .Where(inv => inv.InvoiceDateUtc.HasValue
-                          && inv.InvoiceDateUtc.Value >= fromUtc
-                          && inv.InvoiceDateUtc.Value <= toUtc
+            .Where(inv => inv.InvoiceDate >= fromUtc
+                          && inv.InvoiceDate <= toUtc
                           && inv.Status == "Issued"
                           && inv.DocumentType == "SalesInvoice"
-                          && inv.CustomerId != null
+                          && inv.CustomerId != Guid.Empty
                           && inv.TaxTotal > 0m)
-            .OrderBy(inv => inv.InvoiceDateUtc)
-            .Select(inv => new { inv.Id, inv.CustomerId, inv.Number, inv.InternalReference, inv.InvoiceDateUtc, inv.Subtotal, inv.TaxTotal, inv.Total })
+            .OrderBy(inv => inv.InvoiceDate)
+            .Select(inv => new { inv.Id, inv.CustomerId, inv.InvoiceNumber, inv.InternalReference, inv.InvoiceDate, inv.Subtotal, inv.TaxTotal, inv.Total })
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
 
         foreach (var inv in invoiceRows)
         {
-            if (inv.CustomerId == null) continue;
-            var customer = customers.FirstOrDefault(c => c.Id == inv.CustomerId.Value);
+            var customer = customers.FirstOrDefault(c => c.Id == inv.CustomerId);
             if (customer?.SarsVatCategoryId is not Guid catId) continue;
             if (!catById.TryGetValue(catId, out var cat)) continue;
 
             lines.Add(new VatOutputScheduleLineDto(
-                inv.InvoiceDateUtc.Value,
-                inv.Number,
-                inv.InternalReference,
-                customer?.Name,
-                customer?.VatNumber,
-                cat.Id,
+                inv.InvoiceDate,
+                inv.InvoiceNumber ?? string.Empty,
+                customer?.DisplayName,
+                null,
+                inv.InternalReference ?? string.Empty,
                 cat.Code,
-                cat.TaxablePercentage,
                 inv.Subtotal,
                 inv.TaxTotal,
                 inv.Total));

@@ -1,11 +1,13 @@
 using Microsoft.EntityFrameworkCore;
 using RetailERP.Application.Abstractions.Persistence;
+using RetailERP.Application.Accounting;
 using RetailERP.Application.Companies;
 using RetailERP.Application.Dtos.Accounting;
 using RetailERP.Application.Dtos.Compliance;
 using RetailERP.Domain.Entities;
 using RetailERP.Infrastructure.Persistence.Entities.Purchasing;
 using RetailERP.Infrastructure.Persistence.Entities.Sales;
+using RetailERP.Infrastructure.Setup;
 
 namespace RetailERP.Infrastructure.Persistence;
 
@@ -13,183 +15,6 @@ public sealed partial class AccountingRepository : IAccountingRepository
 {
     private readonly RetailErpDbContext _db;
     public AccountingRepository(RetailErpDbContext db) => _db = db ?? throw new ArgumentNullException(nameof(db));
-
-    public async Task<IReadOnlyList<VatSalesCategoryTotalDto>> GetVatSalesByCategoryAsync(
-        DateTime fromUtc,
-        DateTime toUtc,
-        CancellationToken cancellationToken = default)
-    {
-        var rows = await (
-                from li in _db.SalesInvoiceLines.AsNoTracking()
-                join h in _db.SalesInvoiceHeaders.AsNoTracking() on li.SalesInvoiceHeaderId equals h.Id
-                join i in _db.Items.AsNoTracking() on li.ItemId equals i.Id
-                where h.IsPosted && h.Date >= fromUtc && h.Date <= toUtc
-                join r in _db.TaxRates.AsNoTracking() on i.VatCategoryId equals r.Id into rates
-                from r in rates.DefaultIfEmpty()
-                group li by new { i.VatCategoryId, TaxRateId = r != null ? r.TaxRateId : (Guid?)null, r.RateName } into g
-                select new VatSalesCategoryTotalDto(
-                    g.Key.VatCategoryId,
-                    g.Key.TaxRateId,
-                    g.Key.RateName == null ? "Unspecified" : g.Key.RateName!,
-                    g.Sum(x => x.LineSubTotal),
-                    g.Sum(x => x.LineTax),
-                    g.Count()))
-            .ToListAsync(cancellationToken)
-            .ConfigureAwait(false);
-
-        return rows;
-    }
-
-    public async Task<IReadOnlyList<VatOutputScheduleLineDto>> GetVatOutputScheduleAsync(
-        DateTime fromUtc,
-        DateTime toUtc,
-        CancellationToken cancellationToken = default)
-    {
-        var sales = await (
-                from li in _db.SalesInvoiceLines.AsNoTracking()
-                join h in _db.SalesInvoiceHeaders.AsNoTracking() on li.SalesInvoiceHeaderId equals h.Id
-                join i in _db.Items.AsNoTracking() on li.ItemId equals i.Id
-                where h.IsPosted && h.Date >= fromUtc && h.Date <= toUtc
-                join r in _db.TaxRates.AsNoTracking() on i.VatCategoryId equals r.Id into rates
-                from r in rates.DefaultIfEmpty()
-                select new
-                {
-                    li.VatCategoryId,
-                    VatCategoryName = string.IsNullOrWhiteSpace(li.VatCategoryName) ? "Unspecified" : li.VatCategoryName,
-                    TaxRateId = r != null ? r.TaxRateId : (Guid?)null,
-                    RateName = r != null ? r.RateName : "Unspecified",
-                    Vatable = li.LineSubTotal,
-                    LineTax = li.LineTax,
-                    ZeroRatedVatable = li.VatCategoryId != null && li.LineTax == 0m ? li.LineSubTotal : 0m,
-                    ExemptVatable = li.VatCategoryId != null && li.LineTax == 0m ? li.LineSubTotal : 0m
-                })
-            .ToListAsync(cancellationToken)
-            .ConfigureAwait(false);
-
-        var refunds = await (
-                from doc in _db.SalesRefundVoidHeaders.AsNoTracking()
-                join li in _db.SalesRefundVoidLines.AsNoTracking() on doc.Id equals li.SalesRefundVoidHeaderId
-                join i in _db.Items.AsNoTracking() on li.ItemId equals i.Id
-                where doc.IsPosted
-                      && (doc.DocumentType == "Return" || doc.DocumentType == "CreditNote")
-                      && doc.Date >= fromUtc
-                      && doc.Date <= toUtc
-                join r in _db.TaxRates.AsNoTracking() on i.VatCategoryId equals r.Id into rates
-                from r in rates.DefaultIfEmpty()
-                select new
-                {
-                    li.VatCategoryId,
-                    VatCategoryName = string.IsNullOrWhiteSpace(li.VatCategoryName) ? "Unspecified" : li.VatCategoryName,
-                    TaxRateId = r != null ? r.TaxRateId : (Guid?)null,
-                    RateName = r != null ? r.RateName : "Unspecified",
-                    Vatable = -li.LineSubTotal,
-                    LineTax = -li.LineTax,
-                    ZeroRatedVatable = li.VatCategoryId != null && li.LineTax == 0m ? -li.LineSubTotal : 0m,
-                    ExemptVatable = li.VatCategoryId != null && li.LineTax == 0m ? -li.LineSubTotal : 0m
-                })
-            .ToListAsync(cancellationToken)
-            .ConfigureAwait(false);
-
-        return sales
-            .Concat(refunds)
-            .GroupBy(x => new { x.VatCategoryId, x.VatCategoryName, x.TaxRateId, x.RateName })
-            .Select(g =>
-            {
-                var standardRate = g.FirstOrDefault(x => x.TaxRateId != null)?.TaxRateId;
-                var vatable = g.Sum(x => x.Vatable);
-                var outputVat = g.Sum(x => x.LineTax);
-                var zeroRated = g.Sum(x => x.ZeroRatedVatable);
-                var exempt = g.Sum(x => x.ExemptVatable);
-                var isStandardRate = standardRate.HasValue && vatable != 0m;
-                return new VatOutputScheduleLineDto(
-                    VatCategoryId: g.Key.VatCategoryId,
-                    TaxRateId: standardRate,
-                    CategoryName: g.Key.VatCategoryName,
-                    RateName: g.Key.RateName,
-                    VatableSales: vatable,
-                    StandardRateOutputVat: isStandardRate ? outputVat : 0m,
-                    ZeroRatedVatableSales: zeroRated,
-                    ExemptVatableSales: exempt);
-            })
-            .OrderBy(x => x.CategoryName)
-            .ToList();
-    }
-
-    public async Task<IReadOnlyList<VatInputScheduleLineDto>> GetVatInputScheduleAsync(
-        DateTime fromUtc,
-        DateTime toUtc,
-        CancellationToken cancellationToken = default)
-    {
-        var purchases = await (
-                from li in _db.PurchaseInvoiceLines.AsNoTracking()
-                join h in _db.PurchaseInvoiceHeaders.AsNoTracking() on li.PurchaseInvoiceHeaderId equals h.Id
-                join i in _db.Items.AsNoTracking() on li.ItemId equals i.Id
-                where h.IsPosted && h.Date >= fromUtc && h.Date <= toUtc
-                join r in _db.TaxRates.AsNoTracking() on i.VatCategoryId equals r.Id into rates
-                from r in rates.DefaultIfEmpty()
-                select new
-                {
-                    li.VatCategoryId,
-                    VatCategoryName = string.IsNullOrWhiteSpace(li.VatCategoryName) ? "Unspecified" : li.VatCategoryName,
-                    TaxRateId = r != null ? r.TaxRateId : (Guid?)null,
-                    RateName = r != null ? r.RateName : "Unspecified",
-                    Purchases = li.LineSubTotal,
-                    PurchaseVat = li.LineTax,
-                    ZeroRatedPurchases = li.VatCategoryId != null && li.LineTax == 0m ? li.LineSubTotal : 0m,
-                    ExemptPurchases = li.VatCategoryId != null && li.LineTax == 0m ? li.LineSubTotal : 0m
-                })
-            .ToListAsync(cancellationToken)
-            .ConfigureAwait(false);
-
-        var debitNotes = await (
-                from a in _db.SupplierPaymentAllocations.AsNoTracking()
-                join pay in _db.SupplierPaymentHeaders.AsNoTracking() on a.SupplierPaymentHeaderId equals pay.Id
-                join inv in _db.PurchaseInvoiceHeaders.AsNoTracking() on a.InvoiceId equals inv.Id
-                join li in _db.PurchaseInvoiceLines.AsNoTracking() on inv.Id equals li.PurchaseInvoiceHeaderId
-                join i in _db.Items.AsNoTracking() on li.ItemId equals i.Id
-                where pay.Date >= fromUtc
-                      && pay.Date <= toUtc
-                      && a.AmountApplied > 0
-                join r in _db.TaxRates.AsNoTracking() on i.VatCategoryId equals r.Id into rates
-                from r in rates.DefaultIfEmpty()
-                select new
-                {
-                    li.VatCategoryId,
-                    VatCategoryName = string.IsNullOrWhiteSpace(li.VatCategoryName) ? "Unspecified" : li.VatCategoryName,
-                    TaxRateId = r != null ? r.TaxRateId : (Guid?)null,
-                    RateName = r != null ? r.RateName : "Unspecified",
-                    Purchases = li.LineSubTotal,
-                    PurchaseVat = li.LineTax,
-                    ZeroRatedPurchases = li.VatCategoryId != null && li.LineTax == 0m ? li.LineSubTotal : 0m,
-                    ExemptPurchases = li.VatCategoryId != null && li.LineTax == 0m ? li.LineSubTotal : 0m
-                })
-            .ToListAsync(cancellationToken)
-            .ConfigureAwait(false);
-
-        return purchases
-            .Concat(debitNotes)
-            .GroupBy(x => new { x.VatCategoryId, x.VatCategoryName, x.TaxRateId, x.RateName })
-            .Select(g =>
-            {
-                var standardRate = g.FirstOrDefault(x => x.TaxRateId != null)?.TaxRateId;
-                var purchases = g.Sum(x => x.Purchases);
-                var outputVat = g.Sum(x => x.PurchaseVat);
-                var zeroRated = g.Sum(x => x.ZeroRatedPurchases);
-                var exempt = g.Sum(x => x.ExemptPurchases);
-                var isStandardRate = standardRate.HasValue && purchases != 0m;
-                return new VatInputScheduleLineDto(
-                    VatCategoryId: g.Key.VatCategoryId,
-                    TaxRateId: standardRate,
-                    CategoryName: g.Key.VatCategoryName,
-                    RateName: g.Key.RateName,
-                    PurchasesDomestic: purchases,
-                    InputVatDomestic: isStandardRate ? outputVat : 0m,
-                    ZeroRatedPurchases: zeroRated,
-                    ExemptPurchases: exempt);
-            })
-            .OrderBy(x => x.CategoryName)
-            .ToList();
-    }
 
     public async Task<bool> FinancialYearPeriodsExistAsync(
         int financialYear,
@@ -293,21 +118,21 @@ public sealed partial class AccountingRepository : IAccountingRepository
         nextYearPeriod1.IsCurrent = true;
     }
 
-    /// <summary>Journal totals by <c>JournalEntryEntity.CreatedUtc</c>. Null bound = no lower/upper limit.</summary>
+    /// <summary>Journal totals by <c>JournalEntryEntity.EntryDateUtc</c>. Null bound = no lower/upper limit.</summary>
     public async Task<IReadOnlyDictionary<Guid, (decimal TotalDebit, decimal TotalCredit)>> GetAccountJournalTotalsByDateRangeAsync(
         DateTime? fromUtc,
         DateTime? toUtc,
         CancellationToken cancellationToken = default)
     {
-        var q = _db.JournalLines.AsNoTracking();
+        var q = _db.JournalEntryLines.AsNoTracking();
         if (fromUtc.HasValue)
         {
-            q = q.Where(jl => jl.JournalEntry.CreatedUtc >= fromUtc.Value);
+            q = q.Where(jl => jl.JournalEntry.EntryDateUtc >= fromUtc.Value);
         }
 
         if (toUtc.HasValue)
         {
-            q = q.Where(jl => jl.JournalEntry.CreatedUtc <= toUtc.Value);
+            q = q.Where(jl => jl.JournalEntry.EntryDateUtc <= toUtc.Value);
         }
 
         return await q
@@ -340,12 +165,12 @@ public sealed partial class AccountingRepository : IAccountingRepository
             .ConfigureAwait(false);
 
         var accountIds = accounts.Select(a => a.Id).ToArray();
-        var journalTotals = await _db.JournalLines
+        var journalTotals = await _db.JournalEntryLines
             .AsNoTracking()
             .Where(jl =>
                 accountIds.Contains(jl.AccountId) &&
-                jl.JournalEntry.CreatedUtc >= fromUtc &&
-                jl.JournalEntry.CreatedUtc < toExclusiveUtc)
+                jl.JournalEntry.EntryDateUtc >= fromUtc &&
+                jl.JournalEntry.EntryDateUtc < toExclusiveUtc)
             .GroupBy(jl => jl.AccountId)
             .Select(g => new { AccountId = g.Key, Debit = g.Sum(x => x.Debit), Credit = g.Sum(x => x.Credit) })
             .ToDictionaryAsync(
@@ -364,9 +189,9 @@ public sealed partial class AccountingRepository : IAccountingRepository
                 var openingDebit = a.OpeningBalanceDebit;
                 var openingCredit = a.OpeningBalanceCredit;
                 var closing = (openingDebit + totalDebit) - (openingCredit + totalCredit);
-                if (a.AccountType == Domain.Entities.AccountType.Liability
-                    || a.AccountType == Domain.Entities.AccountType.Equity
-                    || a.AccountType == Domain.Entities.AccountType.Revenue)
+                if (a.AccountType == AccountType.Liability
+                    || a.AccountType == AccountType.Equity
+                    || a.AccountType == AccountType.Income)
                 {
                     closing = -closing;
                 }
@@ -375,12 +200,8 @@ public sealed partial class AccountingRepository : IAccountingRepository
                     a.Id,
                     a.Code,
                     a.Name,
-                    a.AccountType,
-                    openingDebit,
-                    openingCredit,
-                    totalDebit,
-                    totalCredit,
-                    closing);
+                    openingDebit + totalDebit,
+                    openingCredit + totalCredit);
             })
             .ToList();
     }
@@ -682,5 +503,87 @@ public sealed partial class AccountingRepository : IAccountingRepository
 
         _db.FinancialPeriods.RemoveRange(rows);
         return rows.Count;
+    }
+
+    private static AccountDto MapToAccountDto(AccountEntity entity)
+        => new(
+            entity.Id,
+            entity.Code,
+            entity.Name,
+            entity.ParentAccountId,
+            entity.AllowPosting,
+            entity.IsActive,
+            entity.CreatedUtc);
+
+    private static AccountEntity CreateAccountEntity(
+        string code,
+        string name,
+        AccountType accountType,
+        NormalBalance normalBalance,
+        bool isControlAccount,
+        Guid? parentAccountId,
+        bool allowPosting,
+        bool isActive,
+        DateTime createdUtc)
+        => new()
+        {
+            Id = Guid.NewGuid(),
+            Code = code.Trim(),
+            Name = name.Trim(),
+            AccountType = accountType,
+            NormalBalance = normalBalance,
+            IsControlAccount = isControlAccount,
+            ParentAccountId = parentAccountId,
+            AllowPosting = allowPosting,
+            IsActive = isActive,
+            CreatedUtc = createdUtc
+        };
+
+    /// <summary>
+    /// The South Africa retail chart plus the take-on suspense account; x000 codes are non-posting group headers.
+    /// </summary>
+    private static IEnumerable<(string Code, string Name, AccountType AccountType, NormalBalance NormalBalance, string? ParentCode, bool AllowPosting)> GetDefaultAccountDefinitions()
+    {
+        var accounts = ChartOfAccountsTemplateCatalog
+            .GetAccounts(ChartOfAccountsTemplateCatalog.SouthAfricaRetailStandard)
+            .Append((TakeOnDocuments.SuspenseAccountCode, TakeOnDocuments.SuspenseAccountName));
+
+        foreach (var (code, name) in accounts)
+        {
+            var accountType = code[0] switch
+            {
+                '1' => AccountType.Asset,
+                '2' => AccountType.Liability,
+                '3' => AccountType.Equity,
+                '4' => AccountType.Income,
+                _ => AccountType.Expense
+            };
+
+            var normalBalance = accountType is AccountType.Asset or AccountType.Expense
+                ? NormalBalance.Debit
+                : NormalBalance.Credit;
+
+            var groupCode = code[0] + "000";
+            var isGroup = code == groupCode;
+            yield return (code, name, accountType, normalBalance, isGroup ? null : groupCode, !isGroup);
+        }
+    }
+
+    private static Guid? ResolveParentId(
+        string? parentCode,
+        Dictionary<string, AccountEntity> byCode,
+        List<AccountEntity> accountsToAdd)
+    {
+        if (string.IsNullOrWhiteSpace(parentCode))
+        {
+            return null;
+        }
+
+        if (byCode.TryGetValue(parentCode, out var parent))
+        {
+            return parent.Id;
+        }
+
+        return accountsToAdd.FirstOrDefault(a => string.Equals(a.Code, parentCode, StringComparison.OrdinalIgnoreCase))?.Id;
     }
 }

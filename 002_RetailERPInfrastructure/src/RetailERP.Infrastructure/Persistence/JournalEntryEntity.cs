@@ -1,3 +1,5 @@
+using RetailERP.Domain.Enums;
+
 namespace RetailERP.Infrastructure.Persistence;
 
 public sealed class JournalEntryEntity
@@ -17,6 +19,20 @@ public sealed class JournalEntryEntity
     public decimal TotalCredit { get; set; }
 
     public Guid CompanyId { get; set; }
+
+    public DocumentStatus Status { get; set; }
+
+    public string? Source { get; set; }
+
+    public Guid? FinancialPeriodId { get; set; }
+
+    public Guid? CreatedByUserId { get; set; }
+
+    public Guid? ApprovedByUserId { get; set; }
+
+    public DateTime? ApprovedAtUtc { get; set; }
+
+    public DateTime? PostedAtUtc { get; set; }
 
     public List<JournalEntryLineEntity> Lines { get; set; } = [];
 }

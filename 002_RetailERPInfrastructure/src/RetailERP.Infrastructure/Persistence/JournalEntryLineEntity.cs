@@ -1,3 +1,5 @@
+using RetailERP.Infrastructure.Persistence.Entities;
+
 namespace RetailERP.Infrastructure.Persistence;
 
 public sealed class JournalEntryLineEntity
@@ -22,5 +24,17 @@ public sealed class JournalEntryLineEntity
 
     public string? TargetName { get; set; }
 
+    public string? ProductCode { get; set; }
+
+    public decimal LineTotal { get; set; }
+
+    public decimal TaxAmount { get; set; }
+
+    public string? TaxCode { get; set; }
+
     public JournalEntryEntity JournalEntry { get; set; } = null!;
+
+    public AccountEntity Account { get; set; } = null!;
+
+    public TaxRateEntity? TaxCategory { get; set; }
 }

@@ -2,7 +2,6 @@ using RetailERP.Application.Abstractions.Persistence;
 using RetailERP.Application.Dtos.Products;
 using RetailERP.Application.Companies;
 using RetailERP.Application.Pricing;
-using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
@@ -344,7 +343,7 @@ namespace RetailERP.Infrastructure.Persistence
                 vatRate,
                 entity.CostExVat,
                 entity.CostInclVat,
-                ProductPricingDriver.ExVatCost,
+                ProductPricingDriver.Markup,
                 entity.MarkupPercent,
                 null,
                 null));
@@ -378,13 +377,14 @@ namespace RetailERP.Infrastructure.Persistence
             {
                 await using var cmd = conn.CreateCommand();
                 cmd.CommandText = @"
-SELECT TOP (1) Name
-FROM dbo.ProductCategories
-WHERE Id = @id;
+SELECT Name
+FROM ProductCategories
+WHERE Id = @id
+LIMIT 1;
 ";
                 var p = cmd.CreateParameter();
                 p.ParameterName = "@id";
-                p.Value = categoryId;
+                p.Value = categoryId.ToString().ToUpperInvariant();
                 cmd.Parameters.Add(p);
 
                 var obj = await cmd.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false);

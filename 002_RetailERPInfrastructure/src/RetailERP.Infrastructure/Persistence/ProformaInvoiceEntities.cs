@@ -16,17 +16,24 @@ public sealed class ProformaInvoiceEntity
         public decimal Subtotal { get; set;}
         public decimal TaxTotal { get; set;}
         public decimal GrandTotal { get; set;}
-        public string Reference { get; set;}
-        public string Notes { get; set;}
+        public string? Reference { get; set;}
+        public string? Notes { get; set;}
 
     /// <summary>Sales rep code. Null for legacy rows.</summary>
-    public string RepCode { get; set;}
+    public string? RepCode { get; set;}
 
     /// <summary>Sales rep name. Null for legacy rows.</summary>
-    public string RepName { get; set;}
+    public string? RepName { get; set;}
 
     /// <summary>Set when saved from a quotation conversion. Null for manually entered proformas.</summary>
     public Guid? SourceQuotationId { get; set;}
+
+    public string? QuotationNumber { get; set;}
+    public string? CustomerCode { get; set;}
+    public string? CustomerName { get; set;}
+    public string? Currency { get; set;}
+    public decimal ExchangeRate { get; set;}
+    public string? PriceListCode { get; set;}
 
     public List<ProformaInvoiceLineEntity> Lines { get; set;} = [];
 }

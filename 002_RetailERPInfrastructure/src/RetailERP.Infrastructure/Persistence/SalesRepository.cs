@@ -191,7 +191,7 @@ public sealed class SalesRepository : ISalesRepository
         // IMPORTANT: Never copy the given CreateSaleDto.Id into the persisted SaleEntity.Id.
         CopyByName(dto, sale, excludedTargetPropertyNames: new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            nameof(CreateSaleDto.Id),
+            nameof(SaleEntity.Id),
             nameof(SaleEntity.CreatedUtc),
             nameof(CreateSaleDto.SaleUtc),
             nameof(CreateSaleDto.Lines),
@@ -214,7 +214,7 @@ public sealed class SalesRepository : ISalesRepository
                 // Copy simple line properties, but never copy CreateSaleLineDto.Id into SaleLineEntity.Id.
                 CopyByName(ln, lineEntity, excludedTargetPropertyNames: new HashSet<string>(StringComparer.OrdinalIgnoreCase)
                 {
-                    nameof(CreateSaleLineDto.Id),
+                    nameof(SaleLineEntity.Id),
                     nameof(SaleLineEntity.SaleId),
                 });
 
@@ -639,7 +639,7 @@ public sealed class SalesRepository : ISalesRepository
         return (T)ctor.Invoke(args);
     }
 
-    private static object? GetPropertyValue(object? obj, string? name)
+    internal static object? GetPropertyValue(object? obj, string? name)
     {
         if (string.IsNullOrWhiteSpace(name)) return null;
         var p = obj?.GetType().GetProperty(name!, BindingFlags.Instance | BindingFlags.Public | BindingFlags.IgnoreCase);
@@ -708,7 +708,7 @@ public sealed class SalesRepository : ISalesRepository
     /// <summary>
     /// Returns the enumerable of objects for a property like "Lines". If not found, returns null.
     /// </summary>
-    private static IEnumerable<object?>? GetEnumerableProperty(object obj, string propertyName)
+    internal static IEnumerable<object?>? GetEnumerableProperty(object obj, string propertyName)
     {
         var p = obj.GetType().GetProperty(propertyName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.IgnoreCase);
         if (p is null || !p.CanRead) return null;
@@ -730,7 +730,7 @@ public sealed class SalesRepository : ISalesRepository
     /// Copies simple scalar properties from one object to another when both have a property with the same name (case-insensitive)
     /// and the types are assignable (allowing for nullable and conversions where necessary).
     /// </summary>
-    private static void CopyByName(
+    internal static void CopyByName(
         object source,
         object target,
         ISet<string>? excludedTargetPropertyNames = null)

@@ -1,6 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using RetailERP.Application.Pricing;
-using RetailERP.Application.UseCases.Inventory.GetStockValuationReport;
+using static RetailERP.Application.UseCases.Inventory.GetStockValuationReport;
 using RetailERP.Infrastructure.Persistence;
 
 namespace RetailERP.Infrastructure.Queries;

@@ -3,7 +3,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using RetailERP.Application.Security;
 using RetailERP.Infrastructure.Persistence;
-using RetailERP.Presentation.BackOffice.Helpers;
 using RetailERP.Presentation.BackOffice.Services;
 using System.Data;
 using System.Data.Common;
@@ -16,8 +15,6 @@ namespace RetailERP.Presentation.BackOffice;
 
 public partial class MainWindow : Window
 {
-    private readonly RetailERP.Presentation.BackOffice.Modules.IRetailErpHostContext _hostContext;
-
     private void OpenQuotationSecondaryFlyout()
     {
         OpenSecondaryFlyout(
@@ -176,7 +173,7 @@ public partial class MainWindow : Window
                 new(
                     "Credit Note",
                     "Reverse a posted invoice (AR credit and stock return).",
-                    ShowCreditNoteForInvoice,
+                    () => OnNewCreditNote(this, EventArgs.Empty),
                     "sales.credit_note"),
                 new(
                     "Clean Invoice",
@@ -301,7 +298,7 @@ public partial class MainWindow : Window
     {
         bool ResolveSupplierPaymentSystemRuleAllowed()
         {
-            var systemRuleKey = ResolveSupplierPaymentSystemRuleKey();
+            var systemRuleKey = ResolveSupplierPaymentRuleKey();
             if (string.IsNullOrWhiteSpace(systemRuleKey))
             {
                 return true;
@@ -323,9 +320,8 @@ public partial class MainWindow : Window
                 using (var columnCommand = connection.CreateCommand())
                 {
                     columnCommand.CommandText = """
-SELECT COLUMN_NAME
-FROM INFORMATION_SCHEMA.COLUMNS
-WHERE TABLE_NAME = 'CompanySystemRules';
+SELECT name
+FROM pragma_table_info('CompanySystemRules');
 """;
                     using var reader = columnCommand.ExecuteReader();
                     var columns = new List<string>();
@@ -364,9 +360,10 @@ WHERE TABLE_NAME = 'CompanySystemRules';
 
                 using var queryCommand = connection.CreateCommand();
                 queryCommand.CommandText = $"""
-SELECT TOP 1 [{enabledColumn}]
+SELECT [{enabledColumn}]
 FROM [CompanySystemRules]
-WHERE [{keyColumn}] = @ruleKey;
+WHERE [{keyColumn}] = @ruleKey
+LIMIT 1;
 """;
                 var parameter = queryCommand.CreateParameter();
                 parameter.ParameterName = "@ruleKey";

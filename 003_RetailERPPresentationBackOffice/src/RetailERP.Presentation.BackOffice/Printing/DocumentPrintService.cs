@@ -7,7 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Data.SqlClient;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
 using RetailERP.Application.Dtos.Setup;
 using RetailERP.Application.Pricing;
@@ -623,11 +623,11 @@ namespace RetailERP.Presentation.BackOffice.Printing
 
             try
             {
-                await using var conn = new SqlConnection(connString);
+                await using var conn = new SqliteConnection(connString);
                 await conn.OpenAsync().ConfigureAwait(false);
                 await using var cmd = conn.CreateCommand();
                 cmd.CommandText = @"
-SELECT TOP 1
+SELECT
     TradingName, CompanyRegistrationNumber, VatNumber, IsVatRegistered, StandardVatRate,
     ChartTemplateKey, Telephone, Email,
     AddressLine1, AddressLine2, Area, City, Province, PostalCode,
@@ -638,7 +638,8 @@ SELECT TOP 1
     InvoicePaymentTerms, InvoiceFooterText,
     VatCapitalGoodsKeywords, VatImportedServicesKeywords,
     DwtDividendAccountCodes, It3bInterestAccountCodes, It3cRoyaltyAccountCodes, IntercompanyAccountCodes
-FROM dbo.CompanySettings;";
+FROM CompanySettings
+LIMIT 1;";
                 await using var r = await cmd.ExecuteReaderAsync().ConfigureAwait(false);
                 if (await r.ReadAsync().ConfigureAwait(false))
                 {
@@ -726,24 +727,24 @@ FROM dbo.CompanySettings;";
             It3cRoyaltyAccountCodes: null,
             IntercompanyAccountCodes: null);
 
-        private static string? Col(SqlDataReader r, string name)
+        private static string? Col(SqliteDataReader r, string name)
         {
             try { return r[name]?.ToString()?.Trim(); } catch { return null; }
         }
 
-        private static bool ColBool(SqlDataReader r, string name)
+        private static bool ColBool(SqliteDataReader r, string name)
         {
-            try { return r[name] is bool b && b; } catch { return false; }
+            try { return r.GetBoolean(r.GetOrdinal(name)); } catch { return false; }
         }
 
-        private static decimal ColDecimal(SqlDataReader r, string name)
+        private static decimal ColDecimal(SqliteDataReader r, string name)
         {
-            try { return r[name] is decimal d ? d : 0m; } catch { return 0m; }
+            try { return r.GetDecimal(r.GetOrdinal(name)); } catch { return 0m; }
         }
 
-        private static DateTime ColDateTime(SqlDataReader r, string name)
+        private static DateTime ColDateTime(SqliteDataReader r, string name)
         {
-            try { return r[name] is DateTime dt ? dt : DateTime.UtcNow; } catch { return DateTime.UtcNow; }
+            try { return r.GetDateTime(r.GetOrdinal(name)); } catch { return DateTime.UtcNow; }
         }
     }
 }

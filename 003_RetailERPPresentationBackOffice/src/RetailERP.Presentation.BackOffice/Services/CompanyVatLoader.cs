@@ -1,4 +1,4 @@
-using Microsoft.Data.SqlClient;
+using Microsoft.Data.Sqlite;
 
 namespace RetailERP.Presentation.BackOffice.Services;
 
@@ -43,22 +43,23 @@ public static class CompanyVatLoader
         try
         {
             var connectionString = BackOfficeConnection.Resolve(null);
-            await using var conn = new SqlConnection(connectionString);
+            await using var conn = new SqliteConnection(connectionString);
             await conn.OpenAsync(ct).ConfigureAwait(false);
 
             await using var cmd = conn.CreateCommand();
             cmd.CommandText = @"
-                SELECT TOP 1 RatePercent
-                FROM dbo.TaxRates
+                SELECT RatePercent
+                FROM TaxRates
                 WHERE IsDefault = 1
                   AND IsActive = 1
-                ORDER BY Code;";
+                ORDER BY Code
+                LIMIT 1;";
 
             var result = await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false);
             if (result is null || result is DBNull)
                 return snapshot;
 
-            var ratePercent = Convert.ToDecimal(result);
+            var ratePercent = Convert.ToDecimal(result, System.Globalization.CultureInfo.InvariantCulture);
             if (ratePercent <= 0m)
                 return snapshot;
 

@@ -1,6 +1,6 @@
 using RetailERP.Application.Accounting;
 using RetailERP.Infrastructure.Persistence;
-using Microsoft.Data.SqlClient;
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 
 namespace RetailERP.Presentation.BackOffice.Services;
@@ -29,7 +29,7 @@ public sealed class GlAccountService
 
             _current = new GlAccountService(settings);
         }
-        catch (SqlException ex) when (ex.Number == 207)
+        catch (SqliteException ex) when (ex.SqliteErrorCode == 1 && ex.Message.Contains("no such column", StringComparison.OrdinalIgnoreCase))
         {
             // Invalid column name — schema lags behind the application's EF model.
             _current = new GlAccountService(settings: null);

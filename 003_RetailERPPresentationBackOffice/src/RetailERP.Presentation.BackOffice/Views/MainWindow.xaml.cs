@@ -11,26 +11,10 @@ using System.Windows.Threading;
 using RetailERP.Application.Security;
 using Microsoft.Extensions.DependencyInjection;
 using RetailERP.Application.Abstractions;
-using RetailERP.Application.Roles.Dtos;
-using RetailERP.Application.Usage;
-using RetailERP.Application.Usage.Recording;
-using RetailERP.Application.Users;
 using RetailERP.Infrastructure.Persistence;
-using RetailERP.Presentation.BackOffice.ApplicationSetup;
-using RetailERP.Presentation.BackOffice.Navigation.Models;
-using RetailERP.Presentation.BackOffice.Shell;
-using RetailERP.Presentation.BackOffice.Shell.Controls;
-using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
-using RetailERP.Infrastructure.Models;
-using RetailERP.Infrastructure.PointOfSale;
 using RetailERP.Infrastructure.Security;
 using RetailERP.Presentation.BackOffice.Views.Sales;
-using RetailERP.Presentation.BackOffice.Views.Payroll;
-using RetailERP.Presentation.BackOffice.ViewModels.Reporting;
-using RetailERP.Presentation.BackOffice.Views.Debtors;
-using RetailERP.Presentation.BackOffice.Views.Creditors;
-using RetailERP.Presentation.BackOffice.Menus;
 using RetailERP.Presentation.BackOffice.Views.Inventory;
 
 namespace RetailERP.Presentation.BackOffice;
@@ -39,7 +23,7 @@ public partial class MainWindow : Window
 {
     #region MAIN MENU SALES ORDERS - SHOW FRAME WINDOWS / PAYMENT PLAN / CONVERT SALES ORDER TO INVOICE (QUOTATION)
 
-    private static async Task<List<SalesOrderResultsDialog.SalesOrderResultRow>> LoadSalesOrderResultRowsAsync()
+    internal static async Task<List<SalesOrderResultsDialog.SalesOrderResultRow>> LoadSalesOrderResultRowsAsync()
     {
         string connectionString = ResolveConnectionString();
 
@@ -94,7 +78,7 @@ public partial class MainWindow : Window
             .ToList();
     }
 
-    private static async Task<List<Views.Sales.InvoiceResultsDialog.InvoiceResultRow>> LoadInvoiceResultRowsAsync()
+    internal static async Task<List<Views.Sales.InvoiceResultsDialog.InvoiceResultRow>> LoadInvoiceResultRowsAsync()
     {
         string connectionString = ResolveConnectionString();
 

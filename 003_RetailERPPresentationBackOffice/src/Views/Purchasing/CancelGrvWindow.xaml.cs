@@ -230,7 +230,7 @@ public partial class CancelGrvWindow : Window
     private static string ResolveConnectionString()
     {
         return RetailErpConnectionStringResolver.Resolve(
-            connectionNameOrConnectionString: null,
+            configuredConnectionString: null,
             AppContext.BaseDirectory);
     }
 

@@ -8,7 +8,6 @@ using RetailERP.Application.Dtos.FixedAssets;
 using RetailERP.Application.Dtos.Purchasing;
 using RetailERP.Application.Interfaces;
 using RetailERP.Infrastructure.Persistence;
-using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 
 namespace RetailERP.Presentation.BackOffice.Views.Purchasing;

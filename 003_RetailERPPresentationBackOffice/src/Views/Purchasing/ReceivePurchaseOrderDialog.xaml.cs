@@ -83,7 +83,7 @@ public partial class ReceivePurchaseOrderDialog : Window
         txtOrderNumber.PreviewKeyDown += TxtOrderNumber_PreviewKeyDown;
         txtOrderNumber.PreviewMouseRightButtonUp += TxtOrderNumber_PreviewMouseRightButtonUp;
 
-        btnAccept.Click += BtnAccept_Click;
+        btnAccept.Click += Accept_Click;
         btnClose.Click += BtnCancel_Click;
         btnCancel.Click += BtnCancel_Click;
         btnImport.Click += BtnImport_Click;
@@ -91,7 +91,7 @@ public partial class ReceivePurchaseOrderDialog : Window
         btnDescription.Click += BtnDescription_Click;
         btnCost.Click += BtnCost_Click;
         btnGroup.Click += BtnGroup_Click;
-        btnAddExpense.Click += BtnAddExpense_Click;
+        btnAddExpense.Click += AddExpense_Click;
 
         grdLines.CellEditEnding += GrdLines_CellEditEnding;
         grdLines.CurrentCellChanged += GrdLines_CurrentCellChanged;

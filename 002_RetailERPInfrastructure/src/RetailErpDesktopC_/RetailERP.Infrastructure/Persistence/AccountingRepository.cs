@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using RetailERP.Application.Abstractions.Persistence;
 using RetailERP.Application.Dtos.Accounting;
 using RetailERP.Domain.Entities;
+using static RetailERP.Infrastructure.Persistence.SalesRepository;
 
 namespace RetailERP.Infrastructure.Persistence
 {
@@ -376,221 +377,6 @@ namespace RetailERP.Infrastructure.Persistence
             return remaining < 0m ? 0m : remaining;
         }
 
-        private async Task<IReadOnlyList<CustomerOutstandingInvoiceDto>> GetCustomerOutstandingSalesInvoicesAsync(
-            Guid customerId,
-            DateTime asOfUtc,
-            CancellationToken cancellationToken)
-        {
-            var query =
-                _db.SalesInvoices
-                    .AsNoTracking()
-                    .Where(x => x.CustomerId == customerId)
-                    .Where(x =>
-                        x.Total > x.PaidToDate)
-                    .GroupJoin(
-                        _db.Customers.AsNoTracking(),
-                        x => x.CustomerId,
-                        c => c.Id,
-                        (x, customers) => new
-                        {
-                            Invoice = x,
-                            CustomerName = customers.Any() ? customers.First().Name : string.Empty
-                        })
-                    .OrderBy(x => x.Invoice.InvoiceDateUtc)
-                    .ThenBy(x => x.Invoice.InvoiceNumber);
-
-            var rows = await query.ToListAsync(cancellationToken).ConfigureAwait(false);
-
-            var result = new List<CustomerOutstandingInvoiceDto>(rows.Count);
-
-            foreach (var row in rows)
-            {
-                var invoice = row.Invoice;
-
-                var invoiceTotal = invoice.Total;
-                var paidToDate = invoice.PaidToDate;
-                var outstanding = invoiceTotal - paidToDate;
-
-                if (outstanding <= 0)
-                {
-                    continue;
-                }
-
-                result.Add(new CustomerOutstandingInvoiceDto
-                {
-                    SaleInvoiceId = invoice.Id,
-                    InvoiceNumber = invoice.InvoiceNumber,
-                    InvoiceDate = invoice.InvoiceDateUtc,
-                    Currency = invoice.Currency,
-                    InvoiceTotal = invoiceTotal,
-                    PaidAmount = paidToDate,
-                    OutstandingAmount = outstanding,
-                    CustomerId = invoice.CustomerId,
-                    CustomerName = row.CustomerName
-                });
-            }
-
-            return result;
-        }
-
-        public async Task<IReadOnlyList<CustomerReceiptAllocationDto>> GetCustomerReceiptAllocationsAsync(
-            DateTime asOfUtc,
-            CancellationToken cancellationToken = default)
-        {
-            var query =
-                from a in _db.AccountReceiptAllocations
-                .AsNoTracking()
-                where a.AccountType == "Customer"
-                   && a.ReferenceType == "SalesInvoice"
-                   && a.Amount > 0
-                join r in _db.AccountReceipts
-                    .AsNoTracking()
-                    on a.AccountReceiptId equals r.Id
-                where r.ReceiptDate.HasValue == false
-                   || r.ReceiptDate.Value <= asOfUtc
-                join c in _db.Customers
-                    .AsNoTracking()
-                    on a.AccountId equals c.Id into customers
-                from c in customers.DefaultIfEmpty()
-                join i in _db.SalesInvoices
-                    .AsNoTracking()
-                    on a.ReferenceId equals i.Id into invoices
-                from i in invoices.DefaultIfEmpty()
-                select new CustomerReceiptAllocationDto
-                {
-                    Id = a.Id,
-                    ReceiptId = r.Id,
-                    ReceiptNumber = r.ReceiptNumber,
-                    ReceiptDateUtc = r.ReceiptDate ?? r.CreatedUtc,
-                    CustomerId = a.AccountId,
-                    CustomerName = c == null ? string.Empty : c.Name,
-                    SaleInvoiceId = a.ReferenceId,
-                    SaleInvoiceNumber = i == null ? string.Empty : i.InvoiceNumber,
-                    Amount = a.Amount
-                };
-
-            var allocations = await query
-                .OrderBy(x => x.ReceiptDateUtc)
-                .ThenBy(x => x.ReceiptNumber)
-                .ToListAsync(cancellationToken)
-                .ConfigureAwait(false);
-
-            var takeOnAllocations = await TakeOnOutstandingCalculator
-                .GetCustomerAllocationsAsync(
-                    _db,
-                    null,
-                    asOfUtc,
-                    cancellationToken).ConfigureAwait(false);
-            var customerIds = takeOnAllocations
-                .Select(x => x.Customer.CustomerId)
-                .Distinct()
-                .ToList();
-            var customerNames = await _db.Customers
-                .AsNoTracking()
-                .Where(x => customerIds.Contains(x.Id))
-                .Select(x => new { x.Id, x.Name })
-                .ToDictionaryAsync(x => x.Id, x => x.Name ?? string.Empty, cancellationToken)
-                .ConfigureAwait(false);
-            allocations.AddRange(takeOnAllocations.Select(item => new CustomerReceiptAllocationDto
-            {
-                Id = item.Customer.Allocation.Id,
-                ReceiptId = item.Customer.Allocation.AccountReceiptId,
-                ReceiptNumber = item.Receipt.ReceiptNumber,
-                ReceiptDateUtc = item.Receipt.ReceiptDate ?? item.Receipt.CreatedUtc,
-                CustomerId = item.Customer.CustomerId,
-                CustomerName = customerNames.TryGetValue(item.Customer.CustomerId, out var name)
-                    ? name
-                    : string.Empty,
-                SaleInvoiceId = item.Customer.Invoice.SaleInvoiceId,
-                SaleInvoiceNumber = item.Customer.Invoice.InvoiceNumber,
-                Amount = item.Customer.Allocation.Amount
-            }));
-
-            return allocations
-                .OrderBy(x => x.ReceiptDateUtc)
-                .ThenBy(x => x.ReceiptNumber)
-                .ToList();
-        }
-
-        public async Task<IReadOnlyList<SupplierPaymentAllocationDto>> GetSupplierPaymentAllocationsAsync(
-            DateTime asOfUtc,
-            CancellationToken cancellationToken = default)
-        {
-            var query =
-                from a in _db.AccountPaymentAllocations
-                .AsNoTracking()
-                where a.AccountType == "Supplier"
-                   && a.ReferenceType == "PurchaseInvoice"
-                   && a.Amount > 0
-                join p in _db.AccountPayments
-                    .AsNoTracking()
-                    on a.AccountPaymentId equals p.Id
-                where p.PaymentDate.HasValue == false
-                   || p.PaymentDate.Value <= asOfUtc
-                join s in _db.Suppliers
-                    .AsNoTracking()
-                    on a.AccountId equals s.Id into suppliers
-                from s in suppliers.DefaultIfEmpty()
-                join i in _db.PurchaseInvoices
-                    .AsNoTracking()
-                    on a.ReferenceId equals i.Id into invoices
-                from i in invoices.DefaultIfEmpty()
-                select new SupplierPaymentAllocationDto
-                {
-                    Id = a.Id,
-                    PaymentId = p.Id,
-                    PaymentNumber = p.PaymentNumber,
-                    PaymentDateUtc = p.PaymentDate ?? p.CreatedUtc,
-                    SupplierId = a.AccountId,
-                    SupplierName = s == null ? string.Empty : s.Name,
-                    PurchaseInvoiceId = a.ReferenceId,
-                    PurchaseInvoiceNumber = i == null ? string.Empty : i.InvoiceNumber,
-                    Amount = a.Amount
-                };
-
-            var allocations = await query
-                .OrderBy(x => x.PaymentDateUtc)
-                .ThenBy(x => x.PaymentNumber)
-                .ToListAsync(cancellationToken)
-                .ConfigureAwait(false);
-
-            var takeOnAllocations = await TakeOnOutstandingCalculator
-                .GetSupplierAllocationsAsync(
-                    _db,
-                    null,
-                    asOfUtc,
-                    cancellationToken).ConfigureAwait(false);
-            var supplierIds = takeOnAllocations
-                .Select(x => x.Supplier.SupplierId)
-                .Distinct()
-                .ToList();
-            var supplierNames = await _db.Suppliers
-                .AsNoTracking()
-                .Where(x => supplierIds.Contains(x.Id))
-                .Select(x => new { x.Id, x.Name })
-                .ToDictionaryAsync(x => x.Id, x => x.Name ?? string.Empty, cancellationToken)
-                .ConfigureAwait(false);
-            allocations.AddRange(takeOnAllocations.Select(item => new SupplierPaymentAllocationDto
-            {
-                Id = item.Supplier.Allocation.Id,
-                PaymentId = item.Supplier.Allocation.AccountPaymentId,
-                PaymentNumber = item.Payment.PaymentNumber,
-                PaymentDateUtc = item.Payment.PaymentDate ?? item.Payment.CreatedUtc,
-                SupplierId = item.Supplier.SupplierId,
-                SupplierName = supplierNames.TryGetValue(item.Supplier.SupplierId, out var name)
-                    ? name
-                    : string.Empty,
-                PurchaseInvoiceId = item.Supplier.Invoice.PurchaseInvoiceId,
-                PurchaseInvoiceNumber = item.Supplier.Invoice.InvoiceNumber,
-                Amount = item.Supplier.Allocation.Amount
-            }));
-
-            return allocations
-                .OrderBy(x => x.PaymentDateUtc)
-                .ThenBy(x => x.PaymentNumber)
-                .ToList();
-        }
-
         public async Task<JournalEntryDto?> GetJournalEntryByIdAsync(
             Guid journalEntryId,
             CancellationToken cancellationToken = default)
@@ -661,7 +447,7 @@ namespace RetailERP.Infrastructure.Persistence
             CopyByName(
                 source: dto,
                 target: entry,
-                excludedPropertyNames: new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+                excludedTargetPropertyNames: new HashSet<string>(StringComparer.OrdinalIgnoreCase)
                 {
                     nameof(JournalEntryDto.Id),
                     nameof(JournalEntryDto.Lines),
@@ -716,12 +502,14 @@ namespace RetailERP.Infrastructure.Persistence
                     CopyByName(
                         source: lineObj,
                         target: line,
-                        excludedPropertyNames: new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+                        excludedTargetPropertyNames: new HashSet<string>(StringComparer.OrdinalIgnoreCase)
                         {
-                            nameof(JournalLineDto.Id),
-                            nameof(JournalLineDto.JournalEntryId),
+                            nameof(JournalEntryLineEntity.Id),
+                            nameof(JournalEntryLineEntity.JournalEntryId),
                             "JournalEntry"
                         });
+
+                    line.Description ??= GetPropertyValue(lineObj, nameof(JournalEntryLineDto.Memo)) as string;
 
                     entry.Lines.Add(line);
                 }
@@ -740,6 +528,27 @@ namespace RetailERP.Infrastructure.Persistence
             await _db.JournalEntries.AddAsync(entry, cancellationToken).ConfigureAwait(false);
 
             return MapJournalEntryDto(entry);
+        }
+
+        private static JournalEntryDto MapJournalEntryDto(JournalEntryEntity entity)
+        {
+            return new JournalEntryDto(
+                entity.Id,
+                entity.JournalNumber,
+                entity.EntryDateUtc,
+                entity.Reference,
+                entity.Lines
+                    .Select(l => new JournalEntryLineDto(
+                        l.AccountId,
+                        l.Debit,
+                        l.Credit,
+                        l.Description,
+                        l.TargetKind,
+                        l.TargetCode,
+                        l.TargetName))
+                    .ToList(),
+                entity.TotalDebit,
+                entity.TotalCredit);
         }
     }
 }

@@ -1,16 +1,14 @@
 using Microsoft.EntityFrameworkCore;
 using RetailERP.Application.Abstractions.Persistence;
 using RetailERP.Application.Dtos.Accounting;
-using RetailERP.Application.Exceptions;
 using RetailERP.Domain.Entities;
-using RetailERP.Infrastructure.Persistence.Entities.Purchases;
 using RetailERP.Infrastructure.Persistence.Entities.Sales;
 
 namespace RetailERP.Infrastructure.Persistence;
 
 public sealed partial class AccountingRepository : IAccountingRepository
 {
-    public async Task<IReadOnlyList<CustomerOutstandingInvoiceDto>> GetCustomerOutstandingInvoicesAsync(Guid customerId, DateTime asOfUtc, CancellationToken cancellationToken)
+    private async Task<IReadOnlyList<CustomerOutstandingInvoiceDto>> GetCustomerOutstandingSalesInvoicesAsync(Guid customerId, DateTime asOfUtc, CancellationToken cancellationToken)
     {
         var asOfDate = asOfUtc.Date;
 

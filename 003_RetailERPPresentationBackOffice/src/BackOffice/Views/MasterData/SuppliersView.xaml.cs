@@ -279,14 +279,14 @@ public partial class SuppliersView : UserControl
         {
             cmd.CommandText = @"
 SELECT Id, SupplierCode, DisplayName, Email, Phone, IsActive, CreatedUtc
-FROM dbo.Suppliers
+FROM Suppliers
 ORDER BY CreatedUtc DESC, SupplierCode ASC;";
         }
         else
         {
             cmd.CommandText = @"
 SELECT Id, SupplierCode, DisplayName, Email, Phone, IsActive, CreatedUtc
-FROM dbo.Suppliers
+FROM Suppliers
 WHERE SupplierCode LIKE @term
    OR DisplayName  LIKE @term
    OR Email        LIKE @term

@@ -110,12 +110,12 @@ SELECT
     a.Code,
     a.Name,
     a.ParentAccountId,
-    ISNULL(p.Code + ' - ' + p.Name, '') AS ParentDisplay,
+    IFNULL(p.Code || ' - ' || p.Name, '') AS ParentDisplay,
     a.AllowPosting,
     a.IsActive,
     a.CreatedUtc
-FROM dbo.Accounts a
-LEFT JOIN dbo.Accounts p
+FROM Accounts a
+LEFT JOIN Accounts p
     ON p.Id = a.ParentAccountId
 ORDER BY a.Code ASC;
 ";

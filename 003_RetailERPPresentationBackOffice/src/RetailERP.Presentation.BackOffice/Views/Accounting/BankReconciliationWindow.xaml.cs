@@ -1,6 +1,7 @@
 using Microsoft.Win32;
 using RetailERP.Application.Dtos.Accounting;
 using RetailERP.Application.UseCases.Accounting;
+using RetailERP.Domain.Enums;
 using RetailERP.Presentation.BackOffice.Help;
 using RetailERP.Infrastructure.Persistence;
 using RetailERP.Infrastructure.Persistence.Entities;
@@ -313,12 +314,11 @@ namespace RetailERP.Presentation.BackOffice.Views.Accounting
             var gl = _currentGLAccountId.Value;
             var bankId = _currentBankAccountId.Value;
 
-            var lines = await db.JournalLines
+            var lines = await db.JournalEntryLines
                 .Where(x =>
                     x.AccountId == gl
-                    && x.BankAccountId == bankId
                     && x.JournalEntry != null
-                    && x.JournalEntry.Status != JournalStatus.Voided                    && !db.BankReconciliationMatches.Any(m => m.JournalEntryId == x.JournalEntryId))
+                    && x.JournalEntry.Status != DocumentStatus.Voided                    && !db.BankStatementLineMatches.Any(m => m.JournalEntryId == x.JournalEntryId))
                 .OrderByDescending(x => x.JournalEntry!.EntryDateUtc)
                 .ToListAsync().ConfigureAwait(false);
 
@@ -330,8 +330,8 @@ namespace RetailERP.Presentation.BackOffice.Views.Accounting
                 JournalEntryId = x.JournalEntryId,
                 JournalLineId = x.Id,
                 EntryDate = ToLocalCalendarDate(x.JournalEntry!.EntryDateUtc),
-                Reference = x.JournalEntry!.Reference ?? x.Reference ?? string.Empty,
-                Description = x.JournalEntry!.Description ?? x.Description ?? string.Empty,
+                Reference = x.JournalEntry!.Reference ?? string.Empty,
+                Description = x.JournalEntry!.Memo ?? x.Description ?? string.Empty,
                 Amount = x.Debit - x.Credit,
                 DateDisplay = ToLocalCalendarDate(x.JournalEntry!.EntryDateUtc).ToString("yyyy-MM-dd"),
                 AmountDisplay = (x.Debit - x.Credit).ToString("N2", CultureInfo.CurrentCulture)

@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Data.SqlClient;
 using RetailERP.Infrastructure.Persistence;
 using RetailERP.Presentation.BackOffice.Services;
 using RetailERP.Application.UseCases.Accounting;
@@ -975,7 +974,7 @@ public partial class CreateJournalEntryDialog : Window
     private static string ResolveConnectionString()
     {
         return Infrastructure.Configuration.RetailErpConnectionStringResolver.Resolve(
-            explicitCandidate: null,
+            configuredConnectionString: null,
             AppContext.BaseDirectory);
     }
 
@@ -1013,10 +1012,10 @@ public partial class CreateJournalEntryDialog : Window
         {
             cmd.CommandText = @"
 SELECT JournalNumber
-FROM dbo.JournalEntries
+FROM JournalEntries
 WHERE JournalNumber IS NOT NULL
   AND JournalNumber <> ''
-  AND LEFT(JournalNumber, 1) = @Prefix;";
+  AND substr(JournalNumber, 1, 1) = @Prefix COLLATE NOCASE;";
             cmd.CommandType = System.Data.CommandType.Text;
 
             var prefixParam = cmd.CreateParameter();
@@ -1070,7 +1069,7 @@ WHERE JournalNumber IS NOT NULL
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = @"
 SELECT Id, Code, Name, IsActive
-FROM dbo.Accounts
+FROM Accounts
 WHERE IsActive = 1
   AND AllowPosting = 1
 ORDER BY Code ASC;";
@@ -1108,7 +1107,7 @@ ORDER BY Code ASC;";
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = @"
 SELECT Id, CustomerCode, DisplayName, IsActive
-FROM dbo.Customers
+FROM Customers
 ORDER BY CustomerCode ASC;";
         cmd.CommandType = System.Data.CommandType.Text;
 
@@ -1144,7 +1143,7 @@ ORDER BY CustomerCode ASC;";
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = @"
 SELECT Id, SupplierCode, DisplayName, IsActive
-FROM dbo.Suppliers
+FROM Suppliers
 ORDER BY SupplierCode ASC;";
         cmd.CommandType = System.Data.CommandType.Text;
 
@@ -1175,9 +1174,10 @@ ORDER BY SupplierCode ASC;";
     {
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = @"
-SELECT TOP 1 Id
-FROM dbo.Accounts
-WHERE Code = @Code;";
+SELECT Id
+FROM Accounts
+WHERE Code = @Code
+LIMIT 1;";
         cmd.CommandType = System.Data.CommandType.Text;
 
         var codeParam = cmd.CreateParameter();
@@ -1187,7 +1187,7 @@ WHERE Code = @Code;";
 
         var value = await cmd.ExecuteScalarAsync();
 
-        return value is Guid g ? g : Guid.Empty;
+        return Guid.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), out var g) ? g : Guid.Empty;
     }
 
     private static string? NormalizeText(string? s)

@@ -262,20 +262,20 @@ SELECT
     je.EntryDateUtc,
     je.JournalNumber,
     je.Reference,
-    CAST(NULL AS nvarchar(max)) AS Description,
+    CAST(NULL AS TEXT) AS Description,
     je.TotalDebit,
     je.TotalCredit,
-    ISNULL(lc.LineCount, 0) AS LineCount
-FROM dbo.JournalEntries je
+    IFNULL(lc.LineCount, 0) AS LineCount
+FROM JournalEntries je
 LEFT JOIN
 (
     SELECT jel.JournalEntryId, COUNT(1) AS LineCount
-    FROM dbo.JournalEntryLines jel
+    FROM JournalEntryLines jel
     GROUP BY jel.JournalEntryId
 ) lc ON lc.JournalEntryId = je.Id
 WHERE
-    (@FromDate IS NULL OR CAST(je.EntryDateUtc AS date) >= @FromDate)
-    AND (@ToDate   IS NULL OR CAST(je.EntryDateUtc AS date) <= @ToDate)
+    (@FromDate IS NULL OR date(je.EntryDateUtc) >= date(@FromDate))
+    AND (@ToDate   IS NULL OR date(je.EntryDateUtc) <= date(@ToDate))
     AND (@Search   IS NULL OR je.JournalNumber LIKE @Search OR je.Reference LIKE @Search)
 ORDER BY je.EntryDateUtc DESC;";
 
@@ -343,7 +343,7 @@ ORDER BY je.EntryDateUtc DESC;";
         {
             headerCmd.CommandText = @"
 SELECT je.EntryDateUtc, je.JournalNumber, je.Reference, je.TotalDebit, je.TotalCredit
-FROM dbo.JournalEntries je WHERE je.Id = @Id;";
+FROM JournalEntries je WHERE je.Id = @Id;";
             headerCmd.CommandType = CommandType.Text;
 
             var p = headerCmd.CreateParameter();
@@ -367,9 +367,9 @@ FROM dbo.JournalEntries je WHERE je.Id = @Id;";
         await using (var lineCmd = conn.CreateCommand())
         {
             lineCmd.CommandText = @"
-SELECT a.Code, a.Name, CAST(NULL AS nvarchar(max)) AS Memo, jel.Debit, jel.Credit
-FROM dbo.JournalEntryLines jel
-INNER JOIN dbo.Accounts a ON a.Id = jel.AccountId
+SELECT a.Code, a.Name, CAST(NULL AS TEXT) AS Memo, jel.Debit, jel.Credit
+FROM JournalEntryLines jel
+INNER JOIN Accounts a ON a.Id = jel.AccountId
 WHERE jel.JournalEntryId = @Id
 ORDER BY a.Code ASC;";
             lineCmd.CommandType = CommandType.Text;

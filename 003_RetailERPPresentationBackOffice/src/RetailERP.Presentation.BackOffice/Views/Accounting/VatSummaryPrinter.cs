@@ -348,8 +348,8 @@ public static class VatSummaryPrinter
         try
         {
             var cs = RetailErpConnectionStringResolver.Resolve(
-                connectionStringName: null,
-                appBaseDirectory:     AppContext.BaseDirectory);
+                configuredConnectionString: null,
+                baseDirectory: AppContext.BaseDirectory);
 
             using var db = new RetailERP.Infrastructure.Persistence.RetailErpDbContext(
                 new DbContextOptionsBuilder<RetailERP.Infrastructure.Persistence.RetailErpDbContext>()

@@ -47,7 +47,7 @@ public partial class DisposeFixedAssetDialog : Window
     private async Task LoadAccountsAsync()
     {
         var connectionString = RetailErpConnectionStringResolver.Resolve(
-            configuration: null,
+            configuredConnectionString: null,
             AppContext.BaseDirectory);
 
         var options = new DbContextOptionsBuilder<RetailErpDbContext>()

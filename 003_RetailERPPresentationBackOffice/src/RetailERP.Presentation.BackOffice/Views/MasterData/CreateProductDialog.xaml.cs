@@ -701,7 +701,7 @@ namespace RetailERP.Presentation.BackOffice.Views.MasterData
             await using var cmd = conn.CreateCommand();
             cmd.CommandText = @"
 SELECT Id, Name
-FROM dbo.ProductCategories
+FROM ProductCategories
 WHERE IsActive = 1
 ORDER BY Name ASC;
 ";
@@ -923,20 +923,21 @@ ORDER BY Name ASC;
                 await using var cmd = conn.CreateCommand();
 
                 cmd.CommandText = @"
-SELECT TOP (5000)
+SELECT
     p.Id,
     p.Sku,
     p.Name,
-    ISNULL(pc.Name, '') AS CategoryName,
+    IFNULL(pc.Name, '') AS CategoryName,
     p.Barcode,
-    ISNULL(p.SellInclVat, ISNULL(p.SellExVat, ISNULL(p.Price, 0))) AS UnitPrice,
+    IFNULL(p.SellInclVat, IFNULL(p.SellExVat, IFNULL(p.Price, 0))) AS UnitPrice,
     p.Description,
     p.IsActive,
-    ISNULL(p.Class, 1) AS ProductClass
-FROM dbo.Products p
-LEFT JOIN dbo.ProductCategories pc
+    IFNULL(p.Class, 1) AS ProductClass
+FROM Products p
+LEFT JOIN ProductCategories pc
     ON pc.Id = p.CategoryId
-ORDER BY p.Sku ASC;
+ORDER BY p.Sku ASC
+LIMIT 5000;
 ";
                 cmd.CommandType = System.Data.CommandType.Text;
 

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using RetailERP.Application.UseCases.Customers;
@@ -298,7 +297,7 @@ namespace RetailERP.Presentation.BackOffice.Views.MasterData
 
             cmd.CommandText = @"
 SELECT Id, CustomerCode, DisplayName, Email, Phone, IsActive, CreatedUtc
-FROM dbo.Customers
+FROM Customers
 ORDER BY CreatedUtc DESC, CustomerCode ASC;";
             cmd.CommandType = System.Data.CommandType.Text;
 

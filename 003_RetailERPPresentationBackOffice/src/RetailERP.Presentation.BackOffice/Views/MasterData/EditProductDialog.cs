@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using RetailERP.Application.Dtos.Products;
 using RetailERP.Application.Pricing;
@@ -611,7 +610,7 @@ public partial class EditProductDialog : Window
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = @"
 SELECT Id, Name
-FROM dbo.ProductCategories
+FROM ProductCategories
 WHERE IsActive = 1
 ORDER BY Name ASC;
 ";

@@ -187,7 +187,7 @@ public partial class ProductCategoriesWindow : Window
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = @"
 SELECT Id, Name, IsActive, CreatedUtc
-FROM dbo.ProductCategories
+FROM ProductCategories
 ORDER BY Name ASC;
 ";
         cmd.CommandType = System.Data.CommandType.Text;
@@ -226,8 +226,8 @@ ORDER BY Name ASC;
         {
             check.CommandText = @"
 SELECT COUNT(1)
-FROM dbo.ProductCategories
-WHERE Name = @Name;
+FROM ProductCategories
+WHERE Name = @Name COLLATE NOCASE;
 ";
             var p = check.CreateParameter();
             p.ParameterName = "@Name";
@@ -241,12 +241,13 @@ WHERE Name = @Name;
 
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = @"
-INSERT INTO dbo.ProductCategories (Id, Name, IsActive, CreatedUtc, UpdatedUtc)
-VALUES (@Id, @Name, 1, @CreatedUtc, NULL);
+INSERT INTO ProductCategories (Id, CompanyId, Name, IsActive, CreatedUtc, UpdatedUtc)
+VALUES (@Id, @CompanyId, @Name, 1, @CreatedUtc, NULL);
 ";
         cmd.CommandType = System.Data.CommandType.Text;
 
         var pId = cmd.CreateParameter(); pId.ParameterName = "@Id"; pId.Value = Guid.NewGuid(); cmd.Parameters.Add(pId);
+        var pCompany = cmd.CreateParameter(); pCompany.ParameterName = "@CompanyId"; pCompany.Value = RetailERP.Application.Companies.CompanySession.ActiveCompanyId; cmd.Parameters.Add(pCompany);
         var pName = cmd.CreateParameter(); pName.ParameterName = "@Name"; pName.Value = name; cmd.Parameters.Add(pName);
         var pCreated = cmd.CreateParameter(); pCreated.ParameterName = "@CreatedUtc"; pCreated.Value = DateTime.UtcNow; cmd.Parameters.Add(pCreated);
 
@@ -268,7 +269,7 @@ VALUES (@Id, @Name, 1, @CreatedUtc, NULL);
 
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = @"
-UPDATE dbo.ProductCategories
+UPDATE ProductCategories
 SET IsActive = @IsActive,
     UpdatedUtc = @UpdatedUtc
 WHERE Id = @Id;

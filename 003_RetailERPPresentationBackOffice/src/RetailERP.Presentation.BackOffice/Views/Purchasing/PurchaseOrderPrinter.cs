@@ -348,7 +348,7 @@ public static class PurchaseOrderPrinter
         {
             var connectionString = RetailERP.Infrastructure.Configuration.RetailErpConnectionStringResolver.Resolve(
                 configuredConnectionString: null,
-                appContextBaseDirectory: System.AppContext.BaseDirectory);
+                baseDirectory: System.AppContext.BaseDirectory);
 
             var options = new Microsoft.EntityFrameworkCore.DbContextOptionsBuilder<RetailERP.Infrastructure.Persistence.RetailErpDbContext>()
                 .UseBooks(connectionString)

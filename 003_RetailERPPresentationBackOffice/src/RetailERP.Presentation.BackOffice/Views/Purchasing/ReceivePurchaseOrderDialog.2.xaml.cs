@@ -31,7 +31,7 @@ public partial class ReceivePurchaseOrderDialog : Window
         var candidates = new List<(string Table, string Column)>();
         await using (var command = db.Database.GetDbConnection().CreateCommand())
         {
-            command.CommandText = "\r\nSELECT TABLE_NAME, COLUMN_NAME\r\nFROM INFORMATION_SCHEMA.COLUMNS\r\nWHERE\r\n    (\r\n        LOWER(TABLE_NAME) LIKE '%grv%'\r\n        OR LOWER(TABLE_NAME) LIKE '%goods%received%'\r\n    )\r\n    AND\r\n    (\r\n        LOWER(COLUMN_NAME) IN ('reference', 'referenceno', 'refno', 'number', 'documentnumber', 'grvnumber')\r\n        OR LOWER(COLUMN_NAME) LIKE '%reference%'\r\n        OR LOWER(COLUMN_NAME) LIKE '%document%number%'\r\n        OR LOWER(COLUMN_NAME) LIKE '%grv%number%'\r\n    );";
+            command.CommandText = "\r\nSELECT TABLE_NAME, COLUMN_NAME\r\nFROM (SELECT m.name AS TABLE_NAME, p.name AS COLUMN_NAME FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type = 'table')\r\nWHERE\r\n    (\r\n        LOWER(TABLE_NAME) LIKE '%grv%'\r\n        OR LOWER(TABLE_NAME) LIKE '%goods%received%'\r\n    )\r\n    AND\r\n    (\r\n        LOWER(COLUMN_NAME) IN ('reference', 'referenceno', 'refno', 'number', 'documentnumber', 'grvnumber')\r\n        OR LOWER(COLUMN_NAME) LIKE '%reference%'\r\n        OR LOWER(COLUMN_NAME) LIKE '%document%number%'\r\n        OR LOWER(COLUMN_NAME) LIKE '%grv%number%'\r\n    );";
             await using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
             while (await reader.ReadAsync().ConfigureAwait(false))
             {
@@ -62,7 +62,7 @@ public partial class ReceivePurchaseOrderDialog : Window
             var columnName = candidate.Column.Replace("]", "]]");
 
             await using var command = db.Database.GetDbConnection().CreateCommand();
-            command.CommandText = $"\r\nSELECT TOP 500 [{columnName}]\r\nFROM [{tableName}]\r\nWHERE [{columnName}] IS NOT NULL\r\n  AND UPPER(CAST([{columnName}] AS NVARCHAR(100))) LIKE '{prefix}%';";
+            command.CommandText = $"\r\nSELECT [{columnName}]\r\nFROM [{tableName}]\r\nWHERE [{columnName}] IS NOT NULL\r\n  AND UPPER(CAST([{columnName}] AS NVARCHAR(100))) LIKE '{prefix}%'\r\nLIMIT 500;";
             await using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
             while (await reader.ReadAsync().ConfigureAwait(false))
             {

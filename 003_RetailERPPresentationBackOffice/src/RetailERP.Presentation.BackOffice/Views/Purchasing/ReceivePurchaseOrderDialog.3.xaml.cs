@@ -44,7 +44,7 @@ await using (var metadataCmd = dbContext.Database.GetDbConnection().CreateComman
 // Restrict to purchase-order related tables only.
 metadataCmd.CommandText = @"
 SELECT TABLE_NAME, COLUMN_NAME
-FROM INFORMATION_SCHEMA.COLUMNS
+FROM (SELECT m.name AS TABLE_NAME, p.name AS COLUMN_NAME FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type = 'table')
 WHERE
     (
         LOWER(TABLE_NAME) LIKE '%purchase%order%'
@@ -81,9 +81,10 @@ var orderedCandidates = matches
 foreach (var candidate in orderedCandidates)
 {
 var sql = $@"
-SELECT TOP 1 [Id]
+SELECT [Id]
 FROM [{candidate.TableName.Replace("]", "]]")}]
-WHERE CAST([{candidate.ColumnName.Replace("]", "]]")}] AS NVARCHAR(200)) = @value;";
+WHERE CAST([{candidate.ColumnName.Replace("]", "]]")}] AS NVARCHAR(200)) = @value COLLATE NOCASE
+LIMIT 1;";
 
 await using var cmd = dbContext.Database.GetDbConnection().CreateCommand();
 cmd.CommandText = sql;

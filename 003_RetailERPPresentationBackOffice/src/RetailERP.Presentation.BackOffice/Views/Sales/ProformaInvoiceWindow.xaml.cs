@@ -164,11 +164,6 @@ public partial class ProformaInvoiceWindow : Window
         }
 
         var pick = new QuotationResultsDialog(
-            this,
-            "Convert Quotation to Proforma",
-            "View saved quotations — double-click or Select",
-            EntryPreviewSearchDialog.DefaultColumns(),
-            "None found",
             candidates.Select(q => new QuotationResultsDialog.QuotationResultRow
             {
                 QuotationId = q.Id,
@@ -177,13 +172,16 @@ public partial class ProformaInvoiceWindow : Window
                 CustomerCode = (q.CustomerCode ?? string.Empty).Trim().ToUpperInvariant(),
                 CustomerName = (q.CustomerName ?? string.Empty).Trim().ToUpperInvariant(),
                 Reference = string.Equals(q.Status, "Open", StringComparison.OrdinalIgnoreCase) ? "Open" : "Partial"
-            }).ToList());
+            }).ToList())
+        {
+            Title = "Convert Quotation to Proforma"
+        };
 
         pick.Owner = this;
         if (pick.ShowDialog() != true)
             return;
 
-        var id = pick.SelectedEntityId;
+        var id = pick.SelectedQuotationId;
         if (id == null)
         {
             MessageBox.Show(this, "Select a saved quotation first.", "Convert Quotation to Proforma", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -212,7 +210,7 @@ public partial class ProformaInvoiceWindow : Window
             CompanyId = companyId,
             ProformaNumber = proformaNumber,
             CreatedUtc = DateTime.UtcNow,
-            QuotationId = quotation.Id,
+            SourceQuotationId = quotation.Id,
             QuotationNumber = quotation.QuotationNumber,
             CustomerCode = quotation.CustomerCode,
             CustomerName = quotation.CustomerName,

@@ -27,13 +27,15 @@ public partial class SalesOrderWindow : Window
         }
     }
 
-    private void EnsureViewCreated()
+    protected void EnsureViewCreated()
     {
         if (_view != null) return;
 
-        _view = new SalesOrderView();
+        _view = CreateView();
         ViewHost.Content = _view;
     }
+
+    protected virtual SalesOrderView CreateView() => new SalesOrderView();
 
     private void Close_Click(object sender, RoutedEventArgs e)
     {

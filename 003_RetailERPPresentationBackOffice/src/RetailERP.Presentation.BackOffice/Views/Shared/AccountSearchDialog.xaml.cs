@@ -560,7 +560,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Shared
         {
             return RetailErpConnectionStringResolver.Resolve(
                 configuredConnectionString: null,
-                currentDirectory: AppContext.BaseDirectory);
+                baseDirectory: AppContext.BaseDirectory);
         }
 
         private static string? GetStringByName(object obj, string propertyName)

@@ -213,7 +213,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Sales
                 if (_lastAcceptedOrderId == Guid.Empty)
                     return;
 
-                await RetailERP.Presentation.BackOffice.Printing.DocumentPrintService.PrintSalesOrderAsync(_lastAcceptedOrderId);
+                await PrintDocumentAsync(_lastAcceptedOrderId);
                 CloseOrAbortSalesOrder();
             }
             catch (Exception ex)
@@ -230,7 +230,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Sales
                 if (_lastAcceptedOrderId == Guid.Empty)
                     return;
 
-                var payload = await DocumentEmailExport.BuildSalesOrderAsync(_lastAcceptedOrderId);
+                var payload = await BuildEmailPayloadAsync(_lastAcceptedOrderId);
                 var owner = Window.GetWindow(this) ?? System.Windows.Application.Current.MainWindow;
                 await DocumentEmailUi.SendAsync(owner, payload);
             }
@@ -240,13 +240,19 @@ namespace RetailERP.Presentation.BackOffice.Views.Sales
             }
         }
 
+        protected virtual Task PrintDocumentAsync(Guid documentId)
+            => DocumentPrintService.PrintSalesOrderAsync(documentId);
+
+        protected virtual Task<DocumentEmailPayload?> BuildEmailPayloadAsync(Guid documentId)
+            => DocumentEmailExport.BuildSalesOrderAsync(documentId);
+
         // ----------------------------
         // DB helpers
         // ----------------------------
         private static string ResolveConnectionString()
         {
             return RetailErpConnectionStringResolver.Resolve(
-                explicitConnectionString: null,
+                configuredConnectionString: null,
                 baseDirectory: AppContext.BaseDirectory);
         }
 
@@ -438,7 +444,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Sales
             await db.SaveChangesAsync();
         }
 
-        private SalesOrderLineRow CreateLineRow()
+        protected SalesOrderLineRow CreateLineRow()
         {
             return new SalesOrderLineRow(_vatState);
         }

@@ -15,6 +15,7 @@ public sealed class CustomerEntity
     public string? Email { get; set; }
     public string? Phone { get; set; }
     public bool IsActive { get; set; }
+    public Guid? SarsVatCategoryId { get; set; }
     public Guid CompanyId { get; set; }
     public DateTime CreatedUtc { get; set; }
 }

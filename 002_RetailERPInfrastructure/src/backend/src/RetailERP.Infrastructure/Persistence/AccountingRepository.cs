@@ -2,8 +2,11 @@ using Microsoft.EntityFrameworkCore;
 using RetailERP.Application.Abstractions.Persistence;
 using RetailERP.Application.Dtos.Accounting;
 using RetailERP.Application.Dtos.Compliance;
+using RetailERP.Domain.Common;
 using RetailERP.Domain.Entities;
 using RetailERP.Domain.Enums;
+using RetailERP.Infrastructure.Persistence.Entities.Purchasing;
+using RetailERP.Infrastructure.Persistence.Entities.Sales;
 
 namespace RetailERP.Infrastructure.Persistence;
 
@@ -126,12 +129,12 @@ public sealed partial class AccountingRepository : IAccountingRepository
         return naturalSign >= 0 ? sum : -sum;
     }
 
-    public async Task<IReadOnlyList<VatSalesCategoryTotalDto>> GetVatTotalsFromPostedOutputLinesAsync(
+    public async Task<IReadOnlyList<VatSalesCategoryTotalDto>> GetVatSalesByCategoryAsync(
         DateTime fromUtc,
         DateTime toUtc,
         CancellationToken cancellationToken = default)
     {
-        var taxRates = await _db.TaxCategories
+        var taxRates = await _db.TaxRates
             .AsNoTracking()
             .Select(t => new { t.Id, t.RatePercent, t.SarsVatCategory })
             .ToListAsync(cancellationToken)
@@ -240,7 +243,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
         DateTime toUtc,
         CancellationToken cancellationToken = default)
     {
-        var taxRates = await _db.TaxCategories
+        var taxRates = await _db.TaxRates
             .AsNoTracking()
             .Select(t => new { t.Id, t.RatePercent, t.SarsVatCategory })
             .ToListAsync(cancellationToken)
@@ -252,19 +255,18 @@ public sealed partial class AccountingRepository : IAccountingRepository
             .Where(e =>
                 e.EntryDateUtc >= fromUtc &&
                 e.EntryDateUtc <= toUtc &&
-                !string.IsNullOrWhiteSpace(e.ReferenceNumber) &&
-                e.ReferenceNumber!.StartsWith(ExternalJournalLedgerPrefixes.SalesInvoicePrefix) &&
+                !string.IsNullOrWhiteSpace(e.Reference) &&
+                e.Reference!.StartsWith(ExternalJournalLedgerPrefixes.SalesInvoicePrefix) &&
                 e.Lines.Any(l => l.Account.SubLedgerType == "Customer"))
             .SelectMany(e => e.Lines
-                .Where(l => l.Account.SubLedgerType == "Customer")
-                .Select(l => new
+                .Where(l => l.Account.SubLedgerType == "Customer"), (e, l) => new
                 {
                     InvoiceDate = e.EntryDateUtc,
-                    InvoiceNumber = (e.ReferenceNumber ?? $"JE-{e.Id}"),
+                    InvoiceNumber = (e.Reference ?? "JE-" + e.Id),
                     CustomerName = l.Account.Name,
                     l.ProductCode,
                     Description = string.IsNullOrWhiteSpace(l.Description)
-                        ? (e.Description ?? string.Empty)
+                        ? (e.Memo ?? string.Empty)
                         : l.Description,
                     VatCodeId = l.TaxCategory != null ? (Guid?)l.TaxCategory.Id : null,
                     l.LineTotal
@@ -278,7 +280,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
                     x.Description,
                     x.VatCodeId,
                     x.LineTotal
-                }))
+                })
             .OrderBy(x => x.InvoiceDate)
             .ThenBy(x => x.InvoiceNumber)
             .ThenBy(x => x.CustomerName)
@@ -294,9 +296,9 @@ public sealed partial class AccountingRepository : IAccountingRepository
                 {
                     InvoiceDate = i.InvoiceDate,
                     InvoiceNumber = i.InvoiceNumber ?? (i.Id.ToString()),
-                    CustomerName = i.Customer != null ? i.Customer.TradingName : string.Empty,
+                    CustomerName = _db.Customers.Where(c => c.Id == i.CustomerId).Select(c => c.DisplayName).FirstOrDefault() ?? string.Empty,
                     ProductCode = l.ProductCode ?? string.Empty,
-                    Description = string.IsNullOrWhiteSpace(l.Description) ? (l.Product != null ? l.Product.SKU + " - " + l.Product.Name : string.Empty) : l.Description,
+                    Description = string.IsNullOrWhiteSpace(l.Description) ? (_db.Products.Where(p => p.Id == l.ProductId).Select(p => p.Sku + " - " + p.Name).FirstOrDefault() ?? string.Empty) : l.Description,
                     VatCodeId = (Guid?)null,
                     LineTotal = l.LineTotal
                 }))
@@ -345,7 +347,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
         DateTime toUtc,
         CancellationToken cancellationToken = default)
     {
-        var taxRates = await _db.TaxCategories
+        var taxRates = await _db.TaxRates
             .AsNoTracking()
             .Select(t => new { t.Id, t.SarsVatCategory })
             .ToListAsync(cancellationToken)
@@ -359,21 +361,20 @@ public sealed partial class AccountingRepository : IAccountingRepository
                 e.EntryDateUtc <= toUtc &&
                 e.Lines.Any(l => l.Account.SubLedgerType == "Supplier" && l.Credit > 0))
             .SelectMany(e => e.Lines
-                .Where(l => l.Account.SubLedgerType == "Supplier" && l.Credit > 0)
-                .Select(l => new
+                .Where(l => l.Account.SubLedgerType == "Supplier" && l.Credit > 0), (e, l) => new
                 {
                     Date = e.EntryDateUtc,
-                    GrvNumber = e.ReferenceNumber ?? $"JE-{e.Id}",
+                    GrvNumber = e.Reference ?? "JE-" + e.Id,
                     SupplierName = l.Account.Name,
                     ProductCode = l.ProductCode ?? string.Empty,
                     Description = string.IsNullOrWhiteSpace(l.Description)
-                        ? (e.Description ?? string.Empty)
+                        ? (e.Memo ?? string.Empty)
                         : l.Description,
                     VatCodeId = l.TaxCategory != null ? (Guid?)l.TaxCategory.Id : null,
                     CostExVat = l.Credit - l.TaxAmount,
                     VatAmount = l.TaxAmount,
                     CostInclVat = l.Credit
-                }))
+                })
             .OrderBy(x => x.Date)
             .ThenBy(x => x.GrvNumber)
             .ThenBy(x => x.SupplierName)
@@ -458,83 +459,13 @@ public sealed partial class AccountingRepository : IAccountingRepository
                 x => Math.Max(x.Debit - x.Credit, 0m));
     }
 
-    public async Task<IReadOnlyList<CustomerOutstandingInvoiceDto>> GetCustomerOutstandingInvoicesAsync(
-        Guid customerId,
-        DateTime asOfUtc,
-        CancellationToken cancellationToken = default)
-    {
-        var asOfDate = asOfUtc.Date;
-        var invoices = await _db.Invoices
-            .AsNoTracking()
-            .Where(x => x.CustomerId == customerId && x.InvoiceDate.Date <= asOfDate)
-            .Select(x => new { x.Id, x.InvoiceNumber, x.InvoiceDate, x.TotalAmount })
-            .ToListAsync(cancellationToken)
-            .ConfigureAwait(false);
-
-        var invoiceIds = invoices.Select(i => i.Id).ToList();
-        if (invoiceIds.Count == 0)
-        {
-            return Array.Empty<CustomerOutstandingInvoiceDto>();
-        }
-
-        var invoiceIdStrings = invoiceIds.Select(id => id.ToString()).ToHashSet();
-        var invoiceById = invoices.ToDictionary(i => i.Id);
-
-        var lines = (await _db.JournalEntryLines
-            .AsNoTracking()
-            .Where(x => x.JournalEntry.Reference != null
-                && invoiceIdStrings.Contains(x.JournalEntry.Reference))
-            .Where(x => (x.Account.SubLedgerType == null || x.Account.SubLedgerType == "Customer")
-                && (x.Account.Code != null
-                    && (x.Account.Code.StartsWith(ExternalJournalLedgerPrefixes.AccountsReceivablePrefix)
-                        || x.Account.Code.StartsWith(ExternalJournalLedgerPrefixes.ControlAccountArPrefix))))
-            .Select(x => new
-            {
-                x.JournalEntry.Reference,
-                x.Debit,
-                x.Credit
-            })
-            .ToListAsync(cancellationToken)
-            .ConfigureAwait(false))
-            .Select(x => new
-            {
-                InvoiceId = Guid.TryParse(x.Reference, out var invoiceId) ? invoiceId : Guid.Empty,
-                x.Debit,
-                x.Credit
-            })
-            .Where(x => x.InvoiceId != Guid.Empty)
-            .ToList();
-
-        return lines
-            .GroupBy(x => x.InvoiceId)
-            .Select(g =>
-            {
-                var balance = Math.Max(g.Sum(x => x.Debit) - g.Sum(x => x.Credit), 0m);
-                if (!invoiceById.TryGetValue(g.Key, out var inv))
-                {
-                    return new { InvoiceId = g.Key, Dto = default(CustomerOutstandingInvoiceDto)!, Balance = 0m };
-                }
-                var dto = new CustomerOutstandingInvoiceDto(
-                    inv.Id,
-                    string.IsNullOrWhiteSpace(inv.InvoiceNumber) ? inv.Id.ToString("N")[..8] : inv.InvoiceNumber!,
-                    inv.InvoiceDate,
-                    Math.Round(inv.TotalAmount, 2, MidpointRounding.AwayFromZero),
-                    Math.Round(balance, 2, MidpointRounding.AwayFromZero));
-                return new { InvoiceId = g.Key, Dto = dto, Balance = balance };
-            })
-            .Where(x => x.Dto is not null)
-            .OrderByDescending(x => x.Dto!.InvoiceDate)
-            .Select(x => x.Dto!)
-            .ToList();
-    }
-
     public async Task<IReadOnlyDictionary<Guid, decimal>> GetSupplierOutstandingByInvoiceAsync(
         Guid supplierId,
         DateTime? asOfUtc = null,
         CancellationToken cancellationToken = default)
     {
-        var invoiceIds = await _db.SupplierInvoices
-            .Where(x => x.SupplierId == supplierId && x.InvoiceDate <= (asOfUtc ?? DateTime.UtcNow))
+        var invoiceIds = await _db.GrvHeaders
+            .Where(x => x.SupplierId == supplierId && x.Date <= (asOfUtc ?? DateTime.UtcNow))
             .Select(x => x.Id)
             .ToListAsync(cancellationToken);
 
@@ -659,8 +590,8 @@ public sealed partial class AccountingRepository : IAccountingRepository
         var usageEntry = new JournalEntryEntity
         {
             EntryDateUtc = asOfUtc?.Date ?? DateTime.UtcNow,
-            ReferenceNumber = receiptId.HasValue ? $"CR-{receiptId.Value:N}" : $"CR-{Guid.NewGuid():N}",
-            Description = "Customer receipt allocation",
+            Reference = receiptId.HasValue ? $"CR-{receiptId.Value:N}" : $"CR-{Guid.NewGuid():N}",
+            Memo = "Customer receipt allocation",
             TotalDebit = amount,
             TotalCredit = amount,
             CreatedByUserId = actorUserId,
@@ -682,7 +613,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
             ?? throw new DomainRuleException("No open financial period is available for receipt allocation.");
 
         var workingPeriodId = receiptId.HasValue
-            ? await _db.CustomerReceipts.Where(r => r.Id == receiptId.Value).Select(r => r.FinancialPeriodId).FirstOrDefaultAsync(cancellationToken)
+            ? await _db.CustomerReceiptAllocations.Where(r => r.Id == receiptId.Value).Select(r => _db.FinancialPeriods.Where(fp => fp.StartDate <= r.ReceiptDateUtc && fp.EndDate >= r.ReceiptDateUtc).Select(fp => fp.Id).FirstOrDefault()).FirstOrDefaultAsync(cancellationToken)
             : (Guid?)null;
 
         if (!workingPeriodId.HasValue || workingPeriodId == Guid.Empty)
@@ -696,8 +627,8 @@ public sealed partial class AccountingRepository : IAccountingRepository
 
         usageEntry.FinancialPeriodId = workingPeriodId ?? fallbackPeriod.Id;
 
-        var arControlId = await _db.ChartAccounts
-            .Where(a => a.IsActive && a.Code == "AR-CTRL-1000" && a.ControlAccountGroup == "AR_CONTROL")
+        var arControlId = await _db.Accounts
+            .Where(a => a.IsActive && a.Code == "AR-CTRL-1000" && a.IsControlAccount)
             .Select(a => (Guid?)a.Id)
             .FirstOrDefaultAsync(cancellationToken);
 
@@ -707,8 +638,8 @@ public sealed partial class AccountingRepository : IAccountingRepository
         }
 
         usageEntry.PostedAtUtc = usageEntry.EntryDateUtc;
-        var hasTxn = await _db.InventoryTransactions
-            .AnyAsync(transaction => transaction.CreatedAtUtc >= fallbackPeriod.StartDate && transaction.CreatedAtUtc <= fallbackPeriod.EndDate, cancellationToken);
+        var hasTxn = await _db.StockMovements
+            .AnyAsync(transaction => transaction.CreatedUtc >= fallbackPeriod.StartDate && transaction.CreatedUtc <= fallbackPeriod.EndDate, cancellationToken);
         if (!hasTxn)
         {
             usageEntry.FinancialPeriodId = fallbackPeriod.Id;
@@ -734,7 +665,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
             .Select(a => new CustomerReceiptAllocationDto(
                 a.InvoiceId,
                 a.InvoiceNumber ?? string.Empty,
-                a.ReceiptDateUtc,
+                a.InvoiceDate,
                 0m,
                 Math.Round(a.PaidAmount, 2, MidpointRounding.AwayFromZero),
                 Math.Round(a.DiscountAmount, 2, MidpointRounding.AwayFromZero)))
@@ -768,16 +699,16 @@ public sealed partial class AccountingRepository : IAccountingRepository
         var remaining = amount;
         var allocations = new List<SupplierPaymentAllocationDto>();
 
-        var invoiceNumbers = await _db.SupplierInvoices
+        var invoiceNumbers = await _db.GrvHeaders
             .Where(i => openInvoices.Keys.Contains(i.Id))
-            .Select(i => new { i.Id, i.InvoiceNumber })
+            .Select(i => new { i.Id, InvoiceNumber = i.GrvNumber })
             .ToListAsync(cancellationToken);
 
         var invoiceNumberById = invoiceNumbers.ToDictionary(i => i.Id, i => string.IsNullOrWhiteSpace(i.InvoiceNumber) ? i.Id.ToString("N")[..8] : i.InvoiceNumber!);
 
-        var orderedInvoiceIds = await _db.SupplierInvoices
+        var orderedInvoiceIds = await _db.GrvHeaders
             .Where(i => openInvoices.Keys.Contains(i.Id))
-            .OrderBy(i => i.InvoiceDate)
+            .OrderBy(i => i.Date)
             .Select(i => i.Id)
             .ToListAsync(cancellationToken);
 
@@ -829,9 +760,9 @@ public sealed partial class AccountingRepository : IAccountingRepository
         }
         else
         {
-            var paymentPeriodId = await _db.SupplierPayments
+            var paymentPeriodId = await _db.SupplierPaymentAllocations
                 .Where(x => x.Id == paymentId!.Value)
-                .Select(x => (Guid?)x.FinancialPeriodId)
+                .Select(x => _db.FinancialPeriods.Where(fp => fp.StartDate <= x.PaymentDateUtc && fp.EndDate >= x.PaymentDateUtc).Select(fp => (Guid?)fp.Id).FirstOrDefault())
                 .FirstOrDefaultAsync(cancellationToken);
             if (!paymentPeriodId.HasValue || paymentPeriodId == Guid.Empty)
             {
@@ -842,8 +773,8 @@ public sealed partial class AccountingRepository : IAccountingRepository
         var usageEntry = new JournalEntryEntity
         {
             EntryDateUtc = asOfUtc?.Date ?? DateTime.UtcNow,
-            ReferenceNumber = paymentId.HasValue ? $"SP-{paymentId.Value:N}" : $"SP-{Guid.NewGuid():N}",
-            Description = "Supplier payment allocation",
+            Reference = paymentId.HasValue ? $"SP-{paymentId.Value:N}" : $"SP-{Guid.NewGuid():N}",
+            Memo = "Supplier payment allocation",
             TotalDebit = amount,
             TotalCredit = amount,
             CreatedByUserId = actorUserId,
@@ -865,9 +796,9 @@ public sealed partial class AccountingRepository : IAccountingRepository
             ?? throw new DomainRuleException("No open financial period is available for payment allocation.");
 
         var workingPeriodId = paymentId.HasValue
-            ? await _db.SupplierPayments
+            ? await _db.SupplierPaymentAllocations
                 .Where(p => p.Id == paymentId.Value)
-                .Select(p => (Guid?)p.FinancialPeriodId)
+                .Select(p => _db.FinancialPeriods.Where(fp => fp.StartDate <= p.PaymentDateUtc && fp.EndDate >= p.PaymentDateUtc).Select(fp => (Guid?)fp.Id).FirstOrDefault())
                 .FirstOrDefaultAsync(cancellationToken)
             : (Guid?)null;
 
@@ -885,8 +816,8 @@ public sealed partial class AccountingRepository : IAccountingRepository
 
         usageEntry.FinancialPeriodId = workingPeriodId ?? fallbackPeriod.Id;
 
-        var apControlId = await _db.ChartAccounts
-            .Where(a => a.IsActive && a.Code == "AP-CTRL-2000" && a.ControlAccountGroup == "AP_CONTROL")
+        var apControlId = await _db.Accounts
+            .Where(a => a.IsActive && a.Code == "AP-CTRL-2000" && a.IsControlAccount)
             .Select(a => (Guid?)a.Id)
             .FirstOrDefaultAsync(cancellationToken);
 
@@ -896,8 +827,8 @@ public sealed partial class AccountingRepository : IAccountingRepository
         }
 
         usageEntry.PostedAtUtc = usageEntry.EntryDateUtc;
-        var hasTxn = await _db.InventoryTransactions
-            .AnyAsync(transaction => transaction.CreatedAtUtc >= fallbackPeriod.StartDate && transaction.CreatedAtUtc <= fallbackPeriod.EndDate, cancellationToken);
+        var hasTxn = await _db.StockMovements
+            .AnyAsync(transaction => transaction.CreatedUtc >= fallbackPeriod.StartDate && transaction.CreatedUtc <= fallbackPeriod.EndDate, cancellationToken);
         if (!hasTxn)
         {
             usageEntry.FinancialPeriodId = fallbackPeriod.Id;
@@ -922,10 +853,64 @@ public sealed partial class AccountingRepository : IAccountingRepository
             .Select(a => new SupplierPaymentAllocationDto(
                 a.InvoiceId,
                 a.InvoiceNumber ?? string.Empty,
-                a.PaymentDateUtc,
+                a.InvoiceDate,
                 0m,
                 Math.Round(a.PaidAmount, 2, MidpointRounding.AwayFromZero),
                 Math.Round(a.DiscountAmount, 2, MidpointRounding.AwayFromZero)))
             .ToList();
+    }
+
+    /// <summary>Records the allocated amounts per invoice so outstanding balances and ageing see them.</summary>
+    private async Task ApplyInvoiceSettlementAmountsAsync(
+        Guid customerId,
+        IReadOnlyDictionary<Guid, decimal> paidByInvoice,
+        CancellationToken cancellationToken)
+    {
+        var invoices = await _db.Invoices
+            .Where(i => i.CustomerId == customerId && paidByInvoice.Keys.Contains(i.Id))
+            .Select(i => new { i.Id, i.InvoiceNumber })
+            .ToListAsync(cancellationToken);
+
+        var now = DateTime.UtcNow;
+        foreach (var invoice in invoices)
+        {
+            _db.CustomerReceiptAllocations.Add(new CustomerReceiptAllocationEntity
+            {
+                Id = Guid.NewGuid(),
+                CustomerId = customerId,
+                InvoiceId = invoice.Id,
+                InvoiceNumber = invoice.InvoiceNumber ?? string.Empty,
+                ReceiptDateUtc = now,
+                PaidAmount = paidByInvoice[invoice.Id],
+                CreatedUtc = now
+            });
+        }
+    }
+
+    /// <summary>Records the allocated amounts per GRV so supplier outstanding balances and ageing see them.</summary>
+    private async Task ApplySupplierInvoiceSettlementAsync(
+        Guid supplierId,
+        IReadOnlyDictionary<Guid, decimal> paidByInvoice,
+        CancellationToken cancellationToken)
+    {
+        var invoices = await _db.GrvHeaders
+            .Where(i => i.SupplierId == supplierId && paidByInvoice.Keys.Contains(i.Id))
+            .Select(i => new { i.Id, i.GrvNumber })
+            .ToListAsync(cancellationToken);
+
+        var now = DateTime.UtcNow;
+        foreach (var invoice in invoices)
+        {
+            _db.SupplierPaymentAllocations.Add(new SupplierPaymentAllocationEntity
+            {
+                Id = Guid.NewGuid(),
+                SupplierId = supplierId,
+                InvoiceId = invoice.Id,
+                InvoiceNumber = invoice.GrvNumber ?? string.Empty,
+                PaymentDateUtc = now,
+                PaidAmount = paidByInvoice[invoice.Id],
+                CreatedUtc = now
+            });
+        }
     }
 }

@@ -286,7 +286,7 @@ public partial class ProductsView : UserControl
         var filterCategory = !IsAllCategorySelected(catNorm);
 
         if (filterCategory)
-            clauses.Add("ISNULL(pc.Name,'') = @cat");
+            clauses.Add("IFNULL(pc.Name,'') = @cat COLLATE NOCASE");
 
         var hasSearch = !string.IsNullOrWhiteSpace(searchText);
 
@@ -296,9 +296,9 @@ public partial class ProductsView : UserControl
             @"(
     p.Sku LIKE @q ESCAPE '\'
  OR p.Name LIKE @q ESCAPE '\'
- OR ISNULL(pc.Name,'') LIKE @q ESCAPE '\'
- OR ISNULL(p.Barcode,'') LIKE @q ESCAPE '\'
- OR ISNULL(p.Description,'') LIKE @q ESCAPE '\')");
+ OR IFNULL(pc.Name,'') LIKE @q ESCAPE '\'
+ OR IFNULL(p.Barcode,'') LIKE @q ESCAPE '\'
+ OR IFNULL(p.Description,'') LIKE @q ESCAPE '\')");
         }
 
         var where = clauses.Count == 0
@@ -311,24 +311,24 @@ public partial class ProductsView : UserControl
         cmd.CommandText = $@"
 SELECT
     p.Id,
-    ISNULL(p.CategoryId, '00000000-0000-0000-0000-000000000000') AS CategoryId,
-    ISNULL(p.Class, 1) AS ProductClass,
-    ISNULL(p.VatApplicable, 0) AS VatApplicable,
+    IFNULL(p.CategoryId, '00000000-0000-0000-0000-000000000000') AS CategoryId,
+    IFNULL(p.Class, 1) AS ProductClass,
+    IFNULL(p.VatApplicable, 0) AS VatApplicable,
     p.CostExVat, p.CostInclVat, p.MarkupPercent,
-    ISNULL(p.SellExVat, p.Price) AS SellExVat,
-    ISNULL(p.SellInclVat, p.Price) AS SellInclVat,
-    ISNULL(p.SellPriceOverridden, 0) AS SellPriceOverridden,
-    CAST(ISNULL(p.Class, 1) AS varchar(10)) AS MatchHint,
+    IFNULL(p.SellExVat, p.Price) AS SellExVat,
+    IFNULL(p.SellInclVat, p.Price) AS SellInclVat,
+    IFNULL(p.SellPriceOverridden, 0) AS SellPriceOverridden,
+    CAST(IFNULL(p.Class, 1) AS varchar(10)) AS MatchHint,
     p.Sku, p.Name, pc.Name AS CategoryName, p.Barcode, p.Description,
-    ISNULL(p.SellInclVat, ISNULL(p.SellExVat, ISNULL(p.Price, 0))) AS UnitPrice,
+    IFNULL(p.SellInclVat, IFNULL(p.SellExVat, IFNULL(p.Price, 0))) AS UnitPrice,
     p.IsActive, p.CreatedUtc,
-    ISNULL(p.TrackSerialNumbers, 0) AS TrackSerialNumbers,
-    ISNULL(p.TrackSubSerialNumbers, 0) AS TrackSubSerialNumbers,
-    ISNULL(p.StockQuantity, ISNULL(p.StockOnHand, 0)) AS StockOnHand
-FROM dbo.Products p
-LEFT JOIN dbo.ProductCategories pc ON pc.Id = p.CategoryId
+    IFNULL(p.TrackSerialNumbers, 0) AS TrackSerialNumbers,
+    IFNULL(p.TrackSubSerialNumbers, 0) AS TrackSubSerialNumbers,
+    IFNULL(p.StockQuantity, IFNULL(p.StockOnHand, 0)) AS StockOnHand
+FROM Products p
+LEFT JOIN ProductCategories pc ON pc.Id = p.CategoryId
 {where}
-ORDER BY ISNULL(pc.Name,'') ASC, p.Name ASC, p.Sku ASC;";
+ORDER BY IFNULL(pc.Name,'') ASC, p.Name ASC, p.Sku ASC;";
 
         if (filterCategory)
             AddParameter(cmd, "@cat", catNorm);
@@ -622,7 +622,7 @@ ORDER BY ISNULL(pc.Name,'') ASC, p.Name ASC, p.Sku ASC;";
             await conn.OpenAsync();
 
         await using var cmd = conn.CreateCommand();
-        cmd.CommandText = @"SELECT Name FROM dbo.ProductCategories WHERE IsActive = 1 ORDER BY Name ASC;";
+        cmd.CommandText = @"SELECT Name FROM ProductCategories WHERE IsActive = 1 ORDER BY Name ASC;";
         cmd.CommandType = CommandType.Text;
 
         var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

@@ -193,39 +193,9 @@ public partial class SalesOrderView : UserControl
 
         try
         {
-            using var scope = App.Services.CreateScope();
-
-            var useCase = scope.ServiceProvider.GetRequiredService<AcceptSalesOrder>();
-
-            var lines = meaningfulRows
-                .Select(row => new CreateSalesOrderLineDto(
-                    row.ProductId,
-                    (row.ItemNumber ?? string.Empty).Trim().ToUpperInvariant(),
-                    (row.Gr ?? string.Empty).Trim().ToUpperInvariant(),
-                    row.Quantity,
-                    row.PriceIncl != 0 ? row.PriceIncl : row.PriceIncl2,
-                    row.Discount,
-                    row.Tax,
-                    row.TotalExcl,
-                    row.TotalIncl))
-                .ToList();
-
-            var command = new UpsertAcceptedSalesOrderDto(
-                SalesOrderNumber: docNo,
-                CustomerId: customer.Id,
-                CreatedUtc: createdUtc,
-                Lines: lines,
-                TotalExcl: totalExcl,
-                TotalTax: totalTax,
-                TotalIncl: totalIncl,
-                Reference: reference,
-                Notes: string.IsNullOrWhiteSpace(docNote) ? null : docNote,
-                RepCode: repCode,
-                RepName: repName);
-
-            var result = await useCase.ExecuteAsync(command).ConfigureAwait(false);
-
-            _lastAcceptedOrderId = result.Id;
+            _lastAcceptedOrderId = await AcceptDocumentAsync(
+                docNo, customer, createdUtc, meaningfulRows, reference, docNote,
+                repCode, repName, totalExcl, totalTax, totalIncl);
             _lastSaveSucceeded = true;
         }
         catch (InvalidOperationException ex)
@@ -246,7 +216,56 @@ public partial class SalesOrderView : UserControl
         }
     }
 
-    private async Task OpenSalesOrderResultsDialogAsync()
+    /// <summary>Accepts the validated document; QuotationView and InvoiceView save their own documents.</summary>
+    protected virtual async Task<Guid> AcceptDocumentAsync(
+        string docNo,
+        CustomerEntity customer,
+        DateTime createdUtc,
+        List<SalesOrderLineRow> meaningfulRows,
+        string? reference,
+        string? docNote,
+        string repCode,
+        string repName,
+        decimal totalExcl,
+        decimal totalTax,
+        decimal totalIncl)
+    {
+        using var scope = App.Services.CreateScope();
+
+        var useCase = scope.ServiceProvider.GetRequiredService<AcceptSalesOrder>();
+
+        var lines = meaningfulRows
+            .Select(row => new CreateSalesOrderLineDto(
+                row.ProductId,
+                (row.ItemNumber ?? string.Empty).Trim().ToUpperInvariant(),
+                (row.Gr ?? string.Empty).Trim().ToUpperInvariant(),
+                row.Quantity,
+                row.PriceIncl != 0 ? row.PriceIncl : row.PriceIncl2,
+                row.Discount,
+                row.Tax,
+                row.TotalExcl,
+                row.TotalIncl))
+            .ToList();
+
+        var command = new UpsertAcceptedSalesOrderDto(
+            SalesOrderNumber: docNo,
+            CustomerId: customer.Id,
+            OrderDateUtc: createdUtc,
+            Lines: lines,
+            Subtotal: totalExcl,
+            TaxTotal: totalTax,
+            GrandTotal: totalIncl,
+            Reference: reference,
+            Notes: string.IsNullOrWhiteSpace(docNote) ? null : docNote,
+            RepCode: repCode,
+            RepName: repName);
+
+        var result = await useCase.ExecuteAsync(command).ConfigureAwait(false);
+
+        return result.Id;
+    }
+
+    protected virtual async Task OpenSalesOrderResultsDialogAsync()
     {
         try
         {
@@ -335,7 +354,7 @@ public partial class SalesOrderView : UserControl
                 MessageBoxImage.Error);
         }
     }
-    private async Task LoadSalesOrderIntoScreenAsync(SalesOrderEntity salesOrder)
+    protected async Task LoadSalesOrderIntoScreenAsync(SalesOrderEntity salesOrder)
     {
         var cs = ResolveConnectionString();
 

@@ -106,7 +106,7 @@ public static class SupplierQuoteImportService
 
         await using var db = new RetailERP.Infrastructure.Persistence.RetailErpDbContext(
             new Microsoft.EntityFrameworkCore.DbContextOptionsBuilder<RetailERP.Infrastructure.Persistence.RetailErpDbContext>()
-                .UseBooks(RetailErpConnectionStringResolver.Resolve(startDirectory: AppContext.BaseDirectory))
+                .UseBooks(RetailErpConnectionStringResolver.Resolve(baseDirectory: AppContext.BaseDirectory))
                 .Options);
 
         var productRows = await db.Products

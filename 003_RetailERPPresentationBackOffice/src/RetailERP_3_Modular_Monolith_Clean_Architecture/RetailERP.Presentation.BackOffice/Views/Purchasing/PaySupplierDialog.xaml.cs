@@ -10,7 +10,7 @@ using RetailERP.Infrastructure.Configuration;
 using System.Windows.Input;
 using System.Windows;
 using System.Windows.Controls;
-using Microsoft.Data.SqlClient;
+using Microsoft.Data.Sqlite;
 
 namespace RetailERP.Presentation.BackOffice.Views.Purchasing;
 
@@ -107,7 +107,7 @@ public partial class PaySupplierDialog : Window
             throw new InvalidOperationException("The database connection string could not be resolved.");
         }
 
-        await using var connection = new SqlConnection(connectionString);
+        await using var connection = new SqliteConnection(connectionString);
         await connection.OpenAsync().ConfigureAwait(true);
 
         const string sql = @"
@@ -119,14 +119,14 @@ SELECT
     IsCard,
     IsActive,
     IsDefault
-FROM dbo.PaymentMethods
+FROM PaymentMethods
 WHERE IsActive = 1
 ORDER BY
     CASE WHEN IsDefault = 1 THEN 0 ELSE 1 END,
     Description,
     Code;";
 
-        await using var command = new SqlCommand(sql, connection);
+        await using var command = new SqliteCommand(sql, connection);
         await using var reader = await command.ExecuteReaderAsync().ConfigureAwait(true);
 
         while (await reader.ReadAsync().ConfigureAwait(true))
@@ -759,7 +759,7 @@ ORDER BY
         return true;
     }
 
-    private static bool ReadBoolean(SqlDataReader reader, string columnName)
+    private static bool ReadBoolean(SqliteDataReader reader, string columnName)
     {
         var ordinal = reader.GetOrdinal(columnName);
         if (reader.IsDBNull(ordinal))

@@ -12,7 +12,7 @@ namespace RetailERP.Presentation.BackOffice;
 
 public partial class MainWindow : Window
 {
-    private static async Task<List<QuotationResultsDialog.QuotationResultRow>> LoadQuotationResultRowsAsync()
+    internal static async Task<List<QuotationResultsDialog.QuotationResultRow>> LoadQuotationResultRowsAsync()
     {
         var connectionString = ResolveConnectionString();
         var options = new DbContextOptionsBuilder<RetailErpDbContext>()
@@ -45,6 +45,23 @@ public partial class MainWindow : Window
             .OrderByDescending(x => x.QuotationDateText, StringComparer.OrdinalIgnoreCase)
             .ThenByDescending(x => x.QuotationNumber, StringComparer.OrdinalIgnoreCase)
             .ToList();
+    }
+
+    private static QuotationResultsDialog.QuotationResultRow ToQuotationResultRow(
+        QuotationEntity quotation,
+        Dictionary<Guid, CustomerEntity> customerLookup)
+    {
+        customerLookup.TryGetValue(quotation.CustomerId, out var customer);
+
+        return new QuotationResultsDialog.QuotationResultRow
+        {
+            QuotationId = quotation.Id,
+            QuotationNumber = quotation.QuotationNumber ?? string.Empty,
+            QuotationDateText = quotation.CreatedUtc.ToLocalTime().ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
+            CustomerName = customer?.DisplayName ?? string.Empty,
+            CustomerCode = customer?.CustomerCode ?? string.Empty,
+            Reference = quotation.Reference ?? string.Empty
+        };
     }
 
     private async void OnNewCreditNote(object sender, EventArgs e)

@@ -7,7 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using Microsoft.Data.SqlClient;
+using Microsoft.Data.Sqlite;
 using RetailERP.Presentation.BackOffice.Help;
 using RetailERP.Presentation.BackOffice.Services;
 
@@ -15,7 +15,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Sales
 {
     public partial class SalesOrderView : UserControl
     {
-        private readonly ObservableCollection<SalesOrderLineRow> _rows = new();
+        protected readonly ObservableCollection<SalesOrderLineRow> _rows = new();
         private readonly SalesDocumentVatState _vatState = new();
 
         private bool _wired;
@@ -24,7 +24,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Sales
         private bool _itemResolutionDialogOpen;
         private bool _lastSaveSucceeded;
         private bool _isVatRegistered;
-        private Guid _lastAcceptedOrderId = Guid.Empty;
+        protected Guid _lastAcceptedOrderId = Guid.Empty;
         private string _docNote = string.Empty;
         private bool _isSaving;
 
@@ -177,24 +177,25 @@ namespace RetailERP.Presentation.BackOffice.Views.Sales
 
                 var cs = ResolveConnectionString();
 
-                await using var conn = new SqlConnection(cs);
+                await using var conn = new SqliteConnection(cs);
                 await conn.OpenAsync().ConfigureAwait(true);
 
                 const string sql = @"
-SELECT TOP 1
+SELECT
     DisplayName,
     LoginName
-FROM dbo.AppUsers
+FROM AppUsers
 WHERE IsActive = 1
   AND
   (
-      LoginName = @code
-      OR DisplayName = @code
-      OR CONVERT(nvarchar(50), Id) = @code
+      LoginName = @code COLLATE NOCASE
+      OR DisplayName = @code COLLATE NOCASE
+      OR Id = @code COLLATE NOCASE
   )
-ORDER BY DisplayName, LoginName;";
+ORDER BY DisplayName, LoginName
+LIMIT 1;";
 
-                await using var cmd = new SqlCommand(sql, conn);
+                await using var cmd = new SqliteCommand(sql, conn);
                 cmd.Parameters.AddWithValue("@code", code);
 
                 await using var reader = await cmd.ExecuteReaderAsync().ConfigureAwait(true);
@@ -645,7 +646,7 @@ ORDER BY DisplayName, LoginName;";
             TransactionGridNavigationHelper.MoveToCellAndBeginEdit(grdLines, rowIndex, columnIndex);
         }
 
-        private void UpdateGridTotals()
+        protected void UpdateGridTotals()
         {
             if (!Dispatcher.CheckAccess())
             {

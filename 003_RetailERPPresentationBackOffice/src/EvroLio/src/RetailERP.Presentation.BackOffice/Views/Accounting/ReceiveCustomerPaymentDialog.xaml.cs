@@ -178,7 +178,7 @@ SELECT
     IsBank,
     IsCard,
     IsDefault
-FROM dbo.PaymentMethods
+FROM PaymentMethods
 WHERE IsActive = 1
 ORDER BY IsDefault DESC, Code ASC;";
 

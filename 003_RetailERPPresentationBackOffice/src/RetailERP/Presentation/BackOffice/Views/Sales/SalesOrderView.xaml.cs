@@ -14,7 +14,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Sales;
 
 public partial class SalesOrderView : UserControl
 {
-    private async Task OpenQuotationImportDialogAsync()
+    protected virtual async Task OpenQuotationImportDialogAsync()
     {
         try
         {
@@ -249,7 +249,7 @@ public partial class SalesOrderView : UserControl
             if (!string.IsNullOrWhiteSpace(existing))
                 return;
 
-            var number = await GetNextSalesOrderNumberAsync().ConfigureAwait(true);
+            var number = await GetPreviewSalesOrderNumberAsync().ConfigureAwait(true);
             txtDocumentNumber.Text = number;
         }
         finally

@@ -11,7 +11,7 @@ using RetailERP.Application.Companies;
 using RetailERP.Domain;
 using RetailERP.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Data.SqlClient;
+using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 using ClosedXML.Excel;
 
@@ -77,7 +77,7 @@ public partial class SalesOrderView : UserControl
         Close
     }
 
-    private async Task<string> GetPreviewSalesOrderNumberAsync()
+    protected virtual async Task<string> GetPreviewSalesOrderNumberAsync()
     {
         var connectionString = ResolveConnectionString();
         var options = new DbContextOptionsBuilder<RetailErpDbContext>()
@@ -116,7 +116,7 @@ public partial class SalesOrderView : UserControl
 
             return "SO" + (max + 1).ToString("D8", CultureInfo.InvariantCulture);
         }
-        catch (SqlException ex) when (ex.Message.IndexOf("SalesOrders", StringComparison.OrdinalIgnoreCase) >= 0)
+        catch (SqliteException ex) when (ex.Message.IndexOf("SalesOrders", StringComparison.OrdinalIgnoreCase) >= 0)
         {
             throw new InvalidOperationException(
                 "The SalesOrders table does not yet exist in the database. Create the SalesOrders and SalesOrderLines tables first, then reopen Sales Order.",

@@ -344,7 +344,7 @@ public partial class SupplierExpensesWindow : Window
     private static string ResolveConnectionString()
     {
         return RetailERP.Infrastructure.Configuration.RetailErpConnectionStringResolver.Resolve(
-            appSettingsConnectionString: null,
+            configuredConnectionString: null,
             baseDirectory: AppContext.BaseDirectory);
     }
 

@@ -1,0 +1,45 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using static RetailERP.Presentation.BackOffice.Printing.TabularReportPrinter;
+
+namespace RetailERP.Presentation.BackOffice.Views.MasterData
+{
+    /// <summary>Direct-to-printer output for the Masters → Customers list.</summary>
+    public static class CustomerListPrinter
+    {
+        public sealed record CustomerPrintRow(
+            string Code,
+            string DisplayName,
+            string Email,
+            string Phone,
+            bool   IsActive);
+
+        private static readonly Column[] Columns =
+        [
+            new("Code", 90),
+            new("Name", 230),
+            new("Email", 190),
+            new("Phone", 117.7),
+            new("Active", 70),
+        ];
+
+        public static void PrintDirect(IReadOnlyList<CustomerPrintRow> rows)
+        {
+            var items = new List<PrintItem>();
+            for (int i = 0; i < rows.Count; i++)
+            {
+                var r = rows[i];
+                items.Add(Row(i, r.Code, r.DisplayName, r.Email, r.Phone, r.IsActive ? "Yes" : "No")
+                    with { Inactive = !r.IsActive });
+            }
+
+            items.Add(Total($"TOTAL: {rows.Count} customer(s)  —  {rows.Count(r => r.IsActive)} active"));
+
+            Print("Customer List",
+                $"As at {DateTime.Today:dd MMMM yyyy}",
+                $"Send Customer List to printer?  ({rows.Count} customer(s))",
+                Columns, items);
+        }
+    }
+}

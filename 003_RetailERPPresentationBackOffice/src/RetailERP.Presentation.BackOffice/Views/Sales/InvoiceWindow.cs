@@ -1,0 +1,13 @@
+namespace RetailERP.Presentation.BackOffice.Views.Sales;
+
+/// <summary>The sales order window hosting an <see cref="InvoiceView"/>.</summary>
+public sealed class InvoiceWindow : SalesOrderWindow
+{
+    public InvoiceWindow()
+    {
+        Title = "Invoices";
+        EnsureViewCreated();
+    }
+
+    protected override SalesOrderView CreateView() => new InvoiceView();
+}
