@@ -153,6 +153,7 @@ public partial class App : System.Windows.Application
             }
 
             await sp.GetRequiredService<IAccountingRepository>().EnsureDefaultChartOfAccountsAsync().ConfigureAwait(true);
+            await db.SaveChangesAsync().ConfigureAwait(true);
 
             splash.SetStatus("Loading GL account configuration...", 65);
             await GlAccountService

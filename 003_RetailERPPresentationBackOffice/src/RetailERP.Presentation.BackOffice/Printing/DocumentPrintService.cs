@@ -340,7 +340,7 @@ namespace RetailERP.Presentation.BackOffice.Printing
             var company = await LoadCompanyAsync(connString).ConfigureAwait(false);
 
             var data = new ReceiptPrintBuilder.ReceiptData(
-                ReceiptReference: receiptReference,
+                ReceiptNumber: receiptReference,
                 ReceiptDate: receiptDate,
                 PaymentMethod: paymentMethod,
                 CustomerCode: customerCode,
@@ -398,13 +398,13 @@ namespace RetailERP.Presentation.BackOffice.Printing
             var allocationLines = allocations.Select(a =>
                 new ReceiptPrintBuilder.AllocationLine(
                     a.InvoiceNumber, a.ReceiptDateUtc,
-                    InvoiceDue: a.PaidAmount + a.DiscountAmount,
-                    Amount: a.PaidAmount, Discount: a.DiscountAmount)).ToList();
+                    OutstandingAmount: a.PaidAmount + a.DiscountAmount,
+                    PaidAmount: a.PaidAmount, DiscountAmount: a.DiscountAmount)).ToList();
 
             var company = await LoadCompanyAsync(connString).ConfigureAwait(false);
 
             var data = new ReceiptPrintBuilder.ReceiptData(
-                ReceiptReference: receiptRef,
+                ReceiptNumber: receiptRef,
                 ReceiptDate: journal.EntryDateUtc.ToLocalTime(),
                 PaymentMethod: method,
                 CustomerCode: (customer?.CustomerCode ?? string.Empty).Trim(),

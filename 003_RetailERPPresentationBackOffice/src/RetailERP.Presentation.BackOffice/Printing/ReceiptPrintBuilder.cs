@@ -84,7 +84,7 @@ public static class ReceiptPrintBuilder
     private static double DrawCompanyHeader(DrawingContext ctx, CompanySettingsDto co, double y)
     {
         return CompanyLetterhead.Draw(ctx, co, y, MarginLeft, ContentW,
-            TfBold, TfRegular, BrushBlack, BrushDarkGrey, PenLineGrey, hideEmpty: true);
+            TfBold, TfRegular, BrushBlack, BrushDarkGrey, PenLineGrey);
     }
 
     // ---------------------------------------------------------------

@@ -26,7 +26,7 @@ internal static class ReportPrintHelper
         });
 
         // VAT status label.
-        var vatLabel = CompanyVatContext.Current.IsVatRegistered
+        var vatLabel = CompanyVatContext.Current.IsRegistered
             ? $"VAT registered — standard rate {GlAccountService.Current.StandardVatRate:0.##}%"
             : "Not VAT registered — amounts shown excluding VAT split";
         doc.Blocks.Add(new Paragraph(new Run(vatLabel))
@@ -85,7 +85,7 @@ internal static class ReportPrintHelper
         ReportExportService.ShowPreview(owner, title, document);
     }
 
-    public static Table CreateTable(IReadOnlyList<double> columnWidths)
+    public static Table CreateTable(params IReadOnlyList<double> columnWidths)
     {
         var table = new Table { CellSpacing = 0, Margin = new Thickness(0, 0, 0, 8) };
         foreach (var w in columnWidths)
@@ -143,7 +143,7 @@ internal static class ReportPrintHelper
         {
             try
             {
-                var isVat = CompanyVatContext.Current.IsVatRegistered;
+                var isVat = CompanyVatContext.Current.IsRegistered;
                 var glConfig = GlAccountService.Current;
                 return isVat
                     ? $"VAT registered — standard rate {glConfig.StandardVatRate:0.##}%"

@@ -146,8 +146,7 @@ public static class SalesDocumentPrintBuilder
         return CompanyLetterhead.Draw(
             ctx, co, y,
             MarginLeft, ContentW,
-            TfBold, TfRegular, BrushBlack, BrushDarkGrey, PenLineGrey,
-            alwaysShowAddress: true);
+            TfBold, TfRegular, BrushBlack, BrushDarkGrey, PenLineGrey);
     }
 
     private static double DrawDocumentTitle(DrawingContext ctx, DocumentData doc, double y)

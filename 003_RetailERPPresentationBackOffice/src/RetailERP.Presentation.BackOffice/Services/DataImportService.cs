@@ -648,7 +648,7 @@ public sealed class DataImportService
                 Debit = bal > 0 ? bal : 0,
                 Credit = bal < 0 ? Math.Abs(bal) : 0,
                 Description = isControl
-                    ? $"Migration opening balance {accno} control → {CompanyGlCodes.OpeningSuspense} (capture take-on invoices)"
+                    ? $"Migration opening balance {accno} control → {TakeOnDocuments.SuspenseAccountCode} (capture take-on invoices)"
                     : "Migration opening balance",
             });
             posted++;
@@ -766,7 +766,7 @@ public sealed class DataImportService
                 Debit = debit,
                 Credit = credit,
                 Description = isControl
-                    ? $"Migration {periodCol} {accno} control → {CompanyGlCodes.OpeningSuspense} (capture take-on invoices)"
+                    ? $"Migration {periodCol} {accno} control → {TakeOnDocuments.SuspenseAccountCode} (capture take-on invoices)"
                     : $"Migration {periodCol} balance",
             });
             posted++;
@@ -814,14 +814,14 @@ public sealed class DataImportService
         };
 
         var suspense = await db.Accounts
-            .FirstOrDefaultAsync(a => a.Code == CompanyGlCodes.OpeningSuspense);
+            .FirstOrDefaultAsync(a => a.Code == TakeOnDocuments.SuspenseAccountCode);
 
         if (suspense is not null)
         {
             if (!suspense.Name.Contains("SUSPENSE", StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException(
-                    $"Account {CompanyGlCodes.OpeningSuspense} is already used for \"{suspense.Name}\". " +
-                    $"The import needs {CompanyGlCodes.OpeningSuspense} to be the opening balance suspense account.");
+                    $"Account {TakeOnDocuments.SuspenseAccountCode} is already used for \"{suspense.Name}\". " +
+                    $"The import needs {TakeOnDocuments.SuspenseAccountCode} to be the opening balance suspense account.");
 
             return (controlCodes, suspense.Id);
         }
@@ -830,7 +830,7 @@ public sealed class DataImportService
         var account = new AccountEntity
         {
             Id = Guid.NewGuid(),
-            Code = CompanyGlCodes.OpeningSuspense,
+            Code = TakeOnDocuments.SuspenseAccountCode,
             Name = "OPENING BALANCE SUSPENSE",
             AccountType = AccountType.Equity,
             NormalBalance = NormalBalance.Credit,

@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Markup;
 using System.Windows.Media;
-using RetailERP.Application.UseCases.Accounting.GetCashFlowStatement;
+using static RetailERP.Application.UseCases.Accounting.GetCashFlowStatement;
 
 namespace RetailERP.Presentation.BackOffice.Views.Accounting;
 

@@ -78,7 +78,7 @@ public partial class DepreciationRunWindow : Window
                 "Depreciation Posted",
                 MessageBoxButton.OK,
                 MessageBoxImage.Information);
-            Services.DialogCloseHelper.Close(this, dialogResult: true);
+            Services.DialogCloseHelper.Close(this, success: true);
         }
         catch (Exception ex)
         {

@@ -10,7 +10,6 @@ using RetailERP.Application.UseCases.Audit;
 using RetailERP.Infrastructure.Persistence;
 using RetailERP.Presentation.BackOffice.Security;
 using RetailERP.Presentation.BackOffice.Services;
-using RetailERP.Presentation.BackOffice.Views.Manufacturing;
 
 namespace RetailERP.Presentation.BackOffice.Views.MasterData;
 

@@ -325,8 +325,8 @@ public partial class GeneralLedgerWindow : Window
                 this,
                 "General Ledger",
                 "GeneralLedger",
-                filterSummary: filterSummary,
-                header: header,
+                subtitle: filterSummary,
+                headers: header,
                 rows: dataRows);
         }
         catch (Exception ex)

@@ -155,7 +155,7 @@ public partial class ItemTransfersWindow : Window
             var accounts = await context.Accounts.AsNoTracking()
                 .Where(a => a.IsActive
                             && a.AllowPosting
-                            && a.AccountType == Domain.Enums.AccountType.Expense)
+                            && a.AccountType == Application.Dtos.Accounting.AccountType.Expense)
                 .OrderBy(a => a.Code)
                 .Select(a => new ExpenseAccountItem
                 {
@@ -392,14 +392,14 @@ public partial class ItemTransfersWindow : Window
 
             var inventoryAccountCode = GlAccountService.Current.Inventory;
             var result = await _issueStockToExpense.ExecuteAsync(new IssueStockToExpenseRequest(
-                    FromProductId: _fromProductId,
+                    ProductId: _fromProductId,
                     Quantity: qty,
                     ExpenseAccountId: expenseAccount.Id,
                     InventoryAccountCode: inventoryAccountCode,
                     Reference: string.IsNullOrWhiteSpace(reference) ? null : reference,
                     PostedBy: CurrentUserSession.Current.UserName,
-                    Date: default,
-                    UnitCostExVat: null))
+                    PostedUtc: default,
+                    UnitCostOverride: null))
                 .ConfigureAwait(true);
 
             _fromStockOnHand = fromAfter;

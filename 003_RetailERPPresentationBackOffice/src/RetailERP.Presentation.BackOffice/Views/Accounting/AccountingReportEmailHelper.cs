@@ -41,7 +41,7 @@ public static class AccountingReportEmailHelper
             Subject: reportTitle + " — " + trading,
             Body: "Please find the " + reportTitle + " report attached.\r\n\r\nRegards,\r\n" + trading,
             DefaultToEmail: to,
-            DocumentTitle: trading);
+            CustomerDisplay: trading);
 
         await DocumentEmailUi.SendAsync(owner, payload).ConfigureAwait(true);
     }

@@ -6,7 +6,7 @@ using System.Windows.Documents;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Collections.Generic;
-using RetailERP.Application.UseCases.Accounting.GetBalanceSheet;
+using static RetailERP.Application.UseCases.Accounting.GetBalanceSheet;
 
 namespace RetailERP.Presentation.BackOffice.Views.Accounting;
 

@@ -12,7 +12,7 @@ public partial class BankReconciliationWindow
 {
     // ── Load statement lines ────────────────────────────────────────────
 
-    private async Task<List<(DateTime Date, decimal Amount, string Desc, string? Ref)>> LoadStatementLinesAsync()
+    private async Task<List<(DateTime Date, decimal Amount, string Description, string? Reference)>> LoadExistingStatementDescriptorsAsync()
     {
         await using var db = CreateDbContext();
         var lines = await db.BankStatementLines

@@ -134,7 +134,7 @@ public partial class BudgetVsActualWindow : Window
             await AccountingReportEmailHelper.SendAsync(
                 this,
                 reportTitle: "Budget vs Actual",
-                attachmentBaseName: $"BudgetVsActual_FY{r.FinancialYear}",
+                fileName: $"BudgetVsActual_FY{r.FinancialYear}",
                 subtitle: subtitle,
                 headers: headers,
                 rows: rows);

@@ -228,10 +228,10 @@ public partial class CreditorAccountReconWindow : Window
             await AccountingReportEmailHelper.SendAsync(
                 this,
                 reportTitle:   "Creditor Account Reconciliation",
-                reportKey:     "CreditorAccountRecon",
-                firstColLabel: firstCol,
+                fileName:      "CreditorAccountRecon",
+                subtitle:      firstCol,
                 headers:       headers,
-                dataRows:      data).ConfigureAwait(true);
+                rows:          data).ConfigureAwait(true);
         }
         catch (Exception ex)
         {

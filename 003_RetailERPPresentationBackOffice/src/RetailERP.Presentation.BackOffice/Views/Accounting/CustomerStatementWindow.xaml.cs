@@ -65,7 +65,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Accounting
                 var dialog = new AccountSearchDialog(searchText);
 
                 if (dialog.ShowDialog() == true
-                    && dialog.Action == AccountSearchAction.Open
+                    && dialog.Action == AccountSearchAction.Select
                     && dialog.SelectedCustomer != null)
                 {
                     var code = GetString(dialog.SelectedCustomer, "CustomerCode")

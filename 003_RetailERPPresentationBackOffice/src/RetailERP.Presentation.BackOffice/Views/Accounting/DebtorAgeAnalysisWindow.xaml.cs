@@ -8,7 +8,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using RetailERP.Application.Security;
 using RetailERP.Application.UseCases.Accounting;
-using RetailERP.Application.UseCases.Accounting.CreateSupplierInvoice;
 using RetailERP.Infrastructure.Configuration;
 using RetailERP.Infrastructure.Persistence;
 using RetailERP.Presentation.BackOffice;

@@ -250,7 +250,7 @@ public partial class SupplierAccountLookupWindow : Window
 
             await AccountingReportEmailHelper.SendAsync(
                 this, "Supplier Account Lookup", $"SupplierAccount_{_supplierCode}", subtitle, headerCols,
-                dataRows, recipientEmail: _supplierEmail);
+                dataRows, defaultToEmail: _supplierEmail);
         }
         catch (Exception ex)
         {

@@ -182,8 +182,8 @@ public partial class SupplierAgeAnalysisWindow : Window
             var includeSummary = (_asOfDate.HasValue ? $"As at {_asOfDate.Value.ToLocalTime():yyyy-MM-dd}" : null);
             await AccountingReportEmailHelper.SendAsync(this,
                 reportTitle:    "Supplier Age Analysis",
-                attachmentBaseName: "SupplierAgeAnalysis",
-                summaryLine:    includeSummary,
+                fileName: "SupplierAgeAnalysis",
+                subtitle:       includeSummary,
                 headers:        headers,
                 rows:           rows);
         }

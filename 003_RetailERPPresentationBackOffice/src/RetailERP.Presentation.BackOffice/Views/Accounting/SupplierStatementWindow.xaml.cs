@@ -5,7 +5,6 @@ using RetailERP.Application.UseCases.Accounting;
 using RetailERP.Presentation.BackOffice.Help;
 using RetailERP.Presentation.BackOffice.Security;
 using RetailERP.Presentation.BackOffice.Services;
-using RetailERP.Presentation.BackOffice.Staff;
 using RetailERP.Presentation.BackOffice.Views.Shared;
 using System;
 using System.Collections.Generic;
@@ -67,7 +66,7 @@ public partial class SupplierStatementWindow : Window
         {
             var dlg = new AccountSearchDialog(SupplierCodeTextBox.Text?.Trim() ?? string.Empty);
             var result = dlg.ShowDialog();
-            if (result == true && dlg.Action == AccountSearchDialog.ResultAction.Select && dlg.SelectedCustomer != null)
+            if (result == true && dlg.Action == AccountSearchAction.Select && dlg.SelectedCustomer != null)
             {
                 var code = GetString(dlg.SelectedCustomer, "SupplierCode")
                            ?? GetString(dlg.SelectedCustomer, "Code")
@@ -213,11 +212,11 @@ public partial class SupplierStatementWindow : Window
             await AccountingReportEmailHelper.SendAsync(
                 owner: this,
                 reportTitle: "Supplier Statement",
-                reportKey: $"SupplierStatement_{_lastSupplierCode}",
-                periodText: periodText,
+                fileName: $"SupplierStatement_{_lastSupplierCode}",
+                subtitle: periodText,
                 headers: headers,
                 rows: rows,
-                supplierEmail: _lastSupplierEmail).ConfigureAwait(true);
+                defaultToEmail: _lastSupplierEmail).ConfigureAwait(true);
         }
         catch (Exception ex)
         {

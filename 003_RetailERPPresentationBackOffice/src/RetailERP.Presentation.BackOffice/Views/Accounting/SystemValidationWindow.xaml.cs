@@ -9,7 +9,6 @@ using System.Windows.Media;
 using RetailERP.Application.Security;
 using Microsoft.Extensions.DependencyInjection;
 using RetailERP.Presentation.BackOffice.Security;
-using RetailERP.Presentation.BackOffice.Staff;
 
 namespace RetailERP.Presentation.BackOffice.Views.Accounting;
 

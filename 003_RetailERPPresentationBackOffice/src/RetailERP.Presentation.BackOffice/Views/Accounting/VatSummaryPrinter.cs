@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
-using RetailERP.Application.UseCases.Accounting.GetVatSummary;
+using static RetailERP.Application.UseCases.Accounting.GetVatSummary;
 using RetailERP.Infrastructure.Configuration;
 using RetailERP.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;

@@ -128,7 +128,7 @@ public partial class DisposeFixedAssetDialog : Window
                 proceedsAccount.Id,
                 gainLossAccount.Id,
                 Reference: null,
-                CreatedBy: CurrentUserSession.Current?.UserName);
+                PostedBy: CurrentUserSession.Current?.UserName);
 
             var result = await _disposeFixedAsset.ExecuteAsync(
                 request, CancellationToken.None).ConfigureAwait(true);
@@ -137,7 +137,7 @@ public partial class DisposeFixedAssetDialog : Window
                 $"Asset disposed.\nJournal: {result.JournalNumber}\nNBV: R {result.NetBookValue:N2}\nGain/(Loss): R {result.GainOrLoss:N2}",
                 "Dispose Asset", MessageBoxButton.OK, MessageBoxImage.Information);
 
-            DialogCloseHelper.Close(this, dialogResult: true);
+            DialogCloseHelper.Close(this, success: true);
         }
         catch (Exception ex)
         {

@@ -145,7 +145,7 @@ namespace RetailERP.Presentation.BackOffice.Views.MasterData
         {
             var isStock = RbClassStock.IsChecked == true;
             var productVat = RetailERP.Presentation.BackOffice.Services.ProductVatUiHelper.ResolveProductVatApplicable(ChkVatApplicable);
-            var driver = isStock ? GetPricingDriver() : ProductPricingDriver.SellPrice;
+            var driver = isStock ? GetPricingDriver() : ProductPricingDriver.SellingPrice;
             var (companyVatRegistered, companyVatRate) = RetailERP.Presentation.BackOffice.Services.CompanyVatContext.Current;
             var vatApplicable = productVat && companyVatRegistered;
             var request = new ProductPricingRequest(
@@ -155,7 +155,7 @@ namespace RetailERP.Presentation.BackOffice.Views.MasterData
                 ParseOptionalDecimalSilent(TxtCostExVat.Text),
                 ParseOptionalDecimalSilent(TxtCostInclVat.Text),
                 driver,
-                driver == ProductPricingDriver.SellPrice ? null : ParseOptionalDecimalSilent(TxtMarkupPercent.Text),
+                driver == ProductPricingDriver.SellingPrice ? null : ParseOptionalDecimalSilent(TxtMarkupPercent.Text),
                 ParseOptionalDecimalSilent(TxtSellExVat.Text),
                 ParseOptionalDecimalSilent(TxtSellInclVat.Text));
 
@@ -223,7 +223,7 @@ namespace RetailERP.Presentation.BackOffice.Views.MasterData
                 }
             }
 
-            return ProductPricingDriver.SellPrice;
+            return ProductPricingDriver.SellingPrice;
         }
 
         private void UpdatePercentLabel()
@@ -244,11 +244,11 @@ namespace RetailERP.Presentation.BackOffice.Views.MasterData
             LblPercent.Text = driver switch
             {
                 ProductPricingDriver.Margin => "Margin %",
-                ProductPricingDriver.SellPrice => "Not used",
+                ProductPricingDriver.SellingPrice => "Not used",
                 _ => "Markup %",
             };
 
-            TxtMarkupPercent.IsEnabled = driver != ProductPricingDriver.SellPrice;
+            TxtMarkupPercent.IsEnabled = driver != ProductPricingDriver.SellingPrice;
         }
 
         private static decimal ResolveVatRateDecimal()
@@ -286,7 +286,7 @@ namespace RetailERP.Presentation.BackOffice.Views.MasterData
             RetailERP.Presentation.BackOffice.Services.ProductVatUiHelper.ApplyProductVatCheckboxVisibility(
                 LblVatApplicable,
                 ChkVatApplicable,
-                isStockProduct: true);
+                defaultCheckedWhenVisible: true);
         }
 
         private void ProductClass_CheckedChanged(object sender, RoutedEventArgs e)

@@ -132,8 +132,8 @@ namespace RetailERP.Presentation.BackOffice.Views.MasterData
 
             // Prepare DTO
             Result = new RetailERP.Application.Dtos.Customers.UpdateCustomerDto(
-                Code: code,
-                Name: name,
+                CustomerCode: code,
+                DisplayName: name,
                 Address: address,
                 CityCode: cityCode!,
                 ContactName: contact,

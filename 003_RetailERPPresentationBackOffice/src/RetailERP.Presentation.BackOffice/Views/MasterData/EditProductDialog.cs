@@ -42,7 +42,7 @@ public partial class EditProductDialog : Window
     public EditProductDialog(object productRow)
     {
         InitializeComponent();
-        Help.HelpContextHelper.Attach(this, "product-pricing");
+        RetailERP.Presentation.BackOffice.Help.HelpContextHelper.Attach(this, "product-pricing");
 
         if (!LicenceFeatureService.HasSerialTracking)
         {
@@ -177,19 +177,19 @@ public partial class EditProductDialog : Window
     {
         var isStock = _initialClass == 1;
         var vatApplicable = ProductVatUiHelper.ResolveProductVatApplicable(ChkVatApplicable);
-        var methodDriver = isStock ? GetPricingDriver() : ProductPricingDriver.ManualSell;
+        var methodDriver = isStock ? GetPricingDriver() : ProductPricingDriver.SellingPrice;
 
         var companyVat = CompanyVatContext.Current;
-        var applyVatRate = vatApplicable && companyVat.IsVatRegistered;
+        var applyVatRate = vatApplicable && companyVat.IsRegistered;
 
         var result = ProductPricingCalculator.Calculate(new ProductPricingRequest(
-            IsStock: isStock,
+            IsStockItem: isStock,
             VatApplicable: applyVatRate,
-            VatRatePercent: applyVatRate ? companyVat.VatRatePercent : 0m,
+            VatRate: applyVatRate ? companyVat.VatRateDecimal : 0m,
             CostExVat: ParseOptionalDecimalSilent(TxtCostExVat.Text),
             CostInclVat: ParseOptionalDecimalSilent(TxtCostInclVat.Text),
-            PricingMethod: methodDriver,
-            MarkupOrMarginPercent: methodDriver == ProductPricingDriver.ManualSell
+            Driver: methodDriver,
+            PercentValue: methodDriver == ProductPricingDriver.SellingPrice
                 ? null
                 : ParseOptionalDecimalSilent(TxtMarkupPercent.Text),
             SellExVat: ParseOptionalDecimalSilent(TxtSellExVat.Text),
@@ -249,7 +249,7 @@ public partial class EditProductDialog : Window
                 return ProductPricingDriver.Markup;
         }
 
-        return ProductPricingDriver.ManualSell;
+        return ProductPricingDriver.SellingPrice;
     }
 
     private void UpdatePercentLabel()
@@ -269,10 +269,10 @@ public partial class EditProductDialog : Window
         LblPercent.Text = driver switch
         {
             ProductPricingDriver.Margin => "Margin %",
-            ProductPricingDriver.ManualSell => "Not used",
+            ProductPricingDriver.SellingPrice => "Not used",
             _ => "Markup %"
         };
-        TxtMarkupPercent.IsEnabled = driver != ProductPricingDriver.ManualSell;
+        TxtMarkupPercent.IsEnabled = driver != ProductPricingDriver.SellingPrice;
     }
 
     private static decimal ResolveVatRateDecimal()
@@ -362,7 +362,7 @@ public partial class EditProductDialog : Window
         ProductVatUiHelper.ApplyProductVatCheckboxVisibility(
             LblVatApplicable,
             ChkVatApplicable,
-            currentVatApplicable: _initialVatApplicable);
+            defaultCheckedWhenVisible: _initialVatApplicable);
     }
 
     private void EditProductDialog_Closing(object? sender, CancelEventArgs e)

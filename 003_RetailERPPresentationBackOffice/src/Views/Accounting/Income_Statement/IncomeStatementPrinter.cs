@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
-using RetailERP.Application.UseCases.Accounting.GetIncomeStatement;
+using static RetailERP.Application.UseCases.Accounting.GetIncomeStatement;
 
 namespace RetailERP.Presentation.BackOffice.Views.Accounting;
 

@@ -109,18 +109,18 @@ public partial class EditSupplierDialog : Window
         }
 
         Result = new UpdateSupplierDto(
-            SupplierName: name,
+            DisplayName: name,
             Email: email,
             Phone: phone,
             IsActive: _isActive,
-            Address1: addr1,
-            Address2: addr2,
-            Address3: addr3,
-            Address4: addr4,
+            AddressLine1: addr1,
+            AddressLine2: addr2,
+            AddressLine3: addr3,
+            AddressLine4: addr4,
             CityCode: city,
             ContactName: contact,
             VatNumber: vat,
-            RegistrationNumber: reg,
+            CompanyRegistrationNumber: reg,
             PaymentTermsDays: SupplierPaymentTerms.ParseTermsDays(
                 TxtPaymentTerms.Text,
                 30));

@@ -242,7 +242,7 @@ public partial class PurchasePriceCorrectionWindow : Window
 
     private string GetPricingMethodHint()
     {
-        return GetPricingDriver() == ProductPricingDriver.Selling
+        return GetPricingDriver() == ProductPricingDriver.SellingPrice
             ? "Manual sell selected — enter Sell Ex/Incl VAT, then Calculate or Save."
             : "Values changed — click Calculate or Save.";
     }
@@ -258,18 +258,18 @@ public partial class PurchasePriceCorrectionWindow : Window
 
         var driver = GetPricingDriver();
         var vatCtx = CompanyVatContext.Current;
-        var vatApplies = _product.VatApplicable && vatCtx.Registered;
+        var vatApplies = _product.VatApplicable && vatCtx.IsRegistered;
         var isSaleStocked = _product.Class != 0;
         var result = ProductPricingCalculator.Calculate(new ProductPricingRequest(
-            IsSaleStocked: isSaleStocked,
-            VatApplies: vatApplies,
-            VatRate: vatApplies ? vatCtx.Rate : 0m,
+            IsStockItem: isSaleStocked,
+            VatApplicable: vatApplies,
+            VatRate: vatApplies ? vatCtx.VatRateDecimal : 0m,
             CostExVat: ParseOptionalDecimal(TxtCostExVat.Text),
             CostInclVat: ParseOptionalDecimal(TxtCostInclVat.Text),
             Driver: driver,
-            Percent: driver == ProductPricingDriver.Selling ? null : ParseOptionalDecimal(TxtPercent.Text),
-            ManualSellExVat: ParseOptionalDecimal(TxtSellExVat.Text),
-            ManualSellInclVat: ParseOptionalDecimal(TxtSellInclVat.Text)));
+            PercentValue: driver == ProductPricingDriver.SellingPrice ? null : ParseOptionalDecimal(TxtPercent.Text),
+            SellExVat: ParseOptionalDecimal(TxtSellExVat.Text),
+            SellInclVat: ParseOptionalDecimal(TxtSellInclVat.Text)));
 
         if (!result.Success)
         {
@@ -412,7 +412,7 @@ public partial class PurchasePriceCorrectionWindow : Window
 
             if (string.Equals(tag, "SellingPrice", StringComparison.OrdinalIgnoreCase))
             {
-                return ProductPricingDriver.Selling;
+                return ProductPricingDriver.SellingPrice;
             }
         }
 
@@ -426,13 +426,13 @@ public partial class PurchasePriceCorrectionWindow : Window
         {
             ProductPricingDriver.Markup => "Markup %",
             ProductPricingDriver.Margin => "Margin %",
-            ProductPricingDriver.Selling => "Not used",
+            ProductPricingDriver.SellingPrice => "Not used",
             _ => "Markup %"
         };
-        TxtPercent.IsEnabled = driver != ProductPricingDriver.Selling;
+        TxtPercent.IsEnabled = driver != ProductPricingDriver.SellingPrice;
     }
 
-    private static decimal ResolveVatRateDecimal() => CompanyVatContext.Current.Rate;
+    private static decimal ResolveVatRateDecimal() => CompanyVatContext.Current.VatRateDecimal;
 
     private static decimal? ParseOptionalDecimal(string? text)
     {

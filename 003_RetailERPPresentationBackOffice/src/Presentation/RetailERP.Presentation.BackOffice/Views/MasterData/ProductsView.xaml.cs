@@ -4,7 +4,6 @@ using RetailERP.Application.Dtos.Products;
 using RetailERP.Application.Security;
 using RetailERP.Application.UseCases.Products;
 using RetailERP.Infrastructure.Persistence;
-using RetailERP.Infrastructure.Reporting.Pdf;
 using RetailERP.Presentation.BackOffice.Security;
 using RetailERP.Presentation.BackOffice.Services;
 using System;
@@ -218,7 +217,7 @@ public partial class ProductsView : UserControl
 
     private void ApplyVatColumnLayout()
     {
-        var vatOn = CompanyVatContext.Current.LogicalVatRegistered;
+        var vatOn = CompanyVatContext.Current.IsRegistered;
         var vatVis = vatOn ? Visibility.Visible : Visibility.Collapsed;
         if (ColVatApplicable is not null)
             ColVatApplicable.Visibility = vatVis;
@@ -234,7 +233,7 @@ public partial class ProductsView : UserControl
 
     private static async Task EnsureProductVatFlagsMatchCompanyAsync()
     {
-        if (CompanyVatContext.Current.LogicalVatRegistered)
+        if (CompanyVatContext.Current.IsRegistered)
             return;
         try
         {

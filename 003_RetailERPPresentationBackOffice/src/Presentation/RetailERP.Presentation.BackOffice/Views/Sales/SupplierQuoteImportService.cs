@@ -303,10 +303,10 @@ public static class SupplierQuoteImportService
             IsStockItem: true,
             VatApplicable: vatApplies,
             VatRate: vatApplies ? vatRate : 0m,
-            CostPrice: vatApplies ? supplierUnitPrExVat : costBase,
+            CostExVat: vatApplies ? supplierUnitPrExVat : costBase,
             CostInclVat: vatApplies ? null : costBase,
-            Driver: ProductPricingDriver.CalculateFromCost,
-            MarkupPercent: markupPercent,
+            Driver: ProductPricingDriver.Markup,
+            PercentValue: markupPercent,
             SellExVat: null,
             SellInclVat: null));
 

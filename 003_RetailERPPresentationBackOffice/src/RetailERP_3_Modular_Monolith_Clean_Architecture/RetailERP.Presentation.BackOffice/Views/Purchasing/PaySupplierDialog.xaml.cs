@@ -142,8 +142,8 @@ ORDER BY
             var method = PaymentMethodMapping.FromFlags(
                 isCash: isCash,
                 isCard: isCard,
-                isEft: isBank,
-                codeFallback: code);
+                isBank: isBank,
+                code: code);
 
             if (!_paymentMethods.Any(x => x.Method == method && x.Code == code))
             {
@@ -164,7 +164,7 @@ ORDER BY
         PaymentMethodComboBox.ItemsSource = _paymentMethods;
 
         var selected = _paymentMethods.FirstOrDefault(x => x.IsDefault)
-                       ?? _paymentMethods.FirstOrDefault(x => x.Method == PaymentMethod.Bank)
+                       ?? _paymentMethods.FirstOrDefault(x => x.Method == PaymentMethod.BANK)
                        ?? _paymentMethods.FirstOrDefault();
 
         PaymentMethodComboBox.SelectedItem = selected;
@@ -685,7 +685,7 @@ ORDER BY
         if (filtered.Count > 0)
         {
             AccountDto? preferred;
-            if (method == PaymentMethod.Cash)
+            if (method == PaymentMethod.CASH)
             {
                 preferred = filtered.FirstOrDefault(a => PaymentAccountCodes.IsCashAccount(a.Code));
             }
@@ -715,7 +715,7 @@ ORDER BY
             return method;
         }
 
-        return PaymentMethod.Bank;
+        return PaymentMethod.BANK;
     }
 
     private void UpdateSummary()
@@ -742,14 +742,14 @@ ORDER BY
 
     private bool TryMapPaymentMethodFromCode(string code, out PaymentMethod method)
     {
-        method = PaymentMethod.Bank;
+        method = PaymentMethod.BANK;
 
         return code.ToUpperInvariant() switch
         {
-            "CASH" => SetAndReturn(PaymentMethod.Cash, out method),
-            "BANK" => SetAndReturn(PaymentMethod.Bank, out method),
-            "CARD" => SetAndReturn(PaymentMethod.Card, out method),
-            _ => SetAndReturn(PaymentMethod.Bank, out method)
+            "CASH" => SetAndReturn(PaymentMethod.CASH, out method),
+            "BANK" => SetAndReturn(PaymentMethod.BANK, out method),
+            "CARD" => SetAndReturn(PaymentMethod.CARD, out method),
+            _ => SetAndReturn(PaymentMethod.BANK, out method)
         };
     }
 

@@ -6,7 +6,6 @@ using System.Windows.Media;
 using Microsoft.EntityFrameworkCore;
 using RetailERP.Application.Dtos.Accounting;
 using RetailERP.Application.UseCases.Accounting;
-using RetailERP.Application.Reports;
 using RetailERP.Infrastructure.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using RetailERP.Application.UseCases.Audit;

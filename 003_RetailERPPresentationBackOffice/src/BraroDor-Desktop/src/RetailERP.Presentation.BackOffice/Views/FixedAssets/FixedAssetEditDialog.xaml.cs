@@ -283,7 +283,7 @@ namespace RetailERP.Presentation.BackOffice.Views.FixedAssets
                 MessageBoxButton.OK,
                 MessageBoxImage.Information);
 
-            DialogCloseHelper.Close(this, result: true);
+            DialogCloseHelper.Close(this, success: true);
         }
 
         private async Task SaveNewAsync()
@@ -407,7 +407,7 @@ namespace RetailERP.Presentation.BackOffice.Views.FixedAssets
                 MessageBoxButton.OK,
                 MessageBoxImage.Information);
 
-            DialogCloseHelper.Close(this, result: true);
+            DialogCloseHelper.Close(this, success: true);
         }
 
         private void BtnCancel_Click(object sender, RoutedEventArgs e)

@@ -82,7 +82,7 @@ public partial class ReceiveCustomerPaymentDialog : Window
         CmbPaymentMethod.SelectionChanged += (_, _) =>
         {
             var method = ResolvePaymentMethod();
-            if (method == PaymentMethod.Cash && !CanAllowCashReceipt())
+            if (method == PaymentMethod.CASH && !CanAllowCashReceipt())
             {
                 MessageBox.Show(
                     this,
@@ -453,7 +453,7 @@ ORDER BY IsDefault DESC, Code ASC;";
         };
 
         var result = dlg.ShowDialog();
-        if (result != true || dlg.Action != SearchAction.Select)
+        if (result != true || dlg.Action != AccountSearchAction.Select)
             return;
 
         var selected =
@@ -508,9 +508,9 @@ ORDER BY IsDefault DESC, Code ASC;";
                 var methodForFilter = ResolvePaymentMethod();
                 var allowedByFilter = methodForFilter switch
                 {
-                    PaymentMethod.Cash => string.Equals(byCode.Code, "1100", StringComparison.OrdinalIgnoreCase),
-                    PaymentMethod.Card => byCode.Code.StartsWith("111", StringComparison.OrdinalIgnoreCase),
-                    PaymentMethod.Bank => byCode.Code.StartsWith("111", StringComparison.OrdinalIgnoreCase),
+                    PaymentMethod.CASH => string.Equals(byCode.Code, "1100", StringComparison.OrdinalIgnoreCase),
+                    PaymentMethod.CARD => byCode.Code.StartsWith("111", StringComparison.OrdinalIgnoreCase),
+                    PaymentMethod.BANK => byCode.Code.StartsWith("111", StringComparison.OrdinalIgnoreCase),
                     _ => false
                 };
 
@@ -561,7 +561,7 @@ ORDER BY IsDefault DESC, Code ASC;";
         var result = dlg.ShowDialog();
 
         if (result == true &&
-            dlg.Action == SearchAction.Select &&
+            dlg.Action == AccountSearchAction.Select &&
             dlg.SelectedCustomer is not null)
         {
             var customerCodeValue =
@@ -843,7 +843,7 @@ ORDER BY IsDefault DESC, Code ASC;";
             }
 
             var method = ResolvePaymentMethod();
-            if (method == PaymentMethod.Cash && !CanAllowCashReceipt())
+            if (method == PaymentMethod.CASH && !CanAllowCashReceipt())
             {
                 MessageBox.Show(
                     this,
@@ -1202,9 +1202,9 @@ ORDER BY IsDefault DESC, Code ASC;";
         }
 
         var method = ResolvePaymentMethod();
-        if (method == PaymentMethod.Cash && !CanAllowCashReceipt())
+        if (method == PaymentMethod.CASH && !CanAllowCashReceipt())
         {
-            method = PaymentMethod.Bank;
+            method = PaymentMethod.BANK;
             SelectDefaultPaymentMethod();
         }
         var filtered = PaymentAccountCodes.FilterAccountsForMethod(_accounts, method, a => a.Code).ToArray();
@@ -1222,7 +1222,7 @@ ORDER BY IsDefault DESC, Code ASC;";
 
         if (filtered.Length > 0)
         {
-            var preferred = method == PaymentMethod.Cash
+            var preferred = method == PaymentMethod.CASH
                 ? filtered.FirstOrDefault(a => PaymentAccountCodes.IsCashAccount(a.Code))
                 : filtered.FirstOrDefault(a => string.Equals(a.Code, "1110", StringComparison.OrdinalIgnoreCase));
             CmbAccount.SelectedValue = (preferred ?? filtered[0]).Id;
@@ -1239,16 +1239,16 @@ ORDER BY IsDefault DESC, Code ASC;";
         if (selected is not null)
         {
             if (selected.IsCash)
-                return PaymentMethod.Cash;
+                return PaymentMethod.CASH;
 
             if (selected.IsCard)
-                return PaymentMethod.Card;
+                return PaymentMethod.CARD;
 
             if (selected.IsBank)
-                return PaymentMethod.Bank;
+                return PaymentMethod.BANK;
         }
 
-        return PaymentMethod.Cash;
+        return PaymentMethod.CASH;
     }
 
     private void UpdateSummary()

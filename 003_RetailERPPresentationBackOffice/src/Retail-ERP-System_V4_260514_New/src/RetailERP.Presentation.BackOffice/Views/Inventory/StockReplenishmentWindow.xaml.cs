@@ -8,7 +8,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using RetailERP.Application.Security;
-using RetailERP.Infrastructure.BackOffice;
 using RetailERP.Infrastructure.Configuration;
 using RetailERP.Infrastructure.Persistence;
 using RetailERP.Presentation.BackOffice.Security;

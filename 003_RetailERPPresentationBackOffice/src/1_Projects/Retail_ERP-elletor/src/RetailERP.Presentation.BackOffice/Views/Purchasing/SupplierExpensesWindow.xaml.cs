@@ -69,7 +69,7 @@ public partial class SupplierExpensesWindow : Window
 
             var accounts = await db.Accounts
                 .AsNoTracking()
-                .Where(a => a.IsActive && a.AccountType == Domain.Enums.AccountType.Expense)
+                .Where(a => a.IsActive && a.AccountType == Application.Dtos.Accounting.AccountType.Expense)
                 .OrderBy(a => a.Code)
                 .ThenBy(a => a.Name)
                 .ToListAsync()
