@@ -21,7 +21,7 @@ public partial class DepreciationRunWindow : Window
         var period = DpPeriod.SelectedDate ?? DateTime.Today;
         return new Application.Dtos.FixedAssets.RunFixedAssetDepreciationRequest(
             period.ToUniversalTime(),
-            Security.CurrentUserSession.Current?.UserName);
+            BackOffice.Security.CurrentUserSession.Current?.UserName);
     }
 
     private async void BtnPreview_Click(object? sender, RoutedEventArgs e)

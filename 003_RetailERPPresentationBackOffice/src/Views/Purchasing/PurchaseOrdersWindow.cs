@@ -134,8 +134,8 @@ namespace RetailERP.Presentation.BackOffice.Views.Purchasing
 
                 var rows = await _search.ExecuteAsync(
                     searchText: null,
-                    page: 0,
-                    pageSize: 50,
+                    skip: 0,
+                    take: 50,
                     ct: System.Threading.CancellationToken.None).ConfigureAwait(true);
 
                 OrdersList.ItemsSource = rows;

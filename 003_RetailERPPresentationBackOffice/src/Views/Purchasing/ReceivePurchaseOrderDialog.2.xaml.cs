@@ -5,8 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using RetailERP.Application.Dtos;
 using RetailERP.Application.Dtos.FixedAssets;
-using RetailERP.Application.Dtos.Purchasing;
-using RetailERP.Application.Interfaces;
 using RetailERP.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 

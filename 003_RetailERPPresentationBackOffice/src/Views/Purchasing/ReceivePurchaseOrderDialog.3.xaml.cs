@@ -15,7 +15,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Purchasing
 {
     public partial class ReceivePurchaseOrderDialog : Window
     {
-        private async void LoadSupplierMetaAsync(SupplierEntity supplier)
+        private async void PopulateHeaderFromSupplier(SupplierEntity supplier)
         {
             try
             {

@@ -6,7 +6,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using RetailERP.Application.Abstractions.Persistence;
-using RetailERP.Application.Common;
+using RetailERP.Application.Dtos;
+using RetailERP.Application.Dtos.Products;
 using RetailERP.Application.UseCases.Accounting;
 using RetailERP.Application.UseCases.FixedAssets;
 using RetailERP.Application.UseCases.Purchasing;
@@ -58,8 +59,8 @@ public partial class ReceivePurchaseOrderDialog : Window
         ReceivePurchaseOrder receive,
         CreateGrv createGrv,
         RegisterFixedAsset registerFixedAsset,
-        Guid? existingPurchaseOrderId,
-        string existingSupplierCode)
+        Guid? existingPurchaseOrderId = null,
+        string existingSupplierCode = null)
     {
         _productsRepo = productsRepo ?? throw new ArgumentNullException(nameof(productsRepo));
         _receive = receive ?? throw new ArgumentNullException(nameof(receive));
@@ -72,7 +73,7 @@ public partial class ReceivePurchaseOrderDialog : Window
         _existingSupplierCode = existingSupplierCode;
 
         InitializeComponent();
-        Help.HelpContextHelper.Attach(this, "grv");
+        BackOffice.Help.HelpContextHelper.Attach(this, "grv");
         DataContext = this;
         grdLines.ItemsSource = _lines;
         Loaded += OnLoaded;
@@ -254,7 +255,7 @@ public partial class ReceivePurchaseOrderDialog : Window
     {
         try
         {
-            var poId = await ResolvePurchaseOrderIdForImportAsync().ConfigureAwait(true);
+            var poId = await ResolvePurchaseOrderIdAsync().ConfigureAwait(true);
             if (poId == null || poId == Guid.Empty)
             {
                 MessageBox.Show(this, "Select a Purchase Order first from Order No (F2, Enter, or right-click).", "Import PO", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -487,7 +488,7 @@ public partial class ReceivePurchaseOrderDialog : Window
                 }
                 else if (string.IsNullOrWhiteSpace(itemNumber))
                 {
-                    ResetRowForUnresolvedProduct(row, string.Empty, cancelMode: true);
+                    ResetRowForUnresolvedProduct(row, string.Empty, clearItemNumber: true);
                 }
             }
 
@@ -569,5 +570,52 @@ public partial class ReceivePurchaseOrderDialog : Window
         {
             // Keep right-click behavior defensive; do not crash the dialog on grid layout edge cases.
         }
+    }
+
+    private static IPurchasingRepository ResolvePurchasingRepositoryOrThrow(ReceivePurchaseOrder receive)
+        => ResolveDependencyOrThrow<IPurchasingRepository>(receive);
+
+    private static IUnitOfWork ResolveUnitOfWorkOrThrow(ReceivePurchaseOrder receive)
+        => ResolveDependencyOrThrow<IUnitOfWork>(receive);
+
+    // ReceivePurchaseOrder keeps its repositories private; read the one the use case was built with.
+    private static T ResolveDependencyOrThrow<T>(object owner) where T : class
+    {
+        var field = owner.GetType()
+            .GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)
+            .FirstOrDefault(f => typeof(T).IsAssignableFrom(f.FieldType));
+
+        return field?.GetValue(owner) as T
+            ?? throw new InvalidOperationException($"{typeof(T).Name} could not be resolved from {owner.GetType().Name}.");
+    }
+
+    private static decimal ResolveDefaultCostIncl(ProductDto product)
+    {
+        var costIncl = product.CostInclVat.GetValueOrDefault();
+        return costIncl > 0m ? costIncl : product.CostExVat.GetValueOrDefault();
+    }
+
+    private static decimal ResolveDefaultCostExcl(ProductDto product, decimal costIncl)
+    {
+        var costExcl = product.CostExVat.GetValueOrDefault();
+        return costExcl > 0m ? costExcl : costIncl;
+    }
+
+    private static decimal ResolveDefaultTax(ProductDto product, decimal costIncl, decimal costExcl)
+        => product.VatApplicable && costIncl > costExcl ? costIncl - costExcl : 0m;
+
+    private static T? FindVisualParent<T>(DependencyObject? child) where T : DependencyObject
+    {
+        while (child is not null)
+        {
+            if (child is T match)
+            {
+                return match;
+            }
+
+            child = System.Windows.Media.VisualTreeHelper.GetParent(child);
+        }
+
+        return null;
     }
 }

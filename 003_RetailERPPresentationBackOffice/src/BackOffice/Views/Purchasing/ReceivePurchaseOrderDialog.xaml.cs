@@ -9,6 +9,21 @@ namespace RetailERP.Presentation.BackOffice.Views.Purchasing;
 
 public partial class ReceivePurchaseOrderDialog : Window
 {
+    public sealed partial record ProductLookupItem(
+        Guid Id,
+        string Sku,
+        string Name,
+        decimal DefaultCostIncl,
+        decimal DefaultCostExcl,
+        decimal DefaultTax)
+    {
+        private readonly string gup = Sku;
+        private readonly string guq = Name;
+        private readonly decimal gur = DefaultCostIncl;
+        private readonly decimal gus = DefaultCostExcl;
+        private readonly decimal gut = DefaultTax;
+    }
+
     public sealed partial record ProductLookupItem
     {
         public string Sku

@@ -4,6 +4,8 @@ namespace RetailERP.Presentation.BackOffice.Views.Accounting;
 
 public partial class BankReconciliationWindow : Window
 {
+    private List<BankAccountItem> _bankAccountItems = new();
+
     private sealed class BankAccountItem
     {
         public Guid Id { get; set; }

@@ -107,7 +107,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Accounting
                     TxtSummaryBookBalance.Text = "0.00";
                     StatusText.Text =
                         "No 1110 Bank GL account found (or it is inactive). Activate 1110 Bank on the chart, then reopen.";
-                }).ConfigureAwait(false);
+                }).Task.ConfigureAwait(false);
                 return;
             }
 
@@ -152,7 +152,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Accounting
                     StatusText.Text =
                         "No bank account for 1110 Bank. Run installer with clients\\<your-db>.db next to the publish folder, or fix data in Manage → Banking.";
                 }
-            }).ConfigureAwait(false);
+            }).Task.ConfigureAwait(false);
         }
 
         private static async Task EnsureDefaultBankAccountAsync(RetailErpDbContext db)
@@ -301,7 +301,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Accounting
                 _statementRows.Clear();
                 foreach (var item in rows)
                     _statementRows.Add(item);
-            }).ConfigureAwait(false);
+            }).Task.ConfigureAwait(false);
         }
 
         private async Task LoadUnmatchedJournalEntriesAsync()
@@ -340,7 +340,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Accounting
                 _journalRows.Clear();
                 foreach (var item in rows)
                     _journalRows.Add(item);
-            }).ConfigureAwait(false);
+            }).Task.ConfigureAwait(false);
         }
 
         private static DateTime ToLocalCalendarDate(DateTime value)

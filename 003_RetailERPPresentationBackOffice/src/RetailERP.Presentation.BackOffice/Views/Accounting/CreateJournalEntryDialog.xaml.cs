@@ -32,7 +32,7 @@ public partial class CreateJournalEntryDialog : Window
     public CreateJournalEntryDialog()
     {
         InitializeComponent();
-        Help.HelpContextHelper.Attach(this, "basics-what-system-posts");
+        RetailERP.Presentation.BackOffice.Help.HelpContextHelper.Attach(this, "basics-what-system-posts");
         Loaded += CreateJournalEntryDialog_Loaded;
         Closing += CreateJournalEntryDialog_Closing;
 
@@ -1188,6 +1188,42 @@ LIMIT 1;";
         var value = await cmd.ExecuteScalarAsync();
 
         return Guid.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), out var g) ? g : Guid.Empty;
+    }
+
+    private static T? FindVisualParent<T>(DependencyObject? child) where T : DependencyObject
+    {
+        while (child != null)
+        {
+            if (child is T match)
+            {
+                return match;
+            }
+
+            child = System.Windows.Media.VisualTreeHelper.GetParent(child);
+        }
+
+        return null;
+    }
+
+    private static T? FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
+    {
+        var count = System.Windows.Media.VisualTreeHelper.GetChildrenCount(parent);
+        for (var i = 0; i < count; i++)
+        {
+            var child = System.Windows.Media.VisualTreeHelper.GetChild(parent, i);
+            if (child is T match)
+            {
+                return match;
+            }
+
+            var nested = FindVisualChild<T>(child);
+            if (nested != null)
+            {
+                return nested;
+            }
+        }
+
+        return null;
     }
 
     private static string? NormalizeText(string? s)

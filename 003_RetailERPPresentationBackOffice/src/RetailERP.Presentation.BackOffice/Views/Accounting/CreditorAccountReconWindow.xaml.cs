@@ -15,7 +15,7 @@ public partial class CreditorAccountReconWindow : Window
     public CreditorAccountReconWindow()
     {
         InitializeComponent();
-        Help.HelpContextHelper.Attach(this, "creditor-account-recon");
+        RetailERP.Presentation.BackOffice.Help.HelpContextHelper.Attach(this, "creditor-account-recon");
         DpFrom.SelectedDate = new DateTime(DateTime.Today.Year, 1, 1);
         DpTo.SelectedDate   = DateTime.Today;
     }

@@ -401,7 +401,7 @@ ORDER BY a.Code ASC;";
             EntryDateUtc: entryDateUtc,
             JournalNumber: journalNumber,
             Reference: reference,
-            Description: null,
+            Memo: null,
             TotalDebit: totalDebit,
             TotalCredit: totalCredit,
             Lines: lines);

@@ -51,7 +51,7 @@ public partial class StockTakeWindow : Window
         {
             using var scope = App.Services.CreateScope();
             var evaluator = scope.ServiceProvider.GetRequiredService<PermissionEvaluator>();
-            var user = Security.CurrentUserSession.Current;
+            var user = BackOffice.Security.CurrentUserSession.Current;
             if (evaluator.Can(user, "inventory.stock_take"))
             {
                 return true;
@@ -259,7 +259,7 @@ public partial class StockTakeWindow : Window
             BtnPost.IsEnabled = false;
             BtnGenerate.IsEnabled = false;
 
-            var userName = Security.CurrentUserSession.Current.UserName;
+            var userName = BackOffice.Security.CurrentUserSession.Current.UserName;
             foreach (var (row, diff) in posted)
             {
                 var movement = new StockMovementDto(

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.EntityFrameworkCore;
-using RetailERP.Application.Interfaces;
 using RetailERP.Domain.Entities;
 using RetailERP.Infrastructure.Persistence;
 using Microsoft.Extensions.DependencyInjection;
@@ -110,5 +109,65 @@ public partial class ReceivePurchaseOrderDialog : Window
         }
 
         return $"{prefix}{max + 1:0000000}";
+    }
+
+    private static string ResolveConnectionString()
+        => RetailERP.Infrastructure.Configuration.RetailErpConnectionStringResolver.Resolve(null, AppContext.BaseDirectory);
+
+    private static string ResolveGlAccountCode(Func<GlAccountService, string> selector, string fallback)
+    {
+        try
+        {
+            var code = selector(GlAccountService.Current);
+            return string.IsNullOrWhiteSpace(code) ? fallback : code.Trim();
+        }
+        catch (InvalidOperationException)
+        {
+            // GlAccountService not initialised yet: use the default chart code.
+            return fallback;
+        }
+    }
+
+    private static Task<SupplierEntity?> ResolveSupplierAsync(RetailErpDbContext db, string accountCode)
+    {
+        var code = (accountCode ?? string.Empty).Trim().ToUpper();
+        return db.Suppliers
+            .AsNoTracking()
+            .FirstOrDefaultAsync(s => s.SupplierCode != null && s.SupplierCode.ToUpper() == code);
+    }
+
+    private static async Task<bool> IsExistingPoGrvReferenceUsedAsync(string supplierCode, string reference)
+    {
+        var grvNumber = (reference ?? string.Empty).Trim();
+        var referenceKey = $"GRV|SUP:{(supplierCode ?? string.Empty).Trim()}|REF:{grvNumber}";
+
+        var options = new DbContextOptionsBuilder<RetailErpDbContext>().UseBooks(ResolveConnectionString()).Options;
+        await using var db = new RetailErpDbContext(options);
+
+        if (await db.GrvHeaders.AsNoTracking().AnyAsync(g => g.GrvNumber == grvNumber).ConfigureAwait(true))
+        {
+            return true;
+        }
+
+        return await db.JournalEntries.AsNoTracking().AnyAsync(j => j.Reference == referenceKey).ConfigureAwait(true);
+    }
+
+    private static string? ExtractRefToken(string? reference)
+    {
+        if (string.IsNullOrWhiteSpace(reference))
+        {
+            return null;
+        }
+
+        foreach (var part in reference.Split('|'))
+        {
+            var token = part.Trim();
+            if (token.StartsWith("REF:", StringComparison.OrdinalIgnoreCase))
+            {
+                return token.Substring(4).Trim();
+            }
+        }
+
+        return null;
     }
 }

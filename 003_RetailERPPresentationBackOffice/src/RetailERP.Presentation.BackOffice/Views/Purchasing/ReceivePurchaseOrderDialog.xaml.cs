@@ -8,40 +8,27 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Win32;
-using NetAccountEntity = RetailERP.Domain.Entities.AccountEntity;
-using NetJournalEntryEntity = RetailERP.Domain.Entities.JournalEntryEntity;
-using NetJournalEntryLineEntity = RetailERP.Domain.Entities.JournalEntryLineEntity;
-using NetProductEntity = RetailERP.Domain.Entities.ProductEntity;
-using NetSupplierEntity = RetailERP.Domain.Entities.SupplierEntity;
 using InfrastructureAccountEntity = RetailERP.Infrastructure.Persistence.AccountEntity;
-using InfrastructureAuditLogEntity = RetailERP.Infrastructure.Persistence.AuditLogEntity;
 using InfrastructureJournalEntryEntity = RetailERP.Infrastructure.Persistence.JournalEntryEntity;
 using InfrastructureJournalEntryLineEntity = RetailERP.Infrastructure.Persistence.JournalEntryLineEntity;
 using InfrastructureProductEntity = RetailERP.Infrastructure.Persistence.ProductEntity;
 using InfrastructureSupplierEntity = RetailERP.Infrastructure.Persistence.SupplierEntity;
-using InfrastructureSupplierPaymentTransactionEntity = RetailERP.Infrastructure.Persistence.SupplierPaymentTransactionEntity;
 using Microsoft.Extensions.Configuration;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
-using RetailERP.Application.Abstractions.Repositories;
 using RetailERP.Application.Accounting;
 using RetailERP.Application.Abstractions.Services;
 using RetailERP.Application.Dtos.FixedAssets;
 using RetailERP.Application.Security;
 using RetailERP.Application.UseCases.FixedAssets;
-using RetailERP.Application.UseCases.Purchasing.CreateGrv;
-using RetailERP.Application.UseCases.Reporting;
-using RetailERP.Application.UseCases.Security;
+using static RetailERP.Application.UseCases.Purchasing.CreateGrv;
 using RetailERP.Application.UseCases.Sales;
 using RetailERP.Application.UseCases.SerialNumbers;
 using RetailERP.Infrastructure.Persistence;
 using RetailERP.Presentation.BackOffice.Licence;
 using RetailERP.Presentation.BackOffice.Services;
 using RetailERP.Presentation.BackOffice.Security;
-using RetailERP.Presentation.BackOffice.Views.BillOfMaterials;
-using RetailERP.Presentation.BackOffice.Views.Products;
 using RetailERP.Presentation.BackOffice.Views.SerialNumbers;
-using RetailERP.Presentation.BackOffice.Views.Suppliers;
 
 namespace RetailERP.Presentation.BackOffice.Views.Purchasing;
 
@@ -112,8 +99,8 @@ public partial class ReceivePurchaseOrderDialog : Window
                 var paymentTermsDays = SupplierPaymentTerms.ParseTermsDays(paymentTermsInput, supplier.PaymentTermsDays);
                 var dueDate = SupplierPaymentTerms.ComputeDueDate(grvDate, dueDateOverride, paymentTermsDays);
 
-                List<string[]>? serialsByProduct = null;
-                Dictionary<string, IReadOnlyList<string>>? componentsBySerial = null;
+                IReadOnlyDictionary<Guid, IReadOnlyList<string>>? serialsByProduct = null;
+                IReadOnlyDictionary<string, IReadOnlyList<RetailERP.Application.Dtos.SerialNumbers.SerialComponentCapture>>? componentsBySerial = null;
                 if (LicenceFeatureService.HasSerialTracking)
                 {
                     var productIds = nonEmptyLines.Select(x => x.ProductId).Distinct().ToList();
@@ -128,15 +115,13 @@ public partial class ReceivePurchaseOrderDialog : Window
                             var info = trackInfo.FirstOrDefault(p => p.Id == x.ProductId);
                             if (info is null || (!info.TrackSerialNumbers && !info.TrackSubSerialNumbers))
                                 return null;
-                            return new SerialCaptureLine
-                            {
-                                ProductId = x.ProductId,
-                                Sku = info.Sku,
-                                ProductName = info.Name,
-                                Quantity = x.Quantity,
-                                TrackSerialNumbers = info.TrackSerialNumbers,
-                                TrackSubSerialNumbers = info.TrackSubSerialNumbers,
-                            };
+                            return new SerialCaptureLine(
+                                ProductId: x.ProductId,
+                                Sku: info.Sku,
+                                Name: info.Name,
+                                Quantity: (int)x.Quantity,
+                                TrackSerialNumbers: info.TrackSerialNumbers,
+                                TrackSubSerialNumbers: info.TrackSubSerialNumbers);
                         })
                         .Where(x => x is not null)
                         .Cast<SerialCaptureLine>()
@@ -162,15 +147,12 @@ public partial class ReceivePurchaseOrderDialog : Window
                     nonEmptyLines.Select(x => new RetailERP.Application.UseCases.Purchasing.CreateGrv.Line(
                         ProductId: x.ProductId,
                         Quantity: x.Quantity,
-                        UnitPrice: x.UnitPrice,
-                        DiscountPercent: x.DiscountPercent,
-                        VatRate: x.VatRate,
-                        GrossAmount: x.GrossAmount,
-                        DiscountAmount: x.DiscountAmount,
-                        NetAmount: x.NetAmount,
-                        VatAmount: x.VatAmount,
-                        SerialNumbersByUnit: serialsByProduct,
-                        ComponentSerialsBySerial: componentsBySerial
+                        CostExVat: x.CostExcl,
+                        VatAmount: x.Tax,
+                        CostInclVat: x.CostIncl,
+                        LineTotal: x.TotalIncl,
+                        SerialNumbers: serialsByProduct?.GetValueOrDefault(x.ProductId),
+                        ComponentsBySerial: componentsBySerial
                     )).ToList(),
                     dueDate,
                     CancellationToken.None).ConfigureAwait(true);
@@ -300,18 +282,18 @@ public partial class ReceivePurchaseOrderDialog : Window
                                     new RegisterFixedAssetRequest(
                                     Description: line.Description,
                                     Category: line.Category.Value,
-                                    ExpenseAccountId: line.AccountId,
-                                    AssetAccountId: assetAccount.Id,
-                                    DepreciationAccountId: deprAccount.Id,
-                                    PurchaseDate: utcNow,
-                                    PurchaseCost: line.AmountExVat,
+                                    AssetAccountId: line.AccountId,
+                                    AccumulatedDepreciationAccountId: assetAccount.Id,
+                                    DepreciationExpenseAccountId: deprAccount.Id,
+                                    AcquisitionDateUtc: utcNow,
+                                    AcquisitionCost: line.AmountExVat,
                                     0m,
                                     ResidualValue: line.ResidualValue ?? 0m,
                                     UsefulLifeMonths: line.UsefulLifeMonths.Value,
-                                    SupplierId: Guid.Empty,
-                                    OpeningDepreciation: false,
-                                    DepreciateInPeriod: false,
-                                    Notes: null, Make: null, Model: null, InvoiceRef: reference, SerialNumber: null,
+                                    CreditAccountId: Guid.Empty,
+                                    IsOpeningBalance: false,
+                                    PostAcquisitionJournal: false,
+                                    Notes: null, SupplierReference: reference, SerialNumber: null,
                                     PostedBy: CurrentUserSession.Current?.UserName
                                 ),
                                     CancellationToken.None)

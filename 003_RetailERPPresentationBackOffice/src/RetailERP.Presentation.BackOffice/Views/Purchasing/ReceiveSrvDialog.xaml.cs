@@ -60,7 +60,7 @@ public partial class ReceiveSrvDialog : Window
             CommitAndNavigateAsync,
             TryHandleGrdLinesSpecialKey);
         grdLines.PreparingCellForEdit += GrdLines_PreparingCellForEdit;
-        TransactionGridEditHelper.AttachAutoFit(grdLines, columnIndex: 1);
+        TransactionGridEditHelper.AttachAutoFit(grdLines, flexibleColumnIndex: 1);
 
         mnuSearchAccount.Click += (_, _) => OpenAccountSearch();
 
@@ -74,7 +74,7 @@ public partial class ReceiveSrvDialog : Window
     // ═══════════════════════════════════════════════════════════════════════
 
     private void GrdLines_PreparingCellForEdit(object? sender, DataGridPreparingCellForEditEventArgs e)
-        => TransactionGridEditHelper.PrepareCellEditor(e, upperCaseAutoFit: true);
+        => TransactionGridEditHelper.PrepareCellEditor(e, uppercaseText: true);
 
     // ═══════════════════════════════════════════════════════════════════════
     // INIT
@@ -136,7 +136,7 @@ public partial class ReceiveSrvDialog : Window
         }
         catch
         {
-            TransactionGridVatLayout.ApplyPurchaseLayout(grdLines, vatRegistered: false);
+            TransactionGridVatLayout.ApplyPurchaseLayout(grdLines, isVatRegistered: false);
         }
     }
 
@@ -371,7 +371,7 @@ public partial class ReceiveSrvDialog : Window
                     currentRowIndex,
                     currentColumnIndex,
                     direction,
-                    onEnsureRowCount: count => EnsureBlankLines(count + 1));
+                    ensureRowExists: count => EnsureBlankLines(count + 1));
 
             TransactionGridNavigationHelper.MoveToCellAndBeginEdit(
                 grdLines,
@@ -436,14 +436,14 @@ public partial class ReceiveSrvDialog : Window
                         foreach (var word in positioning.Split(' ', StringSplitOptions.RemoveEmptyEntries))
                         {
                             var w = word;
-                            q = searchOn == SrvSearchOptionsDialog.SearchOnOption.Name
+                            q = searchOn == SrvSearchOptionsDialog.SearchOnOption.AccountName
                                 ? q.Where(a => a.Name.Contains(w))
                                 : q.Where(a => a.Code != null && a.Code.Contains(w));
                         }
                     }
                     else
                     {
-                        q = searchOn == SrvSearchOptionsDialog.SearchOnOption.Name
+                        q = searchOn == SrvSearchOptionsDialog.SearchOnOption.AccountName
                             ? q.Where(a => a.Name.Contains(positioning))
                             : q.Where(a => a.Code != null && a.Code.Contains(positioning));
                     }
@@ -460,7 +460,7 @@ public partial class ReceiveSrvDialog : Window
             {
                 var q = db.Suppliers.AsNoTracking().Where(s => s.IsActive);
                 if (!string.IsNullOrWhiteSpace(positioning))
-                    q = searchOn == SrvSearchOptionsDialog.SearchOnOption.Name
+                    q = searchOn == SrvSearchOptionsDialog.SearchOnOption.AccountName
                         ? q.Where(s => s.DisplayName.Contains(positioning))
                         : q.Where(s => s.SupplierCode.Contains(positioning));
 
@@ -474,7 +474,7 @@ public partial class ReceiveSrvDialog : Window
             {
                 var q = db.Customers.AsNoTracking().Where(c => c.IsActive);
                 if (!string.IsNullOrWhiteSpace(positioning))
-                    q = searchOn == SrvSearchOptionsDialog.SearchOnOption.Name
+                    q = searchOn == SrvSearchOptionsDialog.SearchOnOption.AccountName
                         ? q.Where(c => c.DisplayName!.Contains(positioning))
                         : q.Where(c => c.CustomerCode!.Contains(positioning));
 

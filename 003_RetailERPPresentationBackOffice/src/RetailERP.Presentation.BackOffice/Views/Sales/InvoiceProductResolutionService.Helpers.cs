@@ -6,7 +6,7 @@ using RetailERP.Infrastructure.Configuration;
 
 namespace RetailERP.Presentation.BackOffice.Views.Sales;
 
-internal static class InvoiceProductResolutionService
+internal static partial class InvoiceProductResolutionService
 {
     internal static string NormalizeProductCode(string? input)
     {

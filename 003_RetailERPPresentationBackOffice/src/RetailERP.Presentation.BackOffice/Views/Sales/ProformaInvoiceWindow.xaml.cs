@@ -212,6 +212,7 @@ public partial class ProformaInvoiceWindow : Window
             CreatedUtc = DateTime.UtcNow,
             SourceQuotationId = quotation.Id,
             QuotationNumber = quotation.QuotationNumber,
+            CustomerId = quotation.CustomerId,
             CustomerCode = quotation.CustomerCode,
             CustomerName = quotation.CustomerName,
             Reference = quotation.Reference,

@@ -190,7 +190,7 @@ public partial class AmendGrvWindow : Window
                     : (Sku: l.ProductId.ToString()[..8], Name: string.Empty);
                 return new GrvPrinter.GrvPrintLine(
                     Sku:        product.Sku,
-                    Name:       product.Name,
+                    ProductName: product.Name,
                     Quantity:   l.Quantity,
                     CostExVat:  l.CostExVat,
                     CostInclVat: l.CostInclVat,
@@ -260,12 +260,12 @@ public partial class AmendGrvWindow : Window
             foreach (var line in header.Lines)
             {
                 var reversalDto = new RetailERP.Application.Dtos.Inventory.StockMovementDto(
-                    MovementId:   Guid.NewGuid(),
+                    Id:           Guid.NewGuid(),
                     ProductId:    line.ProductId,
-                    Quantity:     -line.Quantity,
-                    DateUtc:      DateTime.UtcNow,
-                    Notes:        "GRV Amend Reversal — " + header.GrvNumber,
-                    ReferenceDoc: header.GrvNumber);
+                    QuantityDelta: -line.Quantity,
+                    MovedUtc:     DateTime.UtcNow,
+                    Reason:       "GRV Amend Reversal — " + header.GrvNumber,
+                    Reference:    header.GrvNumber);
                 await _addStockMovement.ExecuteAsync(reversalDto).ConfigureAwait(true);
             }
 
@@ -289,9 +289,9 @@ public partial class AmendGrvWindow : Window
                 var supplierCode = await ResolveSupplierCodeAsync(originalSupplierId, conn);
                 dlg.PreFill(
                     supplierCode : supplierCode,
-                    reference    : originalReference,
+                    supplierReference: originalReference,
                     date         : originalDate.ToLocalTime(),
-                    originalGrvNumber: originalGrvNumber,
+                    amendingGrvNumber: originalGrvNumber,
                     lines: originalLines.Select(l => new GrvAmendLine(
                         l.ProductId, l.Quantity, l.CostInclVat, l.CostExVat, l.VatAmount)).ToList());
 

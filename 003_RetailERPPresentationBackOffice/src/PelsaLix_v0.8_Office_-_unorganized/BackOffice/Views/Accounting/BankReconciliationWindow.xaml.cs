@@ -10,7 +10,6 @@ using ClosedXML.Excel;
 using Microsoft.EntityFrameworkCore;
 using RetailERP.Infrastructure.Persistence;
 using RetailERP.Infrastructure.Persistence.Entities;
-using RetailERP.Presentation.BackOffice.ViewModels.Accounting;
 
 namespace RetailERP.Presentation.BackOffice.Views.Accounting;
 

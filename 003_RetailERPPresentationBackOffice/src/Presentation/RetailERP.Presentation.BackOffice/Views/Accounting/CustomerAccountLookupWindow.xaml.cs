@@ -78,9 +78,9 @@ public partial class CustomerAccountLookupWindow : Window
 
             var rows = await _ledger.ExecuteAsync(
                 customerCode: code,
-                paymentRef: null,
+                accountsReceivableAccountCode: null,
                 fromUtc: fromUtc,
-                toUtcInclusive: toUtcInclusive).ConfigureAwait(true);
+                toUtc: toUtcInclusive).ConfigureAwait(true);
 
             var customers = await _customers.SearchAsync(code).ConfigureAwait(true);
             var c = customers.FirstOrDefault();
@@ -705,6 +705,16 @@ public partial class CustomerAccountLookupWindow : Window
                 System.Reflection.BindingFlags.Instance |
                 System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.GetValue(target)
             is TextBox prop) prop.Text = value;
+    }
+
+    private static T? FindVisualParent<T>(DependencyObject? child) where T : DependencyObject
+    {
+        while (child != null)
+        {
+            if (child is T match) return match;
+            child = System.Windows.Media.VisualTreeHelper.GetParent(child);
+        }
+        return null;
     }
 
     private static DependencyObject? FindVisualChildByTypeName(DependencyObject parent, string typeName)

@@ -35,6 +35,7 @@ public partial class ProductsView : UserControl
     private string _selectedCategory = CategoryAll;
     private string? _searchText = null;
     private List<ProductRow> _printRows = new();
+    private bool _numericFilterKeyGuardsAttached;
 
     public ProductsView()
     {
@@ -468,6 +469,21 @@ ORDER BY IFNULL(pc.Name,'') ASC, p.Name ASC, p.Sku ASC;";
         menu.Items.Add(delete);
 
         ProductsGrid.ContextMenu = menu;
+    }
+
+    private void EnsureNumericFilterKeyGuards()
+    {
+        if (_numericFilterKeyGuardsAttached)
+            return;
+
+        _numericFilterKeyGuardsAttached = true;
+
+        // Digits typed while the category filter has focus must not jump its selection (and reload the list).
+        CategoryFilterCombo.PreviewTextInput += (_, e) =>
+        {
+            if (e.Text.Length > 0 && e.Text.All(char.IsDigit))
+                e.Handled = true;
+        };
     }
 
     private async Task ToggleSelectedAsync()

@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using RetailERP.Application.Pricing;
 using RetailERP.Presentation.BackOffice.Services;
 
 namespace RetailERP.Presentation.BackOffice.Views.Sales;
@@ -55,14 +56,24 @@ public sealed class SalesOrderLineRow : INotifyPropertyChanged
     public decimal PriceIncl
     {
         get => _priceIncl;
-        set { _priceIncl = value; OnPropertyChanged(); }
+        set { _priceIncl = value; OnPropertyChanged(); OnPriceChanged(); }
     }
 
     public decimal PriceIncl2
     {
         get => _priceIncl2;
-        set { _priceIncl2 = value; OnPropertyChanged(); }
+        set { _priceIncl2 = value; OnPropertyChanged(); OnPriceChanged(); }
     }
+
+    /// <summary>Unit price excluding VAT (price column of a VAT-registered document).</summary>
+    public decimal PriceEx
+    {
+        get => VatMath.ExclFromIncl(UnitPriceIncl, _vatState.IsVatRegistered, _vatState.VatRateDecimal, VatApplicable);
+        set => PriceIncl = VatMath.InclFromExcl(value, _vatState.IsVatRegistered, _vatState.VatRateDecimal, VatApplicable);
+    }
+
+    /// <summary>Unit price including VAT that the line totals use.</summary>
+    public decimal UnitPriceIncl => PriceIncl != 0 ? PriceIncl : PriceIncl2;
 
     /// <summary>Line discount percent (0–100).</summary>
     public decimal Discount
@@ -93,7 +104,7 @@ public sealed class SalesOrderLineRow : INotifyPropertyChanged
     public bool VatApplicable
     {
         get => _vatApplicable;
-        set { _vatApplicable = value; OnPropertyChanged(); }
+        set { _vatApplicable = value; OnPropertyChanged(); OnPriceChanged(); }
     }
 
     public void Recalculate()
@@ -105,6 +116,12 @@ public sealed class SalesOrderLineRow : INotifyPropertyChanged
             Discount,
             VatApplicable,
             _vatState);
+    }
+
+    private void OnPriceChanged()
+    {
+        OnPropertyChanged(nameof(PriceEx));
+        OnPropertyChanged(nameof(UnitPriceIncl));
     }
 
     private void OnPropertyChanged([CallerMemberName] string? p = null)

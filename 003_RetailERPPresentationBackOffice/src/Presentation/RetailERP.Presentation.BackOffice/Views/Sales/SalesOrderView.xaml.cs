@@ -12,9 +12,6 @@ using RetailERP.Application.Dtos.Sales;
 using RetailERP.Application.UseCases.Sales;
 using RetailERP.Infrastructure;
 using RetailERP.Infrastructure.Persistence;
-using RetailERP.Presentation.BackOffice.Services.Print;
-using RetailERP.Presentation.BackOffice.Services.Security;
-using RetailERP.Presentation.BackOffice.Views.Sales.Dialogs;
 
 namespace RetailERP.Presentation.BackOffice.Views.Sales;
 
@@ -612,14 +609,14 @@ public partial class SalesOrderView : UserControl
             if (dialog.ShowDialog() != true || dialog.Choice == CustomerNotFoundChoice.Cancel)
                 return;
 
-            if (dialog.Choice == CustomerNotFoundChoice.TryAgain)
+            if (dialog.Choice == CustomerNotFoundChoice.Retype)
             {
                 txtAccount.Focus();
                 txtAccount.SelectAll();
                 return;
             }
 
-            if (dialog.Choice == CustomerNotFoundChoice.CreateNew)
+            if (dialog.Choice == CustomerNotFoundChoice.CreateNewCustomer)
             {
                 var created = await CreateNewCustomerFlowAsync(owner, term).ConfigureAwait(true);
 
@@ -666,7 +663,7 @@ public partial class SalesOrderView : UserControl
 
             var dialogResult = dlg.ShowDialog() == true;
 
-            var requestedAction = GetFirstMemberValue(dlg, new[] { "Action", "SearchAction", "ResultAction", "SelectedAction" });
+            var requestedAction = GetFirstReadablePropertyValue(dlg, new[] { "Action", "SearchAction", "ResultAction", "SelectedAction" });
 
             if (IsCreateNewAction(requestedAction))
             {
@@ -686,7 +683,7 @@ public partial class SalesOrderView : UserControl
             if (!dialogResult)
                 return;
 
-            var selected = GetFirstMemberValue(dlg, new[] { "SelectedCustomer", "SelectedAccount", "SelectedItem", "Result", "SelectedResult" });
+            var selected = GetFirstReadablePropertyValue(dlg, new[] { "SelectedCustomer", "SelectedAccount", "SelectedItem", "Result", "SelectedResult" });
 
             if (selected is null)
                 return;

@@ -9,7 +9,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Accounting;
 
 public partial class BankReconciliationWindow : Window
 {
-    private async Task LoadBookBalanceAsync()
+    private async Task RefreshBookBalanceAsync()
     {
         if (!_currentGLAccountId.HasValue)
         {

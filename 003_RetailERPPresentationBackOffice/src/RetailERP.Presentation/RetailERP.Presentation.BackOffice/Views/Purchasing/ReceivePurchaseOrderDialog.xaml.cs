@@ -2,14 +2,10 @@ using ClosedXML.Excel;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using RetailERP.Application.Abstractions.Persistence;
-using RetailERP.Application.Dtos.Finance;
 using RetailERP.Application.Dtos.Inventory;
 using RetailERP.Application.Dtos.Products;
-using RetailERP.Application.Dtos.Purchasing;
-using RetailERP.Application.UseCases.Finance;
 using RetailERP.Application.UseCases.Inventory;
 using RetailERP.Application.UseCases.Products;
-using RetailERP.Domain.Entities.Finance;
 using RetailERP.Domain.Enums;
 using RetailERP.Infrastructure.Persistence;
 using System;
@@ -63,7 +59,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Purchasing
                 if (currentColumnIndex < 0) currentColumnIndex = 0;
 
                 // Item number validation — dialogs must run on the UI thread.
-                if ((direction == GridNavDirection.Right || direction == GridNavDirection.Left)
+                if ((direction == GridNavDirection.Forward || direction == GridNavDirection.Backward)
                     && currentRowIndex >= 0 && currentRowIndex < _lines.Count)
                 {
                     var currentRow = _lines[currentRowIndex];
@@ -694,6 +690,114 @@ namespace RetailERP.Presentation.BackOffice.Views.Purchasing
             {
                 MessageBox.Show(ex.ToString(), "Supplier Search Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
+        }
+
+        private static async Task<List<SupplierEntity>> LoadSuppliersAsync()
+        {
+            var options = new DbContextOptionsBuilder<RetailErpDbContext>()
+                .UseBooks(ResolveConnectionString())
+                .Options;
+
+            await using var db = new RetailErpDbContext(options);
+            return await db.Suppliers
+                .AsNoTracking()
+                .Where(s => s.IsActive)
+                .OrderBy(s => s.SupplierCode)
+                .ToListAsync()
+                .ConfigureAwait(true);
+        }
+
+        private async Task<SupplierEntity?> CreateSupplierFromLookupAsync(string? term)
+        {
+            var dialog = new CreateSupplierDialog
+            {
+                Owner = this,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner
+            };
+
+            if (!string.IsNullOrWhiteSpace(term))
+                dialog.TxtCode.Text = term.Trim().ToUpperInvariant();
+
+            if (dialog.ShowDialog() != true || dialog.Result is null)
+                return null;
+
+            using var scope = App.Services.CreateScope();
+            var useCase = scope.ServiceProvider.GetRequiredService<RetailERP.Application.UseCases.Suppliers.CreateSupplierUseCase>();
+            var created = await useCase.ExecuteAsync(dialog.Result, CancellationToken.None).ConfigureAwait(true);
+
+            var suppliers = await LoadSuppliersAsync().ConfigureAwait(true);
+            return suppliers.FirstOrDefault(s => s.Id == created.Id);
+        }
+
+        private SupplierEntity? ShowSupplierSelectionDialog(List<SupplierEntity> suppliers, string? preset)
+        {
+            var list = new ListBox
+            {
+                ItemsSource = suppliers.Select(s => new SupplierListItem(s)).ToList(),
+                DisplayMemberPath = nameof(SupplierListItem.DisplayText),
+                SelectedIndex = 0,
+                Margin = new Thickness(8)
+            };
+
+            var window = new Window
+            {
+                Title = string.IsNullOrWhiteSpace(preset) ? "Select Supplier" : $"Select Supplier - {preset.Trim()}",
+                Owner = this,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                Width = 700,
+                Height = 450,
+                Content = list
+            };
+
+            list.MouseDoubleClick += (_, _) =>
+            {
+                if (list.SelectedItem is not null)
+                    window.DialogResult = true;
+            };
+            list.KeyDown += (_, e) =>
+            {
+                if (e.Key == Key.Enter && list.SelectedItem is not null)
+                {
+                    e.Handled = true;
+                    window.DialogResult = true;
+                }
+            };
+            window.Loaded += (_, _) => list.Focus();
+
+            return window.ShowDialog() == true ? (list.SelectedItem as SupplierListItem)?.Supplier : null;
+        }
+
+        private static bool StringEqualsAny(string term, params string?[] values)
+        {
+            var effectiveTerm = term?.Trim() ?? string.Empty;
+            if (effectiveTerm.Length == 0)
+                return false;
+
+            foreach (var value in values)
+            {
+                if (string.IsNullOrWhiteSpace(value))
+                    continue;
+
+                if (string.Equals(value.Trim(), effectiveTerm, StringComparison.OrdinalIgnoreCase))
+                    return true;
+            }
+
+            return false;
+        }
+
+        private static bool SupplierMatchesTerm(SupplierEntity supplier, string? term)
+        {
+            var needle = (term ?? string.Empty).Trim();
+            if (needle.Length == 0)
+                return true;
+
+            foreach (var candidate in new[] { supplier.SupplierCode, supplier.DisplayName, supplier.ContactName, supplier.Phone, supplier.Email })
+            {
+                if (!string.IsNullOrWhiteSpace(candidate) && candidate.IndexOf(needle, StringComparison.OrdinalIgnoreCase) >= 0)
+                    return true;
+            }
+
+            return false;
         }
     }
 }

@@ -71,7 +71,7 @@ public partial class PaySupplierDialog : Window
 
     private bool CanEnterSupplierPayments()
     {
-        return _permissionEvaluator.CanEnterSupplierPayments(Security.CurrentUserSession.Current);
+        return _permissionEvaluator.CanEnterSupplierPayments(BackOffice.Security.CurrentUserSession.Current);
     }
 
     private async void PaySupplierDialog_Loaded(object sender, RoutedEventArgs e)
@@ -220,8 +220,8 @@ ORDER BY
 
         var invoices = await _purchasing.GetSupplierOutstandingInvoicesAsync(
             supplierCode,
-            asAt: null,
-            cancellationToken: CancellationToken.None).ConfigureAwait(true);
+            asOfUtc: null,
+            ct: CancellationToken.None).ConfigureAwait(true);
 
         foreach (var invoice in invoices)
         {
@@ -295,7 +295,7 @@ ORDER BY
 
         var result = dlg.ShowDialog();
 
-        if (result == true && dlg.Action == Views.Shared.AccountSearchResult.AccountSelected && dlg.SelectedCustomer is not null)
+        if (result == true && dlg.Action == Views.Shared.AccountSearchAction.Select && dlg.SelectedCustomer is not null)
         {
             var code = GetStringByName(dlg.SelectedCustomer, "SupplierCode")
                        ?? GetStringByName(dlg.SelectedCustomer, "Code");
@@ -556,14 +556,14 @@ ORDER BY
             }
 
             var dto = new SupplierPaymentDto(
-                Id: Guid.Empty,
+                SupplierId: Guid.Empty,
                 SupplierCode: supplierCode,
                 PaymentDate: paymentDate,
-                Method: paymentMethod,
-                PaidFromAccountId: postingAccountId,
-                PaymentReference: reference,
+                PaymentMethod: paymentMethod,
+                BankAccountId: postingAccountId,
+                Reference: reference,
                 Notes: notes,
-                Amount: amount,
+                TotalAmount: amount,
                 Allocations: allocations);
 
             await _postPayment.ExecuteAsync(

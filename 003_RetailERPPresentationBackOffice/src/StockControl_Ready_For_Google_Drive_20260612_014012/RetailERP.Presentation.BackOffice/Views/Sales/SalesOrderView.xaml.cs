@@ -8,12 +8,10 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using RetailERP.Application.Common;
 using RetailERP.Domain.Entities;
 using RetailERP.Infrastructure.Persistence;
 using RetailERP.Infrastructure.Security;
 using RetailERP.Presentation.BackOffice.Services;
-using RetailERP.Presentation.BackOffice.Services.Pdf;
 using RetailERP.Presentation.BackOffice.Views.MasterData;
 
 namespace RetailERP.Presentation.BackOffice.Views.Sales
@@ -51,7 +49,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Sales
                 {
                     var owner = await RunOnUiAsync(() => Window.GetWindow(this)).ConfigureAwait(true);
 
-                    var choice = ItemNotFoundChoice.Close;
+                    var choice = ItemNotFoundChoice.Cancel;
 
                     _itemResolutionDialogOpen = true;
 
@@ -69,7 +67,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Sales
                             dialog.Focus();
 
                             var accepted = dialog.ShowDialog() == true;
-                            choice = accepted ? dialog.Choice : ItemNotFoundChoice.Close;
+                            choice = accepted ? dialog.Choice : ItemNotFoundChoice.Cancel;
                         }).ConfigureAwait(true);
                     }
                     finally
@@ -77,7 +75,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Sales
                         _itemResolutionDialogOpen = false;
                     }
 
-                    if (choice == ItemNotFoundChoice.Close)
+                    if (choice == ItemNotFoundChoice.Cancel)
                     {
                         await RunOnUiAsync(() =>
                         {
@@ -88,7 +86,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Sales
                         return false;
                     }
 
-                    if (choice == ItemNotFoundChoice.Redo)
+                    if (choice == ItemNotFoundChoice.Retype)
                     {
                         await RunOnUiAsync(() =>
                         {
@@ -99,7 +97,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Sales
                         return false;
                     }
 
-                    if (choice == ItemNotFoundChoice.Add)
+                    if (choice == ItemNotFoundChoice.CreateNewItem)
                     {
                         var createdProduct =
                             await TryOpenCreateProductDialogAndReloadAsync(normalizedCode).ConfigureAwait(true);

@@ -24,6 +24,9 @@ public partial class BankReconciliationWindow : Window
         public bool    IsReconciled        { get; set; }
         public Guid?   MatchedJournalEntryId { get; set; }
         public int     MatchCount          { get; set; }
+        public string  DateDisplay         { get; set; } = string.Empty;
+        public string  AmountDisplay       { get; set; } = string.Empty;
+        public string  MatchLabel          => !IsReconciled ? string.Empty : MatchCount > 1 ? $"Yes ({MatchCount})" : "Yes";
     }
 
     private async Task LoadLinesAsync()
@@ -64,10 +67,10 @@ public partial class BankReconciliationWindow : Window
 
         await Dispatcher.InvokeAsync(() =>
         {
-            StatementLines.Clear();
+            _statementRows.Clear();
             foreach (var line in lines.OrderBy(x => x.StatementDate).ThenBy(x => x.Description))
-                StatementLines.Add(line);
-            SyncStatementButtons();
+                _statementRows.Add(line);
+            UpdateSummary();
         });
     }
 }

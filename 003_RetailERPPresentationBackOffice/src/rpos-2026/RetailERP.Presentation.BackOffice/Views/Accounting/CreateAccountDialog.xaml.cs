@@ -42,7 +42,7 @@ public partial class CreateAccountDialog : Window
                 .GetRequiredService<IAccountingRepository>();
 
             var accounts = await repository.SearchAccountsAsync(
-                    search: null,
+                    searchTerm: null,
                     skip: 0,
                     take: 1000,
                     CancellationToken.None)

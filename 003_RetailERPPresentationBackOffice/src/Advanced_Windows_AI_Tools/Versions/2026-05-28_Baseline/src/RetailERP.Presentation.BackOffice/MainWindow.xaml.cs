@@ -122,8 +122,8 @@ public partial class MainWindow : Window
 
             var user = ResolveCurrentUserContext();
             var window = new CustomerCreditNoteWindow(
-                postedBy: user?.UserId.ToString() ?? string.Empty,
-                defaultInvoiceId: invoice.Id)
+                currentUserId: user?.UserId.ToString() ?? string.Empty,
+                invoiceId: invoice.Id)
             {
                 Owner = this,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner

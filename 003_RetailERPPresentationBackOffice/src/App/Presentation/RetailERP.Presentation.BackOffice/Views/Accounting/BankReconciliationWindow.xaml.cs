@@ -189,8 +189,8 @@ public partial class BankReconciliationWindow : Window
             await AccountingReportEmailHelper.SendAsync(
                 this,
                 reportTitle: "Bank Reconciliation Report",
-                csvFileSlug: "BankReconciliation_" + slug,
-                subject: $"{bankName} — Statement {statementDate}",
+                fileName: "BankReconciliation_" + slug,
+                subtitle: $"{bankName} — Statement {statementDate}",
                 headers: headers,
                 rows: rows).ConfigureAwait(true);
 
@@ -310,6 +310,29 @@ public partial class BankReconciliationWindow : Window
         row.Cells.Add(HeaderCell(c4));
         row.Cells.Add(HeaderCell(c5));
         return row;
+    }
+
+    private static TableRow DataRow(string c1, string? c2, string c3, string c4, string c5, bool matched)
+    {
+        var row = new TableRow();
+        if (matched)
+            row.Background = new SolidColorBrush(Color.FromRgb(0xE8, 0xF5, 0xE9));
+        row.Cells.Add(DataCell(c1));
+        row.Cells.Add(DataCell(c2 ?? string.Empty));
+        row.Cells.Add(DataCell(c3));
+        row.Cells.Add(DataCell(c4));
+        row.Cells.Add(DataCell(c5));
+        return row;
+    }
+
+    private static TableCell DataCell(string text)
+    {
+        return new TableCell(new Paragraph(new Run(text)))
+        {
+            BorderBrush = Brushes.LightGray,
+            BorderThickness = new Thickness(0.4),
+            Padding = new Thickness(5)
+        };
     }
 
     private static TableCell HeaderCell(string text)

@@ -238,7 +238,7 @@ LIMIT 1;";
         {
             try
             {
-                return Security.CurrentUserSession.Current;
+                return BackOffice.Security.CurrentUserSession.Current;
             }
             catch
             {
@@ -335,7 +335,7 @@ LIMIT 1;";
             if (!string.IsNullOrWhiteSpace(txtRepCode.Text))
                 return;
 
-            var user = Security.CurrentUserSession.Current;
+            var user = BackOffice.Security.CurrentUserSession.Current;
 
             txtRepCode.Text = FirstNonEmpty(
                 GetStringByName(user, "LoginName"),
@@ -365,12 +365,12 @@ LIMIT 1;";
             grdLines.CellEditEnding += GrdLines_CellEditEnding;
             grdLines.BeginningEdit += GrdLines_BeginningEdit;
             grdLines.PreparingCellForEdit += GrdLines_PreparingCellForEdit;
-            TransactionGridEditHelper.AttachAutoFit(grdLines);
+            TransactionGridEditHelper.AttachAutoFit(grdLines, flexibleColumnIndex: 1);
         }
 
         private void GrdLines_PreparingCellForEdit(object? sender, DataGridPreparingCellForEditEventArgs e)
         {
-            TransactionGridEditHelper.PrepareCellEditor(e, selectAllForTextBox: true);
+            TransactionGridEditHelper.PrepareCellEditor(e, uppercaseText: true);
         }
 
         private void SeedInitialRows()
@@ -422,7 +422,7 @@ LIMIT 1;";
             {
                 try
                 {
-                    var resolved = await ResolveProductForRowAsync(row, row.ItemNumber, openPickerIfUnresolved: false)
+                    var resolved = await ResolveProductForRowAsync(row, row.ItemNumber, moveToQuantityOnSuccess: false)
                         .ConfigureAwait(true);
 
                     if (!resolved)
@@ -570,7 +570,7 @@ LIMIT 1;";
                             return;
                         }
 
-                        var resolved = await ResolveProductForRowAsync(currentRow, currentItemCode, openPickerIfUnresolved: false)
+                        var resolved = await ResolveProductForRowAsync(currentRow, currentItemCode, moveToQuantityOnSuccess: false)
                             .ConfigureAwait(true);
 
                         if (!resolved)
@@ -740,6 +740,19 @@ LIMIT 1;";
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
+        }
+
+        private static T? FindVisualParent<T>(DependencyObject? child) where T : DependencyObject
+        {
+            while (child != null)
+            {
+                if (child is T match)
+                    return match;
+
+                child = System.Windows.Media.VisualTreeHelper.GetParent(child);
+            }
+
+            return null;
         }
     }
 }

@@ -129,8 +129,8 @@ public partial class CancelCustomerCashPaymentWindow : Window
                     row.CustomerId,
                     row.CustomerCode,
                     row.ReceiptReference,
-                    reason: null,
-                    postOnlyIfAllocationUnchanged: false)
+                    accountsReceivableAccountCode: null,
+                    cashOnly: false)
                 .ConfigureAwait(true);
 
             MessageBox.Show(this, "Receipt cancelled successfully.", "Cancel Payment", MessageBoxButton.OK, MessageBoxImage.Information);

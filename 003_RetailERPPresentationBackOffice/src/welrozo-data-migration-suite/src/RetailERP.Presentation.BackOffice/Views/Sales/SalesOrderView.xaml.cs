@@ -35,46 +35,33 @@ public partial class SalesOrderView : UserControl
                 from so in db.SalesOrders.AsNoTracking()
                 join cust in db.Customers.AsNoTracking() on so.CustomerId equals cust.Id into custJoin
                 from c in custJoin.DefaultIfEmpty()
-                select new SalesOrderListRow(
-                    so.SalesOrderNumber,
-                    so.CreatedUtc,
-                    c != null ? (c.CustomerCode ?? string.Empty) : string.Empty,
-                    c != null ? (c.DisplayName ?? string.Empty) : string.Empty,
-                    so.Status ?? string.Empty,
-                    so.GrandTotal,
-                    so.Reference ?? string.Empty);
+                select new { so, c };
 
             if (!string.IsNullOrWhiteSpace(term))
             {
                 query = query.Where(x =>
-                    x.SalesOrderNumber.Contains(term) ||
-                    x.CustomerCode.Contains(term) ||
-                    x.CustomerName.Contains(term) ||
-                    x.Status.Contains(term) ||
-                    x.Reference.Contains(term));
+                    x.so.SalesOrderNumber.Contains(term) ||
+                    (x.c != null && x.c.CustomerCode.Contains(term)) ||
+                    (x.c != null && x.c.DisplayName.Contains(term)) ||
+                    x.so.Status.Contains(term) ||
+                    x.so.Reference.Contains(term));
             }
 
             return await query
-                .OrderByDescending(x => x.CreatedUtc)
-                .ThenByDescending(x => x.SalesOrderNumber)
+                .OrderByDescending(x => x.so.CreatedUtc)
+                .ThenByDescending(x => x.so.SalesOrderNumber)
                 .Take(500)
+                .Select(x => new SalesOrderListRow(
+                    x.so.SalesOrderNumber ?? string.Empty,
+                    x.so.CreatedUtc,
+                    x.c != null ? (x.c.CustomerCode ?? string.Empty) : string.Empty,
+                    x.c != null ? (x.c.DisplayName ?? string.Empty) : string.Empty,
+                    x.so.Status ?? string.Empty,
+                    x.so.GrandTotal,
+                    x.so.Reference ?? string.Empty))
                 .ToListAsync()
                 .ConfigureAwait(false);
         }
-    }
-
-    private enum CustomerNotFoundChoice
-    {
-        Retype,
-        CreateNew,
-        Cancel
-    }
-
-    private enum ItemNotFoundChoice
-    {
-        Create,
-        Redo,
-        Close
     }
 
     protected virtual async Task<string> GetPreviewSalesOrderNumberAsync()
