@@ -35,7 +35,6 @@ public partial class ProductsView : UserControl
     private string _selectedCategory = CategoryAll;
     private string? _searchText = null;
     private List<ProductRow> _printRows = new();
-    private bool _numericFilterKeyGuardsAttached;
 
     public ProductsView()
     {
@@ -46,7 +45,6 @@ public partial class ProductsView : UserControl
     private async void ProductsView_Loaded(object sender, RoutedEventArgs e)
     {
         EnsureGridContextMenu();
-        EnsureNumericFilterKeyGuards();
         await LoadCategoryFilterAsync(_selectedCategory);
         await LoadAsync();
     }
@@ -469,21 +467,6 @@ ORDER BY IFNULL(pc.Name,'') ASC, p.Name ASC, p.Sku ASC;";
         menu.Items.Add(delete);
 
         ProductsGrid.ContextMenu = menu;
-    }
-
-    private void EnsureNumericFilterKeyGuards()
-    {
-        if (_numericFilterKeyGuardsAttached)
-            return;
-
-        _numericFilterKeyGuardsAttached = true;
-
-        // Digits typed while the category filter has focus must not jump its selection (and reload the list).
-        CategoryFilterCombo.PreviewTextInput += (_, e) =>
-        {
-            if (e.Text.Length > 0 && e.Text.All(char.IsDigit))
-                e.Handled = true;
-        };
     }
 
     private async Task ToggleSelectedAsync()

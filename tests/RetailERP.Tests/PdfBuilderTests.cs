@@ -1,0 +1,64 @@
+using RetailERP.Application.Dtos.Setup;
+using RetailERP.Application.UseCases.Accounting;
+using RetailERP.Presentation.BackOffice.Printing;
+using UglyToad.PdfPig;
+
+namespace RetailERP.Tests;
+
+/// <summary>The PDF builders that DocumentPrintService and DocumentEmailExport call, read back with PdfPig.</summary>
+public class PdfBuilderTests
+{
+    private static readonly CompanySettingsDto Company = new(
+        Guid.NewGuid(), "Brightledger Traders", null, "4123456789", true, 15m, null, "011 555 0100", "sales@brightledger.test",
+        "12 Market Street", null, null, "Durban", null, "4001", null, null, DateTime.UtcNow, DateTime.UtcNow,
+        null, null, null, null, null, null, null, "First Bank", "62001234567", null, null, null, null, null, null, null, null, null);
+
+    private static string TextOf(byte[] pdf)
+    {
+        using var document = PdfDocument.Open(pdf);
+        return string.Join("\n", document.GetPages().Select(p => string.Join(" ", p.GetWords().Select(w => w.Text))));
+    }
+
+    [Fact]
+    public void SalesDocumentShowsNumberCustomerLineAndVatTotals()
+    {
+        var data = new SalesDocumentPdfBuilder.DocumentData(
+            "TAX INVOICE", "INV00000042", new DateTime(2026, 3, 5), "ANN", "PO-77", 1,
+            "CUS001", "ACME STORES", "1 Main Road\nBerea", "4001", "", "", "30 days",
+            [new SalesDocumentPdfBuilder.LineItem("HAM01", "CLAW HAMMER", "EA", 2m, 100m, 200m)],
+            200m, 30m, 230m, "Goods remain ours until paid.", null);
+
+        var text = TextOf(SalesDocumentPdfBuilder.Build(Company, data));
+
+        Assert.Contains("BRIGHTLEDGER", text);
+        Assert.Contains("INVOICE", text);
+        Assert.Contains("INV00000042", text);
+        Assert.Contains("CUS001", text);
+        Assert.Contains("ACME", text);
+        Assert.Contains("HAM01", text);
+        Assert.Contains("HAMMER", text);
+        Assert.Contains(200m.ToString("N2"), text);
+        Assert.Contains(30m.ToString("N2"), text);
+        Assert.Contains(230m.ToString("N2"), text);
+    }
+
+    [Fact]
+    public void CustomerStatementShowsCustomerRowsAndClosingBalance()
+    {
+        var rows = new List<GetCustomerAccountsReceivableLedger.Row>
+        {
+            new(new DateTime(2026, 3, 5, 10, 0, 0, DateTimeKind.Utc), "JNL000001", "INV00000042", 230m, 0m, 230m),
+            new(new DateTime(2026, 3, 20, 10, 0, 0, DateTimeKind.Utc), "JNL000002", "RCT00000007", 0m, 100m, 130m),
+        };
+
+        var text = TextOf(CustomerStatementPdfBuilder.Build(Company, "CUS001", "ACME STORES", rows, null, null));
+
+        Assert.Contains("STATEMENT", text);
+        Assert.Contains("CUS001", text);
+        Assert.Contains("ACME", text);
+        Assert.Contains("INV00000042", text);
+        Assert.Contains("RCT00000007", text);
+        Assert.Contains(130m.ToString("N2"), text);
+        Assert.Contains("CLOSING", text);
+    }
+}
