@@ -1,4 +1,3 @@
-using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using RetailERP.Application.Abstractions.Persistence;
@@ -11,41 +10,24 @@ using RetailERP.Application.UseCases.Products;
 using RetailERP.Application.UseCases.Suppliers;
 using RetailERP.Infrastructure.Configuration;
 using RetailERP.Infrastructure.Persistence;
-using RetailERP.Infrastructure.Persistence.Seed;
 
 namespace RetailERP.Tests;
 
 /// <summary>
-/// Runs the database start-up of App.OnStartup on a new books file. The primary books file is pointed at a temp
-/// folder through ConnectionStrings:RetailErp in appsettings.json, the setting the program reads for that.
+/// Runs the database start-up of App.OnStartup on a new books file (see <see cref="TempBooksFile"/>).
 /// </summary>
+[Collection("Books database")]
 public sealed class BooksDatabaseStartupTests : IDisposable
 {
-    private const int MaxCompanies = CompanyBootstrap.InstallerDefaultMaxCompanies;
+    private const int MaxCompanies = TempBooksFile.MaxCompanies;
 
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "RetailERP.Tests." + Guid.NewGuid().ToString("N"));
-    private readonly string _settingsPath = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
-    private readonly string? _previousSettings;
-    private readonly string _programDataFolder = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RetailERP");
-    private readonly bool _programDataFolderExisted;
-
-    public BooksDatabaseStartupTests()
-    {
-        Directory.CreateDirectory(_folder);
-        _previousSettings = File.Exists(_settingsPath) ? File.ReadAllText(_settingsPath) : null;
-        _programDataFolderExisted = Directory.Exists(_programDataFolder);
-
-        var connectionString = new SqliteConnectionStringBuilder { DataSource = Path.Combine(_folder, "RetailERP.db") }.ToString();
-        File.WriteAllText(_settingsPath, $$"""{ "ConnectionStrings": { "RetailErp": "{{connectionString.Replace(@"\", @"\\")}}" } }""");
-        CompanySession.Clear();
-    }
+    private readonly TempBooksFile _books = new();
 
     [Fact]
     public async Task StartupPreparesNewBooksFileAndRepositoriesRoundTripMasterData()
     {
         using var services = BuildServices();
-        await RunStartupAsync(services);
+        await TempBooksFile.RunStartupAsync(services);
 
         using (var scope = services.CreateScope())
         {
@@ -94,7 +76,7 @@ public sealed class BooksDatabaseStartupTests : IDisposable
     public async Task SecondStartupAddsDroppedColumnAndSeedsNothingTwice()
     {
         using var services = BuildServices();
-        await RunStartupAsync(services);
+        await TempBooksFile.RunStartupAsync(services);
         var before = await CountSeedRowsAsync(services);
 
         using (var scope = services.CreateScope())
@@ -103,7 +85,7 @@ public sealed class BooksDatabaseStartupTests : IDisposable
             await db.Database.ExecuteSqlRawAsync("ALTER TABLE \"Customers\" DROP COLUMN \"Email\"");
         }
 
-        await RunStartupAsync(services);
+        await TempBooksFile.RunStartupAsync(services);
 
         // The installer's migrate-only run prepares every company, the primary one included.
         foreach (var entry in await CompanyCatalog.LoadAsync(MaxCompanies))
@@ -135,28 +117,6 @@ public sealed class BooksDatabaseStartupTests : IDisposable
         return services.BuildServiceProvider(validateScopes: true);
     }
 
-    private static async Task RunStartupAsync(IServiceProvider services)
-    {
-        // As App.OnStartup, between "Preparing the database..." and "Loading GL account configuration...".
-        using var scope = services.CreateScope();
-        var sp = scope.ServiceProvider;
-        var db = sp.GetRequiredService<RetailErpDbContext>();
-
-        await BooksDatabase.EnsureReadyAsync(db);
-        await SecurityPermissionSync.SyncAsync(db);
-        await PaymentMethodSeed.SeedAsync(db);
-        await SecurityBootstrapUserSeed.EnsureBootstrapAdminAsync(db);
-
-        await CompanyCatalog.SyncAsync(MaxCompanies);
-        var companyCatalog = await CompanyCatalog.LoadAsync(MaxCompanies);
-
-        foreach (var entry in companyCatalog.Where(x => !x.IsPrimary))
-            await SecondaryDatabaseProvisioner.EnsureCompanyDatabaseReadyAsync(entry);
-
-        await sp.GetRequiredService<IAccountingRepository>().EnsureDefaultChartOfAccountsAsync();
-        await db.SaveChangesAsync();
-    }
-
     private static async Task<(int Companies, int Users, int PaymentMethods, int Accounts)> CountSeedRowsAsync(IServiceProvider services)
     {
         using var scope = services.CreateScope();
@@ -164,19 +124,5 @@ public sealed class BooksDatabaseStartupTests : IDisposable
         return (await db.Companies.CountAsync(), await db.AppUsers.CountAsync(), await db.PaymentMethods.CountAsync(), await db.Accounts.CountAsync());
     }
 
-    public void Dispose()
-    {
-        CompanySession.Clear();
-        SqliteConnection.ClearAllPools();
-
-        if (_previousSettings is null)
-            File.Delete(_settingsPath);
-        else
-            File.WriteAllText(_settingsPath, _previousSettings);
-
-        Directory.Delete(_folder, recursive: true);
-
-        if (!_programDataFolderExisted && Directory.Exists(_programDataFolder))
-            Directory.Delete(_programDataFolder, recursive: true);
-    }
+    public void Dispose() => _books.Dispose();
 }

@@ -16,7 +16,8 @@ public class PdfBuilderTests
     private static string TextOf(byte[] pdf)
     {
         using var document = PdfDocument.Open(pdf);
-        return string.Join("\n", document.GetPages().Select(p => string.Join(" ", p.GetWords().Select(w => w.Text))));
+        // Letters in drawing order: the substitute font on machines without Arial can make a label overrun its value.
+        return string.Join("\n", document.GetPages().Select(p => p.Text));
     }
 
     [Fact]

@@ -14,6 +14,7 @@ namespace RetailERP.Tests;
 /// Quotation → sales order → accepted invoice, through the use cases that QuotationView and InvoiceView call,
 /// on a books file made by the start-up code.
 /// </summary>
+[Collection("Books database")]
 public class QuotationToInvoiceTests : IDisposable
 {
     private readonly string _booksFile = Path.Combine(Path.GetTempPath(), $"books-{Guid.NewGuid():N}.db");
