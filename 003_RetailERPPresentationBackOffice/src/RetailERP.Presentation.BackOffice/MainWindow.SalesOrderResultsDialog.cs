@@ -52,21 +52,7 @@ public partial class MainWindow : Window
             _searchBox.TextChanged += (_, __) => ApplyFilter();
             top.Children.Add(_searchBox);
 
-            var bottom = new StackPanel
-            {
-                Orientation = Orientation.Horizontal,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Right
-            };
-            DockPanel.SetDock(bottom, Dock.Bottom);
-            root.Children.Add(bottom);
-
-            var okButton = new Button { Content = "Select", Width = 90, Margin = new Thickness(0, 0, 8, 0) };
-            okButton.Click += (_, __) => AcceptSelection();
-            bottom.Children.Add(okButton);
-
-            var cancelButton = new Button { Content = "Close", Width = 90 };
-            cancelButton.Click += (_, __) => DialogCloseHelper.CloseCancelled(this);
-            bottom.Children.Add(cancelButton);
+            AddButtons(this, root, AcceptSelection);
 
             _grid = new DataGrid
             {
@@ -75,13 +61,7 @@ public partial class MainWindow : Window
                 CanUserAddRows = false,
                 Margin = new Thickness(0, 0, 0, 10)
             };
-            AddColumn("Sales Order No", nameof(SalesOrderResultRow.SalesOrderNumber), 140);
-            AddColumn("Date", nameof(SalesOrderResultRow.SalesOrderDateText), 110);
-            AddColumn("Customer Code", nameof(SalesOrderResultRow.CustomerCode), 120);
-            AddColumn("Customer Name", nameof(SalesOrderResultRow.CustomerName), 220);
-            AddColumn("Reference", nameof(SalesOrderResultRow.Reference), 160);
-            AddColumn("Status", nameof(SalesOrderResultRow.Status), 100);
-            AddColumn("Total", nameof(SalesOrderResultRow.GrandTotal), 100, "0.00");
+            AddColumns(_grid, nameof(SalesOrderResultRow.SalesOrderDateText));
             _grid.MouseDoubleClick += (_, __) => AcceptSelection();
             root.Children.Add(_grid);
 
@@ -93,9 +73,41 @@ public partial class MainWindow : Window
             };
         }
 
-        private void AddColumn(string header, string path, double width, string? format = null)
+        /// <summary>Select / Close buttons docked at the foot of a sales order results dialog.</summary>
+        internal static void AddButtons(Window dialog, DockPanel root, Action accept)
         {
-            _grid.Columns.Add(new DataGridTextColumn
+            var bottom = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                HorizontalAlignment = System.Windows.HorizontalAlignment.Right
+            };
+            DockPanel.SetDock(bottom, Dock.Bottom);
+            root.Children.Add(bottom);
+
+            var okButton = new Button { Content = "Select", Width = 90, Margin = new Thickness(0, 0, 8, 0) };
+            okButton.Click += (_, __) => accept();
+            bottom.Children.Add(okButton);
+
+            var cancelButton = new Button { Content = "Close", Width = 90 };
+            cancelButton.Click += (_, __) => DialogCloseHelper.CloseCancelled(dialog);
+            bottom.Children.Add(cancelButton);
+        }
+
+        /// <summary>The sales order columns (also used by the search dialog of SalesOrderView).</summary>
+        internal static void AddColumns(DataGrid grid, string datePath, string? dateFormat = null)
+        {
+            AddColumn(grid, "Sales Order No", nameof(SalesOrderResultRow.SalesOrderNumber), 140);
+            AddColumn(grid, "Date", datePath, 110, dateFormat);
+            AddColumn(grid, "Customer Code", nameof(SalesOrderResultRow.CustomerCode), 120);
+            AddColumn(grid, "Customer Name", nameof(SalesOrderResultRow.CustomerName), 220);
+            AddColumn(grid, "Reference", nameof(SalesOrderResultRow.Reference), 160);
+            AddColumn(grid, "Status", nameof(SalesOrderResultRow.Status), 100);
+            AddColumn(grid, "Total", nameof(SalesOrderResultRow.GrandTotal), 100, "0.00");
+        }
+
+        private static void AddColumn(DataGrid grid, string header, string path, double width, string? format = null)
+        {
+            grid.Columns.Add(new DataGridTextColumn
             {
                 Header = header,
                 Binding = new Binding(path) { StringFormat = format },

@@ -79,6 +79,57 @@ internal static class TabularReportPrinter
         dlg.PrintDocument(doc.DocumentPaginator, title);
     }
 
+    // ── Shared report shapes ─────────────────────────────────────────────
+    private static readonly Column[] MasterListColumns =
+    [
+        new("Code", 90),
+        new("Name", 230),
+        new("Email", 190),
+        new("Phone", 117.7),
+        new("Active", 70),
+    ];
+
+    /// <summary>Masters list (customers, suppliers): inactive rows print grey.</summary>
+    public static void PrintMasterList(string title, string noun,
+        IReadOnlyList<(string Code, string DisplayName, string Email, string Phone, bool IsActive)> rows)
+    {
+        var items = new List<PrintItem>();
+        for (int i = 0; i < rows.Count; i++)
+        {
+            var r = rows[i];
+            items.Add(Row(i, r.Code, r.DisplayName, r.Email, r.Phone, r.IsActive ? "Yes" : "No")
+                with { Inactive = !r.IsActive });
+        }
+
+        items.Add(Total($"TOTAL: {rows.Count} {noun}(s)  —  {rows.Count(r => r.IsActive)} active"));
+
+        Print(title,
+            $"As at {DateTime.Today:dd MMMM yyyy}",
+            $"Send {title} to printer?  ({rows.Count} {noun}(s))",
+            MasterListColumns, items);
+    }
+
+    /// <summary>Age analysis: one row per account, largest total first, then the column totals.</summary>
+    public static void PrintAgeAnalysis<T>(string title, string noun, IReadOnlyList<Column> columns,
+        IReadOnlyList<T> rows, DateTime? asOfDate, Func<T, string> name, Func<T, decimal> total,
+        params Func<T, decimal>[] amounts)
+    {
+        var sorted = rows.OrderByDescending(total).ToList();
+        var items = new List<PrintItem>();
+        for (int i = 0; i < sorted.Count; i++)
+        {
+            var r = sorted[i];
+            items.Add(Row(i, [name(r), .. amounts.Select(a => a(r).ToString("N2"))]));
+        }
+
+        items.Add(Total([$"TOTAL: {rows.Count} {noun}(s)", .. amounts.Select(a => rows.Sum(a).ToString("N2"))]));
+
+        Print(title,
+            $"As at {asOfDate ?? DateTime.Today:dd MMMM yyyy}",
+            $"Send {title} to printer?  ({rows.Count} {noun}(s))",
+            columns, items);
+    }
+
     // ── Fixed document ───────────────────────────────────────────────────
     private static FixedDocument BuildFixedDocument(string title, string subtitle,
         IReadOnlyList<Column> columns, IReadOnlyList<PrintItem> rows)

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using static RetailERP.Presentation.BackOffice.Printing.TabularReportPrinter;
 
 namespace RetailERP.Presentation.BackOffice.Reports;
@@ -28,35 +27,8 @@ public static class CustomerAgingPrinter
         new("Total", 80, RightAligned: true),
     ];
 
-    public static void PrintDirect(IReadOnlyList<AgingRow> rows, DateTime? asOfDate)
-    {
-        var sorted = rows.OrderByDescending(r => r.Total).ToList();
-        var items = new List<PrintItem>();
-        for (int i = 0; i < sorted.Count; i++)
-        {
-            var r = sorted[i];
-            items.Add(Row(i,
-                r.Name,
-                r.Current.ToString("N2"),
-                r.Days30.ToString("N2"),
-                r.Days60.ToString("N2"),
-                r.Days90Plus.ToString("N2"),
-                r.OwedToCustomer.ToString("N2"),
-                r.Total.ToString("N2")));
-        }
-
-        items.Add(Total(
-            $"TOTAL: {rows.Count} customer(s)",
-            rows.Sum(r => r.Current).ToString("N2"),
-            rows.Sum(r => r.Days30).ToString("N2"),
-            rows.Sum(r => r.Days60).ToString("N2"),
-            rows.Sum(r => r.Days90Plus).ToString("N2"),
-            rows.Sum(r => r.OwedToCustomer).ToString("N2"),
-            rows.Sum(r => r.Total).ToString("N2")));
-
-        Print("Debtor Age Analysis",
-            $"As at {asOfDate ?? DateTime.Today:dd MMMM yyyy}",
-            $"Send Debtor Age Analysis to printer?  ({rows.Count} customer(s))",
-            Columns, items);
-    }
+    public static void PrintDirect(IReadOnlyList<AgingRow> rows, DateTime? asOfDate) =>
+        PrintAgeAnalysis("Debtor Age Analysis", "customer", Columns, rows, asOfDate,
+            r => r.Name, r => r.Total,
+            r => r.Current, r => r.Days30, r => r.Days60, r => r.Days90Plus, r => r.OwedToCustomer, r => r.Total);
 }

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using static RetailERP.Presentation.BackOffice.Printing.TabularReportPrinter;
@@ -15,30 +14,7 @@ public static class SupplierListPrinter
         string Phone,
         bool   IsActive);
 
-    private static readonly Column[] Columns =
-    [
-        new("Code", 90),
-        new("Name", 230),
-        new("Email", 190),
-        new("Phone", 117.7),
-        new("Active", 70),
-    ];
-
-    public static void PrintDirect(IReadOnlyList<SupplierPrintRow> rows)
-    {
-        var items = new List<PrintItem>();
-        for (int i = 0; i < rows.Count; i++)
-        {
-            var r = rows[i];
-            items.Add(Row(i, r.Code, r.DisplayName, r.Email, r.Phone, r.IsActive ? "Yes" : "No")
-                with { Inactive = !r.IsActive });
-        }
-
-        items.Add(Total($"TOTAL: {rows.Count} supplier(s)  —  {rows.Count(r => r.IsActive)} active"));
-
-        Print("Supplier List",
-            $"As at {DateTime.Today:dd MMMM yyyy}",
-            $"Send Supplier List to printer?  ({rows.Count} supplier(s))",
-            Columns, items);
-    }
+    public static void PrintDirect(IReadOnlyList<SupplierPrintRow> rows) =>
+        PrintMasterList("Supplier List", "supplier",
+            rows.Select(r => (r.Code, r.DisplayName, r.Email, r.Phone, r.IsActive)).ToList());
 }

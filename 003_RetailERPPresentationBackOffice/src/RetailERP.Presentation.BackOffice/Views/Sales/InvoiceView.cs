@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Windows;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -26,12 +25,7 @@ public sealed class InvoiceView : SalesOrderView
             .GetInvoiceNumbersWithPrefixAsync(InvoicePrefix)
             .ConfigureAwait(false);
 
-        var max = numbers
-            .Select(n => long.TryParse(n[InvoicePrefix.Length..], NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : 0L)
-            .DefaultIfEmpty(0L)
-            .Max();
-
-        return InvoicePrefix + (max + 1).ToString("D8", CultureInfo.InvariantCulture);
+        return NextDocumentNumber(InvoicePrefix, numbers);
     }
 
     protected override async Task<Guid> AcceptDocumentAsync(

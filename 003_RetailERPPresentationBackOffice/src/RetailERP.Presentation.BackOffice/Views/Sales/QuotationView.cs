@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Windows;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -28,12 +27,7 @@ public sealed class QuotationView : SalesOrderView
             .ToListAsync()
             .ConfigureAwait(false);
 
-        var max = numbers
-            .Select(n => long.TryParse(n![QuotationPrefix.Length..], NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : 0L)
-            .DefaultIfEmpty(0L)
-            .Max();
-
-        return QuotationPrefix + (max + 1).ToString("D8", CultureInfo.InvariantCulture);
+        return NextDocumentNumber(QuotationPrefix, numbers);
     }
 
     protected override async Task<Guid> AcceptDocumentAsync(

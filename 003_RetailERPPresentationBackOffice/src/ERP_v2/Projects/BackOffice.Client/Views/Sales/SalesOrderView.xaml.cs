@@ -699,7 +699,7 @@ LIMIT 1;";
 
             try
             {
-                selectedProduct = await RunOnUiAsync(() =>
+                var selectedSku = await RunOnUiAsync(() =>
                 {
                     var owner = Window.GetWindow(this);
 
@@ -715,10 +715,12 @@ LIMIT 1;";
                     var type = dlg.GetType();
 
                     return type.GetProperty(
-                               "SelectedProduct",
+                               "SelectedSku",
                                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.IgnoreCase)
-                               ?.GetValue(dlg) as ProductLookupResult;
+                               ?.GetValue(dlg) as string;
                 }).ConfigureAwait(true);
+
+                selectedProduct = selectedSku is null ? null : await FindProductAsync(selectedSku).ConfigureAwait(true);
 
                 if (selectedProduct is null)
                 {

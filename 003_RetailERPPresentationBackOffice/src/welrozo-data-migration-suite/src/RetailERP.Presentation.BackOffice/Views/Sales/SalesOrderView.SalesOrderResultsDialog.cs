@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Data;
 using RetailERP.Presentation.BackOffice.Services;
 
 namespace RetailERP.Presentation.BackOffice.Views.Sales;
@@ -27,25 +26,9 @@ public partial class SalesOrderView
             DockPanel.SetDock(_searchBox, Dock.Top);
             root.Children.Add(_searchBox);
 
-            var bottom = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-            DockPanel.SetDock(bottom, Dock.Bottom);
-            root.Children.Add(bottom);
+            MainWindow.SalesOrderResultsDialog.AddButtons(this, root, AcceptSelection);
 
-            var okButton = new Button { Content = "Select", Width = 90, Margin = new Thickness(0, 0, 8, 0) };
-            okButton.Click += (_, __) => AcceptSelection();
-            bottom.Children.Add(okButton);
-
-            var cancelButton = new Button { Content = "Close", Width = 90 };
-            cancelButton.Click += (_, __) => DialogCloseHelper.CloseCancelled(this);
-            bottom.Children.Add(cancelButton);
-
-            AddColumn("Sales Order No", nameof(SalesOrderListRow.SalesOrderNumber), 140);
-            AddColumn("Date", nameof(SalesOrderListRow.CreatedUtc), 110, "yyyy-MM-dd");
-            AddColumn("Customer Code", nameof(SalesOrderListRow.CustomerCode), 120);
-            AddColumn("Customer Name", nameof(SalesOrderListRow.CustomerName), 220);
-            AddColumn("Reference", nameof(SalesOrderListRow.Reference), 160);
-            AddColumn("Status", nameof(SalesOrderListRow.Status), 100);
-            AddColumn("Total", nameof(SalesOrderListRow.GrandTotal), 100, "0.00");
+            MainWindow.SalesOrderResultsDialog.AddColumns(_grid, nameof(SalesOrderListRow.CreatedUtc), "yyyy-MM-dd");
             _grid.MouseDoubleClick += (_, __) => AcceptSelection();
             root.Children.Add(_grid);
 
@@ -57,16 +40,6 @@ public partial class SalesOrderView
                 _searchBox.Focus();
                 await LoadRowsAsync();
             };
-        }
-
-        private void AddColumn(string header, string path, double width, string? format = null)
-        {
-            _grid.Columns.Add(new DataGridTextColumn
-            {
-                Header = header,
-                Binding = new Binding(path) { StringFormat = format },
-                Width = width
-            });
         }
 
         private async Task LoadRowsAsync()

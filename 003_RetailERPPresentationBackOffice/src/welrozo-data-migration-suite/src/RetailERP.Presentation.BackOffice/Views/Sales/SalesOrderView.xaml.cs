@@ -110,4 +110,15 @@ public partial class SalesOrderView : UserControl
                 ex);
         }
     }
+
+    /// <summary>The number after the highest of <paramref name="numbers"/>, which all start with <paramref name="prefix"/>.</summary>
+    protected static string NextDocumentNumber(string prefix, IEnumerable<string?> numbers)
+    {
+        var max = numbers
+            .Select(n => long.TryParse(n![prefix.Length..], NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : 0L)
+            .DefaultIfEmpty(0L)
+            .Max();
+
+        return prefix + (max + 1).ToString("D8", CultureInfo.InvariantCulture);
+    }
 }
