@@ -5,6 +5,7 @@ using RetailERP.Application.Companies;
 using RetailERP.Application.Dtos.Products;
 using RetailERP.Infrastructure.Configuration;
 using RetailERP.Infrastructure.Persistence;
+using RetailERP.Infrastructure.Setup;
 
 namespace RetailERP.Tests;
 
@@ -79,5 +80,21 @@ public sealed class InfrastructureSqliteStatementTests : IDisposable
             Assert.Equal(2, await NextAsync(db, "ProformaInvoiceNumberSeq"));
             Assert.Equal(1, await NextAsync(db, "OtherSeq"));
         }
+    }
+
+    [Fact]
+    public async Task OperationalCleanerEmptiesDocumentsAndMasterDataAndRestartsNumbering()
+    {
+        await using var db = await OpenReadyBooksAsync();
+        db.Customers.Add(new CustomerEntity { Id = Guid.NewGuid(), CustomerCode = "CUS001", DisplayName = "TEST", CompanyId = CompanySession.ActiveCompanyId, CreatedUtc = DateTime.UtcNow });
+        await db.SaveChangesAsync();
+        await NextAsync(db, "ProformaInvoiceNumberSeq");
+        await NextAsync(db, "OtherSeq");
+
+        await RetailErpOperationalDatabaseCleaner.ExecuteAsync(db);
+
+        Assert.Equal(0, await db.Customers.IgnoreQueryFilters().CountAsync());
+        Assert.Equal(0, await NextAsync(db, "ProformaInvoiceNumberSeq"));
+        Assert.Equal(1, await NextAsync(db, "OtherSeq"));
     }
 }

@@ -471,7 +471,7 @@ public partial class MainWindow : Window
             },
             "Proforma Invoices");
         // Defer the picker until the Proforma window content is rendered
-        Dispatcher.BeginInvoke(new Action(async () =>
+        Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(async () =>
         {
             try
             {

@@ -141,9 +141,6 @@ public partial class JournalEntriesView : UserControl
             if (!accepted)
                 return;
 
-            StatusTextBlock.Text = "Saving journal entry...";
-            await SaveJournalEntryAsync(dlg);
-
             StatusTextBlock.Text = "Journal entry saved. Refreshing...";
             await LoadAsync(); // refresh list so the new entry shows up
         }

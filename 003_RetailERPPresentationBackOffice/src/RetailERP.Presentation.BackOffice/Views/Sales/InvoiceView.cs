@@ -41,6 +41,39 @@ public sealed class InvoiceView : SalesOrderView
         decimal totalTax,
         decimal totalIncl)
     {
+        // Serial-tracked lines: pick on-hand serials before accepting; closing the dialog aborts the accept.
+        IReadOnlyDictionary<Guid, IReadOnlyList<string>>? serialsByLine = null;
+        var lineKeys = meaningfulRows.Select(_ => Guid.NewGuid()).ToList();
+        if (Licence.LicenceFeatureService.HasSerialTracking)
+        {
+            using var serialScope = App.Services.CreateScope();
+            var productIds = meaningfulRows.Select(r => r.ProductId).Distinct().ToList();
+            var trackedIds = await serialScope.ServiceProvider.GetRequiredService<RetailErpDbContext>().Products.AsNoTracking()
+                .Where(p => productIds.Contains(p.Id) && p.TrackSerialNumbers)
+                .Select(p => p.Id)
+                .ToListAsync().ConfigureAwait(true);
+
+            var serialDlg = await Views.SerialNumbers.SerialAllocationDialog
+                .TryCreateAsync(Window.GetWindow(this), meaningfulRows
+                    .Select((row, i) => new Views.SerialNumbers.SerialAllocationDialog.InvoiceSerialLine
+                    {
+                        InvoiceLineId = lineKeys[i],
+                        ProductId = row.ProductId,
+                        Sku = row.ItemNumber ?? string.Empty,
+                        Description = row.Gr ?? string.Empty,
+                        Quantity = (int)row.Quantity,
+                        TrackSerialNumbers = trackedIds.Contains(row.ProductId)
+                    })
+                    .ToList())
+                .ConfigureAwait(true);
+            if (serialDlg is not null)
+            {
+                if (serialDlg.ShowDialog() != true || serialDlg.Result is null)
+                    throw new InvalidOperationException($"Serial numbers were not allocated. Invoice {docNo} was not accepted.");
+                serialsByLine = serialDlg.Result;
+            }
+        }
+
         using var scope = App.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<RetailErpDbContext>();
 
@@ -96,6 +129,25 @@ public sealed class InvoiceView : SalesOrderView
                     SourceProformaInvoiceId: _sourceProformaInvoiceId),
                 reference)
             .ConfigureAwait(false);
+
+        if (serialsByLine is not null)
+        {
+            // Invoice lines are numbered in row order.
+            var invoiceLineIds = await db.InvoiceLines.AsNoTracking()
+                .Where(l => l.InvoiceId == result.InvoiceId)
+                .OrderBy(l => l.LineNumber)
+                .Select(l => l.Id)
+                .ToListAsync().ConfigureAwait(false);
+            var serials = scope.ServiceProvider.GetRequiredService<ISerialNumberRepository>();
+            foreach (var (lineKey, serialNumbers) in serialsByLine)
+            {
+                var i = lineKeys.IndexOf(lineKey);
+                await serials.AllocateOnSaleAsync(
+                    result.InvoiceId, invoiceLineIds[i], meaningfulRows[i].ProductId, customer.Id, serialNumbers, docNo, repCode)
+                    .ConfigureAwait(false);
+            }
+            await db.SaveChangesAsync().ConfigureAwait(false);
+        }
 
         await transaction.CommitAsync().ConfigureAwait(false);
         return result.InvoiceId;

@@ -6,7 +6,6 @@ public sealed class InvoiceWindow : SalesOrderWindow
     public InvoiceWindow()
     {
         Title = "Invoices";
-        EnsureViewCreated();
     }
 
     protected override SalesOrderView CreateView() => new InvoiceView();

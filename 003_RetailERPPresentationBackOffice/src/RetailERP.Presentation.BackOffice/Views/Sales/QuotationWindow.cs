@@ -8,7 +8,6 @@ public sealed class QuotationWindow : SalesOrderWindow
     public QuotationWindow()
     {
         Title = "Quotations";
-        EnsureViewCreated();
     }
 
     protected override SalesOrderView CreateView() => _quotationView;

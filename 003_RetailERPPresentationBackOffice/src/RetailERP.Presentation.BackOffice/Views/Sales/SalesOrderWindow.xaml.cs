@@ -10,6 +10,7 @@ public partial class SalesOrderWindow : Window
     public SalesOrderWindow()
     {
         InitializeComponent();
+        EnsureViewCreated();
         Loaded += SalesOrderWindow_Loaded;
     }
 
