@@ -18,6 +18,13 @@ public partial class ChartOfAccountsLookupWindow : Window
         InitializeComponent();
         Loaded += async (_, _) =>
         {
+            // Chart of Accounts (browse): the accounts maintenance view, with New Account.
+            if (BrowseMode)
+            {
+                Content = new AccountsView();
+                return;
+            }
+
             BtnSelect.Visibility = BrowseMode ? Visibility.Collapsed : Visibility.Visible;
             await LoadAsync();
             TxtSearch.Focus();
