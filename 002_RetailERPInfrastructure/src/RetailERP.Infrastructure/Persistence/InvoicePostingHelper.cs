@@ -37,7 +37,7 @@ public static class InvoicePostingHelper
 
         return await db.JournalEntries
             .AsNoTracking()
-            .AnyAsync(j => j.Reference.Contains(saleKey), ct)
+            .AnyAsync(j => j.Reference.ToUpper().Contains(saleKey), ct)
             .ConfigureAwait(false);
     }
 }

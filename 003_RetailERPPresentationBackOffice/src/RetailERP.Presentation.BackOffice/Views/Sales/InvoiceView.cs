@@ -100,6 +100,12 @@ public sealed class InvoiceView : SalesOrderView
             proforma.Status = "Converted";
         }
 
+        if (_sourceSalesOrderId is Guid salesOrderId
+            && await db.SalesOrders.FirstOrDefaultAsync(s => s.Id == salesOrderId).ConfigureAwait(false) is { } salesOrder)
+        {
+            salesOrder.Status = "Converted";
+        }
+
         var lines = meaningfulRows
             .Select(row => new CreateSaleLineDto(
                 row.ProductId,
@@ -220,6 +226,12 @@ public sealed class InvoiceView : SalesOrderView
 
             if (salesOrder is null)
                 return;
+
+            if (salesOrder.Status is "Converted" or "Cancelled" or "Cleaned")
+            {
+                MessageBox.Show($"Sales Order {salesOrder.SalesOrderNumber} is {salesOrder.Status} and cannot be invoiced.", "Import Sales Order", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
 
             salesOrder.SalesOrderNumber = txtDocumentNumber.Text;
             await LoadSalesOrderIntoScreenAsync(salesOrder).ConfigureAwait(true);

@@ -220,6 +220,10 @@ public partial class ProformaInvoiceWindow : Window
             ExchangeRate = quotation.ExchangeRate,
             PriceListCode = quotation.PriceListCode,
             Notes = quotation.Notes,
+            RepCode = quotation.RepCode,
+            RepName = quotation.RepName,
+            Subtotal = quotation.Subtotal,
+            TaxTotal = quotation.TaxTotal,
             GrandTotal = quotation.GrandTotal,
             Status = "Open",
             Lines = quotation.Lines.Select(l => new ProformaInvoiceLineEntity

@@ -366,6 +366,13 @@ public partial class SalesOrderView : UserControl
             .FirstOrDefaultAsync(c => c.Id == salesOrder.CustomerId)
             .ConfigureAwait(false);
 
+        var productIds = salesOrder.Lines.Select(l => l.ProductId).ToList();
+        var vatApplicable = await db.Products
+            .AsNoTracking()
+            .Where(p => productIds.Contains(p.Id))
+            .ToDictionaryAsync(p => p.Id, p => p.VatApplicable)
+            .ConfigureAwait(false);
+
         await Dispatcher.InvokeAsync(() =>
         {
             ResetScreenForSalesOrderLoad();
@@ -403,6 +410,7 @@ public partial class SalesOrderView : UserControl
                 row.PriceIncl = incl;
                 row.PriceIncl2 = incl;
                 row.Discount = disc;
+                row.VatApplicable = _isVatRegistered && vatApplicable.GetValueOrDefault(line.ProductId, true);
                 row.TotalExcl = Round2(excl);
                 row.Tax = Round2(tax);
                 row.TotalIncl = Round2(lineTotal);

@@ -1073,7 +1073,12 @@ ORDER BY IsDefault DESC, Code ASC;";
         {
             var row = _allocations.FirstOrDefault(r => r.InvoiceId == alloc.InvoiceId);
             if (row is null)
-                continue;
+            {
+                // Paid in full by this receipt, so not among the outstanding invoices.
+                row = new AllocationRow { InvoiceId = alloc.InvoiceId, InvoiceNumber = alloc.InvoiceNumber, InvoiceDate = alloc.InvoiceDate };
+                row.PropertyChanged += AllocationRow_PropertyChanged;
+                _allocations.Add(row);
+            }
 
             row.OutstandingAmount += alloc.PaidAmount + alloc.DiscountAmount;
             row.PaidAmount = alloc.PaidAmount;

@@ -28,6 +28,7 @@ public partial class SalesOrderView : UserControl
 
             List<QuotationEntity> quotations;
             Dictionary<Guid, CustomerEntity> customerLookup;
+            Dictionary<Guid, bool> vatApplicable;
             await using (var db = new RetailErpDbContext(options))
             {
                 IQueryable<QuotationEntity> query = db.Quotations
@@ -59,6 +60,13 @@ public partial class SalesOrderView : UserControl
                     .ToListAsync()
                     .ConfigureAwait(false);
                 customerLookup = customers.ToDictionary(c => c.Id, c => c);
+
+                var productIds = quotations.SelectMany(q => q.Lines).Select(l => l.ProductId).Distinct().ToList();
+                vatApplicable = await db.Products
+                    .AsNoTracking()
+                    .Where(p => productIds.Contains(p.Id))
+                    .ToDictionaryAsync(p => p.Id, p => p.VatApplicable)
+                    .ConfigureAwait(false);
             }
 
             await Dispatcher.InvokeAsync(() =>
@@ -216,6 +224,7 @@ public partial class SalesOrderView : UserControl
                     row.PriceIncl = price;
                     row.PriceIncl2 = price;
                     row.Discount = 0;
+                    row.VatApplicable = _isVatRegistered && vatApplicable.GetValueOrDefault(line.ProductId, true);
                     row.Recalculate();
                     _rows.Add(row);
                 }
