@@ -578,6 +578,8 @@ public partial class App : System.Windows.Application
 
             var tradingName = await db.CompanySettings
                 .AsNoTracking()
+                .IgnoreQueryFilters()
+                .Where(x => x.CompanyId == entry.Id)
                 .OrderBy(x => x.CreatedUtc)
                 .Select(x => x.TradingName)
                 .FirstOrDefaultAsync()

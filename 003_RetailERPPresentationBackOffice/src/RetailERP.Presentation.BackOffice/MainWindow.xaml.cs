@@ -72,11 +72,11 @@ public partial class MainWindow : Window
                 System.Windows.MessageBoxImage.Question) != System.Windows.MessageBoxResult.Yes)
             return;
 
+        try { await RecordLogoutAuditAsync().ConfigureAwait(true); } catch { /* still return to login */ }
         CompanySession.RequestSwitchToOtherCompany();
         CurrentUserSession.Clear();
         System.Windows.Application.Current.ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
         _switchCompanyRequested = true;
-        try { await RecordLogoutAuditAsync().ConfigureAwait(true); } catch { /* still return to login */ }
         Close();
     }
 

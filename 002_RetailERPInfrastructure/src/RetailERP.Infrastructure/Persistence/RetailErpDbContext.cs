@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using RetailERP.Application.Companies;
 using RetailERP.Domain.Entities;
 using RetailERP.Infrastructure.Configuration;
 using RetailERP.Infrastructure.FixedAssets.Persistence;
@@ -18,6 +19,9 @@ public sealed class RetailErpDbContext : DbContext
         : base(options)
     {
     }
+
+    /// <summary>Company the query filters read, per query.</summary>
+    public Guid ActiveCompanyId => CompanySession.ActiveCompanyId;
 
     public DbSet<CompanyEntity> Companies => Set<CompanyEntity>();
     public DbSet<CompanySettingsEntity> CompanySettings => Set<CompanySettingsEntity>();
@@ -108,6 +112,6 @@ public sealed class RetailErpDbContext : DbContext
         modelBuilder.Entity<StockAdjustmentHeaderEntity>().HasMany(x => x.Lines).WithOne().HasForeignKey(x => x.StockAdjustmentHeaderId);
         modelBuilder.Entity<StockAdjustmentLineEntity>().ToTable("StockAdjustmentLines");
 
-        CompanyQueryFilterApplicator.Apply(modelBuilder);
+        CompanyQueryFilterApplicator.Apply(modelBuilder, this);
     }
 }

@@ -86,6 +86,9 @@ public partial class CompanySetupWindow : Window
     private async void CompanySetupWindow_Loaded(object sender, RoutedEventArgs e)
     {
         await LoadExistingSettingsAsync();
+        await LoadFinancialYearAsync();
+        await LoadExistingUsersAsync();
+        ApplyLicenceRestrictions();
     }
 
     private async Task LoadExistingSettingsAsync()
