@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using RetailERP.Application.Abstractions.Persistence;
+using RetailERP.Application.Abstractions.Services;
 using RetailERP.Application.Dtos;
 using RetailERP.Application.Dtos.Accounting;
 using RetailERP.Infrastructure.Persistence.Entities.Purchasing;
@@ -14,10 +15,12 @@ namespace RetailERP.Infrastructure.Persistence
     public sealed class PurchasingRepository : IPurchasingRepository
     {
         private readonly RetailErpDbContext _db;
+        private readonly ICurrentUserAccessor? _currentUser;
 
-        public PurchasingRepository(RetailErpDbContext db)
+        public PurchasingRepository(RetailErpDbContext db, ICurrentUserAccessor? currentUser = null)
         {
             _db = db ?? throw new ArgumentNullException(nameof(db));
+            _currentUser = currentUser;
         }
 
         // ---- Use consolidated logic from SupplierOutstandingCalculator ----
@@ -428,7 +431,8 @@ namespace RetailERP.Infrastructure.Persistence
                 Reference = cleanedReference,
                 GrvNumber = grvNumber,
                 DueDate = dueDateUtc?.Date,
-                CreatedAt = DateTime.UtcNow
+                CreatedAt = DateTime.UtcNow,
+                CreatedBy = _currentUser?.UserName
             };
 
             _db.Set<GrvHeaderEntity>().Add(entity);
@@ -591,8 +595,8 @@ namespace RetailERP.Infrastructure.Persistence
                     SupplierCode = supplier.SupplierCode,
                     SupplierName = supplier.DisplayName,
                     Description = product.Name,
-                    Subtotal = grvLine.CostExVat,
-                    Vat = grvLine.VatAmount,
+                    Subtotal = grvLine.CostExVat * grvLine.Quantity,
+                    Vat = grvLine.VatAmount * grvLine.Quantity,
                     LineTotal = grvLine.LineTotal
                 };
 

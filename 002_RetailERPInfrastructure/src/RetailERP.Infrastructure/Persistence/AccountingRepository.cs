@@ -132,7 +132,8 @@ public sealed partial class AccountingRepository : IAccountingRepository
 
         if (toUtc.HasValue)
         {
-            q = q.Where(jl => jl.JournalEntry.EntryDateUtc <= toUtc.Value);
+            var toExclusive = toUtc.Value.Date.AddDays(1);
+            q = q.Where(jl => jl.JournalEntry.EntryDateUtc < toExclusive);
         }
 
         return await q
@@ -154,8 +155,12 @@ public sealed partial class AccountingRepository : IAccountingRepository
         int financialYear,
         CancellationToken cancellationToken = default)
     {
-        var fromUtc = new DateTime(financialYear, 1, 1);
-        var toExclusiveUtc = new DateTime(financialYear + 1, 1, 1);
+        var period1 = await GetFinancialPeriodAsync(financialYear, 1, cancellationToken).ConfigureAwait(false)
+            ?? throw new InvalidOperationException($"Financial period FY {financialYear} Period 01 was not found.");
+        var period12 = await GetFinancialPeriodAsync(financialYear, 12, cancellationToken).ConfigureAwait(false)
+            ?? throw new InvalidOperationException($"Financial period FY {financialYear} Period 12 was not found.");
+        var fromUtc = period1.StartDate.Date;
+        var toExclusiveUtc = period12.EndDate.Date.AddDays(1);
         var accounts = await _db.Accounts
             .AsNoTracking()
             .Where(a => a.IsActive)

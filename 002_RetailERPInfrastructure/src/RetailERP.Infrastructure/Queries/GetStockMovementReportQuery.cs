@@ -69,13 +69,13 @@ public sealed class GetStockMovementReportQuery
         if (raw.Length > 0)
         {
             var upper = raw.Replace("_", string.Empty).Replace("-", string.Empty).Replace(" ", string.Empty).Trim().ToUpperInvariant();
-            if (upper == "PURCHASERECEIPT" || upper == "RECEIPT" || upper == "GOODSRECEIPT" || upper == "PURCHASE")
+            if (upper == "GRV" || upper == "PURCHASERECEIPT" || upper == "RECEIPT" || upper == "GOODSRECEIPT" || upper == "PURCHASE")
                 return "GRV";
             if (upper == "SALE" || upper == "SALES")
                 return "SALE";
             if (upper == "ADJUSTMENT" || upper == "ADJUST")
                 return "ADJUST";
-            if (upper == "RETURN" || upper == "RETURNS")
+            if (upper == "RETURN" || upper == "RETURNS" || upper == "SALERETURN")
                 return "RETURN";
             if (upper == "OPENINGBALANCE" || upper == "OPENING")
                 return "OPENING";

@@ -80,9 +80,11 @@ namespace RetailERP.Application.UseCases.Accounting
 
             decimal vatOutputNet = 0m;
             decimal vatInputNet = 0m;
+            // The To date is a whole day.
+            var toEndOfDay = toUtc.Value.Date.AddDays(1).AddTicks(-1);
 
             // Streaming pagination
-            await foreach (var je in LoadAllJournalEntriesAsync(fromUtc, toUtc, ct))
+            await foreach (var je in LoadAllJournalEntriesAsync(fromUtc, toEndOfDay, ct))
             {
                 if (je.Lines is null || je.Lines.Count == 0)
                     continue;
@@ -99,25 +101,23 @@ namespace RetailERP.Application.UseCases.Accounting
             vatOutputNet = Round2(vatOutputNet);
             vatInputNet = Round2(vatInputNet);
             var vatNetPayable = Round2(vatOutputNet - vatInputNet);
-            var trialBalance = await _accounting.GetTrialBalanceForFinancialYearAsync(currentPeriod.FinancialYear,ct).ConfigureAwait(false);
+            // Control: the VAT accounts' totals over the same dates as the summary.
+            var controlTotals = await _accounting.GetAccountJournalTotalsByDateRangeAsync(fromUtc, toEndOfDay, ct).ConfigureAwait(false);
 
-            var vatOutputControl = trialBalance.FirstOrDefault(x => x.AccountCode == vatOutputCode);
-            var vatInputControl = trialBalance.FirstOrDefault(x => x.AccountCode == vatInputCode);
-
-            if (vatOutputControl is not null)
+            if (controlTotals.TryGetValue(vatOutput.Id, out var vatOutputControl))
             {
-                var controlBalance = Math.Round(vatOutputControl.Credit - vatOutputControl.Debit, 2); if (controlBalance != vatOutputNet) throw new InvalidOperationException($"VAT Output mismatch.\n" + $"Journal={vatOutputNet:0.00} vs Control={controlBalance:0.00}");
+                var controlBalance = Math.Round(vatOutputControl.TotalCredit - vatOutputControl.TotalDebit, 2); if (controlBalance != vatOutputNet) throw new InvalidOperationException($"VAT Output mismatch.\n" + $"Journal={vatOutputNet:0.00} vs Control={controlBalance:0.00}");
             }
 
-            if (vatInputControl is not null)
+            if (controlTotals.TryGetValue(vatInput.Id, out var vatInputControl))
             {
-                var controlBalance = Math.Round(vatInputControl.Debit - vatInputControl.Credit, 2); if (controlBalance != vatInputNet)
+                var controlBalance = Math.Round(vatInputControl.TotalDebit - vatInputControl.TotalCredit, 2); if (controlBalance != vatInputNet)
                     throw new InvalidOperationException($"VAT Input mismatch.\n" + $"Journal={vatInputNet:0.00} vs Control={controlBalance:0.00}");
             }
 
             // Get VAT sales totals by SARS category
             var vatCategories = await _accounting
-                .GetVatSalesByCategoryAsync(fromUtc.Value, toUtc.Value, ct)
+                .GetVatSalesByCategoryAsync(fromUtc.Value, toEndOfDay, ct)
                 .ConfigureAwait(false);
 
             var standardRated = vatCategories.FirstOrDefault(

@@ -79,12 +79,11 @@ public partial class StockMovementsView : Window
             "All",
             "GRV",
             "Sale",
-            "Adjustment",
+            "Adjust",
             "Return",
-            "Receipt",
             "Increase",
             "Decrease",
-            "OpeningBalance",
+            "Opening",
             "NoChange"
         };
 

@@ -117,6 +117,13 @@ namespace RetailERP.Presentation.BackOffice.Views.Reporting
                 DbContextOptions<RetailErpDbContext> opts = BuildDbOptions();
                 await using RetailErpDbContext db = new(opts);
 
+                // Stock movements and GRVs record the user's display name (CurrentUserSession), not the login name.
+                string? userDisplayName = userFilter == null ? null : await db.AppUsers
+                    .AsNoTracking()
+                    .Where(u => u.LoginName == userFilter)
+                    .Select(u => u.DisplayName)
+                    .FirstOrDefaultAsync() ?? userFilter;
+
                 System.Collections.Generic.List<ActivityRow> rows = new();
 
                 // ?? Invoices ??????????????????????????????????????????????????
@@ -145,7 +152,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Reporting
                     var stockMovements = await db.StockMovements
                         .AsNoTracking()
                         .Where(m => m.CreatedUtc >= fromUtc && m.CreatedUtc <= toUtc)
-                        .Where(m => userFilter == null || m.CreatedBy == userFilter)
+                        .Where(m => userDisplayName == null || m.CreatedBy == userDisplayName)
                         .ToListAsync();
 
                     rows.AddRange(stockMovements.Select(m => new ActivityRow
@@ -166,7 +173,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Reporting
                     var grvHeaders = await db.GrvHeaders
                         .AsNoTracking()
                         .Where(g => g.CreatedAt >= fromUtc && g.CreatedAt <= toUtc)
-                        .Where(g => userFilter == null || g.CreatedBy == userFilter)
+                        .Where(g => userDisplayName == null || g.CreatedBy == userDisplayName)
                         .ToListAsync();
 
                     rows.AddRange(grvHeaders.Select(g => new ActivityRow
