@@ -9,7 +9,7 @@ namespace RetailERP.Infrastructure.Persistence;
 /// Supplier outstanding: GRV + SRV (AP credits), take-on backlog, less debit notes, less supplier credit notes.
 /// - GRV stock AP  → <see cref="SupplierOutstandingMode.Validation"/>: AP credits of GRV journals (GRV|SUP:{supplierCode}|REF:{grvNumber})
 /// - GRV stock AP  → <see cref="SupplierOutstandingMode.Settlement"/>: GRV line totals
-/// - GRV expenses  → EXP journal: AP credit (referenced by GRV number)
+/// - GRV expenses  → EXP journal: AP credit (journal number EXP-{grvNumber})
 /// - SRV           → SRV journal: AP credit (grouped by SRV number)
 /// - Take-on       → TakeOnOutstandingCalculator
 /// - Debit notes   → DebitNote journal memo: DEBITNOTE|{supplierDisplayName}|...
@@ -351,7 +351,7 @@ internal static class SupplierOutstandingCalculator
             .Include(j => j.Lines)
             .Where(j => j.JournalNumber != null
                 && j.JournalNumber.StartsWith("EXP-")
-                && grvNumbers.Contains(j.Reference))
+                && grvNumbers.Contains(j.JournalNumber.Substring(4)))
             .ToListAsync(ct).ConfigureAwait(false);
 
         foreach (var journal in journals)
@@ -362,8 +362,8 @@ internal static class SupplierOutstandingCalculator
                 continue;
             }
 
-            lookup.TryGetValue(journal.Reference, out var existing);
-            lookup[journal.Reference] = existing + amount;
+            lookup.TryGetValue(journal.JournalNumber[4..], out var existing);
+            lookup[journal.JournalNumber[4..]] = existing + amount;
         }
 
         return lookup;

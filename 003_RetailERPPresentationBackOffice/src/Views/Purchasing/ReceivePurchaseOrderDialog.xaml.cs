@@ -8,6 +8,7 @@ using System.Windows.Input;
 using RetailERP.Application.Abstractions.Persistence;
 using RetailERP.Application.Dtos;
 using RetailERP.Application.Dtos.Products;
+using RetailERP.Application.Pricing;
 using RetailERP.Application.UseCases.Accounting;
 using RetailERP.Application.UseCases.FixedAssets;
 using RetailERP.Application.UseCases.Purchasing;
@@ -324,7 +325,10 @@ public partial class ReceivePurchaseOrderDialog : Window
                 row.ItemNumber = line.ProductSku;
             }
             row.Quantity = line.Quantity;
-            row.PriceIncl = line.UnitCost;
+            // The order's UnitCost is ex VAT (CreatePurchaseOrderDialog); the product's VAT applies on top.
+            var vatApplicable = (await _productsRepo.GetByIdAsync(row.ProductId, CancellationToken.None).ConfigureAwait(true))?.VatApplicable == true;
+            row.Tax = VatMath.InclFromExcl(line.UnitCost, _isVatRegistered, GlAccountService.Current.VatRateDecimal, vatApplicable) - line.UnitCost;
+            row.CostExcl = line.UnitCost;
             row.Notes = line.Notes;
             row.Recalculate();
             _lines.Add(row);

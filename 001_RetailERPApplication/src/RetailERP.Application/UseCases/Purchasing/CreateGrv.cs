@@ -181,7 +181,7 @@ public sealed class CreateGrv
         decimal totalVat = DecimalRound2(lines.Sum(l => l.VatAmount * l.Quantity));
         if (totalNet != 0m || totalVat != 0m)
         {
-            decimal vatRate = totalNet == 0m ? 0m : DecimalRound2(totalVat / totalNet);
+            decimal vatRate = totalNet == 0m ? 0m : totalVat / totalNet;
             CompanySettingsDto settings = await _companySettings.GetAsync(ct).ConfigureAwait(false);
             await _postGrvJournalEntry.ExecuteAsync(
                 grvId,

@@ -4,10 +4,14 @@ using System.Linq;
 using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
 using RetailERP.Application.Abstractions.Persistence;
+using RetailERP.Application.Dtos.Accounting;
 using RetailERP.Application.Dtos.Inventory;
+using RetailERP.Application.Pricing;
 using RetailERP.Application.Security;
+using RetailERP.Application.UseCases.Accounting;
 using RetailERP.Application.UseCases.Inventory;
 using RetailERP.Presentation.BackOffice.Security;
+using RetailERP.Presentation.BackOffice.Services;
 
 namespace RetailERP.Presentation.BackOffice.Views.Purchasing
 {
@@ -277,6 +281,9 @@ namespace RetailERP.Presentation.BackOffice.Views.Purchasing
                         .ConfigureAwait(true);
                 }
 
+                if (_mode == FaultyStockMode.ReceiveCreditNote)
+                    await PostSupplierCreditNoteAsync(qty, reference).ConfigureAwait(true);
+
                 MessageBox.Show(this,
                     $"{Title} posted successfully.",
                     Title,
@@ -309,6 +316,37 @@ namespace RetailERP.Presentation.BackOffice.Views.Purchasing
             {
                 BtnPost.IsEnabled = true;
             }
+        }
+
+        // Supplier credit note: Dr Accounts Payable under the supplier's reference (as the GRV credits it),
+        // Cr Inventory at the product's cost ex VAT and Cr VAT Input.
+        private async Task PostSupplierCreditNoteAsync(decimal qty, string reference)
+        {
+            using var scope = App.Services.CreateScope();
+            var sp = scope.ServiceProvider;
+            var gl = GlAccountService.Current;
+            var accounting = sp.GetRequiredService<IAccountingRepository>();
+            var product = await sp.GetRequiredService<IProductRepository>().GetByIdAsync(_selectedProductId).ConfigureAwait(true);
+            var supplier = await sp.GetRequiredService<ISupplierRepository>().GetByIdAsync(_selectedSupplierId).ConfigureAwait(true)
+                ?? throw new InvalidOperationException("Supplier not found.");
+            var net = VatMath.Round2(qty * (product?.CostExVat ?? 0m));
+            var vat = VatMath.InclFromExcl(net, gl.IsVatRegistered, gl.VatRateDecimal, product?.VatApplicable == true) - net;
+            var memo = $"Supplier credit note {reference} — {_selectedProductName}";
+
+            async Task<Guid> AccountId(string code) => ((await accounting.GetAccountByCodeAsync(code).ConfigureAwait(true))
+                ?? throw new InvalidOperationException($"Account not found in Chart of Accounts: {code}")).Id;
+
+            var lines = new List<JournalEntryLineDto>
+            {
+                new(await AccountId(gl.AccountsPayable), net + vat, 0m, memo),
+                new(await AccountId(gl.Inventory), 0m, net, memo)
+            };
+            if (vat != 0m)
+                lines.Add(new(await AccountId(gl.VatInput), 0m, vat, memo));
+
+            await sp.GetRequiredService<AddJournalEntry>().ExecuteAsync(new JournalEntryDto(
+                Guid.NewGuid(), $"CRN-{DateTime.UtcNow:yyyyMMddHHmmss}", DateTime.UtcNow,
+                $"CRN|SUP:{supplier.SupplierCode.Trim()}|REF:{reference}", lines, net + vat, net + vat)).ConfigureAwait(true);
         }
 
         private void BtnClose_Click(object sender, RoutedEventArgs e)

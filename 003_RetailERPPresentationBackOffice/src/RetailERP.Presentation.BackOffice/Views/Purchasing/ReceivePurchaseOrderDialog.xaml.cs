@@ -167,8 +167,6 @@ public partial class ReceivePurchaseOrderDialog : Window
 
                     ResultPurchaseOrderId = poId;
                     Status($"GRV saved against PO: {reference} ({grvId})");
-                    DialogCloseHelper.Close(this, true);
-                    return;
                 }
 
                 Status($"GRV saved successfully: {reference} ({grvId})");
@@ -195,7 +193,7 @@ public partial class ReceivePurchaseOrderDialog : Window
                         Id = journalId,
                         EntryDateUtc = utcNow,
                         JournalNumber = $"EXP-{reference}",
-                        Reference = reference,
+                        Reference = $"EXP|SUP:{supplier.SupplierCode.Trim()}|REF:{reference}",
                         Memo = _expenseLines.Any(x => x.IsCapitalAsset)
                             ? $"GRV Non-Stock / Capital — {accountCode} — {reference}"
                             : $"GRV Non-Stock Expenses — {accountCode} — {reference}",

@@ -585,7 +585,8 @@ public partial class ReceiveSrvDialog : Window
                 nowUtc,
                 accountCode,
                 gl.VatInput,
-                gl.AccountsPayable).ConfigureAwait(true);
+                gl.AccountsPayable,
+                allowDuplicatePosting: lr != validLines[0]).ConfigureAwait(true);
         }
 
         Status($"SRV {srvNumber} posted successfully.");

@@ -128,10 +128,11 @@ public partial class DebitNoteWindow : Window
             await using var db = new RetailErpDbContext(options);
 
             var apAccount = await db.Accounts.FirstOrDefaultAsync(a =>
-                a.IsActive && (a.Code.StartsWith("2") || a.Name.Contains("Payable", StringComparison.OrdinalIgnoreCase))).ConfigureAwait(true);
+                a.IsActive && a.Code == GlAccountService.Current.AccountsPayable).ConfigureAwait(true);
             var returnAccount = await db.Accounts.FirstOrDefaultAsync(a =>
-                a.IsActive && (a.Name.Contains("Return", StringComparison.OrdinalIgnoreCase) ||
-                               a.Name.Contains("Purchase", StringComparison.OrdinalIgnoreCase))).ConfigureAwait(true);
+                a.IsActive && (a.Name.ToLower().Contains("return") ||
+                               a.Name.ToLower().Contains("purchase"))).ConfigureAwait(true);
+            var supplierCode = await db.Suppliers.Where(s => s.Id == _selectedSupplierId).Select(s => s.SupplierCode).FirstAsync().ConfigureAwait(true);
 
             var journalId = Guid.NewGuid();
             var memo = $"DEBITNOTE|{_selectedSupplierName}|{reason}";
@@ -140,7 +141,7 @@ public partial class DebitNoteWindow : Window
                 Id = journalId,
                 EntryDateUtc = DateTime.SpecifyKind(date, DateTimeKind.Utc),
                 JournalNumber = "DN-" + dnNumber,
-                Reference = dnNumber,
+                Reference = $"DN|SUP:{supplierCode}|REF:{dnNumber}",
                 Memo = memo,
                 TotalDebit = total,
                 TotalCredit = total
@@ -210,7 +211,7 @@ public partial class DebitNoteWindow : Window
                 return new DebitNoteRow
                 {
                     DateText = j.EntryDateUtc.ToLocalTime().ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-                    DebitNoteNumber = j.Reference ?? string.Empty,
+                    DebitNoteNumber = (j.Reference ?? string.Empty).Split("REF:")[^1],
                     SupplierName = supplier,
                     AmountExVat = amountExVat,
                     Total = j.TotalDebit,

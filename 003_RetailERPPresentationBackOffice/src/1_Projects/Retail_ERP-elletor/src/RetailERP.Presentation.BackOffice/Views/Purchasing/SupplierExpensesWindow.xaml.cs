@@ -218,8 +218,12 @@ public partial class SupplierExpensesWindow : Window
 
             var expenseAccount = await db.Accounts.FirstOrDefaultAsync(a => a.Id == selectedAccount.Id).ConfigureAwait(true);
             var apAccount  = await db.Accounts
-                .FirstOrDefaultAsync(a => a.IsActive && a.Name.Contains("Payable", StringComparison.OrdinalIgnoreCase))
+                .FirstOrDefaultAsync(a => a.IsActive && a.Code == GlAccountService.Current.AccountsPayable)
                 .ConfigureAwait(true);
+            var vatInputAccount = await db.Accounts
+                .FirstOrDefaultAsync(a => a.IsActive && a.Code == GlAccountService.Current.VatInput)
+                .ConfigureAwait(true);
+            var supplierCode = await db.Suppliers.Where(s => s.Id == _selectedSupplierId).Select(s => s.SupplierCode).FirstAsync().ConfigureAwait(true);
 
             var journalId = Guid.NewGuid();
             // Encode supplier + description in Memo for the history grid (no extra DB column)
@@ -230,9 +234,9 @@ public partial class SupplierExpensesWindow : Window
                 Id              = journalId,
                 EntryDateUtc    = DateTime.SpecifyKind(date, DateTimeKind.Utc),
                 JournalNumber   = $"EXP-{invoiceNumber}",
-                Reference       = invoiceNumber,
+                Reference       = $"EXP|SUP:{supplierCode}|REF:{invoiceNumber}",
                 Memo            = memoEncoded,
-                TotalDebit      = amountExVat.Value,
+                TotalDebit      = total,
                 TotalCredit     = total
             };
 
@@ -259,6 +263,17 @@ public partial class SupplierExpensesWindow : Window
                         Credit         = total
                     }
                 };
+
+                if (vat != 0m)
+                    journal.Lines.Add(new()
+                    {
+                        Id             = Guid.NewGuid(),
+                        JournalEntryId = journalId,
+                        AccountId      = (vatInputAccount ?? throw new InvalidOperationException($"VAT Input account {GlAccountService.Current.VatInput} not found in Chart of Accounts.")).Id,
+                        Description    = $"VAT Input — {_selectedSupplierName} — {invoiceNumber}",
+                        Debit          = vat,
+                        Credit         = 0
+                    });
             }
 
             db.JournalEntries.Add(journal);
@@ -317,7 +332,7 @@ public partial class SupplierExpensesWindow : Window
                 return new ExpenseRow
                 {
                     DateText      = j.EntryDateUtc.ToLocalTime().ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-                    InvoiceNumber = j.Reference ?? string.Empty,
+                    InvoiceNumber = (j.Reference ?? string.Empty).Split("REF:")[^1],
                     SupplierName  = supp,
                     AccountName   = expName,
                     Description   = desc,
