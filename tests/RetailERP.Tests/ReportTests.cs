@@ -36,7 +36,10 @@ public sealed class ReportTests : IDisposable
         registrations.AddTransient<AuditRecorder>().AddTransient<EnsurePostingAllowedInCurrentFinancialPeriod>()
             .AddTransient<PostSaleJournalEntry>().AddTransient<AcceptInvoice>().AddTransient<PostGrvJournalEntry>().AddTransient<CreateGrv>()
             .AddTransient<PostCustomerReceiptJournalEntry>().AddTransient<PostSupplierPaymentJournalEntry>()
-            .AddTransient<GetCashBankBalances>().AddTransient<GetVatSummary>().AddTransient<GetIncomeStatement>();
+            .AddTransient<GetCashBankBalances>().AddTransient<GetVatSummary>().AddTransient<GetIncomeStatement>()
+            .AddTransient<GetTrialBalance>().AddTransient<RunSystemValidationCheck>().AddTransient<AddJournalEntry>().AddTransient<GetBalanceSheet>()
+            .AddTransient<GetCashFlowStatement>().AddTransient<SaveBudgetWorksheet>().AddTransient<GetBudgetVsActual>()
+            .AddTransient<ResolveFinancialPeriodDateRange>().AddTransient<GetGeneralLedger>().AddTransient<GetSalesRegister>();
         _services = registrations.BuildServiceProvider(validateScopes: true);
     }
 
@@ -81,13 +84,120 @@ public sealed class ReportTests : IDisposable
     private Task<Guid> Grv() => InScope(sp => sp.GetRequiredService<CreateGrv>().ExecuteAsync(
         _supplierId, Today.AddHours(9), "GRV0001", [new CreateGrv.Line(_productId, 10m, 60m, 9m, 69m, 690m)]));
 
+    private Task<Guid> Receipt(decimal amount, DateTime when) => InScope(sp => sp.GetRequiredService<PostCustomerReceiptJournalEntry>().ExecuteAsync(
+        _customerId, "CUS001", amount, when, "RCT1", PaymentMethod.BANK, CompanyGlCodes.DefaultAccountsReceivable));
+
+    // As CreateJournalEntryDialog posts a two-line journal.
+    private Task<JournalEntryDto> Journal(string debitCode, string creditCode, decimal amount) => InScope(async sp =>
+    {
+        var accounting = sp.GetRequiredService<IAccountingRepository>();
+        var (dr, cr) = ((await accounting.GetAccountByCodeAsync(debitCode)).Id, (await accounting.GetAccountByCodeAsync(creditCode)).Id);
+        return await sp.GetRequiredService<AddJournalEntry>().ExecuteAsync(new JournalEntryDto(Guid.NewGuid(), "JNL" + debitCode, Today.AddHours(8), "JOURNAL",
+            [new JournalEntryLineDto(dr, amount, 0m, "Journal"), new JournalEntryLineDto(cr, 0m, amount, "Journal")], amount, amount));
+    });
+
+    // The dates the report windows put in their pickers: the current period's start up to the end of today.
+    private Task<(DateTime From, DateTime To)> WindowDates() => InScope(async sp =>
+        (DateTime.SpecifyKind((await sp.GetRequiredService<IAccountingRepository>().GetCurrentFinancialPeriodAsync()).StartDate.Date, DateTimeKind.Utc),
+         ResolveFinancialPeriodDateRange.ToEndOfDayUtc(Today)));
+
+    private static DateTime OtherPeriod => FinancialYearCalendar.PeriodNumberFor(Today, 3) > 1 ? Today.AddMonths(-1) : Today.AddMonths(1);
+
+    [Fact]
+    public async Task TrialBalanceTotalsThePeriodsPostings()
+    {
+        await SetUpAsync();
+        await Invoice("INV0001", OtherPeriod, 200m);
+        await Invoice("INV0002", Today.AddHours(10), 100m);
+        await Grv();
+
+        var (from, to) = await WindowDates();
+        var tb = await InScope(sp => sp.GetRequiredService<GetTrialBalance>().ExecuteAsync(from, to));
+        Assert.Equal([("1200", 115m, 0m), ("1300", 540m, 0m), ("2100", 0m, 690m), ("2200", 0m, 15m), ("2210", 90m, 0m), ("4100", 0m, 100m), ("5100", 60m, 0m)],
+            tb.Rows.Select(r => (r.AccountCode, r.BalanceDebit, r.BalanceCredit)));
+        Assert.Equal((865m, 865m, 0m), (tb.TotalDebit, tb.TotalCredit, tb.Imbalance));
+    }
+
+    [Fact]
+    public async Task BalanceSheetAndCashFlowAgreeForTheYear()
+    {
+        await SetUpAsync();
+        await Journal("1100", "3100", 1000m); // owner's capital paid into the bank
+        await Invoice("INV0001", Today.AddHours(10), 100m);
+        await Grv();
+        await Receipt(115m, Today.AddHours(11));
+
+        var bs = await InScope(sp => sp.GetRequiredService<GetBalanceSheet>().ExecuteAsync(Fy));
+        Assert.Equal((1655m, 615m, 1040m, 0m), (bs.TotalAssets, bs.TotalLiabilities, bs.TotalEquity, bs.BalanceCheck));
+        Assert.Equal(40m, bs.EquityRows.Single(r => r.AccountCode == "P&L").NetAmount);
+
+        var cf = await InScope(sp => sp.GetRequiredService<GetCashFlowStatement>().ExecuteAsync(Fy));
+        Assert.Equal([("Movement in Inventory", -540m), ("Movement in Trade Creditors", 690m), ("Movement in VAT Output", -75m)],
+            cf.OperatingAdjustments.Select(x => (x.Description, x.Amount)));
+        Assert.Equal((40m, 115m, 1000m, 1115m), (cf.NetProfitOrLoss, cf.NetCashFromOperations, cf.NetCashFromFinancing, cf.NetChangeInCash));
+    }
+
+    [Fact]
+    public async Task BudgetVsActualSetsTheBudgetAgainstPostings()
+    {
+        await SetUpAsync();
+        var period = FinancialYearCalendar.PeriodNumberFor(Today, 3);
+        await InScope(async sp =>
+        {
+            var accounting = sp.GetRequiredService<IAccountingRepository>();
+            await sp.GetRequiredService<SaveBudgetWorksheet>().ExecuteAsync(Fy, "FY BUDGET", "Draft",
+                [new((await accounting.GetAccountByCodeAsync("4100")).Id, period, 150m), new((await accounting.GetAccountByCodeAsync("6100")).Id, period, 50m)]);
+            return 0;
+        });
+        await Invoice("INV0001", Today.AddHours(10), 100m);
+        await Journal("6100", "1100", 40m); // rent paid
+
+        // As BudgetVsActualWindow loads: period 1 up to the current period.
+        var report = await InScope(sp => sp.GetRequiredService<GetBudgetVsActual>().ExecuteAsync(Fy, 1, period));
+        Assert.Equal([("4100", 150m, 100m, -50m, (decimal?)-33.3m, false)], report.IncomeRows.Select(r => (r.AccountCode, r.Budget, r.Actual, r.Variance, r.VariancePercent, r.IsFavourable)));
+        Assert.Equal([("5100", 0m, 60m, 60m, null, false), ("6100", 50m, 40m, -10m, -20m, true)],
+            report.ExpenseRows.Select(r => (r.AccountCode, r.Budget, r.Actual, r.Variance, r.VariancePercent, r.IsFavourable)));
+        Assert.Equal((50m, 100m), (report.TotalBudgetExpense, report.TotalActualExpense));
+    }
+
+    [Fact]
+    public async Task GeneralLedgerRunsTheAccountsBalance()
+    {
+        await SetUpAsync();
+        await Invoice("INV0001", Today.AddHours(9), 100m);
+        await Receipt(100m, Today.AddHours(10));
+
+        var (from, to) = await WindowDates();
+        var rows = await InScope(sp => sp.GetRequiredService<GetGeneralLedger>().ExecuteAsync(from, to, "1200"));
+        Assert.Equal("Account: 1200 - Accounts Receivable (Debtors) - Control", rows[0].Description);
+        Assert.Equal([(115m, 0m, 115m), (0m, 100m, 15m)], rows.Skip(1).Select(r => (r.Debit, r.Credit, r.RunningBalance)));
+    }
+
+    [Fact]
+    public async Task SalesRegisterListsTheInvoicesOfTheChosenPeriods()
+    {
+        await SetUpAsync();
+        await Invoice("INV0001", OtherPeriod, 200m);
+        await Invoice("INV0002", Today.AddHours(10), 100m);
+
+        // As SalesRegisterWindow loads the current period, then the whole year summarised per account.
+        var period = FinancialYearCalendar.PeriodNumberFor(Today, 3);
+        var range = await InScope(sp => sp.GetRequiredService<ResolveFinancialPeriodDateRange>().ExecuteAsync(Fy, period, period));
+        var row = Assert.Single(await InScope(sp => sp.GetRequiredService<GetSalesRegister>().ExecuteAsync(range.FromUtc, range.ToUtc, null, null, CancellationToken.None)));
+        Assert.Equal(("INV0002", "CUS001", 100m, 15m, 115m), (row.InvoiceNumber, row.CustomerCode, row.Subtotal, row.Vat, row.Total));
+
+        var year = await InScope(sp => sp.GetRequiredService<ResolveFinancialPeriodDateRange>().ExecuteAsync(Fy, 1, 12));
+        var sum = Assert.Single(await InScope(sp => sp.GetRequiredService<GetSalesRegister>().ExecuteAsync(
+            year.FromUtc, year.ToUtc, null, null, GetSalesRegister.ReportMode.Summary, GetSalesRegister.SummaryMode.PerAccount, CancellationToken.None)));
+        Assert.Equal(("CUS001", 300m, 45m, 345m), (sum.ReportKey, sum.Subtotal, sum.Vat, sum.Total));
+    }
+
     [Fact]
     public async Task CashAndBankBalancesTakeInTheWholeToDay()
     {
         await SetUpAsync();
         var grvId = await Grv();
-        await InScope(sp => sp.GetRequiredService<PostCustomerReceiptJournalEntry>().ExecuteAsync(
-            _customerId, "CUS001", 1100m, Today.AddHours(10), "RCT1", PaymentMethod.BANK, CompanyGlCodes.DefaultAccountsReceivable));
+        await Receipt(1100m, Today.AddHours(10));
         await InScope(sp => sp.GetRequiredService<PostSupplierPaymentJournalEntry>().ExecuteAsync(
             new SupplierPaymentDto(_supplierId, "SUP001", Today.AddHours(11), PaymentMethod.BANK, null, "PAY1", null, 500m,
                 [new SupplierPaymentAllocationDto(grvId, "GRV0001", Today, 690m, 500m, 0m)]),
@@ -105,7 +215,7 @@ public sealed class ReportTests : IDisposable
     public async Task VatSummaryChecksItsOwnDates()
     {
         await SetUpAsync();
-        await Invoice("INV0001", FinancialYearCalendar.PeriodNumberFor(Today, 3) > 1 ? Today.AddMonths(-1) : Today.AddMonths(1), 200m);
+        await Invoice("INV0001", OtherPeriod, 200m);
         await Invoice("INV0002", Today.AddHours(10), 100m);
         await Grv();
 
