@@ -157,27 +157,27 @@ namespace RetailERP.Presentation.BackOffice.Views.Accounting
 
         private static async Task EnsureDefaultBankAccountAsync(RetailErpDbContext db)
         {
-            if (await db.BankAccounts.AnyAsync().ConfigureAwait(false))
-                return;
+            var isFirst = !await db.BankAccounts.AnyAsync().ConfigureAwait(false);
 
-            var gl = await db.Accounts.AsNoTracking()
-                .Where(a => a.IsActive && (a.Code == "1110" || a.Code == "1100"))
+            var missing = await db.Accounts.AsNoTracking()
+                .Where(a => a.IsActive && (a.Code == "1110" || a.Code == "1100") && !db.BankAccounts.Any(b => b.GLAccountId == a.Id))
                 .OrderBy(a => a.Code == "1110" ? 0 : 1)
-                .FirstOrDefaultAsync().ConfigureAwait(false);
-            if (gl is null)
-                return;
+                .ToListAsync().ConfigureAwait(false);
 
-            db.BankAccounts.Add(new BankAccountEntity
+            foreach (var gl in missing)
             {
-                Id = Guid.NewGuid(),
-                Name = gl.Name,
-                AccountNumber = gl.Code,
-                BankName = "Default",
-                GLAccountId = gl.Id,
-                IsDefault = true,
-                IsActive = true,
-                CreatedUtc = DateTime.UtcNow
-            });
+                db.BankAccounts.Add(new BankAccountEntity
+                {
+                    Id = Guid.NewGuid(),
+                    Name = gl.Name,
+                    AccountNumber = gl.Code,
+                    BankName = "Default",
+                    GLAccountId = gl.Id,
+                    IsDefault = isFirst && gl == missing[0],
+                    IsActive = true,
+                    CreatedUtc = DateTime.UtcNow
+                });
+            }
             await db.SaveChangesAsync().ConfigureAwait(false);
         }
 
@@ -186,7 +186,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Accounting
         /// journals will never match the statement lines — and the recon will go to difference.
         /// Auto-repair: re-point any active bank account currently linked to 1100 Cash
         /// over to 1110 Bank. Rows that are correctly linked to 1110
-        /// are untouched.
+        /// are untouched, and so is the 1100 Cash account's own row (account number 1100).
         /// </summary>
         private static async Task RepairMislinkedBankAccountsAsync(RetailErpDbContext db)
         {
@@ -203,7 +203,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Accounting
                 return;
 
             var victims = await db.BankAccounts
-                .Where(x => x.IsActive && x.GLAccountId == cashGl.Id)
+                .Where(x => x.IsActive && x.GLAccountId == cashGl.Id && x.AccountNumber != cashGl.Code)
                 .ToListAsync().ConfigureAwait(false);
             if (victims.Count == 0)
                 return;
@@ -315,6 +315,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Accounting
             var bankId = _currentBankAccountId.Value;
 
             var lines = await db.JournalEntryLines
+                .Include(x => x.JournalEntry)
                 .Where(x =>
                     x.AccountId == gl
                     && x.JournalEntry != null

@@ -55,26 +55,27 @@ public partial class BankTransferDialog : Window
 
     private static async Task EnsureDefaultBankAccountAsync(RetailErpDbContext db)
     {
-        if (await db.BankAccounts.AnyAsync().ConfigureAwait(false))
-            return;
-        var cash = await db.Accounts.AsNoTracking()
-            .Where(a => a.IsActive && (a.Code == "1100" || a.Code == "1110"))
+        var isFirst = !await db.BankAccounts.AnyAsync().ConfigureAwait(false);
+        var missing = await db.Accounts.AsNoTracking()
+            .Where(a => a.IsActive && (a.Code == "1100" || a.Code == "1110") && !db.BankAccounts.Any(b => b.GLAccountId == a.Id))
             .OrderBy(a => a.Code == "1100" ? 0 : 1)
-            .FirstOrDefaultAsync()
+            .ToListAsync()
             .ConfigureAwait(false);
-        if (cash is null) return;
 
-        db.BankAccounts.Add(new BankAccountEntity
+        foreach (var cash in missing)
         {
-            Id = Guid.NewGuid(),
-            Name = cash.Name,
-            AccountNumber = cash.Code,
-            BankName = "Default",
-            GLAccountId = cash.Id,
-            IsDefault = true,
-            IsActive = true,
-            CreatedUtc = DateTime.UtcNow,
-        });
+            db.BankAccounts.Add(new BankAccountEntity
+            {
+                Id = Guid.NewGuid(),
+                Name = cash.Name,
+                AccountNumber = cash.Code,
+                BankName = "Default",
+                GLAccountId = cash.Id,
+                IsDefault = isFirst && cash == missing[0],
+                IsActive = true,
+                CreatedUtc = DateTime.UtcNow,
+            });
+        }
         await db.SaveChangesAsync().ConfigureAwait(false);
     }
 
