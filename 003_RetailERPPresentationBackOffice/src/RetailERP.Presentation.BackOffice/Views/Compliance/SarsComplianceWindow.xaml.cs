@@ -112,13 +112,13 @@ public partial class SarsComplianceWindow : Window
         if (today.Day >= 7) emp201Due = emp201Due.AddMonths(1);
         SetDeadline(Emp201Strip, Emp201DueDateText, Emp201StatusText, emp201Due, today);
 
-        // EMP501 Part 1 (Interim): 31 May
-        var emp501P1Due = new DateTime(today.Year, 5, 31);
+        // EMP501 Part 1 (Interim): 31 Oct
+        var emp501P1Due = new DateTime(today.Year, 10, 31);
         if (today > emp501P1Due) emp501P1Due = emp501P1Due.AddYears(1);
         SetDeadline(Emp501P1Strip, Emp501P1DueDateText, Emp501P1StatusText, emp501P1Due, today);
 
-        // EMP501 Part 2 (Final): 31 Oct
-        var emp501P2Due = new DateTime(today.Year, 10, 31);
+        // EMP501 Part 2 (Final): 31 May
+        var emp501P2Due = new DateTime(today.Year, 5, 31);
         if (today > emp501P2Due) emp501P2Due = emp501P2Due.AddYears(1);
         SetDeadline(Emp501P2Strip, Emp501P2DueDateText, Emp501P2StatusText, emp501P2Due, today);
 

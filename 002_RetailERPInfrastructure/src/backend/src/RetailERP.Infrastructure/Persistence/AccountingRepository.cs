@@ -292,7 +292,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
             var legacyInvoiceRows = await _db.Invoices
                 .AsNoTracking()
                 .Where(i => i.InvoiceDate >= fromUtc && i.InvoiceDate <= toUtc)
-                .SelectMany(i => i.Lines.Select(l => new
+                .SelectMany(i => i.Lines, (i, l) => new
                 {
                     InvoiceDate = i.InvoiceDate,
                     InvoiceNumber = i.InvoiceNumber ?? (i.Id.ToString()),
@@ -301,7 +301,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
                     Description = string.IsNullOrWhiteSpace(l.Description) ? (_db.Products.Where(p => p.Id == l.ProductId).Select(p => p.Sku + " - " + p.Name).FirstOrDefault() ?? string.Empty) : l.Description,
                     VatCodeId = (Guid?)null,
                     LineTotal = l.LineTotal
-                }))
+                })
                 .OrderBy(x => x.InvoiceDate)
                 .ThenBy(x => x.InvoiceNumber)
                 .ThenBy(x => x.CustomerName)
