@@ -323,8 +323,16 @@ public sealed partial class AccountingRepository : IAccountingRepository
 
         foreach (var definition in GetDefaultAccountDefinitions())
         {
-            if (byCode.ContainsKey(definition.Code))
+            var subLedgerType = definition.Code switch
             {
+                CompanyGlCodes.DefaultAccountsReceivable => "Customer",
+                CompanyGlCodes.DefaultAccountsPayable => "Supplier",
+                _ => null
+            };
+
+            if (byCode.TryGetValue(definition.Code, out var found))
+            {
+                found.SubLedgerType ??= subLedgerType;
                 continue;
             }
 
@@ -339,6 +347,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
                 definition.AllowPosting,
                 true,
                 now);
+            entity.SubLedgerType = subLedgerType;
 
             accountsToAdd.Add(entity);
             byCode[definition.Code] = entity;
