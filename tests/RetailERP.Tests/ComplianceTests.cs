@@ -101,7 +101,8 @@ public sealed class ComplianceTests : IDisposable
         var certificate = await sp.GetRequiredService<GetVatReconciliationCertificate>().ExecuteAsync(from, to);
         var pack = await sp.GetRequiredService<GetAdditionalComplianceReports>().ExecuteAsync(from, to);
 
-        Assert.Equal(180m, certificate.InputTaxPerVat201);
+        Assert.Equal((1500m, 180m, 1500m, 180m, true), (certificate.OutputTaxPerVat201, certificate.InputTaxPerVat201,
+            certificate.OutputScheduleTotal, certificate.InputScheduleTotal, certificate.SchedulesMatchJournals));
         var output = Assert.Single(pack.DocumentRegister, d => d.Source == "VAT Output Schedule");
         var input = Assert.Single(pack.DocumentRegister, d => d.Source == "VAT Input Schedule");
         Assert.Contains($"SALE:{_invoiceId}", output.DocumentNumber);

@@ -16,4 +16,6 @@ public sealed record JournalEntryLineDto(
     string? Memo,
     int? TargetKind = null,
     string? TargetCode = null,
-    string? TargetName = null);
+    string? TargetName = null,
+    decimal LineTotal = 0m,
+    decimal TaxAmount = 0m);

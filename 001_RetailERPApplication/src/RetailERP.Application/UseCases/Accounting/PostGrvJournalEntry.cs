@@ -89,7 +89,7 @@ public sealed class PostGrvJournalEntry
         var lines = new List<JournalEntryLineDto>
         {
             new JournalEntryLineDto(inv.Id, net, 0m, $"GRV Inventory (net) PO:{purchaseOrderId}"),
-            new JournalEntryLineDto(ap.Id, 0m, gross, $"GRV Accounts Payable (gross) SUP:{sup} PO:{purchaseOrderId}")
+            new JournalEntryLineDto(ap.Id, 0m, gross, $"GRV Accounts Payable (gross) SUP:{sup} PO:{purchaseOrderId}", TaxAmount: vatAmount)
         };
 
         if (vatAmount != 0m)

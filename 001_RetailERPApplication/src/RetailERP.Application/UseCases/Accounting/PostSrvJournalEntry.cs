@@ -113,7 +113,7 @@ public sealed class PostSrvJournalEntry
                 Memo: "SRV Cost (net) SUP:" + sup + " SRV:" + srv),
             new(apAcc.Id,
                 Debit: 0m, Credit: gross,
-                Memo: "SRV Accounts Payable (gross) SUP:" + sup + " SRV:" + srv)
+                Memo: "SRV Accounts Payable (gross) SUP:" + sup + " SRV:" + srv, TaxAmount: vat)
         };
 
         // VAT-Free SRV returns post two lines (no VAT Input line).
