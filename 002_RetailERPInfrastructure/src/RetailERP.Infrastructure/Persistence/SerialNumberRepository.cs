@@ -320,7 +320,7 @@ public sealed class SerialNumberRepository : ISerialNumberRepository
         }
 
         if (!string.IsNullOrWhiteSpace(productSku))
-            query = query.Where(x => x.p.Sku.Contains(productSku));
+            query = query.Where(x => x.p.Sku.ToUpper().Contains(productSku.Trim().ToUpper()));
 
         if (!string.IsNullOrWhiteSpace(status))
             query = query.Where(x => x.s.Status == status.Trim().ToUpperInvariant());
