@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using RetailERP.Application.Abstractions.Persistence;
 using RetailERP.Application.Accounting;
 using RetailERP.Application.Companies;
+using RetailERP.Application.Dtos.Accounting;
 using RetailERP.Application.UseCases.Accounting;
 using RetailERP.Application.UseCases.Audit;
 using RetailERP.Application.UseCases.Purchasing;
@@ -13,29 +14,39 @@ using RetailERP.Presentation.BackOffice.Composition;
 namespace RetailERP.Tests;
 
 /// <summary>
-/// GRV and SRV postings through CreateGrv (the GRV windows) and PostSrvJournalEntry (ReceiveSrvDialog), made as
-/// BackOfficeCompositionRoot registers them, on a new books file: journal figures and the supplier's payables balance.
+/// Purchasing and creditors through the use cases the windows call (GRV and SRV postings, purchase orders, supplier
+/// payments, creditor ledger, AP balance and aging), made as BackOfficeCompositionRoot registers them, on a new books
+/// file: journal figures, list rows, balances and aging buckets a user reads.
 /// </summary>
 [Collection("Books database")]
 public sealed class PurchasingPostingTests : IDisposable
 {
     private readonly TempBooksFile _books = new();
+    private ServiceProvider? _provider;
+    private IServiceScope? _scope;
+    private IServiceProvider Sp => _scope!.ServiceProvider;
 
-    public void Dispose() => _books.Dispose();
+    public void Dispose()
+    {
+        _scope?.Dispose();
+        _provider?.Dispose();
+        _books.Dispose();
+    }
 
-    [Fact]
-    public async Task MixedVatGrvCarriesLineVatAndTwoLineSrvPostsBothLines()
+    // The books file with supplier S001 and products P1 (100 + VAT) and P3 (250, no VAT) in this financial year.
+    private async Task<(RetailErpDbContext Db, Guid SupplierId, ProductEntity P1, ProductEntity P3)> OpenAsync()
     {
         var services = new ServiceCollection();
         typeof(BackOfficeCompositionRoot).GetMethod("RegisterPersistence", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [services]);
         services.AddTransient<AuditRecorder>().AddTransient<EnsurePostingAllowedInCurrentFinancialPeriod>().AddTransient<PostGrvJournalEntry>()
-            .AddTransient<PostSrvJournalEntry>().AddTransient<CreateGrv>().AddTransient<GetSupplierAccountsPayableBalance>();
-        using var provider = services.BuildServiceProvider(validateScopes: true);
-        await TempBooksFile.RunStartupAsync(provider);
+            .AddTransient<PostSrvJournalEntry>().AddTransient<CreateGrv>().AddTransient<GetSupplierAccountsPayableBalance>()
+            .AddTransient<CreatePurchaseOrder>().AddTransient<SearchPurchaseOrders>().AddTransient<PostSupplierPaymentJournalEntry>()
+            .AddTransient<GetSupplierAccountsPayableLedger>().AddTransient<GetSupplierAccountsPayableAging>();
+        _provider = services.BuildServiceProvider(validateScopes: true);
+        await TempBooksFile.RunStartupAsync(_provider);
 
-        using var scope = provider.CreateScope();
-        var sp = scope.ServiceProvider;
-        var db = sp.GetRequiredService<RetailErpDbContext>();
+        _scope = _provider.CreateScope();
+        var db = Sp.GetRequiredService<RetailErpDbContext>();
         var supplierId = Guid.NewGuid();
         db.Suppliers.Add(new SupplierEntity { Id = supplierId, SupplierCode = "S001", DisplayName = "SUPPLIER ONE", CompanyId = CompanySession.ActiveCompanyId, CreatedUtc = DateTime.UtcNow });
         ProductEntity Product(string sku, decimal cost, bool vat) => new()
@@ -45,8 +56,30 @@ public sealed class PurchasingPostingTests : IDisposable
         };
         ProductEntity p1 = Product("P1", 100m, true), p3 = Product("P3", 250m, false);
         db.Products.AddRange(p1, p3);
-        await sp.GetRequiredService<IAccountingRepository>().EnsureFinancialYearPeriodsAsync(FinancialYearCalendar.FinancialYearFor(DateTime.Today, 3), 3);
+        await Sp.GetRequiredService<IAccountingRepository>().EnsureFinancialYearPeriodsAsync(FinancialYearCalendar.FinancialYearFor(DateTime.Today, 3), 3);
         await db.SaveChangesAsync();
+        return (db, supplierId, p1, p3);
+    }
+
+    // ReceivePurchaseOrderDialog.Accept_Click: a GRV of P3 (250 a unit, no VAT) due dueDays from today.
+    private Task<Guid> GrvAsync(Guid supplierId, ProductEntity p3, string number, decimal quantity, int dueDays) => Sp.GetRequiredService<CreateGrv>()
+        .ExecuteAsync(supplierId, DateTime.Today, number, [new(p3.Id, quantity, 250m, 0m, 250m, 250m * quantity)], DateTime.Today.AddDays(dueDays));
+
+    // PaySupplierDialog: outstanding invoices loaded for S001, paid by EFT from the bank account 1110 to AP 2100.
+    private async Task PayAsync(decimal amount, params (string Invoice, decimal Paid)[] paid)
+    {
+        var outstanding = await Sp.GetRequiredService<IPurchasingRepository>().GetSupplierOutstandingInvoicesAsync("S001");
+        var bank = await Sp.GetRequiredService<IAccountingRepository>().GetAccountByCodeAsync("1110");
+        await Sp.GetRequiredService<PostSupplierPaymentJournalEntry>().ExecuteAsync(new SupplierPaymentDto(Guid.Empty, "S001", DateTime.Today, PaymentMethod.BANK,
+            bank.Id, "EFT1", null, amount, paid.Select(p => outstanding.Single(i => i.InvoiceNumber == p.Invoice)).Select((i, n) =>
+                new SupplierPaymentAllocationDto(i.InvoiceId, i.InvoiceNumber, i.InvoiceDate, i.OutstandingAmount, paid[n].Paid, 0m)).ToArray()), "2100");
+    }
+
+    [Fact]
+    public async Task MixedVatGrvCarriesLineVatAndTwoLineSrvPostsBothLines()
+    {
+        var (db, supplierId, p1, p3) = await OpenAsync();
+        var sp = Sp;
 
         // ReceivePurchaseOrderDialog.Accept_Click: CostExVat, VatAmount (per unit), CostInclVat, LineTotal from each row.
         await sp.GetRequiredService<CreateGrv>().ExecuteAsync(supplierId, DateTime.Today, "GRV0000001",
@@ -70,5 +103,83 @@ public sealed class PurchasingPostingTests : IDisposable
 
         var balance = sp.GetRequiredService<GetSupplierAccountsPayableBalance>();
         Assert.Equal((365.00m, 345.00m), (await balance.ExecuteAsync("S001"), await balance.ExecuteAsync("S002")));
+    }
+
+    [Fact]
+    public async Task PurchaseOrderIsListedOpenWithItsLinesAndIsReceivedOnlyOnce()
+    {
+        var (_, _, p1, p3) = await OpenAsync();
+        var create = Sp.GetRequiredService<CreatePurchaseOrder>();
+        var search = Sp.GetRequiredService<SearchPurchaseOrders>();
+        var purchasing = Sp.GetRequiredService<IPurchasingRepository>();
+
+        // CreatePurchaseOrderDialog.BtnSave_Click, then PurchaseOrdersWindow.RefreshAsync and the print/import details.
+        var orderDate = DateTime.SpecifyKind(DateTime.Today, DateTimeKind.Utc);
+        await create.ExecuteAsync("po1001", "s001", orderDate, "Urgent", [new("p1", 2m, 100m, null), new("P3", 1m, 250m, "Box")]);
+        var row = Assert.Single(await search.ExecuteAsync(null, 0, 50));
+        Assert.Equal(("PO1001", "SUPPLIER ONE", "Open", "Urgent", "S001"), (row.PurchaseOrderNumber, row.SupplierName, row.Status, row.SupplierReference, row.SupplierCode));
+        var details = await purchasing.GetPurchaseOrderDetailsAsync(row.Id);
+        Assert.Equal(new[] { (p1.Id, 2m, 100m, "P1"), (p3.Id, 1m, 250m, "Box") },
+            details!.Lines.OrderBy(l => l.ProductSku).Select(l => (l.ProductId, l.Quantity, l.UnitCost, l.Notes)).ToArray());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => create.ExecuteAsync("PO1001", "S001", orderDate, null, [new("P1", 1m, 100m, null)]));
+
+        // ReceivePurchaseOrderDialog.Accept_Click after the GRV: the PO is marked received through the repository and unit
+        // of work of ReceivePurchaseOrder (the scope's own); a second receipt is refused.
+        await purchasing.MarkPurchaseOrderReceivedAsync(row.Id);
+        await Sp.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
+        Assert.Equal("Received", Assert.Single(await search.ExecuteAsync(null, 0, 50)).Status);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => purchasing.MarkPurchaseOrderReceivedAsync(row.Id));
+    }
+
+    [Fact]
+    public async Task SupplierPaymentCreditsBankDebitsApAndSettlesTheAllocatedGrvs()
+    {
+        var (db, supplierId, _, p3) = await OpenAsync();
+        await GrvAsync(supplierId, p3, "GRV0000001", 1m, 30);
+        await GrvAsync(supplierId, p3, "GRV0000002", 2m, 30);
+
+        await PayAsync(300m, ("GRV0000001", 250m), ("GRV0000002", 50m));
+        var payment = await db.JournalEntries.AsNoTracking().Include(j => j.Lines).SingleAsync(j => j.Reference.StartsWith("SUP:S001|PAY:EFT1|METHOD:BANK|"));
+        var codes = await db.Accounts.AsNoTracking().ToDictionaryAsync(a => a.Id, a => a.Code);
+        Assert.Equal(new[] { ("1110", 0m, 300m), ("2100", 300m, 0m) }, payment.Lines.Select(l => (codes[l.AccountId], l.Debit, l.Credit)).OrderBy(l => l.Item1).ToArray());
+
+        var outstanding = await Sp.GetRequiredService<IPurchasingRepository>().GetSupplierOutstandingInvoicesAsync("S001");
+        Assert.Equal(("GRV0000002", 450m), (Assert.Single(outstanding).InvoiceNumber, outstanding[0].OutstandingAmount));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => PayAsync(10m, ("GRV0000002", 20m)));
+    }
+
+    [Fact]
+    public async Task CreditorLedgerRunsGrvLessPaymentToTheVerifiedApBalance()
+    {
+        var (_, supplierId, _, p3) = await OpenAsync();
+        await GrvAsync(supplierId, p3, "GRV0000001", 1m, 30);
+        await PayAsync(100m, ("GRV0000001", 100m));
+
+        // SupplierAccountLookupWindow: From and To as the date pickers give them.
+        var ledger = Sp.GetRequiredService<GetSupplierAccountsPayableLedger>();
+        var today = DateTime.SpecifyKind(DateTime.Today, DateTimeKind.Utc);
+        var rows = await ledger.ExecuteAsync("S001", null, today, today.AddDays(1).AddMilliseconds(-1));
+        Assert.Equal(new[] { ("GRV|SUP:S001|REF:GRV0000001", 0m, 250m, 250m), ("PAY", 100m, 0m, 150m) },
+            rows.Select(r => (r.Reference.StartsWith("SUP:S001|PAY:EFT1|") ? "PAY" : r.Reference, r.Debit, r.Credit, r.RunningBalance)).ToArray());
+        Assert.Empty(await ledger.ExecuteAsync("S001", null, null, today.AddMilliseconds(-1)));
+
+        // Verify AP: the supplier's balance is the ledger's closing balance.
+        Assert.Equal(150m, await Sp.GetRequiredService<GetSupplierAccountsPayableBalance>().ExecuteAsync("S001"));
+    }
+
+    [Fact]
+    public async Task SupplierAgingPutsOutstandingGrvsInBucketsByDaysPastDue()
+    {
+        var (_, supplierId, _, p3) = await OpenAsync();
+        await GrvAsync(supplierId, p3, "GRV0000001", 1m, 30);
+        await GrvAsync(supplierId, p3, "GRV0000002", 2m, -45);
+        await GrvAsync(supplierId, p3, "GRV0000003", 4m, -100);
+        await GrvAsync(supplierId, p3, "GRV0000004", 1m, -200);
+        await PayAsync(400m, ("GRV0000003", 400m));
+
+        // SupplierAgeAnalysisWindow: AP code 2100, as at today's end.
+        var asOf = DateTime.SpecifyKind(DateTime.Today, DateTimeKind.Utc).AddDays(1).AddMilliseconds(-1);
+        var aging = await Sp.GetRequiredService<GetSupplierAccountsPayableAging>().ExecuteAsync("S001", "2100", asOf);
+        Assert.Equal(new GetSupplierAccountsPayableAging.Result(250m, 500m, 0m, 600m, 250m, 1600m), aging);
     }
 }
