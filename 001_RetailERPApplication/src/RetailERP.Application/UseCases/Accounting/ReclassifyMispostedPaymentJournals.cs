@@ -68,7 +68,9 @@ public sealed class ReclassifyMispostedPaymentJournals
             var reclassReference = $"RECLASS|PAYMENT|ORIG:{item.OriginalJournalId}|METHOD:{item.PaymentMethod}|FROM:{item.ActualAccountCode}|TO:{item.ExpectedAccountCode}|SRCDATE:{item.PostedUtc:yyyy-MM-dd}";
 
             // Safe corrective posting only:
-            // debit the proper payment account, credit the account that really received the cash/bank movement.
+            // debit the proper payment account, credit the account that really received the cash/bank movement
+            // (a payment, credited to the wrong account, is corrected the other way round).
+            var isReceipt = item.EntryType == "Customer Receipt";
             var dto = new JournalEntryDto(
                 reclassJournalId,
                 journalNumber,
@@ -76,8 +78,8 @@ public sealed class ReclassifyMispostedPaymentJournals
                 reclassReference,
                 new[]
                 {
-                    new JournalEntryLineDto(expectedAccount.Id, item.Amount, 0m, $"Reclassify {item.EntryType} from {item.ActualAccountCode} to {item.ExpectedAccountCode} ({item.JournalNumber})"),
-                    new JournalEntryLineDto(actualAccount.Id, 0m, item.Amount, $"Reclassify {item.EntryType} from {item.ActualAccountCode} to {item.ExpectedAccountCode} ({item.JournalNumber})")
+                    new JournalEntryLineDto(expectedAccount.Id, isReceipt ? item.Amount : 0m, isReceipt ? 0m : item.Amount, $"Reclassify {item.EntryType} from {item.ActualAccountCode} to {item.ExpectedAccountCode} ({item.JournalNumber})"),
+                    new JournalEntryLineDto(actualAccount.Id, isReceipt ? 0m : item.Amount, isReceipt ? item.Amount : 0m, $"Reclassify {item.EntryType} from {item.ActualAccountCode} to {item.ExpectedAccountCode} ({item.JournalNumber})")
                 },
                 item.Amount,
                 item.Amount);
