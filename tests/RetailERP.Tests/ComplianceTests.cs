@@ -1,4 +1,5 @@
 using System.Reflection;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using RetailERP.Application.Abstractions.Persistence;
 using RetailERP.Application.Accounting;
@@ -7,6 +8,7 @@ using RetailERP.Application.Dtos.Sales;
 using RetailERP.Application.UseCases.Accounting;
 using RetailERP.Application.UseCases.Audit;
 using RetailERP.Application.UseCases.Compliance;
+using RetailERP.Application.UseCases.FixedAssets;
 using RetailERP.Application.UseCases.Purchasing;
 using RetailERP.Application.UseCases.Sales;
 using RetailERP.Infrastructure.Persistence;
@@ -41,7 +43,9 @@ public sealed class ComplianceTests : IDisposable
                      typeof(AcceptInvoice), typeof(PostSaleJournalEntry), typeof(CreateGrv), typeof(PostGrvJournalEntry), typeof(AuditRecorder),
                      typeof(GetYearEndAuditReport), typeof(ExportYearEndAuditReport), typeof(GetVat201Completion), typeof(GetVatOutputSchedule),
                      typeof(GetVatInputSchedule), typeof(RunSystemValidationCheck), typeof(GetTrialBalance), typeof(GetVatSummary),
-                     typeof(GetVatReconciliationCertificate), typeof(GetAdditionalComplianceReports)
+                     typeof(GetVatReconciliationCertificate), typeof(GetAdditionalComplianceReports), typeof(GetIncomeStatement), typeof(GetBalanceSheet),
+                     typeof(GetFixedAssetCapitalAllowancesForYear), typeof(GetAnnualFinancialStatements), typeof(GetTaxComputationWorksheet),
+                     typeof(GetIrp6ProvisionalTaxEstimate), typeof(ExportVat201Csv), typeof(ExportEfilingCompliancePack)
                  })
             services.AddTransient(useCase);
         _services = services.BuildServiceProvider(validateScopes: true);
@@ -108,5 +112,69 @@ public sealed class ComplianceTests : IDisposable
         Assert.Contains($"SALE:{_invoiceId}", output.DocumentNumber);
         Assert.Contains("GRV-0001", input.DocumentNumber);
         Assert.Equal(1380m, input.AmountIncl);
+    }
+
+    [Fact]
+    public async Task Vat201BoxesTakeTheInvoiceGrvAndAdjustments()
+    {
+        var services = await BooksWithInvoiceAndGrvAsync();
+        using var scope = services.CreateScope();
+        var sp = scope.ServiceProvider;
+        var (from, to) = (DateTime.Today.AddDays(-1), DateTime.Today.AddDays(2));
+
+        // Load with 20.00 in the adjustments box, as SarsComplianceWindow.BtnLoadVat_Click.
+        var vat = await sp.GetRequiredService<GetVat201Completion>().ExecuteAsync(from, to, 20m);
+        Assert.Equal((11500m, 0m, 0m, 1500m, 180m, 20m, 200m), (vat.Box1StandardRatedSuppliesIncl, vat.Box2ZeroRatedSupplies,
+            vat.Box3ExemptSupplies, vat.Box4TotalOutputTax, vat.Box5InputTaxCreditable, vat.Box6Adjustments, vat.Box7TotalInputTax));
+        Assert.Equal((0m, 180m, 20m, 0m, 200m, 1300m, true), (vat.Box8CapitalGoodsInput, vat.Box9OtherGoodsInput, vat.Box10AdjustmentsToInputTax,
+            vat.Box11ImportedServices, vat.Box14TotalInputTaxForPeriod, vat.Box15NetVatPayableOrRefund, vat.ReconciledToControlAccounts));
+
+        // Input VAT on a line matching the company's capital-goods keywords moves from box 9 to box 8.
+        var db = sp.GetRequiredService<RetailErpDbContext>();
+        (await db.CompanySettings.SingleAsync()).VatCapitalGoodsKeywords = "payable";
+        await db.SaveChangesAsync();
+        vat = await sp.GetRequiredService<GetVat201Completion>().ExecuteAsync(from, to);
+        Assert.Equal((180m, 0m, 180m, 1320m), (vat.Box8CapitalGoodsInput, vat.Box9OtherGoodsInput, vat.Box14TotalInputTaxForPeriod, vat.Box15NetVatPayableOrRefund));
+    }
+
+    [Fact]
+    public async Task YearEndPackShowsStatementsTaxAndIrp6()
+    {
+        var services = await BooksWithInvoiceAndGrvAsync();
+        using var scope = services.CreateScope();
+        var sp = scope.ServiceProvider;
+        var year = FinancialYearCalendar.FinancialYearFor(DateTime.Today, 3);
+
+        // As SarsComplianceWindow.BtnLoadYearEnd_Click.
+        var afs = await sp.GetRequiredService<GetAnnualFinancialStatements>().ExecuteAsync(year);
+        var tax = await sp.GetRequiredService<GetTaxComputationWorksheet>().ExecuteAsync(year, 0m);
+        var irp6 = await sp.GetRequiredService<GetIrp6ProvisionalTaxEstimate>().ExecuteAsync(year);
+
+        Assert.Equal((10000m, 600m, 9400m, 12100m, 2700m, 9400m), (afs.TotalRevenue, afs.TotalExpenses, afs.NetProfitOrLoss,
+            afs.TotalAssets, afs.TotalLiabilities, afs.TotalEquity));
+        Assert.Equal((9400m, 0m, 27m, 2538m), (tax.EstimatedTaxableIncome, tax.CapitalAllowances, tax.CompanyTaxRatePercent, tax.EstimatedIncomeTaxPayable));
+        Assert.Equal((1269m, 1269m), (irp6.FirstPeriodEstimate, irp6.SecondPeriodEstimate));
+    }
+
+    [Fact]
+    public async Task EfilingPackWritesVat201ScheduleAndReadme()
+    {
+        var services = await BooksWithInvoiceAndGrvAsync();
+        using var scope = services.CreateScope();
+        var sp = scope.ServiceProvider;
+        var (from, to) = (DateTime.Today.AddDays(-1), DateTime.Today.AddDays(2));
+        var folder = Path.Combine(Path.GetDirectoryName(sp.GetRequiredService<RetailErpDbContext>().Database.GetDbConnection().DataSource)!, "SARS");
+
+        var pack = await sp.GetRequiredService<ExportEfilingCompliancePack>().ExecuteAsync(folder, from, to);
+
+        Assert.Equal(["VAT201", "DWT001", "IT3b", "IT3c", "IT14SD", "DocumentRegister", "IntercompanySchedule", "README"],
+            pack.FilesWritten.Select(f => Path.GetFileName(f).Split('_')[0]));
+        Assert.All(pack.FilesWritten, f => Assert.True(File.Exists(f)));
+        var vat201 = File.ReadAllLines(pack.FilesWritten[0]);
+        Assert.Contains("Box 4 - Total output tax,1500.00", vat201);
+        Assert.Contains("Box 15 - Net VAT payable/(refund),1320.00", vat201);
+        var register = File.ReadAllLines(pack.FilesWritten[5]);
+        Assert.Contains(register, l => l.Contains("GRV-0001") && l.Contains(",1200.00,180.00,1380.00,VAT Input Schedule"));
+        Assert.Contains("Upload these files manually via SARS eFiling.", File.ReadAllText(pack.FilesWritten[7]));
     }
 }
