@@ -1,16 +1,13 @@
-using System.Reflection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using RetailERP.Application.Abstractions.Persistence;
 using RetailERP.Application.Accounting;
-using RetailERP.Application.Companies;
 using RetailERP.Application.Dtos.Accounting;
 using RetailERP.Application.UseCases.Accounting;
 using RetailERP.Application.UseCases.Audit;
 using RetailERP.Domain.Enums;
 using RetailERP.Infrastructure.Persistence;
 using RetailERP.Infrastructure.Persistence.Entities;
-using RetailERP.Presentation.BackOffice.Composition;
 
 namespace RetailERP.Tests;
 
@@ -25,43 +22,23 @@ public sealed class AccountingTests : IDisposable
     private static readonly int Fy = FinancialYearCalendar.FinancialYearFor(Today, 3);
     private readonly TempBooksFile _books = new();
     private readonly ServiceProvider _services;
-    private readonly List<IServiceScope> _scopes = new();
     private Dictionary<string, Guid> _ids = new();
 
-    public AccountingTests()
-    {
-        // The root's persistence registrations as it makes them (its windows need WPF), plus the use cases used here.
-        var registrations = new ServiceCollection();
-        typeof(BackOfficeCompositionRoot).GetMethod("RegisterPersistence", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [registrations]);
-        registrations.AddTransient<AuditRecorder>().AddTransient<EnsurePostingAllowedInCurrentFinancialPeriod>().AddTransient<GetTrialBalance>()
-            .AddTransient<GetVatSummary>().AddTransient<RunSystemValidationCheck>().AddTransient<AddJournalEntry>().AddTransient<PostOpeningBalances>()
-            .AddTransient<PostTakeOnDocument>().AddTransient<ReverseTakeOnDocument>().AddTransient<CreateAccountUseCase>()
-            .AddTransient<GetCurrentFinancialPeriod>().AddTransient<CloseFinancialPeriod>().AddTransient<GetBudgetWorksheet>()
-            .AddTransient<SaveBudgetWorksheet>().AddTransient<GenerateYearEndClosingEntries>().AddTransient<ReclassifyMispostedPaymentJournals>()
-            .AddTransient<PostBankTransferJournalEntry>();
-        _services = registrations.BuildServiceProvider(validateScopes: true);
-    }
+    // The root's persistence registrations plus the use cases used here.
+    public AccountingTests() => _services = _books.Services(typeof(AuditRecorder), typeof(EnsurePostingAllowedInCurrentFinancialPeriod),
+        typeof(GetTrialBalance), typeof(GetVatSummary), typeof(RunSystemValidationCheck), typeof(AddJournalEntry), typeof(PostOpeningBalances),
+        typeof(PostTakeOnDocument), typeof(ReverseTakeOnDocument), typeof(CreateAccountUseCase), typeof(GetCurrentFinancialPeriod), typeof(CloseFinancialPeriod),
+        typeof(GetBudgetWorksheet), typeof(SaveBudgetWorksheet), typeof(GenerateYearEndClosingEntries), typeof(ReclassifyMispostedPaymentJournals),
+        typeof(PostBankTransferJournalEntry));
 
-    public void Dispose()
-    {
-        _scopes.ForEach(s => s.Dispose());
-        _services.Dispose();
-        _books.Dispose();
-    }
+    public void Dispose() => _books.Dispose();
 
-    // A scope of its own, as each window action makes one; the scopes close with the test.
-    private IServiceProvider Scope()
-    {
-        _scopes.Add(_services.CreateScope());
-        return _scopes[^1].ServiceProvider;
-    }
-
-    private T New<T>() where T : notnull => Scope().GetRequiredService<T>();
+    private T New<T>() where T : notnull => _books.Get<T>();
 
     // Last year's, this year's (today's period current, as the first year made) and next year's periods.
     private async Task MakePeriodsAsync()
     {
-        var sp = Scope();
+        var sp = _books.Scope();
         var accounting = sp.GetRequiredService<IAccountingRepository>();
         foreach (var year in new[] { Fy, Fy - 1, Fy + 1 })
             await accounting.EnsureFinancialYearPeriodsAsync(year, 3);
@@ -108,7 +85,7 @@ public sealed class AccountingTests : IDisposable
         await SetUpAsync();
         var customerId = Guid.NewGuid();
         var db = New<RetailErpDbContext>();
-        db.Customers.Add(new CustomerEntity { Id = customerId, CustomerCode = "CUS001", DisplayName = "TEST CUSTOMER", IsActive = true, CompanyId = CompanySession.ActiveCompanyId, CreatedUtc = DateTime.UtcNow });
+        db.Customers.Add(TempBooksFile.Customer(customerId));
         await db.SaveChangesAsync();
         // As TakeOnBalancesWindow posts a captured line, and reverses a posted one.
         var request = new TakeOnDocumentRequest(TakeOnPartyKind.Customer, customerId, "CUS001", "TEST CUSTOMER", "inv 77", Today.AddDays(-40), 460m, Today);
@@ -203,7 +180,7 @@ public sealed class AccountingTests : IDisposable
     {
         await SetUpAsync();
         // Period 12 of last year (February) is current: a sale and the rent, then the period is closed.
-        var sp = Scope();
+        var sp = _books.Scope();
         await sp.GetRequiredService<IAccountingRepository>().SetCurrentFinancialPeriodAsync(Fy - 1, 12);
         await sp.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
         var february = new DateTime(Fy, 2, 15);

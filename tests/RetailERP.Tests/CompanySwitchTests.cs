@@ -1,11 +1,9 @@
-using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using RetailERP.Application.Abstractions.Persistence;
 using RetailERP.Application.Companies;
 using RetailERP.Application.Dtos.Setup;
 using RetailERP.Infrastructure.Configuration;
 using RetailERP.Infrastructure.Persistence;
-using RetailERP.Presentation.BackOffice.Composition;
 using RetailERP.Presentation.BackOffice.Services;
 
 namespace RetailERP.Tests;
@@ -19,10 +17,7 @@ public sealed class CompanySwitchTests : IDisposable
     [Fact]
     public async Task EachCompanyReadsItsOwnSettingsAndUsersAcrossSwitches()
     {
-        var registrations = new ServiceCollection();
-        typeof(BackOfficeCompositionRoot).GetMethod("RegisterPersistence", BindingFlags.NonPublic | BindingFlags.Static)!
-            .Invoke(null, [registrations]);
-        using var services = registrations.BuildServiceProvider(validateScopes: true);
+        var services = _books.Services();
         await TempBooksFile.RunStartupAsync(services);
 
         // A licence allowing two companies, as App.OnStartup prepares them.

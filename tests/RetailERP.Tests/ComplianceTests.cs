@@ -1,4 +1,3 @@
-using System.Reflection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using RetailERP.Application.Abstractions.Persistence;
@@ -12,7 +11,6 @@ using RetailERP.Application.UseCases.FixedAssets;
 using RetailERP.Application.UseCases.Purchasing;
 using RetailERP.Application.UseCases.Sales;
 using RetailERP.Infrastructure.Persistence;
-using RetailERP.Presentation.BackOffice.Composition;
 
 namespace RetailERP.Tests;
 
@@ -24,40 +22,28 @@ namespace RetailERP.Tests;
 public sealed class ComplianceTests : IDisposable
 {
     private readonly TempBooksFile _books = new();
-    private ServiceProvider? _services;
     private Guid _invoiceId;
 
-    public void Dispose()
-    {
-        _services?.Dispose();
-        _books.Dispose();
-    }
+    public void Dispose() => _books.Dispose();
 
     private async Task<IServiceProvider> BooksWithInvoiceAndGrvAsync()
     {
-        // The root's persistence registrations (its windows need WPF) plus the use cases it registers that these take.
-        var services = new ServiceCollection();
-        typeof(BackOfficeCompositionRoot).GetMethod("RegisterPersistence", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [services]);
-        foreach (var useCase in new[]
-                 {
-                     typeof(AcceptInvoice), typeof(PostSaleJournalEntry), typeof(CreateGrv), typeof(PostGrvJournalEntry), typeof(AuditRecorder),
-                     typeof(GetYearEndAuditReport), typeof(ExportYearEndAuditReport), typeof(GetVat201Completion), typeof(GetVatOutputSchedule),
-                     typeof(GetVatInputSchedule), typeof(RunSystemValidationCheck), typeof(GetTrialBalance), typeof(GetVatSummary),
-                     typeof(GetVatReconciliationCertificate), typeof(GetAdditionalComplianceReports), typeof(GetIncomeStatement), typeof(GetBalanceSheet),
-                     typeof(GetFixedAssetCapitalAllowancesForYear), typeof(GetAnnualFinancialStatements), typeof(GetTaxComputationWorksheet),
-                     typeof(GetIrp6ProvisionalTaxEstimate), typeof(ExportVat201Csv), typeof(ExportEfilingCompliancePack)
-                 })
-            services.AddTransient(useCase);
-        _services = services.BuildServiceProvider(validateScopes: true);
-        await TempBooksFile.RunStartupAsync(_services);
+        // The root's persistence registrations plus the use cases it registers that these take.
+        var services = _books.Services(typeof(AcceptInvoice), typeof(PostSaleJournalEntry), typeof(CreateGrv), typeof(PostGrvJournalEntry), typeof(AuditRecorder),
+            typeof(GetYearEndAuditReport), typeof(ExportYearEndAuditReport), typeof(GetVat201Completion), typeof(GetVatOutputSchedule),
+            typeof(GetVatInputSchedule), typeof(RunSystemValidationCheck), typeof(GetTrialBalance), typeof(GetVatSummary),
+            typeof(GetVatReconciliationCertificate), typeof(GetAdditionalComplianceReports), typeof(GetIncomeStatement), typeof(GetBalanceSheet),
+            typeof(GetFixedAssetCapitalAllowancesForYear), typeof(GetAnnualFinancialStatements), typeof(GetTaxComputationWorksheet),
+            typeof(GetIrp6ProvisionalTaxEstimate), typeof(ExportVat201Csv), typeof(ExportEfilingCompliancePack));
+        await TempBooksFile.RunStartupAsync(services);
 
-        using var scope = _services.CreateScope();
+        using var scope = services.CreateScope();
         var sp = scope.ServiceProvider;
         var db = sp.GetRequiredService<RetailErpDbContext>();
         var (customerId, supplierId, productId) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
         var company = CompanySession.ActiveCompanyId;
-        await sp.GetRequiredService<IAccountingRepository>().EnsureFinancialYearPeriodsAsync(FinancialYearCalendar.FinancialYearFor(DateTime.Today, 3), 3);
-        db.Customers.Add(new CustomerEntity { Id = customerId, CustomerCode = "CUS001", DisplayName = "TEST CUSTOMER", IsActive = true, CompanyId = company, CreatedUtc = DateTime.UtcNow });
+        await TempBooksFile.ThisYearsPeriodsAsync(sp);
+        db.Customers.Add(TempBooksFile.Customer(customerId));
         db.Suppliers.Add(new SupplierEntity { Id = supplierId, SupplierCode = "SUP001", DisplayName = "TEST SUPPLIER", CompanyId = company, CreatedUtc = DateTime.UtcNow });
         db.Products.Add(new ProductEntity { Id = productId, Sku = "ITEM01", Name = "TEST ITEM", Class = 1, VatApplicable = true, CostExVat = 600m, Price = 11500m, StockQuantity = 10m, StockOnHand = 10m, CompanyId = company, CreatedUtc = DateTime.UtcNow });
         await db.SaveChangesAsync();
@@ -67,7 +53,7 @@ public sealed class ComplianceTests : IDisposable
             "INV00000001", customerId, DateTime.UtcNow, [new CreateSaleLineDto(productId, "ITEM01", "TEST ITEM", 1m, 11500m, 11500m, 0m)], 10000m, 1500m, 11500m))).InvoiceId;
         await sp.GetRequiredService<CreateGrv>().ExecuteAsync(
             supplierId, DateTime.UtcNow, "GRV-0001", [new CreateGrv.Line(productId, 2m, 600m, 90m, 690m, 1380m)], DateTime.UtcNow.AddDays(30));
-        return _services;
+        return services;
     }
 
     [Fact]

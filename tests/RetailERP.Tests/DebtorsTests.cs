@@ -1,8 +1,6 @@
-using System.Reflection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using RetailERP.Application.Abstractions.Persistence;
-using RetailERP.Application.Accounting;
 using RetailERP.Application.Companies;
 using RetailERP.Application.Dtos.Accounting;
 using RetailERP.Application.Dtos.Sales;
@@ -10,7 +8,6 @@ using RetailERP.Application.UseCases.Accounting;
 using RetailERP.Application.UseCases.Audit;
 using RetailERP.Application.UseCases.Sales;
 using RetailERP.Infrastructure.Persistence;
-using RetailERP.Presentation.BackOffice.Composition;
 
 namespace RetailERP.Tests;
 
@@ -22,46 +19,24 @@ namespace RetailERP.Tests;
 public sealed class DebtorsTests : IDisposable
 {
     private readonly TempBooksFile _books = new();
-    private readonly List<IServiceScope> _scopes = [];
-    private ServiceProvider _services = null!;
     private Guid _customerId;
 
-    public void Dispose()
-    {
-        _scopes.ForEach(s => s.Dispose());
-        _services?.Dispose();
-        _books.Dispose();
-    }
+    public void Dispose() => _books.Dispose();
 
-    // A new scope per call, as the windows take their use cases from App.Services.
-    private T Get<T>() where T : notnull
-    {
-        _scopes.Add(_services.CreateScope());
-        return _scopes[^1].ServiceProvider.GetRequiredService<T>();
-    }
+    private T Get<T>() where T : notnull => _books.Get<T>();
 
     private async Task StartAsync()
     {
-        var registrations = new ServiceCollection();
-        typeof(BackOfficeCompositionRoot).GetMethod("RegisterPersistence", BindingFlags.NonPublic | BindingFlags.Static)!
-            .Invoke(null, [registrations]);
-        foreach (var useCase in new[] { typeof(AuditRecorder), typeof(EnsurePostingAllowedInCurrentFinancialPeriod), typeof(PostSaleJournalEntry),
-                     typeof(AcceptInvoice), typeof(PostCustomerReceiptJournalEntry), typeof(ReverseCustomerReceiptJournalEntry),
-                     typeof(AmendCustomerReceiptJournalEntry), typeof(AllocateCustomerReceiptToInvoices),
-                     typeof(GetCustomerAccountsReceivableLedger), typeof(GetCustomerAccountsReceivableAging) })
-            registrations.AddTransient(useCase);
-        _services = registrations.BuildServiceProvider(validateScopes: true);
-        await TempBooksFile.RunStartupAsync(_services);
+        var services = _books.Services(typeof(AuditRecorder), typeof(EnsurePostingAllowedInCurrentFinancialPeriod), typeof(PostSaleJournalEntry),
+            typeof(AcceptInvoice), typeof(PostCustomerReceiptJournalEntry), typeof(ReverseCustomerReceiptJournalEntry),
+            typeof(AmendCustomerReceiptJournalEntry), typeof(AllocateCustomerReceiptToInvoices),
+            typeof(GetCustomerAccountsReceivableLedger), typeof(GetCustomerAccountsReceivableAging));
+        await TempBooksFile.RunStartupAsync(services);
 
-        using var scope = _services.CreateScope();
-        await scope.ServiceProvider.GetRequiredService<IAccountingRepository>()
-            .EnsureFinancialYearPeriodsAsync(FinancialYearCalendar.FinancialYearFor(DateTime.Today, 3), 3);
+        using var scope = services.CreateScope();
+        await TempBooksFile.ThisYearsPeriodsAsync(scope.ServiceProvider);
         var db = scope.ServiceProvider.GetRequiredService<RetailErpDbContext>();
-        db.Customers.Add(new CustomerEntity
-        {
-            Id = _customerId = Guid.NewGuid(), CustomerCode = "CUS001", DisplayName = "TEST CUSTOMER", IsActive = true,
-            CompanyId = CompanySession.ActiveCompanyId, CreatedUtc = DateTime.UtcNow
-        });
+        db.Customers.Add(TempBooksFile.Customer(_customerId = Guid.NewGuid()));
         await db.SaveChangesAsync();
     }
 

@@ -1,15 +1,12 @@
-using System.Reflection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using RetailERP.Application.Abstractions.Persistence;
-using RetailERP.Application.Accounting;
 using RetailERP.Application.Dtos.Accounting;
 using RetailERP.Application.Dtos.FixedAssets;
 using RetailERP.Application.UseCases.Accounting;
 using RetailERP.Application.UseCases.Audit;
 using RetailERP.Application.UseCases.FixedAssets;
 using RetailERP.Infrastructure.Persistence;
-using RetailERP.Presentation.BackOffice.Composition;
 
 namespace RetailERP.Tests;
 
@@ -21,39 +18,21 @@ namespace RetailERP.Tests;
 public sealed class FixedAssetTests : IDisposable
 {
     private readonly TempBooksFile _books = new();
-    private readonly List<IServiceScope> _scopes = [];
-    private ServiceProvider _services = null!;
     private Dictionary<string, Guid> _accounts = null!;
 
-    public void Dispose()
-    {
-        _scopes.ForEach(s => s.Dispose());
-        _services?.Dispose();
-        _books.Dispose();
-    }
+    public void Dispose() => _books.Dispose();
 
-    private T Get<T>() where T : notnull
-    {
-        _scopes.Add(_services.CreateScope());
-        return _scopes[^1].ServiceProvider.GetRequiredService<T>();
-    }
+    private T Get<T>() where T : notnull => _books.Get<T>();
 
     private async Task StartAsync()
     {
-        var registrations = new ServiceCollection();
-        typeof(BackOfficeCompositionRoot).GetMethod("RegisterPersistence", BindingFlags.NonPublic | BindingFlags.Static)!
-            .Invoke(null, [registrations]);
-        foreach (var useCase in new[] { typeof(AuditRecorder), typeof(EnsurePostingAllowedInCurrentFinancialPeriod), typeof(CreateAccountUseCase),
-                     typeof(RegisterFixedAsset), typeof(UpdateFixedAsset), typeof(RunFixedAssetDepreciation), typeof(DisposeFixedAsset),
-                     typeof(GetFixedAssetRegister) })
-            registrations.AddTransient(useCase);
-        _services = registrations.BuildServiceProvider(validateScopes: true);
-        await TempBooksFile.RunStartupAsync(_services);
+        var services = _books.Services(typeof(AuditRecorder), typeof(EnsurePostingAllowedInCurrentFinancialPeriod), typeof(CreateAccountUseCase),
+            typeof(RegisterFixedAsset), typeof(UpdateFixedAsset), typeof(RunFixedAssetDepreciation), typeof(DisposeFixedAsset), typeof(GetFixedAssetRegister));
+        await TempBooksFile.RunStartupAsync(services);
 
-        using (var scope = _services.CreateScope())
+        using (var scope = services.CreateScope())
         {
-            await scope.ServiceProvider.GetRequiredService<IAccountingRepository>()
-                .EnsureFinancialYearPeriodsAsync(FinancialYearCalendar.FinancialYearFor(DateTime.Today, 3), 3);
+            await TempBooksFile.ThisYearsPeriodsAsync(scope.ServiceProvider);
             await scope.ServiceProvider.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
         }
 

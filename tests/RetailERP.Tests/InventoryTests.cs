@@ -1,4 +1,3 @@
-using System.Reflection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using RetailERP.Application.Abstractions.Persistence;
@@ -12,7 +11,6 @@ using RetailERP.Application.UseCases.Inventory;
 using RetailERP.Application.UseCases.Purchasing;
 using RetailERP.Application.UseCases.SerialNumbers;
 using RetailERP.Infrastructure.Persistence;
-using RetailERP.Presentation.BackOffice.Composition;
 
 namespace RetailERP.Tests;
 
@@ -21,13 +19,8 @@ namespace RetailERP.Tests;
 public sealed class InventoryTests : IDisposable
 {
     private readonly TempBooksFile _books = new();
-    private ServiceProvider? _services;
 
-    public void Dispose()
-    {
-        _services?.Dispose();
-        _books.Dispose();
-    }
+    public void Dispose() => _books.Dispose();
 
     private static ProductEntity Product(string sku, decimal? costEx, decimal? costIncl, decimal stock, bool serials = false) => new()
     {
@@ -41,21 +34,16 @@ public sealed class InventoryTests : IDisposable
     /// </summary>
     private async Task StartAsync(params ProductEntity[] products)
     {
-        var registrations = new ServiceCollection();
-        typeof(BackOfficeCompositionRoot).GetMethod("RegisterPersistence", BindingFlags.NonPublic | BindingFlags.Static)!
-            .Invoke(null, [registrations]);
-        registrations.AddTransient<AuditRecorder>().AddTransient<EnsurePostingAllowedInCurrentFinancialPeriod>()
-            .AddTransient<GetStockValuationReport>().AddTransient<AddStockMovement>().AddTransient<IssueStockToExpenseAccount>()
-            .AddTransient<PostGrvJournalEntry>().AddTransient<CreateGrv>().AddTransient<SearchSerialNumbers>().AddTransient<GetSerialMovements>();
-        _services = registrations.BuildServiceProvider(validateScopes: true);
-        await TempBooksFile.RunStartupAsync(_services);
+        await TempBooksFile.RunStartupAsync(_books.Services(typeof(AuditRecorder), typeof(EnsurePostingAllowedInCurrentFinancialPeriod),
+            typeof(GetStockValuationReport), typeof(AddStockMovement), typeof(IssueStockToExpenseAccount), typeof(PostGrvJournalEntry), typeof(CreateGrv),
+            typeof(SearchSerialNumbers), typeof(GetSerialMovements)));
 
         await Run<IServiceProvider, int>(async sp =>
         {
             await sp.GetRequiredService<ICompanySettingsRepository>().UpsertAsync(new SaveCompanySettingsDto(
                 "ACME TRADING", null, null, true, 15m, "DEFAULT", null, null, null, null, null, null, null, null, null, null,
                 null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null));
-            await sp.GetRequiredService<IAccountingRepository>().EnsureFinancialYearPeriodsAsync(FinancialYearCalendar.FinancialYearFor(DateTime.Today, 3), 3);
+            await TempBooksFile.ThisYearsPeriodsAsync(sp);
             var db = sp.GetRequiredService<RetailErpDbContext>();
             db.Suppliers.Add(new SupplierEntity { Id = Guid.NewGuid(), SupplierCode = "SUP001", DisplayName = "TOOL WHOLESALERS", IsActive = true, CreatedUtc = DateTime.UtcNow });
             db.Products.AddRange(products);
@@ -64,11 +52,7 @@ public sealed class InventoryTests : IDisposable
     }
 
     /// <summary>Resolves <typeparamref name="TService"/> in a scope of its own, as each window action does.</summary>
-    private async Task<T> Run<TService, T>(Func<TService, Task<T>> action) where TService : notnull
-    {
-        using var scope = _services!.CreateScope();
-        return await action(scope.ServiceProvider.GetRequiredService<TService>());
-    }
+    private Task<T> Run<TService, T>(Func<TService, Task<T>> action) where TService : notnull => _books.Run(action);
 
     private Task<decimal> StockAsync(Guid productId) =>
         Run<IInventoryRepository, decimal>(async r => (await r.GetStockForProductAsync(productId)).Single().QuantityOnHand);

@@ -1,9 +1,7 @@
-using System.Reflection;
 using ClosedXML.Excel;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using RetailERP.Application.Abstractions.Persistence;
-using RetailERP.Application.Accounting;
 using RetailERP.Application.Companies;
 using RetailERP.Application.Dtos.Customers;
 using RetailERP.Application.Dtos.Products;
@@ -16,7 +14,6 @@ using RetailERP.Application.UseCases.Suppliers;
 using RetailERP.Infrastructure.Backup;
 using RetailERP.Infrastructure.Configuration;
 using RetailERP.Infrastructure.Persistence;
-using RetailERP.Presentation.BackOffice.Composition;
 using RetailERP.Presentation.BackOffice.Security;
 using RetailERP.Presentation.BackOffice.Services;
 
@@ -27,34 +24,19 @@ namespace RetailERP.Tests;
 public sealed class MasterDataTests : IDisposable
 {
     private readonly TempBooksFile _books = new();
-    private ServiceProvider? _services;
 
     public void Dispose()
     {
         CurrentUserSession.Clear();
-        _services?.Dispose();
         _books.Dispose();
     }
 
     /// <summary>The composition root's persistence registrations plus the use cases the windows take, as it registers them.</summary>
-    private async Task StartAsync()
-    {
-        var registrations = new ServiceCollection();
-        typeof(BackOfficeCompositionRoot).GetMethod("RegisterPersistence", BindingFlags.NonPublic | BindingFlags.Static)!
-            .Invoke(null, [registrations]);
-        registrations.AddTransient<AuditRecorder>().AddTransient<GetAuditTrail>()
-            .AddTransient<CreateCustomerUseCase>().AddTransient<UpdateCustomerUseCase>().AddTransient<CreateSupplierUseCase>()
-            .AddTransient<CreateProductUseCase>().AddTransient<UpdateProductUseCase>().AddTransient<DeleteProductUseCase>();
-        _services = registrations.BuildServiceProvider(validateScopes: true);
-        await TempBooksFile.RunStartupAsync(_services);
-    }
+    private Task StartAsync() => TempBooksFile.RunStartupAsync(_books.Services(typeof(AuditRecorder), typeof(GetAuditTrail), typeof(CreateCustomerUseCase),
+        typeof(UpdateCustomerUseCase), typeof(CreateSupplierUseCase), typeof(CreateProductUseCase), typeof(UpdateProductUseCase), typeof(DeleteProductUseCase)));
 
     /// <summary>Resolves <typeparamref name="TService"/> in a scope of its own, as each window action does.</summary>
-    private async Task<T> Run<TService, T>(Func<TService, Task<T>> action) where TService : notnull
-    {
-        using var scope = _services!.CreateScope();
-        return await action(scope.ServiceProvider.GetRequiredService<TService>());
-    }
+    private Task<T> Run<TService, T>(Func<TService, Task<T>> action) where TService : notnull => _books.Run(action);
 
     private Task<CustomerDto> AddCustomerAsync(string code, string name) => Run<CreateCustomerUseCase, CustomerDto>(u =>
         u.ExecuteAsync(new CreateCustomerDto(code, name, "1 MAIN ROAD", "0001", null, null, null, null, null)));
@@ -161,7 +143,7 @@ public sealed class MasterDataTests : IDisposable
         await StartAsync();
         var admin = await Run<IServiceProvider, RetailERP.Application.Dtos.Setup.AppUserDto>(async sp =>
         {
-            await sp.GetRequiredService<IAccountingRepository>().EnsureFinancialYearPeriodsAsync(FinancialYearCalendar.FinancialYearFor(DateTime.Today, 3), 3);
+            await TempBooksFile.ThisYearsPeriodsAsync(sp);
             await sp.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
             return (await sp.GetRequiredService<IAppUserRepository>().GetAllAsync()).Single();
         });

@@ -1,4 +1,3 @@
-using System.Reflection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using RetailERP.Application.Abstractions.Persistence;
@@ -9,7 +8,6 @@ using RetailERP.Application.UseCases.Accounting;
 using RetailERP.Application.UseCases.Audit;
 using RetailERP.Application.UseCases.Purchasing;
 using RetailERP.Infrastructure.Persistence;
-using RetailERP.Presentation.BackOffice.Composition;
 
 namespace RetailERP.Tests;
 
@@ -22,30 +20,18 @@ namespace RetailERP.Tests;
 public sealed class PurchasingPostingTests : IDisposable
 {
     private readonly TempBooksFile _books = new();
-    private ServiceProvider? _provider;
-    private IServiceScope? _scope;
-    private IServiceProvider Sp => _scope!.ServiceProvider;
+    private IServiceProvider Sp { get; set; } = null!;
 
-    public void Dispose()
-    {
-        _scope?.Dispose();
-        _provider?.Dispose();
-        _books.Dispose();
-    }
+    public void Dispose() => _books.Dispose();
 
     // The books file with supplier S001 and products P1 (100 + VAT) and P3 (250, no VAT) in this financial year.
     private async Task<(RetailErpDbContext Db, Guid SupplierId, ProductEntity P1, ProductEntity P3)> OpenAsync()
     {
-        var services = new ServiceCollection();
-        typeof(BackOfficeCompositionRoot).GetMethod("RegisterPersistence", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [services]);
-        services.AddTransient<AuditRecorder>().AddTransient<EnsurePostingAllowedInCurrentFinancialPeriod>().AddTransient<PostGrvJournalEntry>()
-            .AddTransient<PostSrvJournalEntry>().AddTransient<CreateGrv>().AddTransient<GetSupplierAccountsPayableBalance>()
-            .AddTransient<CreatePurchaseOrder>().AddTransient<SearchPurchaseOrders>().AddTransient<PostSupplierPaymentJournalEntry>()
-            .AddTransient<GetSupplierAccountsPayableLedger>().AddTransient<GetSupplierAccountsPayableAging>();
-        _provider = services.BuildServiceProvider(validateScopes: true);
-        await TempBooksFile.RunStartupAsync(_provider);
+        await TempBooksFile.RunStartupAsync(_books.Services(typeof(AuditRecorder), typeof(EnsurePostingAllowedInCurrentFinancialPeriod),
+            typeof(PostGrvJournalEntry), typeof(PostSrvJournalEntry), typeof(CreateGrv), typeof(GetSupplierAccountsPayableBalance), typeof(CreatePurchaseOrder),
+            typeof(SearchPurchaseOrders), typeof(PostSupplierPaymentJournalEntry), typeof(GetSupplierAccountsPayableLedger), typeof(GetSupplierAccountsPayableAging)));
 
-        _scope = _provider.CreateScope();
+        Sp = _books.Scope();
         var db = Sp.GetRequiredService<RetailErpDbContext>();
         var supplierId = Guid.NewGuid();
         db.Suppliers.Add(new SupplierEntity { Id = supplierId, SupplierCode = "S001", DisplayName = "SUPPLIER ONE", CompanyId = CompanySession.ActiveCompanyId, CreatedUtc = DateTime.UtcNow });
@@ -56,7 +42,7 @@ public sealed class PurchasingPostingTests : IDisposable
         };
         ProductEntity p1 = Product("P1", 100m, true), p3 = Product("P3", 250m, false);
         db.Products.AddRange(p1, p3);
-        await Sp.GetRequiredService<IAccountingRepository>().EnsureFinancialYearPeriodsAsync(FinancialYearCalendar.FinancialYearFor(DateTime.Today, 3), 3);
+        await TempBooksFile.ThisYearsPeriodsAsync(Sp);
         await db.SaveChangesAsync();
         return (db, supplierId, p1, p3);
     }

@@ -1,4 +1,3 @@
-using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using RetailERP.Application.Abstractions.Persistence;
 using RetailERP.Application.Accounting;
@@ -12,7 +11,6 @@ using RetailERP.Application.UseCases.Sales;
 using RetailERP.Infrastructure.Accounting;
 using RetailERP.Infrastructure.Persistence;
 using RetailERP.Infrastructure.Queries;
-using RetailERP.Presentation.BackOffice.Composition;
 
 namespace RetailERP.Tests;
 
@@ -28,32 +26,16 @@ public sealed class ReportTests : IDisposable
     private readonly ServiceProvider _services;
     private readonly Guid _customerId = Guid.NewGuid(), _supplierId = Guid.NewGuid(), _productId = Guid.NewGuid();
 
-    public ReportTests()
-    {
-        // The root's persistence registrations as it makes them (its windows need WPF), plus the use cases used here.
-        var registrations = new ServiceCollection();
-        typeof(BackOfficeCompositionRoot).GetMethod("RegisterPersistence", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [registrations]);
-        registrations.AddTransient<AuditRecorder>().AddTransient<EnsurePostingAllowedInCurrentFinancialPeriod>()
-            .AddTransient<PostSaleJournalEntry>().AddTransient<AcceptInvoice>().AddTransient<PostGrvJournalEntry>().AddTransient<CreateGrv>()
-            .AddTransient<PostCustomerReceiptJournalEntry>().AddTransient<PostSupplierPaymentJournalEntry>()
-            .AddTransient<GetCashBankBalances>().AddTransient<GetVatSummary>().AddTransient<GetIncomeStatement>()
-            .AddTransient<GetTrialBalance>().AddTransient<RunSystemValidationCheck>().AddTransient<AddJournalEntry>().AddTransient<GetBalanceSheet>()
-            .AddTransient<GetCashFlowStatement>().AddTransient<SaveBudgetWorksheet>().AddTransient<GetBudgetVsActual>()
-            .AddTransient<ResolveFinancialPeriodDateRange>().AddTransient<GetGeneralLedger>().AddTransient<GetSalesRegister>();
-        _services = registrations.BuildServiceProvider(validateScopes: true);
-    }
+    // The root's persistence registrations plus the use cases used here.
+    public ReportTests() => _services = _books.Services(typeof(AuditRecorder), typeof(EnsurePostingAllowedInCurrentFinancialPeriod),
+        typeof(PostSaleJournalEntry), typeof(AcceptInvoice), typeof(PostGrvJournalEntry), typeof(CreateGrv), typeof(PostCustomerReceiptJournalEntry),
+        typeof(PostSupplierPaymentJournalEntry), typeof(GetCashBankBalances), typeof(GetVatSummary), typeof(GetIncomeStatement), typeof(GetTrialBalance),
+        typeof(RunSystemValidationCheck), typeof(AddJournalEntry), typeof(GetBalanceSheet), typeof(GetCashFlowStatement), typeof(SaveBudgetWorksheet),
+        typeof(GetBudgetVsActual), typeof(ResolveFinancialPeriodDateRange), typeof(GetGeneralLedger), typeof(GetSalesRegister));
 
-    public void Dispose()
-    {
-        _services.Dispose();
-        _books.Dispose();
-    }
+    public void Dispose() => _books.Dispose();
 
-    private async Task<T> InScope<T>(Func<IServiceProvider, Task<T>> action)
-    {
-        using var scope = _services.CreateScope();
-        return await action(scope.ServiceProvider);
-    }
+    private Task<T> InScope<T>(Func<IServiceProvider, Task<T>> action) => _books.Run(action);
 
     private async Task SetUpAsync()
     {
@@ -65,7 +47,7 @@ public sealed class ReportTests : IDisposable
             await accounting.EnsureFinancialYearPeriodsAsync(Fy - 1, 3);
             var db = sp.GetRequiredService<RetailErpDbContext>();
             var companyId = CompanySession.ActiveCompanyId;
-            db.Customers.Add(new CustomerEntity { Id = _customerId, CustomerCode = "CUS001", DisplayName = "TEST CUSTOMER", IsActive = true, CompanyId = companyId, CreatedUtc = DateTime.UtcNow });
+            db.Customers.Add(TempBooksFile.Customer(_customerId));
             db.Suppliers.Add(new SupplierEntity { Id = _supplierId, SupplierCode = "SUP001", DisplayName = "TEST SUPPLIER", CompanyId = companyId, CreatedUtc = DateTime.UtcNow });
             db.Products.Add(new ProductEntity
             {

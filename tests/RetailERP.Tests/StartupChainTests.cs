@@ -1,11 +1,9 @@
-using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using RetailERP.Application.Abstractions.Persistence;
 using RetailERP.Application.Accounting;
 using RetailERP.Application.Dtos.Setup;
 using RetailERP.Application.UseCases.Audit;
 using RetailERP.Infrastructure.Configuration;
-using RetailERP.Presentation.BackOffice.Composition;
 using RetailERP.Presentation.BackOffice.Services;
 
 namespace RetailERP.Tests;
@@ -21,13 +19,8 @@ public sealed class StartupChainTests : IDisposable
     [Fact]
     public async Task StartupAndFirstRunSetupFeedGlAccountService()
     {
-        // BackOfficeCompositionRoot.Build() also registers the windows, whose types need WPF, which cannot load here:
-        // the root's persistence registrations are taken as it makes them, plus the AuditRecorder CompanySetupWindow takes.
-        var registrations = new ServiceCollection();
-        typeof(BackOfficeCompositionRoot)
-            .GetMethod("RegisterPersistence", BindingFlags.NonPublic | BindingFlags.Static)!
-            .Invoke(null, [registrations]);
-        registrations.AddTransient<AuditRecorder>();
+        // The root's persistence registrations as it makes them, plus the AuditRecorder CompanySetupWindow takes.
+        var registrations = TempBooksFile.Registrations(typeof(AuditRecorder));
         using var services = registrations.BuildServiceProvider(validateScopes: true);
 
         using (var scope = services.CreateScope())

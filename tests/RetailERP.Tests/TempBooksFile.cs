@@ -1,10 +1,13 @@
+using System.Reflection;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using RetailERP.Application.Abstractions.Persistence;
+using RetailERP.Application.Accounting;
 using RetailERP.Application.Companies;
 using RetailERP.Infrastructure.Configuration;
 using RetailERP.Infrastructure.Persistence;
 using RetailERP.Infrastructure.Persistence.Seed;
+using RetailERP.Presentation.BackOffice.Composition;
 
 namespace RetailERP.Tests;
 
@@ -22,6 +25,8 @@ public sealed class TempBooksFile : IDisposable
     private readonly string _programDataFolder = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RetailERP");
     private readonly bool _programDataFolderExisted;
+    private readonly List<IServiceScope> _scopes = [];
+    private ServiceProvider? _services;
 
     public TempBooksFile()
     {
@@ -33,6 +38,47 @@ public sealed class TempBooksFile : IDisposable
         File.WriteAllText(_settingsPath, $$"""{ "ConnectionStrings": { "RetailErp": "{{connectionString.Replace(@"\", @"\\")}}" } }""");
         CompanySession.Clear();
     }
+
+    /// <summary>
+    /// BackOfficeCompositionRoot's persistence registrations as it makes them (Build() also registers the windows, whose types
+    /// need WPF, which cannot load here), plus the given use cases as it registers them.
+    /// </summary>
+    public static ServiceCollection Registrations(params Type[] useCases)
+    {
+        var registrations = new ServiceCollection();
+        typeof(BackOfficeCompositionRoot).GetMethod("RegisterPersistence", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [registrations]);
+        foreach (var useCase in useCases)
+            registrations.AddTransient(useCase);
+        return registrations;
+    }
+
+    /// <summary>The provider of <see cref="Registrations"/> on this books file; it and its scopes close with the books file.</summary>
+    public ServiceProvider Services(params Type[] useCases) => _services = Registrations(useCases).BuildServiceProvider(validateScopes: true);
+
+    /// <summary>A scope of its own, as each window action makes one.</summary>
+    public IServiceProvider Scope()
+    {
+        _scopes.Add(_services!.CreateScope());
+        return _scopes[^1].ServiceProvider;
+    }
+
+    /// <summary>Resolves <typeparamref name="T"/> in a new scope, as the windows take their use cases from App.Services.</summary>
+    public T Get<T>() where T : notnull => Scope().GetRequiredService<T>();
+
+    /// <summary>Runs <paramref name="action"/> on <typeparamref name="TService"/> in a scope of its own, closed when it is done.</summary>
+    public async Task<T> Run<TService, T>(Func<TService, Task<T>> action) where TService : notnull
+    {
+        using var scope = _services!.CreateScope();
+        return await action(scope.ServiceProvider.GetRequiredService<TService>());
+    }
+
+    /// <summary>This financial year's periods (the year starts in March), as the first-run setup makes them; the caller saves.</summary>
+    public static Task ThisYearsPeriodsAsync(IServiceProvider sp)
+        => sp.GetRequiredService<IAccountingRepository>().EnsureFinancialYearPeriodsAsync(FinancialYearCalendar.FinancialYearFor(DateTime.Today, 3), 3);
+
+    /// <summary>Customer CUS001, TEST CUSTOMER, of the company in session.</summary>
+    public static CustomerEntity Customer(Guid id)
+        => new() { Id = id, CustomerCode = "CUS001", DisplayName = "TEST CUSTOMER", IsActive = true, CompanyId = CompanySession.ActiveCompanyId, CreatedUtc = DateTime.UtcNow };
 
     public static async Task RunStartupAsync(IServiceProvider services)
     {
@@ -58,6 +104,8 @@ public sealed class TempBooksFile : IDisposable
 
     public void Dispose()
     {
+        _scopes.ForEach(s => s.Dispose());
+        _services?.Dispose();
         CompanySession.Clear();
         SqliteConnection.ClearAllPools();
 
