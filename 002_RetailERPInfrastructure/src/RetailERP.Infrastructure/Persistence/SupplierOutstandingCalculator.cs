@@ -362,8 +362,9 @@ internal static class SupplierOutstandingCalculator
                 continue;
             }
 
-            lookup.TryGetValue(journal.JournalNumber[4..], out var existing);
-            lookup[journal.JournalNumber[4..]] = existing + amount;
+            var grvNumber = journal.JournalNumber[4..];
+            lookup.TryGetValue(grvNumber, out var existing);
+            lookup[grvNumber] = existing + amount;
         }
 
         return lookup;
