@@ -7,6 +7,7 @@ using RetailERP.Application.Dtos.Sales;
 using RetailERP.Application.UseCases.Accounting;
 using RetailERP.Application.UseCases.Audit;
 using RetailERP.Application.UseCases.Sales;
+using RetailERP.Infrastructure.Accounting;
 using RetailERP.Infrastructure.Persistence;
 
 namespace RetailERP.Tests;
@@ -134,6 +135,23 @@ public sealed class DebtorsTests : IDisposable
         Assert.Equal(
             [(115m, 0m, 115m, null), (230m, 0m, 345m, null), (0m, 100m, 245m, "INV002")],
             rows.Select(x => (x.Debit, x.Credit, x.RunningBalance, x.AllocatedInvoiceNumber)));
+    }
+
+    [Fact]
+    public async Task AccountEnquiryListsCreditNotesAgainstTheDebtor()
+    {
+        await StartAsync();
+        await InvoiceAsync("INV001", 600m, 5);
+        // As CustomerCreditNoteWindow posts a credit note of 100.00 plus 15% VAT.
+        await new PostCustomerCreditNoteHandler(Get<RetailErpDbContext>()).HandleAsync(new PostCustomerCreditNoteCommand
+        {
+            CustomerId = _customerId, Reason = "Returned", CreditNoteDate = DateTime.Today,
+            Lines = [new CreditNoteLineRequest { Description = "Service", Quantity = 1m, UnitPrice = 100m, VatRate = 0.15m }]
+        });
+
+        var rows = await Get<GetCustomerAccountsReceivableLedger>().ExecuteAsync("CUS001", null, null, null);
+
+        Assert.Equal([(690m, 0m, 690m), (0m, 115m, 575m)], rows.Select(x => (x.Debit, x.Credit, x.RunningBalance)));
     }
 
     [Fact]

@@ -11,6 +11,7 @@ using RetailERP.Application.UseCases.Inventory;
 using RetailERP.Application.UseCases.Purchasing;
 using RetailERP.Application.UseCases.SerialNumbers;
 using RetailERP.Infrastructure.Persistence;
+using RetailERP.Infrastructure.Queries;
 
 namespace RetailERP.Tests;
 
@@ -57,6 +58,13 @@ public sealed class InventoryTests : IDisposable
     private Task<decimal> StockAsync(Guid productId) =>
         Run<IInventoryRepository, decimal>(async r => (await r.GetStockForProductAsync(productId)).Single().QuantityOnHand);
 
+    // As StockAdjustmentsWindow posts them.
+    private Task<int> AdjustAsync(Guid productId, decimal delta, string reason) => Run<AddStockMovement, int>(async u =>
+    {
+        await u.ExecuteAsync(new StockMovementDto(Guid.NewGuid(), productId, delta, DateTime.UtcNow, reason, "ADJ-1") { CreatedBy = "ADMIN" });
+        return 0;
+    });
+
     [Fact]
     public async Task StockValuationValuesEachItemAtItsCostExVat()
     {
@@ -75,12 +83,7 @@ public sealed class InventoryTests : IDisposable
         var product = Product("HAM01", 100m, 115m, 10m);
         await StartAsync(product);
 
-        // As StockAdjustmentsWindow posts them.
-        Task<int> Adjust(decimal delta, string reason) => Run<AddStockMovement, int>(async u =>
-        {
-            await u.ExecuteAsync(new StockMovementDto(Guid.NewGuid(), product.Id, delta, DateTime.UtcNow, reason, "ADJ-1") { CreatedBy = "ADMIN" });
-            return 0;
-        });
+        Task<int> Adjust(decimal delta, string reason) => AdjustAsync(product.Id, delta, reason);
         await Adjust(-3m, "Damaged / Write-Off");
         await Adjust(2m, "Found Stock");
 
@@ -91,6 +94,22 @@ public sealed class InventoryTests : IDisposable
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => Adjust(-20m, "Theft / Shrinkage"));
         Assert.Contains("Insufficient stock", refused.Message);
         Assert.Equal(9m, await StockAsync(product.Id));
+    }
+
+    [Fact]
+    public async Task StockCorrectionsListStockAdjustmentsUnderOpeningOrAdjust()
+    {
+        var product = Product("HAM01", 100m, 115m, 0m);
+        await StartAsync(product);
+        await AdjustAsync(product.Id, 20m, "Opening Stock Entry");
+        await AdjustAsync(product.Id, -2m, "Damaged / Write-Off");
+        await AdjustAsync(product.Id, 1m, "Found Stock");
+
+        // As StockMovementsView loads the rows its Opening and Adjust filters pick from.
+        var rows = (await Run<GetStockMovementReportQuery, GetStockMovementReportQuery.Result>(q => q.ExecuteAsync())).Rows;
+
+        Assert.Equal([("ADJUST", "Damaged / Write-Off"), ("ADJUST", "Found Stock"), ("OPENING", "Opening Stock Entry")],
+            rows.Select(r => (r.MovementType, r.Notes)).Order());
     }
 
     [Fact]

@@ -160,4 +160,42 @@ public class QuotationToInvoiceTests : IDisposable
             Assert.Equal("Accepted", (await db.Invoices.AsNoTracking().SingleAsync()).Status);
         }
     }
+
+    [Fact]
+    public async Task AmendOfAConvertedSalesOrderIsRefused()
+    {
+        var customerId = Guid.NewGuid();
+        await using (var db = OpenBooks())
+        {
+            await BooksDatabase.EnsureReadyAsync(db);
+            db.Customers.Add(new CustomerEntity { Id = customerId, CustomerCode = "CUS001", DisplayName = "TEST CUSTOMER", IsActive = true, CompanyId = CompanySession.ActiveCompanyId, CreatedUtc = DateTime.UtcNow });
+            await db.SaveChangesAsync();
+        }
+
+        // As SalesOrderView.AcceptDocumentAsync accepts SO00000001 (quantity x 115.00 incl. VAT), and again when it is amended.
+        async Task<SalesOrderDto> AcceptAsync(decimal quantity)
+        {
+            await using var db = OpenBooks();
+            return await new AcceptSalesOrder(new SalesRepository(db), new UnitOfWork(db)).ExecuteAsync(new UpsertAcceptedSalesOrderDto(
+                "SO00000001", customerId, DateTime.UtcNow,
+                [new CreateSalesOrderLineDto(Guid.NewGuid(), "ITEM01", "TEST ITEM", quantity, 115m, 0m, 15m * quantity, 100m * quantity, 115m * quantity)],
+                100m * quantity, 15m * quantity, 115m * quantity));
+        }
+        await AcceptAsync(1m);
+
+        // As InvoiceView.AcceptDocumentAsync marks the sales order it imported once its invoice is accepted.
+        await using (var db = OpenBooks())
+        {
+            (await db.SalesOrders.SingleAsync()).Status = "Converted";
+            await db.SaveChangesAsync();
+        }
+
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => AcceptAsync(2m));
+        Assert.Equal("Sales Order SO00000001 is Converted and cannot be amended.", refused.Message);
+        await using (var db = OpenBooks())
+        {
+            var salesOrder = await db.SalesOrders.AsNoTracking().Include(s => s.Lines).SingleAsync();
+            Assert.Equal(("Converted", 115m, 1m), (salesOrder.Status, salesOrder.GrandTotal, salesOrder.Lines.Single().Quantity));
+        }
+    }
 }

@@ -41,8 +41,10 @@ public sealed class StartupChainTests : IDisposable
             var accountingRepository = sp.GetRequiredService<IAccountingRepository>();
             Assert.False(await settingsRepository.IsInitialSetupCompleteAsync());
 
+            // VAT Registered ticked, keeping the VAT Percentage the form offers from the fresh company's settings.
+            var offeredVatPercent = (await settingsRepository.GetAsync())!.StandardVatRate;
             saved = await settingsRepository.UpsertAsync(new SaveCompanySettingsDto(
-                "ACME TRADING", null, "4123456789", true, 15m, "DEFAULT",
+                "ACME TRADING", null, "4123456789", true, offeredVatPercent, "DEFAULT",
                 null, null, null, null, null, null, null, null, null, null,
                 GlAccountsReceivable: "1200",
                 GlSalesRevenue: "4100",

@@ -356,6 +356,8 @@ public sealed class SalesRepository : ISalesRepository
         else
         {
             entity = existing;
+            if (entity.Status is "Converted" or "Cancelled" or "Cleaned")
+                throw new InvalidOperationException($"Sales Order {entity.SalesOrderNumber} is {entity.Status} and cannot be amended.");
             entity.CreatedUtc = orderDate;
             entity.CustomerId = dto.CustomerId;
             if (entity.CompanyId == Guid.Empty)

@@ -77,8 +77,11 @@ public sealed class GetStockMovementReportQuery
                 return "ADJUST";
             if (upper == "RETURN" || upper == "RETURNS" || upper == "SALERETURN")
                 return "RETURN";
-            if (upper == "OPENINGBALANCE" || upper == "OPENING")
+            if (upper == "OPENINGBALANCE" || upper == "OPENING" || upper == "OPENINGSTOCKENTRY")
                 return "OPENING";
+            // The other reasons Stock Adjustments posts, which AddStockMovementAsync stores as the movement type.
+            if (upper is "STOCKCOUNTCORRECTION" or "DAMAGED/WRITEOFF" or "THEFT/SHRINKAGE" or "FOUNDSTOCK" or "SYSTEMERRORCORRECTION" or "OTHER")
+                return "ADJUST";
             if (upper == "INCREASE")
                 return "INCREASE";
             if (upper == "DECREASE")

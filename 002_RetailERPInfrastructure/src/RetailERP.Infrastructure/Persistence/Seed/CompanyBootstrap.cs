@@ -158,7 +158,7 @@ public static class CompanyBootstrap
             CompanyId = company.Id,
             TradingName = company.TradingName,
             ChartTemplateKey = "DEFAULT",
-            StandardVatRate = 0.15m,
+            StandardVatRate = 15m,
             IsVatRegistered = false,
             CreatedUtc = now,
             UpdatedUtc = now

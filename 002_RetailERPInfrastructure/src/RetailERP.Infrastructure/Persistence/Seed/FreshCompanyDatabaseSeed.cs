@@ -45,7 +45,7 @@ public static class FreshCompanyDatabaseSeed
                 CompanyId = entry.Id,
                 TradingName = entry.DisplayName,
                 ChartTemplateKey = "DEFAULT",
-                StandardVatRate = 0.15m,
+                StandardVatRate = 15m,
                 IsVatRegistered = false,
                 SetupCompleted = false,
                 CreatedUtc = nowUtc,

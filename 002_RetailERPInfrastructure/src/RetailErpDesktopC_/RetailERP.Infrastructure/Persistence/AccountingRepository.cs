@@ -411,8 +411,8 @@ namespace RetailERP.Infrastructure.Persistence
 
             if (!string.IsNullOrWhiteSpace(reference))
             {
-                var r = reference.Trim();
-                query = query.Where(j => j.Reference.Contains(r));
+                var r = reference.Trim().ToUpper();
+                query = query.Where(j => j.Reference.ToUpper().Contains(r));
             }
 
             var items = await query

@@ -128,7 +128,7 @@ public partial class ProductSearchDialog : Window
             StatusText.Text = "Searching...";
             _rows.Clear();
 
-            var term = (TxtSearch.Text ?? string.Empty).Trim();
+            var term = (TxtSearch.Text ?? string.Empty).Trim().ToUpper();
             var selectedCategory = (CmbCategory.SelectedItem as string ?? CategoryAll).Trim().ToUpperInvariant();
 
             var cs = ResolveConnectionString();
@@ -167,11 +167,11 @@ public partial class ProductSearchDialog : Window
             if (!string.IsNullOrWhiteSpace(term))
             {
                 query = query.Where(p =>
-                    (p.Sku != null && p.Sku.Contains(term)) ||
-                    (p.Name != null && p.Name.Contains(term)) ||
-                    (p.Barcode != null && p.Barcode.Contains(term)) ||
-                    (p.Description != null && p.Description.Contains(term)) ||
-                    (p.CategoryName != null && p.CategoryName.Contains(term)));
+                    (p.Sku != null && p.Sku.ToUpper().Contains(term)) ||
+                    (p.Name != null && p.Name.ToUpper().Contains(term)) ||
+                    (p.Barcode != null && p.Barcode.ToUpper().Contains(term)) ||
+                    (p.Description != null && p.Description.ToUpper().Contains(term)) ||
+                    (p.CategoryName != null && p.CategoryName.ToUpper().Contains(term)));
             }
             else if (_groupBrowse && string.Equals(selectedCategory, CategoryAll, StringComparison.OrdinalIgnoreCase))
             {

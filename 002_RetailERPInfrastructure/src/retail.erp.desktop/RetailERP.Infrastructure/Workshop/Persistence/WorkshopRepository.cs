@@ -115,6 +115,7 @@ public sealed class WorkshopRepository : IWorkshopRepository
         };
 
         await _db.WorkshopJobs.AddAsync(entity, ct).ConfigureAwait(false);
+        await _db.SaveChangesAsync(ct).ConfigureAwait(false);
         return MapJobDto(entity);
     }
 
@@ -195,6 +196,7 @@ public sealed class WorkshopRepository : IWorkshopRepository
         };
 
         await _db.WorkshopTimeEntries.AddAsync(entity, ct).ConfigureAwait(false);
+        await _db.SaveChangesAsync(ct).ConfigureAwait(false);
         return MapTimeEntryDto(entity);
     }
 
@@ -285,6 +287,7 @@ public sealed class WorkshopRepository : IWorkshopRepository
         };
 
         await _db.WorkshopQuotes.AddAsync(entity, ct).ConfigureAwait(false);
+        await _db.SaveChangesAsync(ct).ConfigureAwait(false);
         return MapQuoteDto(entity);
     }
 
