@@ -164,38 +164,24 @@ public class QuotationToInvoiceTests : IDisposable
     [Fact]
     public async Task AmendOfAConvertedSalesOrderIsRefused()
     {
+        using var books = new TempBooksFile();
+        await TempBooksFile.RunStartupAsync(books.Services(typeof(AcceptSalesOrder)));
         var customerId = Guid.NewGuid();
-        await using (var db = OpenBooks())
-        {
-            await BooksDatabase.EnsureReadyAsync(db);
-            db.Customers.Add(new CustomerEntity { Id = customerId, CustomerCode = "CUS001", DisplayName = "TEST CUSTOMER", IsActive = true, CompanyId = CompanySession.ActiveCompanyId, CreatedUtc = DateTime.UtcNow });
-            await db.SaveChangesAsync();
-        }
+        await books.Run<RetailErpDbContext, int>(db => { db.Customers.Add(TempBooksFile.Customer(customerId)); return db.SaveChangesAsync(); });
 
         // As SalesOrderView.AcceptDocumentAsync accepts SO00000001 (quantity x 115.00 incl. VAT), and again when it is amended.
-        async Task<SalesOrderDto> AcceptAsync(decimal quantity)
-        {
-            await using var db = OpenBooks();
-            return await new AcceptSalesOrder(new SalesRepository(db), new UnitOfWork(db)).ExecuteAsync(new UpsertAcceptedSalesOrderDto(
-                "SO00000001", customerId, DateTime.UtcNow,
-                [new CreateSalesOrderLineDto(Guid.NewGuid(), "ITEM01", "TEST ITEM", quantity, 115m, 0m, 15m * quantity, 100m * quantity, 115m * quantity)],
-                100m * quantity, 15m * quantity, 115m * quantity));
-        }
+        Task<SalesOrderDto> AcceptAsync(decimal quantity) => books.Run<AcceptSalesOrder, SalesOrderDto>(u => u.ExecuteAsync(new UpsertAcceptedSalesOrderDto(
+            "SO00000001", customerId, DateTime.UtcNow,
+            [new CreateSalesOrderLineDto(Guid.NewGuid(), "ITEM01", "TEST ITEM", quantity, 115m, 0m, 15m * quantity, 100m * quantity, 115m * quantity)],
+            100m * quantity, 15m * quantity, 115m * quantity)));
         await AcceptAsync(1m);
 
         // As InvoiceView.AcceptDocumentAsync marks the sales order it imported once its invoice is accepted.
-        await using (var db = OpenBooks())
-        {
-            (await db.SalesOrders.SingleAsync()).Status = "Converted";
-            await db.SaveChangesAsync();
-        }
+        await books.Run<RetailErpDbContext, int>(async db => { (await db.SalesOrders.SingleAsync()).Status = "Converted"; return await db.SaveChangesAsync(); });
 
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => AcceptAsync(2m));
         Assert.Equal("Sales Order SO00000001 is Converted and cannot be amended.", refused.Message);
-        await using (var db = OpenBooks())
-        {
-            var salesOrder = await db.SalesOrders.AsNoTracking().Include(s => s.Lines).SingleAsync();
-            Assert.Equal(("Converted", 115m, 1m), (salesOrder.Status, salesOrder.GrandTotal, salesOrder.Lines.Single().Quantity));
-        }
+        var salesOrder = await books.Run<RetailErpDbContext, SalesOrderEntity>(db => db.SalesOrders.AsNoTracking().Include(s => s.Lines).SingleAsync());
+        Assert.Equal(("Converted", 115m, 1m), (salesOrder.Status, salesOrder.GrandTotal, salesOrder.Lines.Single().Quantity));
     }
 }

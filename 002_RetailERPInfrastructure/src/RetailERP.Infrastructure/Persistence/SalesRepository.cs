@@ -356,7 +356,7 @@ public sealed class SalesRepository : ISalesRepository
         else
         {
             entity = existing;
-            if (entity.Status is "Converted" or "Cancelled" or "Cleaned")
+            if (entity.Status == "Converted")
                 throw new InvalidOperationException($"Sales Order {entity.SalesOrderNumber} is {entity.Status} and cannot be amended.");
             entity.CreatedUtc = orderDate;
             entity.CustomerId = dto.CustomerId;
