@@ -29,7 +29,7 @@ public sealed class PurchasingPostingTests : IDisposable
     {
         await TempBooksFile.RunStartupAsync(_books.Services(typeof(AuditRecorder), typeof(EnsurePostingAllowedInCurrentFinancialPeriod),
             typeof(PostGrvJournalEntry), typeof(PostSrvJournalEntry), typeof(CreateGrv), typeof(GetSupplierAccountsPayableBalance), typeof(CreatePurchaseOrder),
-            typeof(SearchPurchaseOrders), typeof(PostSupplierPaymentJournalEntry), typeof(GetSupplierAccountsPayableLedger), typeof(GetSupplierAccountsPayableAging)));
+            typeof(SearchPurchaseOrders), typeof(PostSupplierPaymentJournalEntry), typeof(GetSupplierAccountsPayableLedger), typeof(GetSupplierAccountsPayableAging), typeof(AddJournalEntry)));
 
         Sp = _books.Scope();
         var db = Sp.GetRequiredService<RetailErpDbContext>();
@@ -167,5 +167,38 @@ public sealed class PurchasingPostingTests : IDisposable
         var asOf = DateTime.SpecifyKind(DateTime.Today, DateTimeKind.Utc).AddDays(1).AddMilliseconds(-1);
         var aging = await Sp.GetRequiredService<GetSupplierAccountsPayableAging>().ExecuteAsync("S001", "2100", asOf);
         Assert.Equal(new GetSupplierAccountsPayableAging.Result(250m, 500m, 0m, 600m, 250m, 1600m), aging);
+    }
+
+    [Fact]
+    public async Task SupplierExpenseIsOwedAndPaidAndFaultyStockCreditNoteLowersWhatIsOwed()
+    {
+        var (db, supplierId, _, p3) = await OpenAsync();
+        await GrvAsync(supplierId, p3, "GRV0000001", 1m, 30);
+        var ids = await db.Accounts.AsNoTracking().ToDictionaryAsync(a => a.Code, a => a.Id);
+
+        // SupplierExpensesWindow.BtnPost_Click: INV-77, 200 ex VAT + 30 VAT to 6100.
+        db.JournalEntries.Add(new JournalEntryEntity
+        {
+            Id = Guid.NewGuid(), EntryDateUtc = DateTime.SpecifyKind(DateTime.Today, DateTimeKind.Utc), JournalNumber = "EXP-INV-77",
+            Reference = "EXP|SUP:S001|REF:INV-77", Memo = "SUPPLIEREXPENSE|SUPPLIER ONE|Rent|Rent", TotalDebit = 230m, TotalCredit = 230m,
+            Lines = [new() { Id = Guid.NewGuid(), AccountId = ids["6100"], Debit = 200m }, new() { Id = Guid.NewGuid(), AccountId = ids["2100"], Credit = 230m, TaxAmount = 30m },
+                new() { Id = Guid.NewGuid(), AccountId = ids["2210"], Debit = 30m }]
+        });
+        await db.SaveChangesAsync();
+
+        // FaultyStockWindow.PostSupplierCreditNoteAsync: CN-55 for one P1 (100 + 15 VAT).
+        await Sp.GetRequiredService<AddJournalEntry>().ExecuteAsync(new JournalEntryDto(Guid.NewGuid(), "CRN-1", DateTime.UtcNow, "CRN|SUP:S001|REF:CN-55",
+            [new(ids["2100"], 115m, 0m, "CN-55", TaxAmount: -15m), new(ids["1300"], 0m, 100m, "CN-55"), new(ids["2210"], 0m, 15m, "CN-55")], 115m, 115m));
+
+        // PaySupplierDialog's "Total owing" and Verify AP: 250 + 230 - 115; the expense is offered for allocation and paid.
+        var purchasing = Sp.GetRequiredService<IPurchasingRepository>();
+        var verifyAp = Sp.GetRequiredService<GetSupplierAccountsPayableBalance>();
+        Assert.Equal((365m, 365m), ((await purchasing.GetSupplierOutstandingInvoicesAsync("S001")).Sum(i => i.OutstandingAmount), await verifyAp.ExecuteAsync("S001")));
+        await PayAsync(115m, ("EXP-INV-77", 115m));
+
+        var outstanding = Assert.Single(await purchasing.GetSupplierOutstandingInvoicesAsync("S001"));
+        var asOf = DateTime.SpecifyKind(DateTime.Today, DateTimeKind.Utc).AddDays(1).AddMilliseconds(-1);
+        var aging = await Sp.GetRequiredService<GetSupplierAccountsPayableAging>().ExecuteAsync("S001", "2100", asOf);
+        Assert.Equal(("GRV0000001", 250m, 250m, 250m), (outstanding.InvoiceNumber, outstanding.OutstandingAmount, aging.Total, await verifyAp.ExecuteAsync("S001")));
     }
 }

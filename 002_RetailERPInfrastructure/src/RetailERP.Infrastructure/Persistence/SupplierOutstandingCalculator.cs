@@ -11,9 +11,10 @@ namespace RetailERP.Infrastructure.Persistence;
 /// - GRV stock AP  → <see cref="SupplierOutstandingMode.Settlement"/>: GRV line totals
 /// - GRV expenses  → EXP journal: AP credit (journal number EXP-{grvNumber})
 /// - SRV           → SRV journal: AP credit (grouped by SRV number)
+/// - Expenses      → supplier expense journal: AP credit (EXP|SUP:{supplierCode}|REF:{invoice}, memo SUPPLIEREXPENSE|...)
 /// - Take-on       → TakeOnOutstandingCalculator
 /// - Debit notes   → DebitNote journal memo: DEBITNOTE|{supplierDisplayName}|...
-/// - Credit notes  → TakeOnOutstandingCalculator supplier credit total
+/// - Credit notes  → TakeOnOutstandingCalculator supplier credit total, and faulty-stock credit notes (CRN|SUP:{supplierCode}|...)
 /// </summary>
 internal static class SupplierOutstandingCalculator
 {
@@ -179,6 +180,9 @@ internal static class SupplierOutstandingCalculator
                 ct)
             .ConfigureAwait(false);
 
+        await AppendSupplierExpenseOutstandingAsync(db, normalizedSupplierCode, normalizedPaymentTerms, apAccountId, settledLookup, asOf, result, ct)
+            .ConfigureAwait(false);
+
         var takeOnRows = await TakeOnOutstandingCalculator.GetSupplierAsync(
                 db,
                 normalizedSupplierCode,
@@ -197,7 +201,8 @@ internal static class SupplierOutstandingCalculator
         var debitNoteTotal = await LoadSupplierDebitNoteTotalAsync(db, supplierDisplayName, asOf, ct)
             .ConfigureAwait(false);
         var creditNoteTotal = await TakeOnOutstandingCalculator.GetSupplierCreditTotalAsync(db, normalizedSupplierCode, asOf, ct)
-            .ConfigureAwait(false);
+            .ConfigureAwait(false)
+            + await LoadSupplierCreditNoteTotalAsync(db, normalizedSupplierCode, asOf, ct).ConfigureAwait(false);
         var offsetTotal = debitNoteTotal + creditNoteTotal;
         if (offsetTotal > 0 && result.Count > 0)
         {
@@ -250,6 +255,25 @@ internal static class SupplierOutstandingCalculator
         var prefix = "DEBITNOTE|" + supplierDisplayName.Trim() + "|";
         var query = db.JournalEntries.AsNoTracking()
             .Where(j => j.Memo != null && j.Memo.StartsWith(prefix));
+
+        if (asOfDate.HasValue)
+        {
+            query = query.Where(j => j.EntryDateUtc.Date <= asOfDate.Value);
+        }
+
+        var total = await query.SumAsync(j => j.TotalDebit, ct).ConfigureAwait(false);
+        return Math.Round(total, 2, MidpointRounding.AwayFromZero);
+    }
+
+    private static async Task<decimal> LoadSupplierCreditNoteTotalAsync(
+        RetailErpDbContext db,
+        string normalizedSupplierCode,
+        DateTime? asOfDate,
+        CancellationToken ct)
+    {
+        var prefix = "CRN|SUP:" + normalizedSupplierCode + "|";
+        var query = db.JournalEntries.AsNoTracking()
+            .Where(j => j.Reference != null && j.Reference.StartsWith(prefix));
 
         if (asOfDate.HasValue)
         {
@@ -445,6 +469,46 @@ internal static class SupplierOutstandingCalculator
                 label,
                 latest,
                 SupplierPaymentTerms.ComputeDueDate(latest, null, paymentTermsDays),
+                outstanding));
+        }
+    }
+
+    private static async Task AppendSupplierExpenseOutstandingAsync(
+        RetailErpDbContext db,
+        string normalizedSupplierCode,
+        int paymentTermsDays,
+        Guid apAccountId,
+        IReadOnlyDictionary<Guid, decimal> settledLookup,
+        DateTime? asOfDate,
+        List<SupplierOutstandingInvoiceDto> result,
+        CancellationToken ct)
+    {
+        var referenceFilter = "EXP|SUP:" + normalizedSupplierCode + "|REF:";
+        var journalQuery = db.JournalEntries.AsNoTracking()
+            .Include(j => j.Lines)
+            .Where(j => j.Memo != null && j.Memo.StartsWith("SUPPLIEREXPENSE|")
+                && j.Reference != null && j.Reference.StartsWith(referenceFilter));
+
+        if (asOfDate.HasValue)
+        {
+            journalQuery = journalQuery.Where(j => j.EntryDateUtc.Date <= asOfDate.Value);
+        }
+
+        // Each expense is its own document, settled by allocations to its journal id.
+        foreach (var journal in await journalQuery.ToListAsync(ct).ConfigureAwait(false))
+        {
+            settledLookup.TryGetValue(journal.Id, out var paid);
+            var outstanding = SumApCredit(journal.Lines, apAccountId) - paid;
+            if (outstanding <= 0)
+            {
+                continue;
+            }
+
+            result.Add(new SupplierOutstandingInvoiceDto(
+                journal.Id,
+                journal.JournalNumber,
+                journal.EntryDateUtc,
+                SupplierPaymentTerms.ComputeDueDate(journal.EntryDateUtc, null, paymentTermsDays),
                 outstanding));
         }
     }

@@ -2,8 +2,10 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using RetailERP.Application.Dtos.Accounting;
 using RetailERP.Application.Dtos.Inventory;
 using RetailERP.Application.Security;
+using RetailERP.Application.UseCases.Accounting;
 using RetailERP.Application.UseCases.Inventory;
 using RetailERP.Infrastructure.Configuration;
 using RetailERP.Infrastructure.Persistence;
@@ -183,6 +185,8 @@ public partial class CancelGrvWindow : Window
                 return;
             }
 
+            await ReverseGrvJournalsAsync(db, header.SupplierId, header.GrvNumber);
+
             // Reverse stock for each line
             foreach (var line in header.Lines)
             {
@@ -225,6 +229,24 @@ public partial class CancelGrvWindow : Window
         {
             BtnCancel.IsEnabled = true;
         }
+    }
+
+    // Takes the GRV's journal and its expense-line journal (EXP-{grv}) out of payables, inventory and VAT input:
+    // each is posted again through AddJournalEntry with debits and credits swapped and its VAT on payables negated.
+    internal static async Task ReverseGrvJournalsAsync(RetailErpDbContext db, Guid supplierId, string grvNumber)
+    {
+        var supplierCode = (await db.Suppliers.AsNoTracking().Where(s => s.Id == supplierId).Select(s => s.SupplierCode).FirstAsync()).Trim();
+        string grvReference = $"GRV|SUP:{supplierCode}|REF:{grvNumber}", expenseReference = $"EXP|SUP:{supplierCode}|REF:{grvNumber}";
+        var journals = await db.JournalEntries.AsNoTracking().Include(j => j.Lines)
+            .Where(j => j.Reference == grvReference || j.Reference == expenseReference)
+            .ToListAsync();
+
+        using var scope = App.Services.CreateScope();
+        var addJournalEntry = scope.ServiceProvider.GetRequiredService<AddJournalEntry>();
+        foreach (var j in journals)
+            await addJournalEntry.ExecuteAsync(new JournalEntryDto(Guid.NewGuid(), j.JournalNumber + "-REV", DateTime.UtcNow, j.Reference + "|REV",
+                j.Lines.Select(l => new JournalEntryLineDto(l.AccountId, l.Credit, l.Debit, "Reversal of " + j.JournalNumber, TaxAmount: -l.TaxAmount)).ToList(),
+                j.TotalCredit, j.TotalDebit));
     }
 
     private static string ResolveConnectionString()

@@ -237,6 +237,7 @@ public partial class ReceivePurchaseOrderDialog : Window
                     if (_productLookup.TryGetValue(el.ProductId, out var product))
                         ApplyProductToRow(row, product);
                     row.Quantity = el.Quantity;
+                    row.ApplyDefaultCosts(el.CostInclVat, el.CostExVat, el.VatAmount);
                     row.Recalculate();
                     _lines.Add(row);
                 }

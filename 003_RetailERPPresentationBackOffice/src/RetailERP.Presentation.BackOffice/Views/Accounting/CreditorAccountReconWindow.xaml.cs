@@ -78,6 +78,19 @@ public partial class CreditorAccountReconWindow : Window
                 .Select(j => new { j.EntryDateUtc, j.JournalNumber, j.Reference, j.TotalDebit })
                 .ToListAsync().ConfigureAwait(true);
 
+            // SRVs, supplier expenses, GRV expense lines and faulty-stock credit notes, by their AP lines, as the outstanding list counts them.
+            var apCode = Services.GlAccountService.Current.AccountsPayable;
+            var apId = await db.Accounts.AsNoTracking().Where(a => a.IsActive && a.Code == apCode).Select(a => a.Id).FirstOrDefaultAsync().ConfigureAwait(true);
+            string srvPrefix = $"SRV|SUP:{_selectedSupplierCode}|", expPrefix = $"EXP|SUP:{_selectedSupplierCode}|", crnPrefix = $"CRN|SUP:{_selectedSupplierCode}|";
+            var apQ = db.JournalEntries.AsNoTracking()
+                .Where(j => j.Reference != null && (j.Reference.StartsWith(srvPrefix) || j.Reference.StartsWith(expPrefix) || j.Reference.StartsWith(crnPrefix)));
+            if (fromUtc.HasValue) apQ = apQ.Where(j => j.EntryDateUtc >= fromUtc.Value);
+            if (toUtc.HasValue)   apQ = apQ.Where(j => j.EntryDateUtc <= toUtc.Value);
+            var apDocs = await apQ.OrderBy(j => j.EntryDateUtc)
+                .Select(j => new { j.EntryDateUtc, j.JournalNumber, j.Reference,
+                    Invoiced = j.Lines.Where(l => l.AccountId == apId).Sum(l => l.Credit), Credited = j.Lines.Where(l => l.AccountId == apId).Sum(l => l.Debit) })
+                .ToListAsync().ConfigureAwait(true);
+
             var rows = new List<ReconRow>();
             decimal takeOnInvCredit = 0m;
             decimal takeOnCredNoteCredit = 0m;
@@ -145,6 +158,13 @@ public partial class CreditorAccountReconWindow : Window
                     EntryType   = "Debit Note", Number = string.IsNullOrWhiteSpace(dn.JournalNumber) ? "DN" : dn.JournalNumber, Reference = dn.Reference,
                     Debit = 0, Credit = dn.TotalDebit, Discount = 0, Status = "Posted"
                 });
+            foreach (var d in apDocs)
+                rows.Add(new ReconRow {
+                    SortDate    = d.EntryDateUtc,
+                    DateText    = d.EntryDateUtc.ToLocalTime().ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
+                    EntryType   = d.Reference.StartsWith("SRV|") ? "SRV" : d.Reference.StartsWith("CRN|") ? "Credit Note" : "Expense", Number = d.JournalNumber, Reference = d.Reference,
+                    Debit = d.Invoiced, Credit = d.Credited, Discount = 0, Status = "Posted"
+                });
             rows = rows.OrderBy(r => r.SortDate)
                        .ThenBy(r => r.EntryType == "Take-on invoice" ? 0 : r.EntryType == "GRV" ? 1 : r.EntryType == "Debit Note" ? 2 : 3)
                        .ToList();
@@ -156,10 +176,10 @@ public partial class CreditorAccountReconWindow : Window
             GridRecon.ItemsSource = _rows;
             TxtRowCount.Text = $"  {_rows.Count} entries";
 
-            decimal totInv  = grvs.Sum(g => g.Total) + takeOnInvCredit;
+            decimal totInv  = grvs.Sum(g => g.Total) + takeOnInvCredit + apDocs.Sum(d => d.Invoiced);
             decimal totPay  = pays.Sum(p => p.PaidAmount);
             decimal totDisc = pays.Sum(p => p.DiscountAmount);
-            decimal totDn   = debitNotes.Sum(dn => dn.TotalDebit) + takeOnCredNoteCredit;
+            decimal totDn   = debitNotes.Sum(dn => dn.TotalDebit) + takeOnCredNoteCredit + apDocs.Sum(d => d.Credited);
             decimal outstd  = totInv - totPay - totDisc - totDn;
 
             TxtTotalInvoiced.Text   = totInv.ToString("0.00",  System.Globalization.CultureInfo.InvariantCulture);

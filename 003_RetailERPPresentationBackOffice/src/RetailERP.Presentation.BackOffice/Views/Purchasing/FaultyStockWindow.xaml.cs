@@ -338,7 +338,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Purchasing
 
             var lines = new List<JournalEntryLineDto>
             {
-                new(await AccountId(gl.AccountsPayable), net + vat, 0m, memo),
+                new(await AccountId(gl.AccountsPayable), net + vat, 0m, memo, TaxAmount: -vat),
                 new(await AccountId(gl.Inventory), 0m, net, memo)
             };
             if (vat != 0m)

@@ -244,7 +244,8 @@ public partial class ReceivePurchaseOrderDialog : Window
                         AccountId = apAccount.Id,
                         Description = $"AP — {accountCode} — {reference}",
                         Debit = 0m,
-                        Credit = grandTotal
+                        Credit = grandTotal,
+                        TaxAmount = vatInput
                     });
 
                     db.JournalEntries.Add(journal);

@@ -130,8 +130,9 @@ public partial class DebitNoteWindow : Window
             var apAccount = await db.Accounts.FirstOrDefaultAsync(a =>
                 a.IsActive && a.Code == GlAccountService.Current.AccountsPayable).ConfigureAwait(true);
             var returnAccount = await db.Accounts.FirstOrDefaultAsync(a =>
-                a.IsActive && (a.Name.ToLower().Contains("return") ||
-                               a.Name.ToLower().Contains("purchase"))).ConfigureAwait(true);
+                a.IsActive && a.Code == GlAccountService.Current.CostOfGoodsSold).ConfigureAwait(true);
+            var vatInputAccount = await db.Accounts.FirstOrDefaultAsync(a =>
+                a.IsActive && a.Code == GlAccountService.Current.VatInput).ConfigureAwait(true);
             var supplierCode = await db.Suppliers.Where(s => s.Id == _selectedSupplierId).Select(s => s.SupplierCode).FirstAsync().ConfigureAwait(true);
 
             var journalId = Guid.NewGuid();
@@ -152,10 +153,14 @@ public partial class DebitNoteWindow : Window
                 jrn.Lines = new List<JournalEntryLineEntity>
                 {
                     new() { Id = Guid.NewGuid(), JournalEntryId = journalId, AccountId = apAccount.Id,
-                            Description = $"DN {dnNumber} — AP reduction", Debit = total, Credit = 0 },
+                            Description = $"DN {dnNumber} — AP reduction", Debit = total, Credit = 0, TaxAmount = -vatAmount },
                     new() { Id = Guid.NewGuid(), JournalEntryId = journalId, AccountId = returnAccount.Id,
-                            Description = $"DN {dnNumber} — Purchase returns", Debit = 0, Credit = total }
+                            Description = $"DN {dnNumber} — Purchase returns", Debit = 0, Credit = amountExVat.Value }
                 };
+                if (vatAmount != 0m)
+                    jrn.Lines.Add(new() { Id = Guid.NewGuid(), JournalEntryId = journalId,
+                            AccountId = (vatInputAccount ?? throw new InvalidOperationException($"VAT Input account {GlAccountService.Current.VatInput} not found in Chart of Accounts.")).Id,
+                            Description = $"DN {dnNumber} — VAT input", Debit = 0, Credit = vatAmount });
             }
 
             db.JournalEntries.Add(jrn);
@@ -206,7 +211,8 @@ public partial class DebitNoteWindow : Window
                 var parts = (j.Memo ?? string.Empty).Split('|');
                 var supplier = parts.Length >= 2 ? parts[1] : string.Empty;
                 var reason = parts.Length >= 3 ? parts[2] : string.Empty;
-                var amountExVat = j.Lines.Where(l => l.Debit > 0).Sum(l => l.Debit);
+                // The AP debit less its VAT (carried on the AP line as TaxAmount, negative for a debit note).
+                var amountExVat = j.Lines.Where(l => l.Debit > 0).Sum(l => l.Debit + l.TaxAmount);
 
                 return new DebitNoteRow
                 {

@@ -260,7 +260,8 @@ public partial class SupplierExpensesWindow : Window
                         AccountId      = apAccount.Id,
                         Description    = $"AP — {_selectedSupplierName} — {invoiceNumber}",
                         Debit          = 0,
-                        Credit         = total
+                        Credit         = total,
+                        TaxAmount      = vat
                     }
                 };
 
