@@ -10,6 +10,7 @@ using RetailERP.Application.UseCases.Compliance;
 using RetailERP.Application.UseCases.FixedAssets;
 using RetailERP.Application.UseCases.Purchasing;
 using RetailERP.Application.UseCases.Sales;
+using RetailERP.Infrastructure.Accounting;
 using RetailERP.Infrastructure.Persistence;
 
 namespace RetailERP.Tests;
@@ -26,7 +27,7 @@ public sealed class ComplianceTests : IDisposable
 
     public void Dispose() => _books.Dispose();
 
-    private async Task<IServiceProvider> BooksWithInvoiceAndGrvAsync()
+    private async Task<IServiceProvider> BooksWithInvoiceAndGrvAsync(bool zeroRatedSalesAndCreditNote = false)
     {
         // The root's persistence registrations plus the use cases it registers that these take.
         var services = _books.Services(typeof(AcceptInvoice), typeof(PostSaleJournalEntry), typeof(CreateGrv), typeof(PostGrvJournalEntry), typeof(AuditRecorder),
@@ -34,7 +35,7 @@ public sealed class ComplianceTests : IDisposable
             typeof(GetVatInputSchedule), typeof(RunSystemValidationCheck), typeof(GetTrialBalance), typeof(GetVatSummary),
             typeof(GetVatReconciliationCertificate), typeof(GetAdditionalComplianceReports), typeof(GetIncomeStatement), typeof(GetBalanceSheet),
             typeof(GetFixedAssetCapitalAllowancesForYear), typeof(GetAnnualFinancialStatements), typeof(GetTaxComputationWorksheet),
-            typeof(GetIrp6ProvisionalTaxEstimate), typeof(ExportVat201Csv), typeof(ExportEfilingCompliancePack));
+            typeof(GetIrp6ProvisionalTaxEstimate), typeof(ExportVat201Csv), typeof(ExportEfilingCompliancePack), typeof(PostSrvJournalEntry));
         await TempBooksFile.RunStartupAsync(services);
 
         using var scope = services.CreateScope();
@@ -47,6 +48,11 @@ public sealed class ComplianceTests : IDisposable
         db.Suppliers.Add(new SupplierEntity { Id = supplierId, SupplierCode = "SUP001", DisplayName = "TEST SUPPLIER", CompanyId = company, CreatedUtc = DateTime.UtcNow });
         db.Products.Add(new ProductEntity { Id = productId, Sku = "ITEM01", Name = "TEST ITEM", Class = 1, VatApplicable = true, CostExVat = 600m, Price = 11500m, StockQuantity = 10m, StockOnHand = 10m, CompanyId = company, CreatedUtc = DateTime.UtcNow });
         await db.SaveChangesAsync();
+        if (zeroRatedSalesAndCreditNote)
+        {
+            await PostZeroRatedSalesAndCreditNoteAsync(sp, customerId, supplierId, productId);
+            return services;
+        }
 
         // 1 x 11,500.00 incl. VAT, as InvoiceView.AcceptDocumentAsync; 2 x 690.00 incl. VAT on a GRV, as the GRV dialog.
         _invoiceId = (await sp.GetRequiredService<AcceptInvoice>().ExecuteAsync(new CreateAcceptedInvoiceDto(
@@ -54,6 +60,34 @@ public sealed class ComplianceTests : IDisposable
         await sp.GetRequiredService<CreateGrv>().ExecuteAsync(
             supplierId, DateTime.UtcNow, "GRV-0001", [new CreateGrv.Line(productId, 2m, 600m, 90m, 690m, 1380m)], DateTime.UtcNow.AddDays(30));
         return services;
+    }
+
+    /// <summary>
+    /// INV1 230.00 standard-rated; INV2 230.00 standard-rated + 100.00 zero-rated; INV3 200.00 zero-rated (incl. VAT, as
+    /// InvoiceView); CN-000001 115.00 (VAT 15.00) against INV1, as CustomerCreditNoteWindow posts it; a GRV of 600.00 + 1,000.00
+    /// ex VAT (VAT 90.00 + 150.00) and a two-line SRV of 400.00 + 60.00 and 100.00 + 15.00, as ReceiveSrvDialog posts it.
+    /// </summary>
+    private static async Task PostZeroRatedSalesAndCreditNoteAsync(IServiceProvider sp, Guid customerId, Guid supplierId, Guid productId)
+    {
+        var db = sp.GetRequiredService<RetailErpDbContext>();
+        var zeroRatedId = Guid.NewGuid();
+        db.Products.Add(new ProductEntity { Id = zeroRatedId, Sku = "ZERO01", Name = "ZERO-RATED ITEM", Class = 1, VatApplicable = false, CostExVat = 50m, Price = 100m, StockQuantity = 10m, StockOnHand = 10m, CompanyId = CompanySession.ActiveCompanyId, CreatedUtc = DateTime.UtcNow });
+        await db.SaveChangesAsync();
+        CreateSaleLineDto Line(Guid id, decimal qty, decimal incl) => new(id, id == productId ? "ITEM01" : "ZERO01", "ITEM", qty, incl, qty * incl);
+        var accept = sp.GetRequiredService<AcceptInvoice>();
+        var inv1 = await accept.ExecuteAsync(new("INV00000001", customerId, DateTime.UtcNow, [Line(productId, 1m, 230m)], 200m, 30m, 230m));
+        await accept.ExecuteAsync(new("INV00000002", customerId, DateTime.UtcNow, [Line(productId, 1m, 230m), Line(zeroRatedId, 1m, 100m)], 300m, 30m, 330m));
+        await accept.ExecuteAsync(new("INV00000003", customerId, DateTime.UtcNow, [Line(zeroRatedId, 2m, 100m)], 200m, 0m, 200m));
+        await new PostCustomerCreditNoteHandler(db).HandleAsync(new PostCustomerCreditNoteCommand
+        {
+            CustomerId = customerId, OriginalInvoiceId = inv1.InvoiceId, Reason = "Returned", CreditNoteDate = DateTime.Today,
+            Lines = [new CreditNoteLineRequest { ProductId = productId, Description = "ITEM", Quantity = 1m, UnitPrice = 100m, VatRate = 0.15m }]
+        });
+        await sp.GetRequiredService<CreateGrv>().ExecuteAsync(supplierId, DateTime.UtcNow, "GRV-0001",
+            [new CreateGrv.Line(productId, 1m, 600m, 90m, 690m, 690m), new CreateGrv.Line(productId, 2m, 500m, 75m, 575m, 1150m)], DateTime.UtcNow.AddDays(30));
+        foreach (var (account, excl, tax) in new[] { ("6100", 400m, 60m), ("6300", 100m, 15m) })
+            await sp.GetRequiredService<PostSrvJournalEntry>().ExecuteAsync("SUP001", "SRV-0001", "INV77", excl, tax, DateTime.UtcNow, account,
+                CompanyGlCodes.DefaultVatInput, CompanyGlCodes.DefaultAccountsPayable, allowDuplicatePosting: account != "6100");
     }
 
     [Fact]
@@ -121,6 +155,27 @@ public sealed class ComplianceTests : IDisposable
         await db.SaveChangesAsync();
         vat = await sp.GetRequiredService<GetVat201Completion>().ExecuteAsync(from, to);
         Assert.Equal((180m, 0m, 180m, 1320m), (vat.Box8CapitalGoodsInput, vat.Box9OtherGoodsInput, vat.Box14TotalInputTaxForPeriod, vat.Box15NetVatPayableOrRefund));
+    }
+
+    [Fact]
+    public async Task Vat201CertificateAndEfilingPackSplitZeroRatedSalesAndDeductTheCreditNote()
+    {
+        var services = await BooksWithInvoiceAndGrvAsync(zeroRatedSalesAndCreditNote: true);
+        using var scope = services.CreateScope();
+        var sp = scope.ServiceProvider;
+        var (from, to) = (DateTime.Today.AddDays(-1), DateTime.Today.AddDays(2));
+        var folder = Path.Combine(Path.GetDirectoryName(sp.GetRequiredService<RetailErpDbContext>().Database.GetDbConnection().DataSource)!, "SARS");
+
+        var vat = await sp.GetRequiredService<GetVat201Completion>().ExecuteAsync(from, to);
+        var certificate = await sp.GetRequiredService<GetVatReconciliationCertificate>().ExecuteAsync(from, to);
+        var vat201 = File.ReadAllLines((await sp.GetRequiredService<ExportEfilingCompliancePack>().ExecuteAsync(folder, from, to)).FilesWritten[0]);
+
+        Assert.Equal((345m, 300m, 45m, 315m, 315m, -270m, true), (vat.Box1StandardRatedSuppliesIncl, vat.Box2ZeroRatedSupplies, vat.Box4TotalOutputTax,
+            vat.Box5InputTaxCreditable, vat.Box14TotalInputTaxForPeriod, vat.Box15NetVatPayableOrRefund, vat.ReconciledToControlAccounts));
+        Assert.Equal((45m, 315m, -270m, 45m, 315m, 45m, 315m, true), (certificate.OutputTaxPerVat201, certificate.InputTaxPerVat201, certificate.NetVatPerVat201,
+            certificate.OutputTaxPerTrialBalance, certificate.InputTaxPerTrialBalance, certificate.OutputScheduleTotal, certificate.InputScheduleTotal, certificate.SchedulesMatchJournals));
+        Assert.Subset(vat201.ToHashSet(), new HashSet<string> { "Box 1 - Standard rated supplies (incl VAT),345.00", "Box 2 - Zero rated supplies,300.00",
+            "Box 4 - Total output tax,45.00", "Box 14 - Total input tax for period,315.00", "Box 15 - Net VAT payable/(refund),-270.00", "Reconciled,True" });
     }
 
     [Fact]

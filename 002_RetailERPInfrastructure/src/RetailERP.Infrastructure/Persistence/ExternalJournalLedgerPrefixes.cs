@@ -10,6 +10,9 @@ public static class ExternalJournalLedgerPrefixes
     /// <summary>Sale journal key prefix (see <c>InvoicePostingQueries.BuildSaleJournalKey</c>).</summary>
     public const string SalesInvoicePrefix = "SALE|";
 
+    /// <summary>Customer credit note journal reference prefix (see <c>PostCustomerCreditNoteHandler</c>).</summary>
+    public const string CustomerCreditNotePrefix = "CN|";
+
     public const string AccountsReceivablePrefix = CompanyGlCodes.DefaultAccountsReceivable;
 
     /// <summary>Control account codes such as <c>AR-CTRL-1000</c>.</summary>

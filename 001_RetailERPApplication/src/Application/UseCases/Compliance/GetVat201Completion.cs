@@ -85,7 +85,7 @@ public sealed class GetVat201Completion
         var otherInput = 0m;
         var totalInputAllocated = Round2(capitalGoodsInput + standardExpensesInput + standardInput + importedServicesInput + standardSubInput + otherInput);
         var netVat = Round2(outputVat - totalInputAllocated);
-        var reconciliationDifference = outputVat == vatOutputOpening && closingOutputVat == vatInputOpening;
+        var reconciliationDifference = outputVat == vatOutputOpening && Round2(inputSchedule.Sum(x => x.VatAmount)) == vatInputOpening;
 
         return new Vat201CompletionDto(
             fromUtc,

@@ -194,7 +194,7 @@ public sealed class PostSaleJournalEntry
         var lines = new List<JournalEntryLineDto>
         {
             new(arAccountId, Debit: arGross, Credit: 0m,
-                Memo: $"Sale Accounts Receivable (gross) CUS:{customerId} SALE:{saleId}", LineTotal: arGross),
+                Memo: $"Sale Accounts Receivable (gross) CUS:{customerId} SALE:{saleId}", LineTotal: arGross, TaxAmount: vatAmount),
             new(salesAccountId, Debit: 0m, Credit: revenueCreditAmount,
                 Memo: $"Sale Revenue SALE:{saleId}")
         };

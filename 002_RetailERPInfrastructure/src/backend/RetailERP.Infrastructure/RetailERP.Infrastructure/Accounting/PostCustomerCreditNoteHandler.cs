@@ -153,7 +153,7 @@ public class PostCustomerCreditNoteHandler
       Lines = new List<JournalEntryLineEntity>
       {
     new JournalEntryLineEntity { Id = Guid.NewGuid(), AccountId = revId, Description = "Credit note " + cnNumber + " — sales reversal", Debit = subTotal, Credit = 0m, TargetCode = cnNumber },
-    new JournalEntryLineEntity { Id = Guid.NewGuid(), AccountId = arId, Description = "Credit note " + cnNumber + " — AR reduction", Debit = 0m, Credit = grandTotal, TargetCode = cnNumber },
+    new JournalEntryLineEntity { Id = Guid.NewGuid(), AccountId = arId, Description = "Credit note " + cnNumber + " — AR reduction", Debit = 0m, Credit = grandTotal, TargetCode = cnNumber, LineTotal = -grandTotal, TaxAmount = -vatTotal },
       }
     };
 

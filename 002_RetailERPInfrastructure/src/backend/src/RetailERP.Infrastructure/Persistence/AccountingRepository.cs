@@ -152,6 +152,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
                 .Select(l => new
                 {
                     l.LineTotal,
+                    TaxAmount = (decimal?)l.TaxAmount,
                     VatCodeId = l.TaxCategory != null ? (Guid?)l.TaxCategory.Id : null
                 }))
             .ToListAsync(cancellationToken);
@@ -166,6 +167,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
                 .SelectMany(i => i.Lines.Select(l => new
                 {
                     l.LineTotal,
+                    TaxAmount = (decimal?)null,
                     VatCodeId = (Guid?)null
                 }))
                 .ToListAsync(cancellationToken);
@@ -179,7 +181,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
         }
 
         var grouped = lineSnapshots
-            .Select(line =>
+            .SelectMany(line =>
             {
                 var category = "StandardRated";
                 if (line.VatCodeId.HasValue && taxRateById.TryGetValue(line.VatCodeId.Value, out var tax))
@@ -187,20 +189,19 @@ public sealed partial class AccountingRepository : IAccountingRepository
                     category = tax.SarsVatCategory.ToString();
                 }
 
-                return new { CategoryKey = category, line.LineTotal };
-            })
-            .GroupBy(x => x.CategoryKey)
-            .Select(g =>
-            {
-                var category = g.Key;
                 var defaultRate = 15m;
                 var taxRate = taxRates.FirstOrDefault(t => t.SarsVatCategory.ToString() == category)?.RatePercent;
                 if (taxRate.HasValue) defaultRate = taxRate.Value;
 
-                var rateMultiplier = defaultRate == 0m ? 1m : 1m + defaultRate / 100m;
-                var grossTotal = g.Sum(x => x.LineTotal);
-                var output = grossTotal / rateMultiplier;
-                var vat = grossTotal - output;
+                return SplitDebtorsLineByVatCategory(category, defaultRate, line.LineTotal, line.TaxAmount);
+            })
+            .GroupBy(x => x.Category)
+            .Select(g =>
+            {
+                var category = g.Key;
+                var grossTotal = g.Sum(x => x.Gross);
+                var output = g.Sum(x => x.Output);
+                var vat = g.Sum(x => x.Vat);
 
                 return new VatSalesCategoryTotalDto(
                     category,
@@ -211,6 +212,35 @@ public sealed partial class AccountingRepository : IAccountingRepository
             .ToList();
 
         return grouped;
+    }
+
+    /// <summary>
+    /// A debtors line's gross by SARS category. A sale or credit note carries its own VAT (TaxAmount, negative on a
+    /// credit note): the part of the gross that VAT is on, grossed up at the standard rate, is standard-rated and the
+    /// rest zero-rated. A line of another category, or one without its VAT (invoices read without journals), has the
+    /// category's rate backed out of its gross.
+    /// </summary>
+    private static IEnumerable<(string Category, decimal Output, decimal Vat, decimal Gross)> SplitDebtorsLineByVatCategory(
+        string category,
+        decimal ratePercent,
+        decimal gross,
+        decimal? taxAmount)
+    {
+        if (category != "StandardRated" || taxAmount is not decimal vat || ratePercent == 0m)
+        {
+            var output = ratePercent == 0m ? gross : gross / (1m + ratePercent / 100m);
+            yield return (category, output, gross - output, gross);
+            yield break;
+        }
+
+        // Wholly standard-rated when the gross's VAT at the standard rate rounds to the line's VAT.
+        var standardIncl = vat == 0m ? 0m
+            : Math.Round(gross * ratePercent / (100m + ratePercent), 2, MidpointRounding.AwayFromZero) == vat ? gross
+            : Math.Round(vat * (100m + ratePercent) / ratePercent, 2, MidpointRounding.AwayFromZero);
+        if (standardIncl != 0m)
+            yield return (category, standardIncl - vat, vat, standardIncl);
+        if (gross != standardIncl)
+            yield return ("ZeroRated", gross - standardIncl, 0m, gross - standardIncl);
     }
 
     public async Task<(Guid Id, string Code, Guid AccountId)?> ResolveFinancialPeriodAsync(
@@ -256,7 +286,8 @@ public sealed partial class AccountingRepository : IAccountingRepository
                 e.EntryDateUtc >= fromUtc &&
                 e.EntryDateUtc <= toUtc &&
                 !string.IsNullOrWhiteSpace(e.Reference) &&
-                e.Reference!.StartsWith(ExternalJournalLedgerPrefixes.SalesInvoicePrefix) &&
+                (e.Reference!.StartsWith(ExternalJournalLedgerPrefixes.SalesInvoicePrefix) ||
+                 e.Reference!.StartsWith(ExternalJournalLedgerPrefixes.CustomerCreditNotePrefix)) &&
                 e.Lines.Any(l => l.Account.SubLedgerType == "Customer"))
             .SelectMany(e => e.Lines
                 .Where(l => l.Account.SubLedgerType == "Customer"), (e, l) => new
@@ -269,7 +300,8 @@ public sealed partial class AccountingRepository : IAccountingRepository
                         ? (e.Memo ?? string.Empty)
                         : l.Description,
                     VatCodeId = l.TaxCategory != null ? (Guid?)l.TaxCategory.Id : null,
-                    l.LineTotal
+                    l.LineTotal,
+                    TaxAmount = (decimal?)l.TaxAmount
                 })
                 .Select(x => new
                 {
@@ -279,7 +311,8 @@ public sealed partial class AccountingRepository : IAccountingRepository
                     ProductCode = x.ProductCode ?? string.Empty,
                     x.Description,
                     x.VatCodeId,
-                    x.LineTotal
+                    x.LineTotal,
+                    x.TaxAmount
                 })
             .OrderBy(x => x.InvoiceDate)
             .ThenBy(x => x.InvoiceNumber)
@@ -300,7 +333,8 @@ public sealed partial class AccountingRepository : IAccountingRepository
                     ProductCode = l.ProductCode ?? string.Empty,
                     Description = string.IsNullOrWhiteSpace(l.Description) ? (_db.Products.Where(p => p.Id == l.ProductId).Select(p => p.Sku + " - " + p.Name).FirstOrDefault() ?? string.Empty) : l.Description,
                     VatCodeId = (Guid?)null,
-                    LineTotal = l.LineTotal
+                    LineTotal = l.LineTotal,
+                    TaxAmount = (decimal?)null
                 })
                 .OrderBy(x => x.InvoiceDate)
                 .ThenBy(x => x.InvoiceNumber)
@@ -312,7 +346,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
         }
 
         return rows
-            .Select(row =>
+            .SelectMany(row =>
             {
                 var category = "StandardRated";
                 var ratePercent = 15m;
@@ -323,21 +357,17 @@ public sealed partial class AccountingRepository : IAccountingRepository
                     ratePercent = tax.RatePercent;
                 }
 
-                var rateMultiplier = ratePercent == 0m ? 1m : 1m + ratePercent / 100m;
-                var gross = row.LineTotal;
-                var output = gross / rateMultiplier;
-                var vat = gross - output;
-
-                return new VatOutputScheduleLineDto(
-                    row.InvoiceDate,
-                    row.InvoiceNumber,
-                    row.CustomerName,
-                    row.ProductCode,
-                    row.Description,
-                    category,
-                    Math.Round(output, 2, MidpointRounding.AwayFromZero),
-                    Math.Round(vat, 2, MidpointRounding.AwayFromZero),
-                    Math.Round(gross, 2, MidpointRounding.AwayFromZero));
+                return SplitDebtorsLineByVatCategory(category, ratePercent, row.LineTotal, row.TaxAmount)
+                    .Select(part => new VatOutputScheduleLineDto(
+                        row.InvoiceDate,
+                        row.InvoiceNumber,
+                        row.CustomerName,
+                        row.ProductCode,
+                        row.Description,
+                        part.Category,
+                        Math.Round(part.Output, 2, MidpointRounding.AwayFromZero),
+                        Math.Round(part.Vat, 2, MidpointRounding.AwayFromZero),
+                        Math.Round(part.Gross, 2, MidpointRounding.AwayFromZero)));
             })
             .ToList();
     }
@@ -359,9 +389,9 @@ public sealed partial class AccountingRepository : IAccountingRepository
             .Where(e =>
                 e.EntryDateUtc >= fromUtc &&
                 e.EntryDateUtc <= toUtc &&
-                e.Lines.Any(l => l.Account.SubLedgerType == "Supplier" && l.Credit > 0))
+                e.Lines.Any(l => l.Account.SubLedgerType == "Supplier" && (l.Credit > 0 || l.TaxAmount < 0)))
             .SelectMany(e => e.Lines
-                .Where(l => l.Account.SubLedgerType == "Supplier" && l.Credit > 0), (e, l) => new
+                .Where(l => l.Account.SubLedgerType == "Supplier" && (l.Credit > 0 || l.TaxAmount < 0)), (e, l) => new
                 {
                     Date = e.EntryDateUtc,
                     GrvNumber = e.Reference ?? "JE-" + e.Id,
@@ -371,9 +401,9 @@ public sealed partial class AccountingRepository : IAccountingRepository
                         ? (e.Memo ?? string.Empty)
                         : l.Description,
                     VatCodeId = l.TaxCategory != null ? (Guid?)l.TaxCategory.Id : null,
-                    CostExVat = l.Credit - l.TaxAmount,
+                    CostExVat = l.Credit - l.Debit - l.TaxAmount,
                     VatAmount = l.TaxAmount,
-                    CostInclVat = l.Credit
+                    CostInclVat = l.Credit - l.Debit
                 })
             .OrderBy(x => x.Date)
             .ThenBy(x => x.GrvNumber)
