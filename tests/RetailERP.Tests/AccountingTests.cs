@@ -189,7 +189,11 @@ public sealed class AccountingTests : IDisposable
         var march = await New<CloseFinancialPeriod>().ExecuteAsync();
         await Journal("J000003", march.StartDate, ("1110", 50m, 0m), ("4100", 0m, 50m));
 
+        // As YearEndControlWindow opens: the preview shows the figures Execute posts, and posts nothing.
+        var preview = await New<GenerateYearEndClosingEntries>().PreviewAsync();
+        Assert.DoesNotContain(await New<IAccountingRepository>().SearchJournalEntriesAsync(null, null, null, 0, 100), j => j.JournalNumber.StartsWith("YE"));
         var result = await New<GenerateYearEndClosingEntries>().ExecuteAsync();
+        Assert.Equal(result, preview with { Message = result.Message, CurrentPeriod = result.CurrentPeriod });
         Assert.Equal((Fy - 1, 700m, $"YEC-{Fy - 1}", 3, 1000m, 1000m, $"YEO-{Fy}", 2, 700m, 700m),
             (result.ClosingFinancialYear, result.ProfitAndLossNetMovement, result.ClosingJournalNumber, result.ClosingLineCount, result.ClosingJournalTotalDebit,
              result.ClosingJournalTotalCredit, result.OpeningJournalNumber, result.OpeningLineCount, result.OpeningJournalTotalDebit, result.OpeningJournalTotalCredit));
@@ -199,6 +203,27 @@ public sealed class AccountingTests : IDisposable
         Assert.Equal((0m, 0m, -700m), (lastYear["4100"], lastYear["6100"], lastYear["3200"]));
         var thisMarch = await Tb();
         Assert.Equal((750m, -50m, -700m), (thisMarch["1110"], thisMarch["4100"], thisMarch["3200"]));
+    }
+
+    [Fact]
+    public async Task EveryYearEndCarriesRetainedEarningsForward()
+    {
+        await SetUpAsync();
+        // Last year and this year closed in turn, each with a sale banked in its February (period 12).
+        GenerateYearEndClosingEntries.Result result = null!;
+        foreach (var (year, sale) in new[] { (Fy - 1, 1000m), (Fy, 400m) })
+        {
+            var sp = _books.Scope();
+            await sp.GetRequiredService<IAccountingRepository>().SetCurrentFinancialPeriodAsync(year, 12);
+            await sp.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
+            await Journal($"J{year}", new DateTime(year + 1, 2, 15), ("1110", sale, 0m), ("4100", 0m, sale));
+            await New<CloseFinancialPeriod>().ExecuteAsync();
+            result = await New<GenerateYearEndClosingEntries>().ExecuteAsync();
+        }
+
+        Assert.Equal((Fy, 400m, $"YEO-{Fy + 1}", 1400m), (result.ClosingFinancialYear, result.ProfitAndLossNetMovement, result.OpeningJournalNumber, result.OpeningJournalTotalCredit));
+        var nextMarch = await Tb(new DateTime(Fy + 1, 3, 1), new DateTime(Fy + 1, 3, 1));
+        Assert.Equal((1400m, -1400m), (nextMarch["1110"], nextMarch["3200"]));
     }
 
     [Fact]

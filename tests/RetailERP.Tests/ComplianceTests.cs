@@ -68,12 +68,17 @@ public sealed class ComplianceTests : IDisposable
         await sp.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
         await accounting.SetCurrentFinancialPeriodAsync(year + 1, 1);
         await sp.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
+        // An account renamed with a comma in its name.
+        var db = sp.GetRequiredService<RetailErpDbContext>();
+        (await db.Accounts.SingleAsync(a => a.Code == "6300")).Name = "Rates, Taxes";
+        await db.SaveChangesAsync();
 
         var export = await sp.GetRequiredService<ExportYearEndAuditReport>().ExecuteAsync();
 
         var rows = export.Content.Split(Environment.NewLine).Where(l => l.Length > 0 && char.IsDigit(l[0])).ToList();
         Assert.NotEmpty(rows);
-        Assert.All(rows, r => Assert.Equal(4, r.Split(',').Length));
+        Assert.All(rows, r => Assert.Matches("^[0-9]+,\"[^\"]+\",[0-9.]+,[0-9.]+$", r));
+        Assert.Contains("6300,\"Rates, Taxes\",0.00,0.00", rows);
         Assert.Contains(rows, r => r.StartsWith("1200,") && r.EndsWith(",11500.00,0.00"));
         Assert.Contains(rows, r => r.StartsWith("4100,") && r.EndsWith(",0.00,10000.00"));
     }

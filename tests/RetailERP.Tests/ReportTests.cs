@@ -31,7 +31,8 @@ public sealed class ReportTests : IDisposable
         typeof(PostSaleJournalEntry), typeof(AcceptInvoice), typeof(PostGrvJournalEntry), typeof(CreateGrv), typeof(PostCustomerReceiptJournalEntry),
         typeof(PostSupplierPaymentJournalEntry), typeof(GetCashBankBalances), typeof(GetVatSummary), typeof(GetIncomeStatement), typeof(GetTrialBalance),
         typeof(RunSystemValidationCheck), typeof(AddJournalEntry), typeof(GetBalanceSheet), typeof(GetCashFlowStatement), typeof(SaveBudgetWorksheet),
-        typeof(GetBudgetVsActual), typeof(ResolveFinancialPeriodDateRange), typeof(GetGeneralLedger), typeof(GetSalesRegister));
+        typeof(GetBudgetVsActual), typeof(ResolveFinancialPeriodDateRange), typeof(GetGeneralLedger), typeof(GetSalesRegister), typeof(CloseFinancialPeriod),
+        typeof(GenerateYearEndClosingEntries), typeof(GetYearEndAuditReport));
 
     public void Dispose() => _books.Dispose();
 
@@ -70,11 +71,11 @@ public sealed class ReportTests : IDisposable
         _customerId, "CUS001", amount, when, "RCT1", PaymentMethod.BANK, CompanyGlCodes.DefaultAccountsReceivable));
 
     // As CreateJournalEntryDialog posts a two-line journal.
-    private Task<JournalEntryDto> Journal(string debitCode, string creditCode, decimal amount) => InScope(async sp =>
+    private Task<JournalEntryDto> Journal(string debitCode, string creditCode, decimal amount, DateTime? date = null) => InScope(async sp =>
     {
         var accounting = sp.GetRequiredService<IAccountingRepository>();
         var (dr, cr) = ((await accounting.GetAccountByCodeAsync(debitCode)).Id, (await accounting.GetAccountByCodeAsync(creditCode)).Id);
-        return await sp.GetRequiredService<AddJournalEntry>().ExecuteAsync(new JournalEntryDto(Guid.NewGuid(), "JNL" + debitCode, Today.AddHours(8), "JOURNAL",
+        return await sp.GetRequiredService<AddJournalEntry>().ExecuteAsync(new JournalEntryDto(Guid.NewGuid(), "JNL" + debitCode, date ?? Today.AddHours(8), "JOURNAL",
             [new JournalEntryLineDto(dr, amount, 0m, "Journal"), new JournalEntryLineDto(cr, 0m, amount, "Journal")], amount, amount));
     });
 
@@ -82,6 +83,26 @@ public sealed class ReportTests : IDisposable
     private Task<(DateTime From, DateTime To)> WindowDates() => InScope(async sp =>
         (DateTime.SpecifyKind((await sp.GetRequiredService<IAccountingRepository>().GetCurrentFinancialPeriodAsync()).StartDate.Date, DateTimeKind.Utc),
          ResolveFinancialPeriodDateRange.ToEndOfDayUtc(Today)));
+
+    // Last year's February (period 12) current: a sale and its receipt into the bank; then this year's period 1, with capital
+    // paid into cash on its first day. Reads the figures before and after the year-end closes last year.
+    private async Task<(string Before, string After)> AroundTheYearEnd(Func<IServiceProvider, Task<string>> figures)
+    {
+        await SetUpAsync();
+        await InScope(async sp =>
+        {
+            await sp.GetRequiredService<IAccountingRepository>().SetCurrentFinancialPeriodAsync(Fy - 1, 12);
+            return await sp.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
+        });
+        await Invoice("INV0001", new DateTime(Fy, 2, 15), 100m);
+        await Receipt(115m, new DateTime(Fy, 2, 20));
+        var march = await InScope(sp => sp.GetRequiredService<CloseFinancialPeriod>().ExecuteAsync());
+        await Journal("1100", "3100", 1000m, march.StartDate);
+
+        var before = await InScope(figures);
+        await InScope(sp => sp.GetRequiredService<GenerateYearEndClosingEntries>().ExecuteAsync());
+        return (before, await InScope(figures));
+    }
 
     private static DateTime OtherPeriod => FinancialYearCalendar.PeriodNumberFor(Today, 3) > 1 ? Today.AddMonths(-1) : Today.AddMonths(1);
 
@@ -191,6 +212,37 @@ public sealed class ReportTests : IDisposable
 
         var nextDay = await InScope(sp => sp.GetRequiredService<GetCashBankBalances>().ExecuteAsync(Today.AddDays(1), Today.AddDays(1)));
         Assert.Equal(600m, nextDay.Rows.Single(r => r.AccountCode == "1110").OpeningBalance);
+    }
+
+    [Fact]
+    public async Task CashAndBankReadTheSameAfterTheYearEnd()
+    {
+        // The window's default (the current period, this year's first), and the year's second day.
+        var (before, after) = await AroundTheYearEnd(async sp => string.Join(" ",
+            (await sp.GetRequiredService<GetCashBankBalances>().ExecuteAsync(null, null)).Rows
+                .Concat((await sp.GetRequiredService<GetCashBankBalances>().ExecuteAsync(new DateTime(Fy, 3, 2), new DateTime(Fy, 3, 2))).Rows)
+                .Select(r => $"{r.AccountCode}:{r.OpeningBalance:0}+{r.MoneyIn:0}-{r.MoneyOut:0}={r.ClosingBalance:0}")));
+
+        const string expected = "1100:0+1000-0=1000 1110:115+0-0=115 1100:1000+0-0=1000 1110:115+0-0=115";
+        Assert.Equal((expected, expected), (before, after));
+    }
+
+    [Fact]
+    public async Task StatementsOfAYearReadTheSameAfterTheYearEnd()
+    {
+        // Last year's income statement and cash flow, this year's cash flow, and the year-end audit report's profit.
+        var (before, after) = await AroundTheYearEnd(async sp =>
+        {
+            var income = await sp.GetRequiredService<GetIncomeStatement>().ExecuteAsync(Fy - 1);
+            var lastYear = await sp.GetRequiredService<GetCashFlowStatement>().ExecuteAsync(Fy - 1);
+            var thisYear = await sp.GetRequiredService<GetCashFlowStatement>().ExecuteAsync(Fy);
+            var audit = await sp.GetRequiredService<GetYearEndAuditReport>().ExecuteAsync();
+            return $"{income.TotalRevenue:0}/{income.TotalExpenses:0}/{income.NetProfitOrLoss:0} {lastYear.NetProfitOrLoss:0}/{lastYear.NetChangeInCash:0} " +
+                   $"{thisYear.NetChangeInCash:0} {audit.ProfitAndLossNetMovement:0}";
+        });
+
+        const string expected = "100/60/40 40/115 1000 40";
+        Assert.Equal((expected, expected), (before, after));
     }
 
     [Fact]

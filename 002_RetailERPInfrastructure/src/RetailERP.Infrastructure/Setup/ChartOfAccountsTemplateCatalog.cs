@@ -36,8 +36,8 @@ public static class ChartOfAccountsTemplateCatalog
     private static IReadOnlyList<(string Code, string Name)> SouthAfricaStandard() =>
     [
         ("1000", "Assets - Control"),
-        ("1100", "Bank - Current Account"),
-        ("1110", "Cash on Hand"),
+        ("1100", "Cash on Hand"),
+        ("1110", "Bank - Current Account"),
         ("1200", "Accounts Receivable (Debtors) - Control"),
         ("1300", "Inventory - Control"),
         ("2000", "Liabilities - Control"),

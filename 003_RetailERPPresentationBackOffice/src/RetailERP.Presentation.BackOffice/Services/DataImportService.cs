@@ -665,7 +665,7 @@ public sealed class DataImportService
         {
             Id = Guid.NewGuid(),
             JournalNumber = opJnl,
-            EntryDateUtc = cutoverDate.ToUniversalTime(),
+            EntryDateUtc = DateTime.SpecifyKind(cutoverDate.Date, DateTimeKind.Utc),
             Reference = "MIGRATION-OPENBAL",
             Memo = $"Migration opening balances — cutover {cutoverDate:yyyy-MM-dd}",
             TotalDebit = journalLines.Sum(l => l.Debit),
@@ -784,7 +784,7 @@ public sealed class DataImportService
         {
             Id = Guid.NewGuid(),
             JournalNumber = nextNo,
-            EntryDateUtc = cutoverDate.ToUniversalTime(),
+            EntryDateUtc = DateTime.SpecifyKind(cutoverDate.Date, DateTimeKind.Utc),
             Reference = "MIGRATION-PERIOD",
             Memo = $"GL {periodCol} balances — cutover {cutoverDate:yyyy-MM-dd}",
             TotalDebit = journalLines.Sum(l => l.Debit),
@@ -954,7 +954,7 @@ public sealed class DataImportService
         {
             Id = Guid.NewGuid(),
             JournalNumber = nextNo,
-            EntryDateUtc = cutoverDate.ToUniversalTime(),
+            EntryDateUtc = DateTime.SpecifyKind(cutoverDate.Date, DateTimeKind.Utc),
             Reference = "MIGRATION-DEBTORS",
             Memo = $"Debtor opening balances — cutover {cutoverDate:yyyy-MM-dd}",
             Lines = journalLines,
@@ -1065,7 +1065,7 @@ public sealed class DataImportService
         {
             Id = Guid.NewGuid(),
             JournalNumber = nextNo,
-            EntryDateUtc = cutoverDate.ToUniversalTime(),
+            EntryDateUtc = DateTime.SpecifyKind(cutoverDate.Date, DateTimeKind.Utc),
             Reference = "MIGRATION-CREDITORS",
             Memo = $"Creditor opening balances — cutover {cutoverDate:yyyy-MM-dd}",
             Lines = journalLines,

@@ -1,3 +1,6 @@
+using RetailERP.Application.Abstractions.Persistence;
+using RetailERP.Application.Dtos.Accounting;
+
 namespace RetailERP.Application.UseCases.Accounting;
 
 /// <summary>
@@ -14,5 +17,58 @@ public static class AccountingCarryForwardJournal
                && (reference.StartsWith("OPENING:", StringComparison.OrdinalIgnoreCase)
                    || reference.StartsWith("OPENING BALANCE", StringComparison.OrdinalIgnoreCase)
                    || reference.StartsWith("OPENING BALANCES", StringComparison.OrdinalIgnoreCase));
+    }
+
+    /// <summary>
+    /// Identifies the year-end closing journal that moves a financial year's profit or loss to retained earnings.
+    /// </summary>
+    public static bool IsYearEndClosingReference(string? reference)
+    {
+        return reference is not null && reference.StartsWith("YEAR-END:", StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
+    /// The year-end's journals (carry-forward batches and closing journals) posted from <paramref name="fromUtc"/> up to
+    /// <paramref name="toUtc"/> (inclusive), which reports of the ledger's own movements leave out.
+    /// </summary>
+    public static async Task<IReadOnlyList<JournalEntryDto>> GetYearEndJournalsAsync(
+        IAccountingRepository accounting,
+        DateTime? fromUtc,
+        DateTime? toUtc,
+        CancellationToken ct = default)
+    {
+        var journals = new List<JournalEntryDto>();
+        foreach (var reference in new[] { "OPENING", "YEAR-END:" })
+        {
+            journals.AddRange((await accounting.SearchJournalEntriesAsync(fromUtc, toUtc, reference, 0, int.MaxValue, ct).ConfigureAwait(false))
+                .Where(j => IsOpeningBalanceReference(j.Reference) || IsYearEndClosingReference(j.Reference)));
+        }
+
+        return journals;
+    }
+
+    /// <summary>
+    /// The financial year's trial balance less its year-end journals: the year's own movements, the same before and after
+    /// the year-end (the balance sheet and the year-end itself read the whole trial balance).
+    /// </summary>
+    public static async Task<IReadOnlyList<AccountBalanceDto>> GetOwnMovementsForFinancialYearAsync(
+        IAccountingRepository accounting,
+        int financialYear,
+        CancellationToken ct = default)
+    {
+        var balances = await accounting.GetTrialBalanceForFinancialYearAsync(financialYear, ct).ConfigureAwait(false);
+        var first = await accounting.GetFinancialPeriodAsync(financialYear, 1, ct).ConfigureAwait(false);
+        var last = await accounting.GetFinancialPeriodAsync(financialYear, 12, ct).ConfigureAwait(false);
+        var lines = (await GetYearEndJournalsAsync(accounting, first.StartDate.Date, last.EndDate.Date.AddDays(1).AddTicks(-1), ct).ConfigureAwait(false))
+            .SelectMany(j => j.Lines)
+            .ToList();
+
+        return balances
+            .Select(b => b with
+            {
+                Debit = b.Debit - lines.Where(l => l.AccountId == b.AccountId).Sum(l => l.Debit),
+                Credit = b.Credit - lines.Where(l => l.AccountId == b.AccountId).Sum(l => l.Credit)
+            })
+            .ToList();
     }
 }

@@ -29,7 +29,7 @@ public sealed class ExportYearEndAuditReport
         sb.AppendLine("AccountCode,AccountName,Debit,Credit");
         foreach (var line in report.ProfitAndLossAccounts)
         {
-            sb.AppendLine(FormattableString.Invariant($"{line.AccountCode},{line.AccountName},{line.Debit:F2},{line.Credit:F2}"));
+            sb.AppendLine(FormattableString.Invariant($"{line.AccountCode},\"{line.AccountName.Replace("\"", "\"\"")}\",{line.Debit:F2},{line.Credit:F2}"));
         }
         sb.AppendLine();
         sb.AppendLine($"P&L Totals: Debit={report.ProfitAndLossTotalDebit:N2}, Credit={report.ProfitAndLossTotalCredit:N2}");
@@ -39,7 +39,7 @@ public sealed class ExportYearEndAuditReport
         sb.AppendLine("AccountCode,AccountName,Debit,Credit");
         foreach (var line in report.BalanceSheetAccounts)
         {
-            sb.AppendLine(FormattableString.Invariant($"{line.AccountCode},{line.AccountName},{line.Debit:F2},{line.Credit:F2}"));
+            sb.AppendLine(FormattableString.Invariant($"{line.AccountCode},\"{line.AccountName.Replace("\"", "\"\"")}\",{line.Debit:F2},{line.Credit:F2}"));
         }
         sb.AppendLine();
         sb.AppendLine($"Balance Sheet Totals: Debit={report.BalanceSheetTotalDebit:N2}, Credit={report.BalanceSheetTotalCredit:N2}");

@@ -22,7 +22,12 @@ public sealed class GenerateYearEndClosingEntries
         _audit = audit;
     }
 
-    public async Task<Result> ExecuteAsync(CancellationToken cancellationToken = default)
+    /// <summary>Builds and checks both journals and returns their figures, posting nothing (the window's preview).</summary>
+    public Task<Result> PreviewAsync(CancellationToken cancellationToken = default) => RunAsync(false, cancellationToken);
+
+    public Task<Result> ExecuteAsync(CancellationToken cancellationToken = default) => RunAsync(true, cancellationToken);
+
+    private async Task<Result> RunAsync(bool post, CancellationToken cancellationToken)
     {
         var currentPeriod = await _accounting.GetCurrentFinancialPeriodAsync(cancellationToken);
         if (currentPeriod is null)
@@ -122,7 +127,7 @@ public sealed class GenerateYearEndClosingEntries
             TotalDebit: closingJournalTotalDebit,
             TotalCredit: closingJournalTotalCredit);
 
-        var closingResult = await _accounting.AddJournalEntryAsync(closingRequest, cancellationToken);
+        var closingResult = post ? await _accounting.AddJournalEntryAsync(closingRequest, cancellationToken) : closingRequest;
         ValidatePostedJournal("closing", closingResult, closingJournalTotalDebit, closingJournalTotalCredit, closingLines.Count);
 
         var openingLines = new List<JournalEntryLineDto>();
@@ -143,12 +148,14 @@ public sealed class GenerateYearEndClosingEntries
                 Memo: "Opening balance"));
         }
 
-        if (pnlNet != 0)
+        // Retained earnings carry their brought-forward balance plus the year's profit or loss.
+        var retainedNet = balanceSheetBalances.Where(x => x.AccountId == retained.Id).Sum(x => x.Credit - x.Debit) + pnlNet;
+        if (retainedNet != 0)
         {
             openingLines.Add(new JournalEntryLineDto(
                 AccountId: retained.Id,
-                Debit: pnlNet < 0 ? Math.Abs(pnlNet) : 0m,
-                Credit: pnlNet > 0 ? pnlNet : 0m,
+                Debit: retainedNet < 0 ? Math.Abs(retainedNet) : 0m,
+                Credit: retainedNet > 0 ? retainedNet : 0m,
                 Memo: "Opening retained earnings"));
         }
 
@@ -172,12 +179,13 @@ public sealed class GenerateYearEndClosingEntries
             TotalDebit: openingJournalTotalDebit,
             TotalCredit: openingJournalTotalCredit);
 
-        var openingResult = await _accounting.AddJournalEntryAsync(openingRequest, cancellationToken);
+        var openingResult = post ? await _accounting.AddJournalEntryAsync(openingRequest, cancellationToken) : openingRequest;
         ValidatePostedJournal("opening", openingResult, openingJournalTotalDebit, openingJournalTotalCredit, openingLines.Count);
 
-        await _uow.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        if (post)
+            await _uow.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
 
-        if (_audit is not null)
+        if (post && _audit is not null)
         {
             await _audit.RecordAsync(
                 "Closed",
@@ -211,7 +219,9 @@ public sealed class GenerateYearEndClosingEntries
             ClosingJournalTotalCredit: closingJournalTotalCredit,
             OpeningJournalTotalDebit: openingJournalTotalDebit,
             OpeningJournalTotalCredit: openingJournalTotalCredit,
-            Message: $"Year-end posted safely for {closingYear}. Opening balances posted for {openingYear}. Closing lines: {closingLines.Count}. Opening lines: {openingLines.Count}.",
+            Message: post
+                ? $"Year-end posted safely for {closingYear}. Opening balances posted for {openingYear}. Closing lines: {closingLines.Count}. Opening lines: {openingLines.Count}."
+                : $"Year-end preview for {closingYear}: nothing is posted until you execute it. Closing lines: {closingLines.Count}. Opening lines: {openingLines.Count}.",
             CurrentPeriod: currentPeriod);
     }
 

@@ -63,15 +63,22 @@ public sealed class GetCashBankBalances
             toUtc: to,
             ct).ConfigureAwait(false);
 
+        // Carry-forward journals repeat balances the ledger already holds: leave them out of both.
+        var carried = (await AccountingCarryForwardJournal.GetYearEndJournalsAsync(_accounting, null, to.AddDays(1).AddTicks(-1), ct).ConfigureAwait(false))
+            .SelectMany(j => j.Lines.Select(l => (Before: j.PostedUtc < from, l.AccountId, l.Debit, l.Credit)))
+            .ToList();
+
         var rows = new List<Row>(accounts.Count);
         foreach (var account in accounts.OrderBy(a => a.Code, StringComparer.OrdinalIgnoreCase))
         {
             openingTotals.TryGetValue(account.Id, out var opening);
             periodTotals.TryGetValue(account.Id, out var movement);
 
-            var opBal = opening.TotalDebit - opening.TotalCredit;
-            var moneyIn = movement.TotalDebit;
-            var moneyOut = movement.TotalCredit;
+            var accountCarried = carried.Where(c => c.AccountId == account.Id).ToList();
+
+            var opBal = opening.TotalDebit - opening.TotalCredit - accountCarried.Where(c => c.Before).Sum(c => c.Debit - c.Credit);
+            var moneyIn = movement.TotalDebit - accountCarried.Where(c => !c.Before).Sum(c => c.Debit);
+            var moneyOut = movement.TotalCredit - accountCarried.Where(c => !c.Before).Sum(c => c.Credit);
             var closing = opBal + moneyIn - moneyOut;
 
             rows.Add(new Row(

@@ -32,7 +32,7 @@ public sealed class GetCashFlowStatement
             throw new ArgumentOutOfRangeException(nameof(financialYear));
         }
 
-        var balances = await _accounting.GetTrialBalanceForFinancialYearAsync(financialYear, cancellationToken)
+        var balances = await AccountingCarryForwardJournal.GetOwnMovementsForFinancialYearAsync(_accounting, financialYear, cancellationToken)
             .ConfigureAwait(false);
 
         // Profit or Loss = Revenue (4000-4999) - Expenses (5000-6999)

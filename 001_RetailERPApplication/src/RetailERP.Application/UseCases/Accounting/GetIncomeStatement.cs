@@ -23,7 +23,7 @@ public sealed class GetIncomeStatement
         if (financialYear <= 0)
             throw new ArgumentOutOfRangeException(nameof(financialYear));
 
-        var balances = await _accounting.GetTrialBalanceForFinancialYearAsync(financialYear, cancellationToken).ConfigureAwait(false);
+        var balances = await AccountingCarryForwardJournal.GetOwnMovementsForFinancialYearAsync(_accounting, financialYear, cancellationToken).ConfigureAwait(false);
 
         // Revenue section (4000–4999): net = credit − debit
         var revenueRows = balances

@@ -67,7 +67,11 @@ public sealed class GetYearEndAuditReport
             closingFinancialYear,
             cancellationToken);
 
-        var profitAndLossAccounts = trialBalance
+        // The year's own profit and loss, whether or not its closing journal is posted.
+        var profitAndLossAccounts = (await AccountingCarryForwardJournal.GetOwnMovementsForFinancialYearAsync(
+                _accounting,
+                closingFinancialYear,
+                cancellationToken))
             .Where(IsProfitAndLossAccount)
             .OrderBy(
                 x => x.AccountCode,

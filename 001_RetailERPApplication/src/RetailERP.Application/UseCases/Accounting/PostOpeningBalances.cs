@@ -35,7 +35,7 @@ public sealed class PostOpeningBalances
         if (Math.Abs(totalDebit - totalCredit) > 0.01m)
             throw new InvalidOperationException($"Journal is not balanced. Debit: {totalDebit:N2}  Credit: {totalCredit:N2}");
 
-        var balanceDateUtc = cmd.BalanceDate.ToUniversalTime();
+        var balanceDateUtc = DateTime.SpecifyKind(cmd.BalanceDate.Date, DateTimeKind.Utc);
 
         var entry = new JournalEntryDto(
             Guid.NewGuid(),

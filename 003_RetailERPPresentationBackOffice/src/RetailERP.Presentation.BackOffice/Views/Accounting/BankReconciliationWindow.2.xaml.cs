@@ -78,6 +78,8 @@ public partial class BankReconciliationWindow : Window
         var matched = 0;
         if (autoMatchAfterImport && importedEntities.Count > 0)
         {
+            // Auto-match reads the statement rows on screen: load the lines just imported into them first.
+            await LoadStatementLinesAsync().ConfigureAwait(true);
             await LoadUnmatchedJournalEntriesAsync().ConfigureAwait(true);
             matched = await AutoMatchStatementLinesAsync(
                 importedEntities.Select(x => x.Id).ToList()).ConfigureAwait(true);

@@ -3,6 +3,7 @@ using System.Data;
 using System.Globalization;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using RetailERP.Application.Accounting;
 using RetailERP.Application.Dtos.Accounting;
 using RetailERP.Application.Security;
 using RetailERP.Application.UseCases.Accounting;
@@ -19,6 +20,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Accounting;
 public partial class MonthlyManagementPackWindow : Window
 {
     private bool _isUpdatingMonth;
+    private int _financialYearStartMonth = FinancialYearCalendar.DefaultStartMonth;
 
     public MonthlyManagementPackWindow()
     {
@@ -773,6 +775,7 @@ public partial class MonthlyManagementPackWindow : Window
         {
             using var scope = App.Services.CreateScope();
             var accounting = scope.ServiceProvider.GetRequiredService<RetailERP.Application.Abstractions.Persistence.IAccountingRepository>();
+            _financialYearStartMonth = await accounting.GetFinancialYearStartMonthAsync().ConfigureAwait(true);
             var current = await accounting.GetCurrentFinancialPeriodAsync().ConfigureAwait(true);
             if (current is null)
             {
@@ -917,7 +920,7 @@ public partial class MonthlyManagementPackWindow : Window
             return;
         }
 
-        OpenReport<IncomeStatementWindow>(win => win.ApplyYear(to.Year));
+        OpenReport<IncomeStatementWindow>(win => win.ApplyYear(FinancialYearCalendar.FinancialYearFor(to, _financialYearStartMonth)));
     }
 
     private void OpenBalanceSheet()
@@ -927,7 +930,7 @@ public partial class MonthlyManagementPackWindow : Window
             return;
         }
 
-        OpenReport<BalanceSheetWindow>(win => win.ApplyYear(to.Year));
+        OpenReport<BalanceSheetWindow>(win => win.ApplyYear(FinancialYearCalendar.FinancialYearFor(to, _financialYearStartMonth)));
     }
 
     private void OpenCashBank()

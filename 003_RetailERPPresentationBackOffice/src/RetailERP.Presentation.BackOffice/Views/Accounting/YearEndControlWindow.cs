@@ -123,7 +123,7 @@ public partial class YearEndControlWindow : Window
         {
             SetBusyUi(true, "Loading year-end preview...");
 
-            var result = await _generateYearEndClosingEntries.ExecuteAsync();
+            var result = await _generateYearEndClosingEntries.PreviewAsync();
 
             TxtCurrentFinancialYear.Text = result.CurrentPeriod.FinancialYear.ToString();
             TxtCurrentPeriod.Text = result.CurrentPeriod.PeriodNumber.ToString();

@@ -123,7 +123,7 @@ public partial class DisposeFixedAssetDialog : Window
 
             var request = new DisposeFixedAssetRequest(
                 _assetId,
-                DpDisposal.SelectedDate!.Value.ToUniversalTime(),
+                DateTime.SpecifyKind(DpDisposal.SelectedDate!.Value.Date, DateTimeKind.Utc),
                 proceeds,
                 proceedsAccount.Id,
                 gainLossAccount.Id,
