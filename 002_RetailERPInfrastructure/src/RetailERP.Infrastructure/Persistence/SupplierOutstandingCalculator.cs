@@ -13,8 +13,8 @@ namespace RetailERP.Infrastructure.Persistence;
 /// - SRV           → SRV journal: AP credit (grouped by SRV number)
 /// - Expenses      → supplier expense journal: AP credit (EXP|SUP:{supplierCode}|REF:{invoice}, memo SUPPLIEREXPENSE|...)
 /// - Take-on       → TakeOnOutstandingCalculator
-/// - Debit notes   → DebitNote journal memo: DEBITNOTE|{supplierDisplayName}|...
-/// - Credit notes  → TakeOnOutstandingCalculator supplier credit total, and faulty-stock credit notes (CRN|SUP:{supplierCode}|...)
+/// - Debit notes   → DebitNote journal memo: DEBITNOTE|{supplierDisplayName}|..., and faulty-stock credit notes (CRN|SUP:{supplierCode}|...)
+/// - Credit notes  → TakeOnOutstandingCalculator supplier credit total
 /// </summary>
 internal static class SupplierOutstandingCalculator
 {
@@ -198,11 +198,10 @@ internal static class SupplierOutstandingCalculator
             .Where(x => x.Id == supplierId)
             .Select(x => x.DisplayName)
             .FirstOrDefaultAsync(ct).ConfigureAwait(false);
-        var debitNoteTotal = await LoadSupplierDebitNoteTotalAsync(db, supplierDisplayName, asOf, ct)
+        var debitNoteTotal = await LoadSupplierDebitNoteTotalAsync(db, supplierDisplayName, normalizedSupplierCode, asOf, ct)
             .ConfigureAwait(false);
         var creditNoteTotal = await TakeOnOutstandingCalculator.GetSupplierCreditTotalAsync(db, normalizedSupplierCode, asOf, ct)
-            .ConfigureAwait(false)
-            + await LoadSupplierCreditNoteTotalAsync(db, normalizedSupplierCode, asOf, ct).ConfigureAwait(false);
+            .ConfigureAwait(false);
         var offsetTotal = debitNoteTotal + creditNoteTotal;
         if (offsetTotal > 0 && result.Count > 0)
         {
@@ -244,6 +243,7 @@ internal static class SupplierOutstandingCalculator
     private static async Task<decimal> LoadSupplierDebitNoteTotalAsync(
         RetailErpDbContext db,
         string? supplierDisplayName,
+        string normalizedSupplierCode,
         DateTime? asOfDate,
         CancellationToken ct)
     {
@@ -253,27 +253,10 @@ internal static class SupplierOutstandingCalculator
         }
 
         var prefix = "DEBITNOTE|" + supplierDisplayName.Trim() + "|";
+        // Faulty-stock credit notes lower what is owed as debit notes do.
+        var creditNotePrefix = "CRN|SUP:" + normalizedSupplierCode + "|";
         var query = db.JournalEntries.AsNoTracking()
-            .Where(j => j.Memo != null && j.Memo.StartsWith(prefix));
-
-        if (asOfDate.HasValue)
-        {
-            query = query.Where(j => j.EntryDateUtc.Date <= asOfDate.Value);
-        }
-
-        var total = await query.SumAsync(j => j.TotalDebit, ct).ConfigureAwait(false);
-        return Math.Round(total, 2, MidpointRounding.AwayFromZero);
-    }
-
-    private static async Task<decimal> LoadSupplierCreditNoteTotalAsync(
-        RetailErpDbContext db,
-        string normalizedSupplierCode,
-        DateTime? asOfDate,
-        CancellationToken ct)
-    {
-        var prefix = "CRN|SUP:" + normalizedSupplierCode + "|";
-        var query = db.JournalEntries.AsNoTracking()
-            .Where(j => j.Reference != null && j.Reference.StartsWith(prefix));
+            .Where(j => (j.Memo != null && j.Memo.StartsWith(prefix)) || (j.Reference != null && j.Reference.StartsWith(creditNotePrefix)));
 
         if (asOfDate.HasValue)
         {
