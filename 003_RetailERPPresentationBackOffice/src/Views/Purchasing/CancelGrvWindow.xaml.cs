@@ -185,8 +185,6 @@ public partial class CancelGrvWindow : Window
                 return;
             }
 
-            await ReverseGrvJournalsAsync(db, header.SupplierId, header.GrvNumber);
-
             // Reverse stock for each line
             foreach (var line in header.Lines)
             {
@@ -201,6 +199,8 @@ public partial class CancelGrvWindow : Window
 
                 await _addStockMovement.ExecuteAsync(movementDto);
             }
+
+            await ReverseGrvJournalsAsync(db, header.SupplierId, header.GrvNumber);
 
             // Delete the GRV
             db.GrvHeaders.Remove(header);
@@ -233,6 +233,7 @@ public partial class CancelGrvWindow : Window
 
     // Takes the GRV's journal and its expense-line journal (EXP-{grv}) out of payables, inventory and VAT input:
     // each is posted again through AddJournalEntry with debits and credits swapped and its VAT on payables negated.
+    // Called once the GRV's stock has been taken out, so a refused stock reversal leaves the ledger as it was.
     internal static async Task ReverseGrvJournalsAsync(RetailErpDbContext db, Guid supplierId, string grvNumber)
     {
         var supplierCode = (await db.Suppliers.AsNoTracking().Where(s => s.Id == supplierId).Select(s => s.SupplierCode).FirstAsync()).Trim();

@@ -86,4 +86,26 @@ public partial class ReceivePurchaseOrderDialog : Window
             MessageBox.Show(this, ex.ToString(), "Add Expense", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
+
+    // Amend: the original GRV's expense lines (account, amount ex VAT, VAT), read back from its EXP journal less its
+    // payables and VAT input lines, so that accepting the GRV unchanged posts them as they were.
+    private async Task LoadAmendExpenseLinesAsync()
+    {
+        var opts = new DbContextOptionsBuilder<RetailErpDbContext>().UseBooks(ResolveConnectionString()).Options;
+        await using var ctx = new RetailErpDbContext(opts);
+
+        var expenseReference = $"EXP|SUP:{_amendSupplierCode.Trim()}|REF:{_amendingGrvNumber}";
+        var vatInputCode = ResolveGlAccountCode(s => s.VatInput, "2210");
+        _expenseLines.AddRange(await ctx.JournalEntryLines
+            .AsNoTracking()
+            .Where(l => l.JournalEntry.Reference == expenseReference && l.Debit > 0m && l.Account.Code != vatInputCode)
+            .Select(l => new ExpenseLine
+            {
+                AccountId   = l.AccountId,
+                Description = l.Description ?? string.Empty,
+                AmountExVat = l.Debit,
+                VatAmount   = l.TaxAmount
+            })
+            .ToListAsync().ConfigureAwait(true));
+    }
 }

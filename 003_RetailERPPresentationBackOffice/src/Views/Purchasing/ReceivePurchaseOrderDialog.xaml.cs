@@ -242,6 +242,7 @@ public partial class ReceivePurchaseOrderDialog : Window
                     _lines.Add(row);
                 }
                 _lines.Add(CreateLineRow()); // trailing blank line
+                await LoadAmendExpenseLinesAsync().ConfigureAwait(true);
             }
 
             RecalculateFooter();

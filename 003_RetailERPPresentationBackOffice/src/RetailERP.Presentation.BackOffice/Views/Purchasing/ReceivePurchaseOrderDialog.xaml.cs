@@ -213,7 +213,8 @@ public partial class ReceivePurchaseOrderDialog : Window
                                 ? $"Capital asset — {line.Description}"
                                 : line.Description,
                             Debit = line.AmountExVat,
-                            Credit = 0m
+                            Credit = 0m,
+                            TaxAmount = line.VatAmount
                         });
                     }
 

@@ -256,8 +256,6 @@ public partial class AmendGrvWindow : Window
             var originalDate       = header.Date;
             var originalLines      = header.Lines.ToList();
 
-            await CancelGrvWindow.ReverseGrvJournalsAsync(db, header.SupplierId, originalGrvNumber).ConfigureAwait(true);
-
             // ── 1. Reverse stock for every line ───────────────────────────────
             foreach (var line in header.Lines)
             {
@@ -270,6 +268,8 @@ public partial class AmendGrvWindow : Window
                     Reference:    header.GrvNumber);
                 await _addStockMovement.ExecuteAsync(reversalDto).ConfigureAwait(true);
             }
+
+            await CancelGrvWindow.ReverseGrvJournalsAsync(db, header.SupplierId, originalGrvNumber).ConfigureAwait(true);
 
             // ── 2. Remove the original GRV header + lines ─────────────────────
             db.GrvHeaders.Remove(header);
