@@ -70,12 +70,12 @@ public sealed class ReportTests : IDisposable
     private Task<Guid> Receipt(decimal amount, DateTime when) => InScope(sp => sp.GetRequiredService<PostCustomerReceiptJournalEntry>().ExecuteAsync(
         _customerId, "CUS001", amount, when, "RCT1", PaymentMethod.BANK, CompanyGlCodes.DefaultAccountsReceivable));
 
-    // As CreateJournalEntryDialog posts a two-line journal.
-    private Task<JournalEntryDto> Journal(string debitCode, string creditCode, decimal amount, DateTime? date = null) => InScope(async sp =>
+    // As CreateJournalEntryDialog posts a two-line journal, its description as the reference.
+    private Task<JournalEntryDto> Journal(string debitCode, string creditCode, decimal amount, DateTime? date = null, string reference = "JOURNAL") => InScope(async sp =>
     {
         var accounting = sp.GetRequiredService<IAccountingRepository>();
         var (dr, cr) = ((await accounting.GetAccountByCodeAsync(debitCode)).Id, (await accounting.GetAccountByCodeAsync(creditCode)).Id);
-        return await sp.GetRequiredService<AddJournalEntry>().ExecuteAsync(new JournalEntryDto(Guid.NewGuid(), "JNL" + debitCode, date ?? Today.AddHours(8), "JOURNAL",
+        return await sp.GetRequiredService<AddJournalEntry>().ExecuteAsync(new JournalEntryDto(Guid.NewGuid(), "JNL" + debitCode, date ?? Today.AddHours(8), reference,
             [new JournalEntryLineDto(dr, amount, 0m, "Journal"), new JournalEntryLineDto(cr, 0m, amount, "Journal")], amount, amount));
     });
 
@@ -84,18 +84,25 @@ public sealed class ReportTests : IDisposable
         (DateTime.SpecifyKind((await sp.GetRequiredService<IAccountingRepository>().GetCurrentFinancialPeriodAsync()).StartDate.Date, DateTimeKind.Utc),
          ResolveFinancialPeriodDateRange.ToEndOfDayUtc(Today)));
 
-    // Last year's February (period 12) current: a sale and its receipt into the bank; then this year's period 1, with capital
-    // paid into cash on its first day. Reads the figures before and after the year-end closes last year.
+    // Last year's February (period 12) current, budgeted at 120.00 sales and 50.00 cost: a sale and its receipt into the bank,
+    // and cash journals the user described "Opening balance …" and "Year-end: …"; then this year's period 1, with capital paid
+    // into cash on its first day. Reads the figures before and after the year-end closes last year.
     private async Task<(string Before, string After)> AroundTheYearEnd(Func<IServiceProvider, Task<string>> figures)
     {
         await SetUpAsync();
         await InScope(async sp =>
         {
-            await sp.GetRequiredService<IAccountingRepository>().SetCurrentFinancialPeriodAsync(Fy - 1, 12);
+            var accounting = sp.GetRequiredService<IAccountingRepository>();
+            await accounting.SetCurrentFinancialPeriodAsync(Fy - 1, 12);
+            await sp.GetRequiredService<SaveBudgetWorksheet>().ExecuteAsync(Fy - 1, "FY BUDGET", "Draft",
+                [new((await accounting.GetAccountByCodeAsync("4100")).Id, 12, 120m), new((await accounting.GetAccountByCodeAsync("5100")).Id, 12, 50m)]);
             return await sp.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
         });
         await Invoice("INV0001", new DateTime(Fy, 2, 15), 100m);
         await Receipt(115m, new DateTime(Fy, 2, 20));
+        await Journal("1100", "3100", 200m, new DateTime(Fy, 2, 21), "Opening balance petty cash tin");
+        await Journal("6300", "1100", 80m, new DateTime(Fy, 2, 22), "Year-end: stock count write-down");
+        await Journal("1100", "3100", 40m, new DateTime(Fy, 2, 23), "Year-end: opening float top-up");
         var march = await InScope(sp => sp.GetRequiredService<CloseFinancialPeriod>().ExecuteAsync());
         await Journal("1100", "3100", 1000m, march.StartDate);
 
@@ -223,25 +230,26 @@ public sealed class ReportTests : IDisposable
                 .Concat((await sp.GetRequiredService<GetCashBankBalances>().ExecuteAsync(new DateTime(Fy, 3, 2), new DateTime(Fy, 3, 2))).Rows)
                 .Select(r => $"{r.AccountCode}:{r.OpeningBalance:0}+{r.MoneyIn:0}-{r.MoneyOut:0}={r.ClosingBalance:0}")));
 
-        const string expected = "1100:0+1000-0=1000 1110:115+0-0=115 1100:1000+0-0=1000 1110:115+0-0=115";
+        const string expected = "1100:160+1000-0=1160 1110:115+0-0=115 1100:1160+0-0=1160 1110:115+0-0=115";
         Assert.Equal((expected, expected), (before, after));
     }
 
     [Fact]
     public async Task StatementsOfAYearReadTheSameAfterTheYearEnd()
     {
-        // Last year's income statement and cash flow, this year's cash flow, and the year-end audit report's profit.
+        // Last year's income statement, cash flow and budget vs actual, this year's cash flow, and the year-end audit report's profit.
         var (before, after) = await AroundTheYearEnd(async sp =>
         {
             var income = await sp.GetRequiredService<GetIncomeStatement>().ExecuteAsync(Fy - 1);
             var lastYear = await sp.GetRequiredService<GetCashFlowStatement>().ExecuteAsync(Fy - 1);
             var thisYear = await sp.GetRequiredService<GetCashFlowStatement>().ExecuteAsync(Fy);
             var audit = await sp.GetRequiredService<GetYearEndAuditReport>().ExecuteAsync();
+            var budget = await sp.GetRequiredService<GetBudgetVsActual>().ExecuteAsync(Fy - 1, 1, 12);
             return $"{income.TotalRevenue:0}/{income.TotalExpenses:0}/{income.NetProfitOrLoss:0} {lastYear.NetProfitOrLoss:0}/{lastYear.NetChangeInCash:0} " +
-                   $"{thisYear.NetChangeInCash:0} {audit.ProfitAndLossNetMovement:0}";
+                   $"{thisYear.NetChangeInCash:0} {audit.ProfitAndLossNetMovement:0} {budget.TotalActualIncome:0}/{budget.TotalActualExpense:0}";
         });
 
-        const string expected = "100/60/40 40/115 1000 40";
+        const string expected = "100/140/-40 -40/275 1000 -40 100/140";
         Assert.Equal((expected, expected), (before, after));
     }
 

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using RetailERP.Application.Abstractions.Persistence;
 using RetailERP.Application.Dtos.Accounting;
 
@@ -20,16 +21,18 @@ public static class AccountingCarryForwardJournal
     }
 
     /// <summary>
-    /// Identifies the year-end closing journal that moves a financial year's profit or loss to retained earnings.
+    /// Identifies the journals the year-end posts itself (<see cref="GenerateYearEndClosingEntries"/>): the closing journal
+    /// YEAR-END:{year}, which moves the year's profit or loss to retained earnings, and the carry-forward batch OPENING:{year}.
+    /// A journal the user describes "Opening balance …" or "Year-end: …" is not one of them.
     /// </summary>
-    public static bool IsYearEndClosingReference(string? reference)
+    public static bool IsYearEndJournalReference(string? reference)
     {
-        return reference is not null && reference.StartsWith("YEAR-END:", StringComparison.OrdinalIgnoreCase);
+        return reference is not null && Regex.IsMatch(reference, @"^(YEAR-END|OPENING):\d+$");
     }
 
     /// <summary>
-    /// The year-end's journals (carry-forward batches and closing journals) posted from <paramref name="fromUtc"/> up to
-    /// <paramref name="toUtc"/> (inclusive), which reports of the ledger's own movements leave out.
+    /// The year-end's journals (<see cref="IsYearEndJournalReference"/>) posted from <paramref name="fromUtc"/> up to
+    /// <paramref name="toUtc"/> (inclusive), each once, which reports of the ledger's own movements leave out.
     /// </summary>
     public static async Task<IReadOnlyList<JournalEntryDto>> GetYearEndJournalsAsync(
         IAccountingRepository accounting,
@@ -38,10 +41,10 @@ public static class AccountingCarryForwardJournal
         CancellationToken ct = default)
     {
         var journals = new List<JournalEntryDto>();
-        foreach (var reference in new[] { "OPENING", "YEAR-END:" })
+        foreach (var reference in new[] { "OPENING:", "YEAR-END:" })
         {
             journals.AddRange((await accounting.SearchJournalEntriesAsync(fromUtc, toUtc, reference, 0, int.MaxValue, ct).ConfigureAwait(false))
-                .Where(j => IsOpeningBalanceReference(j.Reference) || IsYearEndClosingReference(j.Reference)));
+                .Where(j => IsYearEndJournalReference(j.Reference)));
         }
 
         return journals;

@@ -51,6 +51,11 @@ public sealed class GetBudgetVsActual
             new DateTime?(range.ToUtc),
             cancellationToken).ConfigureAwait(false);
 
+        // The year's own movements, as the income statement reads them: the year-end's journals in the range are left out.
+        var yearEndLines = (await AccountingCarryForwardJournal.GetYearEndJournalsAsync(_accounting, range.FromUtc, range.ToUtc, cancellationToken).ConfigureAwait(false))
+            .SelectMany(j => j.Lines)
+            .ToList();
+
         var accounts = await _budgets.GetProfitAndLossAccountsAsync(cancellationToken).ConfigureAwait(false);
         var incomeRows = new List<Row>();
         var expenseRows = new List<Row>();
@@ -60,11 +65,12 @@ public sealed class GetBudgetVsActual
         {
             budgetByAccount.TryGetValue(acc.Id, out var b);
             journalTotals.TryGetValue(acc.Id, out var dc);
+            var net = dc.TotalDebit - dc.TotalCredit - yearEndLines.Where(l => l.AccountId == acc.Id).Sum(l => l.Debit - l.Credit);
             var revenue = IsRevenueAccount(acc.Code);
             var drawings = IsDrawingsOrDirectorsLoanAccount(acc.Code);
             var actual = revenue
-                ? dc.TotalCredit - dc.TotalDebit
-                : dc.TotalDebit - dc.TotalCredit; // Expenses / drawings / director's loan: net debits
+                ? -net
+                : net; // Expenses / drawings / director's loan: net debits
             if (b == 0 && actual == 0)
                 continue;
             var variance = actual - b;

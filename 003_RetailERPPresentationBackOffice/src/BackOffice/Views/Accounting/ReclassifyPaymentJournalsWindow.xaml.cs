@@ -70,7 +70,7 @@ public partial class ReclassifyPaymentJournalsWindow : Window
         var confirm = MessageBox.Show(
             this,
             $"Apply {_pendingCount} reclassification journal(s)?\n\n" +
-            "This will move balances between 1100 (Bank) and 1110 (Cash on Hand).",
+            "This will move balances between 1100 (Cash on Hand) and 1110 (Bank).",
             "Confirm Reclassification",
             MessageBoxButton.YesNo,
             MessageBoxImage.Warning);

@@ -326,7 +326,8 @@ namespace RetailERP.Presentation.BackOffice.Views.Accounting
             // Many GL rows share a reference (e.g. several EFT journals on one reference):
             // one statement line must be able to match ALL of them (multi-select in the grid).
             // Show each row distinctly with an amount attached for selection budgeting.
-            var rows = lines.Select(x => new JournalLineRow
+            // The year-end's carry-forward journals are not bank movements to match.
+            var rows = lines.Where(x => !AccountingCarryForwardJournal.IsYearEndJournalReference(x.JournalEntry!.Reference)).Select(x => new JournalLineRow
             {
                 JournalEntryId = x.JournalEntryId,
                 JournalLineId = x.Id,

@@ -153,7 +153,9 @@ public partial class PaymentTieOutWindow : Window
             .ToListAsync()
             .ConfigureAwait(true);
 
+        // The year-end's carry-forward journals are not money in or out, as Cash & Bank leaves them out.
         var glLines = glRaw
+            .Where(x => !AccountingCarryForwardJournal.IsYearEndJournalReference(x.Reference))
             .Select(x => new BuildPaymentTieOutReport.JournalLineInput(
                 ToLocalCalendarDate(x.EntryDateUtc),
                 x.Reference,
@@ -190,6 +192,7 @@ public partial class PaymentTieOutWindow : Window
                 .ConfigureAwait(true);
 
             cashGlRaw = cashRaw
+                .Where(x => !AccountingCarryForwardJournal.IsYearEndJournalReference(x.Reference))
                 .Select(x => new BuildPaymentTieOutReport.JournalLineInput(
                     ToLocalCalendarDate(x.EntryDateUtc),
                     x.Reference,

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.EntityFrameworkCore;
+using RetailERP.Application.UseCases.Accounting;
 using RetailERP.Infrastructure.Persistence;
 
 namespace RetailERP.Presentation.BackOffice.Views.Accounting;
@@ -22,15 +23,16 @@ public partial class BankReconciliationWindow : Window
 
         await using (RetailErpDbContext db = CreateDbContext())
         {
-            decimal? sum = await (
+            var lines = await (
                 from line in db.JournalEntryLines.AsNoTracking()
                 join entry in db.JournalEntries.AsNoTracking() on line.JournalEntryId equals entry.Id
                 where line.AccountId == _currentGLAccountId && entry.EntryDateUtc <= asOfUtcEnd
-                select (decimal?)(line.Debit - line.Credit))
-                .SumAsync()
+                select new { entry.Reference, Amount = line.Debit - line.Credit })
+                .ToListAsync()
                 .ConfigureAwait(false);
 
-            _bookBalanceGl = sum.GetValueOrDefault();
+            // The year-end's carry-forward repeats the balance the ledger already holds, as Cash & Bank leaves it out.
+            _bookBalanceGl = lines.Where(l => !AccountingCarryForwardJournal.IsYearEndJournalReference(l.Reference)).Sum(l => l.Amount);
         }
     }
 }
