@@ -63,8 +63,9 @@ public sealed class ComplianceTests : IDisposable
     }
 
     /// <summary>
-    /// INV1 230.00 standard-rated; INV2 230.00 standard-rated + 100.00 zero-rated; INV3 200.00 zero-rated (incl. VAT, as
-    /// InvoiceView); CN-000001 115.00 (VAT 15.00) against INV1, as CustomerCreditNoteWindow posts it; a GRV of 600.00 + 1,000.00
+    /// INV1 230.00 standard-rated; INV2 230.00 standard-rated + 100.00 zero-rated; INV3 200.00 zero-rated; INV4 three lines of
+    /// 10.00 standard-rated (VAT 1.30 each); INV5 99.99 standard-rated (VAT 13.04) + 10.00 zero-rated (incl. VAT, as
+    /// InvoiceView, which rounds VAT line by line); CN-000001 115.00 (VAT 15.00) against INV1, as CustomerCreditNoteWindow posts it; a GRV of 600.00 + 1,000.00
     /// ex VAT (VAT 90.00 + 150.00) and a two-line SRV of 400.00 + 60.00 and 100.00 + 15.00, as ReceiveSrvDialog posts it.
     /// </summary>
     private static async Task PostZeroRatedSalesAndCreditNoteAsync(IServiceProvider sp, Guid customerId, Guid supplierId, Guid productId)
@@ -78,6 +79,8 @@ public sealed class ComplianceTests : IDisposable
         var inv1 = await accept.ExecuteAsync(new("INV00000001", customerId, DateTime.UtcNow, [Line(productId, 1m, 230m)], 200m, 30m, 230m));
         await accept.ExecuteAsync(new("INV00000002", customerId, DateTime.UtcNow, [Line(productId, 1m, 230m), Line(zeroRatedId, 1m, 100m)], 300m, 30m, 330m));
         await accept.ExecuteAsync(new("INV00000003", customerId, DateTime.UtcNow, [Line(zeroRatedId, 2m, 100m)], 200m, 0m, 200m));
+        await accept.ExecuteAsync(new("INV00000004", customerId, DateTime.UtcNow, [Line(productId, 1m, 10m), Line(productId, 1m, 10m), Line(productId, 1m, 10m)], 26.10m, 3.90m, 30m));
+        await accept.ExecuteAsync(new("INV00000005", customerId, DateTime.UtcNow, [Line(productId, 1m, 99.99m), Line(zeroRatedId, 1m, 10m)], 96.95m, 13.04m, 109.99m));
         await new PostCustomerCreditNoteHandler(db).HandleAsync(new PostCustomerCreditNoteCommand
         {
             CustomerId = customerId, OriginalInvoiceId = inv1.InvoiceId, Reason = "Returned", CreditNoteDate = DateTime.Today,
@@ -175,12 +178,12 @@ public sealed class ComplianceTests : IDisposable
         var certificate = await sp.GetRequiredService<GetVatReconciliationCertificate>().ExecuteAsync(from, to);
         var vat201 = File.ReadAllLines((await sp.GetRequiredService<ExportEfilingCompliancePack>().ExecuteAsync(folder, from, to)).FilesWritten[0]);
 
-        Assert.Equal((345m, 300m, 45m, 315m, 315m, -270m, true), (vat.Box1StandardRatedSuppliesIncl, vat.Box2ZeroRatedSupplies, vat.Box4TotalOutputTax,
+        Assert.Equal((474.99m, 310m, 61.94m, 315m, 315m, -253.06m, true), (vat.Box1StandardRatedSuppliesIncl, vat.Box2ZeroRatedSupplies, vat.Box4TotalOutputTax,
             vat.Box5InputTaxCreditable, vat.Box14TotalInputTaxForPeriod, vat.Box15NetVatPayableOrRefund, vat.ReconciledToControlAccounts));
-        Assert.Equal((45m, 315m, -270m, 45m, 315m, 45m, 315m, true), (certificate.OutputTaxPerVat201, certificate.InputTaxPerVat201, certificate.NetVatPerVat201,
+        Assert.Equal((61.94m, 315m, -253.06m, 61.94m, 315m, 61.94m, 315m, true), (certificate.OutputTaxPerVat201, certificate.InputTaxPerVat201, certificate.NetVatPerVat201,
             certificate.OutputTaxPerTrialBalance, certificate.InputTaxPerTrialBalance, certificate.OutputScheduleTotal, certificate.InputScheduleTotal, certificate.SchedulesMatchJournals));
-        Assert.Subset(vat201.ToHashSet(), new HashSet<string> { "Box 1 - Standard rated supplies (incl VAT),345.00", "Box 2 - Zero rated supplies,300.00",
-            "Box 4 - Total output tax,45.00", "Box 14 - Total input tax for period,315.00", "Box 15 - Net VAT payable/(refund),-270.00", "Reconciled,True" });
+        Assert.Subset(vat201.ToHashSet(), new HashSet<string> { "Box 1 - Standard rated supplies (incl VAT),474.99", "Box 2 - Zero rated supplies,310.00",
+            "Box 4 - Total output tax,61.94", "Box 14 - Total input tax for period,315.00", "Box 15 - Net VAT payable/(refund),-253.06", "Reconciled,True" });
     }
 
     [Fact]

@@ -73,4 +73,35 @@ public sealed class DataImportServiceTests : IDisposable
             Assert.False(await db.ProductCategories.AnyAsync());
         }
     }
+
+    [Fact]
+    public async Task DebtorAndCreditorBalancesPostAgainstTheSuspenseAccount()
+    {
+        using var books = new TempBooksFile();
+        await TempBooksFile.RunStartupAsync(books.Services());
+        // As DataImportWizardWindow: the active company's books, AR 1200 and AP 2100 picked for the balances.
+        var connectionString = CompanyDatabaseConnection.ResolveActiveConnectionString(AppContext.BaseDirectory);
+        var service = new DataImportService(connectionString);
+        await using var db = new RetailErpDbContext(new DbContextOptionsBuilder<RetailErpDbContext>().UseBooks(connectionString).Options);
+        var accounts = await db.Accounts.AsNoTracking().ToDictionaryAsync(a => a.Code, a => a.Id);
+
+        // The opening trial balance moves the control balances to 3900; debtor and creditor balances then post the controls.
+        // Each commit ends in AuditSideEffects, which needs the running App (WPF); its journal is saved before that.
+        foreach (var (type, rows, account) in new[]
+        {
+            (DataImportType.OpeningBalances, new[] { "ACCNO,NAME,ACTYPE,OPENBAL", "1200,DEBTORS,L,12500", "2100,CREDITORS,L,-8000", "3100,CAPITAL,L,-4500" }, (Guid?)null),
+            (DataImportType.DebtorBalances, ["ACCNO,NAME,AMOUNT", "C100,FIRST,7500", "C200,SECOND,5000"], accounts["1200"]),
+            (DataImportType.CreditorBalances, ["CRNO,NAME,AMOUNT", "S100,FIRST,-5000", "S200,SECOND,-3000"], accounts["2100"]),
+        })
+        {
+            File.WriteAllLines(_csvFile, rows);
+            await Assert.ThrowsAnyAsync<Exception>(() => service.CommitAsync(_csvFile, type, new DateTime(2026, 3, 1), glAccountId: account));
+        }
+
+        var lines = await db.JournalEntryLines.AsNoTracking().Select(l => new { l.JournalEntry.Reference, l.Account.Code, l.Debit, l.Credit }).ToListAsync();
+        Assert.Equal([("MIGRATION-CREDITORS", 8000m, 8000m), ("MIGRATION-DEBTORS", 12500m, 12500m), ("MIGRATION-OPENBAL", 12500m, 12500m)],
+            lines.GroupBy(l => l.Reference).OrderBy(j => j.Key).Select(j => (j.Key, j.Sum(l => l.Debit), j.Sum(l => l.Credit))));
+        Assert.Equal([("1200", 12500m), ("2100", -8000m), ("3100", -4500m), ("3900", 0m)],
+            lines.GroupBy(l => l.Code).OrderBy(a => a.Key).Select(a => (a.Key, a.Sum(l => l.Debit - l.Credit))));
+    }
 }

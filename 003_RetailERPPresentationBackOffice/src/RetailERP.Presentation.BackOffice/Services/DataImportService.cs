@@ -844,6 +844,22 @@ public sealed class DataImportService
         return (controlCodes, account.Id);
     }
 
+    // Debtor and creditor balances post the control account against the opening balance suspense account (3900),
+    // where the trial-balance imports moved the control balances.
+    private static async Task AddSuspenseLineAsync(RetailErpDbContext db, List<JournalEntryLineEntity> journalLines, string description)
+    {
+        var (_, suspenseId) = await ResolveTakeOnAccountsAsync(db, await db.Accounts.ToDictionaryAsync(a => a.Code, a => a.Id));
+        var net = journalLines.Sum(l => l.Debit - l.Credit);
+        journalLines.Add(new JournalEntryLineEntity
+        {
+            Id = Guid.NewGuid(),
+            AccountId = suspenseId,
+            Debit = net < 0 ? -net : 0,
+            Credit = net > 0 ? net : 0,
+            Description = description,
+        });
+    }
+
     // A journal whose debits and credits differ by more than one cent is not posted.
     private static string? UnbalancedMessage(IReadOnlyCollection<JournalEntryLineEntity> lines)
     {
@@ -948,6 +964,7 @@ public sealed class DataImportService
         if (journalLines.Count == 0)
             return (0, skipped, "No non-zero debtor balances to post.");
 
+        await AddSuspenseLineAsync(db, journalLines, $"Debtor opening balances → {TakeOnDocuments.SuspenseAccountCode}");
         var nextNo = await NextJournalNumberAsync(db);
 
         var entry = new JournalEntryEntity
@@ -957,6 +974,8 @@ public sealed class DataImportService
             EntryDateUtc = DateTime.SpecifyKind(cutoverDate.Date, DateTimeKind.Utc),
             Reference = "MIGRATION-DEBTORS",
             Memo = $"Debtor opening balances — cutover {cutoverDate:yyyy-MM-dd}",
+            TotalDebit = journalLines.Sum(l => l.Debit),
+            TotalCredit = journalLines.Sum(l => l.Credit),
             Lines = journalLines,
         };
 
@@ -1059,6 +1078,7 @@ public sealed class DataImportService
         if (journalLines.Count == 0)
             return (0, skipped, "No non-zero creditor balances to post.");
 
+        await AddSuspenseLineAsync(db, journalLines, $"Creditor opening balances → {TakeOnDocuments.SuspenseAccountCode}");
         var nextNo = await NextJournalNumberAsync(db);
 
         var entry = new JournalEntryEntity
@@ -1068,6 +1088,8 @@ public sealed class DataImportService
             EntryDateUtc = DateTime.SpecifyKind(cutoverDate.Date, DateTimeKind.Utc),
             Reference = "MIGRATION-CREDITORS",
             Memo = $"Creditor opening balances — cutover {cutoverDate:yyyy-MM-dd}",
+            TotalDebit = journalLines.Sum(l => l.Debit),
+            TotalCredit = journalLines.Sum(l => l.Credit),
             Lines = journalLines,
         };
 

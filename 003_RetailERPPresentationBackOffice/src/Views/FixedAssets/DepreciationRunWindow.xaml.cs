@@ -20,7 +20,7 @@ public partial class DepreciationRunWindow : Window
     {
         var period = DpPeriod.SelectedDate ?? DateTime.Today;
         return new Application.Dtos.FixedAssets.RunFixedAssetDepreciationRequest(
-            period.ToUniversalTime(),
+            DateTime.SpecifyKind(period.Date, DateTimeKind.Utc),
             BackOffice.Security.CurrentUserSession.Current?.UserName);
     }
 

@@ -100,10 +100,10 @@ public sealed class PostSaleJournalEntry
         var revenueCredit = taxTotal == 0m
             ? gross
             : subtotal;
-        decimal cogsTotal = await CalculateCogsTotalAsync(sale, ct).ConfigureAwait(false);
+        var (cogsTotal, standardRatedGross) = await CalculateCogsTotalAsync(sale, ct).ConfigureAwait(false);
 
         var lines = CreateLines(
-            ar.Id, gross,
+            ar.Id, gross, taxTotal == 0m ? 0m : standardRatedGross,
             salesAcc.Id, revenueCredit,
             vatOut.Id, taxTotal,
             cogsAcc.Id,
@@ -130,9 +130,11 @@ public sealed class PostSaleJournalEntry
         return journalId;
     }
 
-    private async Task<decimal> CalculateCogsTotalAsync(SaleDto sale, CancellationToken ct)
+    // Also the gross of the lines whose product carries VAT: the standard-rated part of the sale, the rest zero-rated.
+    private async Task<(decimal CogsTotal, decimal StandardRatedGross)> CalculateCogsTotalAsync(SaleDto sale, CancellationToken ct)
     {
         var cogsTotal = 0m;
+        var standardRatedGross = 0m;
 
         // Unit cost is resolved through ProductPriceResolver.ResolveUnitCostEx; products
         // without a usable cost contribute nothing.
@@ -151,6 +153,9 @@ public sealed class PostSaleJournalEntry
             if (product is null)
                 throw new InvalidOperationException($"Product not found for COGS calculation: {line.ProductId}");
 
+            if (product.VatApplicable)
+                standardRatedGross += line.LineTotal;
+
             // Only stock items drive COGS/Inventory posting; other product
             // classes never move inventory.
             if (product.Class != (int)ProductClass.Stock)
@@ -161,7 +166,7 @@ public sealed class PostSaleJournalEntry
                 cogsTotal += Round2(line.Quantity * unitCost);
         }
 
-        return Round2(cogsTotal);
+        return (Round2(cogsTotal), Round2(standardRatedGross));
     }
 
     // Goods without a usable cost contribute 0 (no hard failure).
@@ -181,6 +186,7 @@ public sealed class PostSaleJournalEntry
     private static IReadOnlyList<JournalEntryLineDto> CreateLines(
         Guid arAccountId,
         decimal arGross,
+        decimal arStandardRatedGross,
         Guid salesAccountId,
         decimal revenueCreditAmount,
         Guid vatOutputAccountId,
@@ -194,7 +200,7 @@ public sealed class PostSaleJournalEntry
         var lines = new List<JournalEntryLineDto>
         {
             new(arAccountId, Debit: arGross, Credit: 0m,
-                Memo: $"Sale Accounts Receivable (gross) CUS:{customerId} SALE:{saleId}", LineTotal: arGross, TaxAmount: vatAmount),
+                Memo: $"Sale Accounts Receivable (gross) CUS:{customerId} SALE:{saleId}", LineTotal: arStandardRatedGross, TaxAmount: vatAmount),
             new(salesAccountId, Debit: 0m, Credit: revenueCreditAmount,
                 Memo: $"Sale Revenue SALE:{saleId}")
         };

@@ -128,7 +128,9 @@ public partial class ProductSearchDialog : Window
             StatusText.Text = "Searching...";
             _rows.Clear();
 
-            var term = (TxtSearch.Text ?? string.Empty).Trim().ToUpper();
+            // SQLite upper-cases a–z only: a term typed as it is stored is also matched as it stands.
+            var text = (TxtSearch.Text ?? string.Empty).Trim();
+            var term = text.ToUpperInvariant();
             var selectedCategory = (CmbCategory.SelectedItem as string ?? CategoryAll).Trim().ToUpperInvariant();
 
             var cs = ResolveConnectionString();
@@ -167,11 +169,11 @@ public partial class ProductSearchDialog : Window
             if (!string.IsNullOrWhiteSpace(term))
             {
                 query = query.Where(p =>
-                    (p.Sku != null && p.Sku.ToUpper().Contains(term)) ||
-                    (p.Name != null && p.Name.ToUpper().Contains(term)) ||
-                    (p.Barcode != null && p.Barcode.ToUpper().Contains(term)) ||
-                    (p.Description != null && p.Description.ToUpper().Contains(term)) ||
-                    (p.CategoryName != null && p.CategoryName.ToUpper().Contains(term)));
+                    (p.Sku != null && (p.Sku.Contains(text) || p.Sku.ToUpper().Contains(term))) ||
+                    (p.Name != null && (p.Name.Contains(text) || p.Name.ToUpper().Contains(term))) ||
+                    (p.Barcode != null && (p.Barcode.Contains(text) || p.Barcode.ToUpper().Contains(term))) ||
+                    (p.Description != null && (p.Description.Contains(text) || p.Description.ToUpper().Contains(term))) ||
+                    (p.CategoryName != null && (p.CategoryName.Contains(text) || p.CategoryName.ToUpper().Contains(term))));
             }
             else if (_groupBrowse && string.Equals(selectedCategory, CategoryAll, StringComparison.OrdinalIgnoreCase))
             {

@@ -147,13 +147,13 @@ public class PostCustomerCreditNoteHandler
       JournalNumber = cnNumber,
       Reference = BuildCreditNoteJournalReference(cmd.CustomerId, header.Id, cmd.OriginalInvoiceId),
       Memo = "Customer credit note " + cnNumber,
-      EntryDateUtc = cmd.CreditNoteDate.ToUniversalTime(),
+      EntryDateUtc = DateTime.SpecifyKind(cmd.CreditNoteDate.Date, DateTimeKind.Utc),
       TotalDebit = lineDebit,
       TotalCredit = lineDebit,
       Lines = new List<JournalEntryLineEntity>
       {
     new JournalEntryLineEntity { Id = Guid.NewGuid(), AccountId = revId, Description = "Credit note " + cnNumber + " — sales reversal", Debit = subTotal, Credit = 0m, TargetCode = cnNumber },
-    new JournalEntryLineEntity { Id = Guid.NewGuid(), AccountId = arId, Description = "Credit note " + cnNumber + " — AR reduction", Debit = 0m, Credit = grandTotal, TargetCode = cnNumber, LineTotal = -grandTotal, TaxAmount = -vatTotal },
+    new JournalEntryLineEntity { Id = Guid.NewGuid(), AccountId = arId, Description = "Credit note " + cnNumber + " — AR reduction", Debit = 0m, Credit = grandTotal, TargetCode = cnNumber, LineTotal = -lines.Where(x => x.VatAmount != 0m).Sum(x => x.LineTotal + x.VatAmount), TaxAmount = -vatTotal },
       }
     };
 

@@ -146,12 +146,16 @@ public sealed partial class AccountingRepository : IAccountingRepository
             .Where(e =>
                 e.EntryDateUtc >= fromUtc &&
                 e.EntryDateUtc <= toUtc &&
+                !string.IsNullOrWhiteSpace(e.Reference) &&
+                (e.Reference!.StartsWith(ExternalJournalLedgerPrefixes.SalesInvoicePrefix) ||
+                 e.Reference!.StartsWith(ExternalJournalLedgerPrefixes.CustomerCreditNotePrefix)) &&
                 e.Lines.Any(l => l.Account.SubLedgerType == "Customer"))
             .SelectMany(e => e.Lines
                 .Where(l => l.Account.SubLedgerType == "Customer")
                 .Select(l => new
                 {
                     l.LineTotal,
+                    Gross = l.Debit - l.Credit,
                     TaxAmount = (decimal?)l.TaxAmount,
                     VatCodeId = l.TaxCategory != null ? (Guid?)l.TaxCategory.Id : null
                 }))
@@ -167,6 +171,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
                 .SelectMany(i => i.Lines.Select(l => new
                 {
                     l.LineTotal,
+                    Gross = l.LineTotal,
                     TaxAmount = (decimal?)null,
                     VatCodeId = (Guid?)null
                 }))
@@ -193,7 +198,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
                 var taxRate = taxRates.FirstOrDefault(t => t.SarsVatCategory.ToString() == category)?.RatePercent;
                 if (taxRate.HasValue) defaultRate = taxRate.Value;
 
-                return SplitDebtorsLineByVatCategory(category, defaultRate, line.LineTotal, line.TaxAmount);
+                return SplitDebtorsLineByVatCategory(category, defaultRate, line.Gross, line.LineTotal, line.TaxAmount);
             })
             .GroupBy(x => x.Category)
             .Select(g =>
@@ -215,15 +220,16 @@ public sealed partial class AccountingRepository : IAccountingRepository
     }
 
     /// <summary>
-    /// A debtors line's gross by SARS category. A sale or credit note carries its own VAT (TaxAmount, negative on a
-    /// credit note): the part of the gross that VAT is on, grossed up at the standard rate, is standard-rated and the
-    /// rest zero-rated. A line of another category, or one without its VAT (invoices read without journals), has the
-    /// category's rate backed out of its gross.
+    /// A debtors line's gross by SARS category. A sale or credit note carries its own VAT (TaxAmount) and the gross of its
+    /// lines that VAT is on (LineTotal), both negative on a credit note: that gross is standard-rated and the rest of the
+    /// line's gross zero-rated. A line of another category, or one without its VAT (invoices read without journals), has
+    /// the category's rate backed out of its gross.
     /// </summary>
     private static IEnumerable<(string Category, decimal Output, decimal Vat, decimal Gross)> SplitDebtorsLineByVatCategory(
         string category,
         decimal ratePercent,
         decimal gross,
+        decimal standardIncl,
         decimal? taxAmount)
     {
         if (category != "StandardRated" || taxAmount is not decimal vat || ratePercent == 0m)
@@ -233,10 +239,6 @@ public sealed partial class AccountingRepository : IAccountingRepository
             yield break;
         }
 
-        // Wholly standard-rated when the gross's VAT at the standard rate rounds to the line's VAT.
-        var standardIncl = vat == 0m ? 0m
-            : Math.Round(gross * ratePercent / (100m + ratePercent), 2, MidpointRounding.AwayFromZero) == vat ? gross
-            : Math.Round(vat * (100m + ratePercent) / ratePercent, 2, MidpointRounding.AwayFromZero);
         if (standardIncl != 0m)
             yield return (category, standardIncl - vat, vat, standardIncl);
         if (gross != standardIncl)
@@ -301,6 +303,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
                         : l.Description,
                     VatCodeId = l.TaxCategory != null ? (Guid?)l.TaxCategory.Id : null,
                     l.LineTotal,
+                    Gross = l.Debit - l.Credit,
                     TaxAmount = (decimal?)l.TaxAmount
                 })
                 .Select(x => new
@@ -312,6 +315,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
                     x.Description,
                     x.VatCodeId,
                     x.LineTotal,
+                    x.Gross,
                     x.TaxAmount
                 })
             .OrderBy(x => x.InvoiceDate)
@@ -334,6 +338,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
                     Description = string.IsNullOrWhiteSpace(l.Description) ? (_db.Products.Where(p => p.Id == l.ProductId).Select(p => p.Sku + " - " + p.Name).FirstOrDefault() ?? string.Empty) : l.Description,
                     VatCodeId = (Guid?)null,
                     LineTotal = l.LineTotal,
+                    Gross = l.LineTotal,
                     TaxAmount = (decimal?)null
                 })
                 .OrderBy(x => x.InvoiceDate)
@@ -357,7 +362,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
                     ratePercent = tax.RatePercent;
                 }
 
-                return SplitDebtorsLineByVatCategory(category, ratePercent, row.LineTotal, row.TaxAmount)
+                return SplitDebtorsLineByVatCategory(category, ratePercent, row.Gross, row.LineTotal, row.TaxAmount)
                     .Select(part => new VatOutputScheduleLineDto(
                         row.InvoiceDate,
                         row.InvoiceNumber,

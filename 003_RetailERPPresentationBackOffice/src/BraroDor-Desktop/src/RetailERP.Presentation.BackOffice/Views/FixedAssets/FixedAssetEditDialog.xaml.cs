@@ -379,7 +379,7 @@ namespace RetailERP.Presentation.BackOffice.Views.FixedAssets
                 assetAccount.Id,
                 accumAccount.Id,
                 expenseAccount.Id,
-                DpAcquisition.SelectedDate.Value.ToUniversalTime(),
+                DateTime.SpecifyKind(DpAcquisition.SelectedDate.Value.Date, DateTimeKind.Utc),
                 cost,
                 openingAccum,
                 residual,
