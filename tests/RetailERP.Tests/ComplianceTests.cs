@@ -187,6 +187,30 @@ public sealed class ComplianceTests : IDisposable
     }
 
     [Fact]
+    public async Task VatInputScheduleCountsAZeroRatedDebitNote()
+    {
+        var services = await BooksWithInvoiceAndGrvAsync();
+        using var scope = services.CreateScope();
+        var sp = scope.ServiceProvider;
+        var db = sp.GetRequiredService<RetailErpDbContext>();
+        var ids = await db.Accounts.AsNoTracking().ToDictionaryAsync(a => a.Code, a => a.Id);
+
+        // DebitNoteWindow.BtnPost_Click: DN-02 of 250.00 without VAT, Dr payables and Cr cost of sales.
+        db.JournalEntries.Add(new JournalEntryEntity
+        {
+            Id = Guid.NewGuid(), EntryDateUtc = DateTime.SpecifyKind(DateTime.Today, DateTimeKind.Utc), JournalNumber = "DN-DN-02",
+            Reference = "DN|SUP:SUP001|REF:DN-02", Memo = "DEBITNOTE|TEST SUPPLIER|Returned", TotalDebit = 250m, TotalCredit = 250m,
+            Lines = [new() { Id = Guid.NewGuid(), AccountId = ids["2100"], Debit = 250m, TaxAmount = 0m }, new() { Id = Guid.NewGuid(), AccountId = ids["5100"], Credit = 250m }]
+        });
+        await db.SaveChangesAsync();
+
+        var schedule = await sp.GetRequiredService<GetVatInputSchedule>().ExecuteAsync(DateTime.Today.AddDays(-1), DateTime.Today.AddDays(2));
+
+        Assert.Equal((950m, 180m), (schedule.Sum(l => l.AmountExcl), schedule.Sum(l => l.VatAmount)));
+        Assert.Contains(schedule, l => l.DocumentNumber == "DN|SUP:SUP001|REF:DN-02" && l.AmountExcl == -250m);
+    }
+
+    [Fact]
     public async Task YearEndPackShowsStatementsTaxAndIrp6()
     {
         var services = await BooksWithInvoiceAndGrvAsync();

@@ -9,6 +9,7 @@ using RetailERP.Application.UseCases.Accounting;
 using RetailERP.Application.UseCases.Inventory;
 using RetailERP.Infrastructure.Configuration;
 using RetailERP.Infrastructure.Persistence;
+using RetailERP.Infrastructure.Persistence.Entities.Purchasing;
 using RetailERP.Presentation.BackOffice.Security;
 using RetailERP.Presentation.BackOffice.Services;
 
@@ -185,6 +186,8 @@ public partial class CancelGrvWindow : Window
                 return;
             }
 
+            await EnsureGrvCanBeReversedAsync(db, header);
+
             // Reverse stock for each line
             foreach (var line in header.Lines)
             {
@@ -228,6 +231,28 @@ public partial class CancelGrvWindow : Window
         finally
         {
             BtnCancel.IsEnabled = true;
+        }
+    }
+
+    // Meets each refusal of a GRV's reversal before anything is moved or posted: the posting period of the reversal's
+    // date and the system validation, as AddJournalEntry checks them, and the stock of every line, as AddStockMovement checks it.
+    internal static async Task EnsureGrvCanBeReversedAsync(RetailErpDbContext db, GrvHeaderEntity header)
+    {
+        using (var scope = App.Services.CreateScope())
+        {
+            await scope.ServiceProvider.GetRequiredService<EnsurePostingAllowedInCurrentFinancialPeriod>().ExecuteAsync(DateTime.UtcNow);
+            var validation = await scope.ServiceProvider.GetRequiredService<RunSystemValidationCheck>().ExecuteAsync();
+            if (validation.HasErrors)
+                throw new InvalidOperationException("System validation failed. Journal posting has been blocked." + Environment.NewLine + Environment.NewLine +
+                    string.Join(Environment.NewLine, validation.Errors.Select(x => $"{x.Code}: {x.Message}")));
+        }
+        foreach (var lines in header.Lines.GroupBy(l => l.ProductId))
+        {
+            var stock = await db.Products.AsNoTracking().Where(p => p.Id == lines.Key && p.Class == 1)
+                .Select(p => (decimal?)p.StockQuantity).FirstOrDefaultAsync();
+            var delta = -lines.Sum(l => l.Quantity);
+            if (stock + delta < 0m)
+                throw new InvalidOperationException($"Insufficient stock for ProductId={lines.Key}. Current={stock:0.##}, Delta={delta:0.##}, Result={stock + delta:0.##}.");
         }
     }
 

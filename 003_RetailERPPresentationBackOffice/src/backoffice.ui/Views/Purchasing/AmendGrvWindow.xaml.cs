@@ -256,6 +256,8 @@ public partial class AmendGrvWindow : Window
             var originalDate       = header.Date;
             var originalLines      = header.Lines.ToList();
 
+            await CancelGrvWindow.EnsureGrvCanBeReversedAsync(db, header).ConfigureAwait(true);
+
             // ── 1. Reverse stock for every line ───────────────────────────────
             foreach (var line in header.Lines)
             {

@@ -389,14 +389,17 @@ public sealed partial class AccountingRepository : IAccountingRepository
             .ConfigureAwait(false);
         var taxRateById = taxRates.ToDictionary(t => t.Id);
 
+        // Supplier payments stay out; debit notes and GRV/expense reversals count whatever their VAT.
         var rows = await _db.JournalEntries
             .AsNoTracking()
             .Where(e =>
                 e.EntryDateUtc >= fromUtc &&
                 e.EntryDateUtc <= toUtc &&
-                e.Lines.Any(l => l.Account.SubLedgerType == "Supplier" && (l.Credit > 0 || l.TaxAmount < 0)))
+                e.Lines.Any(l => l.Account.SubLedgerType == "Supplier" && (l.Credit > 0 || l.TaxAmount < 0 ||
+                    l.JournalEntry.Reference!.StartsWith("DN|") || l.JournalEntry.Reference!.StartsWith("CRN|") || l.JournalEntry.Reference!.EndsWith("|REV"))))
             .SelectMany(e => e.Lines
-                .Where(l => l.Account.SubLedgerType == "Supplier" && (l.Credit > 0 || l.TaxAmount < 0)), (e, l) => new
+                .Where(l => l.Account.SubLedgerType == "Supplier" && (l.Credit > 0 || l.TaxAmount < 0 ||
+                    l.JournalEntry.Reference!.StartsWith("DN|") || l.JournalEntry.Reference!.StartsWith("CRN|") || l.JournalEntry.Reference!.EndsWith("|REV"))), (e, l) => new
                 {
                     Date = e.EntryDateUtc,
                     GrvNumber = e.Reference ?? "JE-" + e.Id,
