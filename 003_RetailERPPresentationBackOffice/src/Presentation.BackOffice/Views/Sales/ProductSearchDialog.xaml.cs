@@ -128,9 +128,7 @@ public partial class ProductSearchDialog : Window
             StatusText.Text = "Searching...";
             _rows.Clear();
 
-            // SQLite upper-cases a–z only: a term typed as it is stored is also matched as it stands.
-            var text = (TxtSearch.Text ?? string.Empty).Trim();
-            var term = text.ToUpperInvariant();
+            var term = (TxtSearch.Text ?? string.Empty).Trim();
             var selectedCategory = (CmbCategory.SelectedItem as string ?? CategoryAll).Trim().ToUpperInvariant();
 
             var cs = ResolveConnectionString();
@@ -159,34 +157,25 @@ public partial class ProductSearchDialog : Window
                     CategoryName = category != null ? category.Name : null
                 };
 
-            if (!string.Equals(selectedCategory, CategoryAll, StringComparison.OrdinalIgnoreCase))
-            {
-                query = query.Where(p =>
-                    p.CategoryName != null &&
-                    p.CategoryName.ToUpper() == selectedCategory);
-            }
-
-            if (!string.IsNullOrWhiteSpace(term))
-            {
-                query = query.Where(p =>
-                    (p.Sku != null && (p.Sku.Contains(text) || p.Sku.ToUpper().Contains(term))) ||
-                    (p.Name != null && (p.Name.Contains(text) || p.Name.ToUpper().Contains(term))) ||
-                    (p.Barcode != null && (p.Barcode.Contains(text) || p.Barcode.ToUpper().Contains(term))) ||
-                    (p.Description != null && (p.Description.Contains(text) || p.Description.ToUpper().Contains(term))) ||
-                    (p.CategoryName != null && (p.CategoryName.Contains(text) || p.CategoryName.ToUpper().Contains(term))));
-            }
-            else if (_groupBrowse && string.Equals(selectedCategory, CategoryAll, StringComparison.OrdinalIgnoreCase))
+            var filterCategory = !string.Equals(selectedCategory, CategoryAll, StringComparison.OrdinalIgnoreCase);
+            var hasTerm = !string.IsNullOrWhiteSpace(term);
+            if (!hasTerm && _groupBrowse && !filterCategory)
             {
                 StatusText.Text = "Select a product group (category) or enter a search value.";
                 return;
             }
 
-            var rows = await query
+            // SQLite's upper() changes a–z only: the category and the term are matched here, blind to case for every
+            // letter, as Stock Enquiry matches them.
+            bool Matches(string? value) => value != null && value.Contains(term, StringComparison.OrdinalIgnoreCase);
+            var rows = (await query
                 .OrderBy(p => p.CategoryName)
                 .ThenBy(p => p.Sku)
-                .Take(500)
                 .ToListAsync()
-                .ConfigureAwait(true);
+                .ConfigureAwait(true))
+                .Where(p => !filterCategory || string.Equals(p.CategoryName, selectedCategory, StringComparison.OrdinalIgnoreCase))
+                .Where(p => !hasTerm || Matches(p.Sku) || Matches(p.Name) || Matches(p.Barcode) || Matches(p.Description) || Matches(p.CategoryName))
+                .Take(500);
 
             foreach (var p in rows)
             {

@@ -1,3 +1,4 @@
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using RetailERP.Application.Dtos.Products;
@@ -269,6 +270,8 @@ public partial class ProductsView : UserControl
 
         await using var db = new RetailErpDbContext(options);
         var conn = db.Database.GetDbConnection();
+        // SQLite's upper() changes a–z only: unicode_upper() upper-cases every letter, as the category and the term are.
+        ((SqliteConnection)conn).CreateFunction("unicode_upper", (string? value) => value?.ToUpperInvariant());
 
         if (conn.State != ConnectionState.Open)
             await conn.OpenAsync();
@@ -284,7 +287,7 @@ public partial class ProductsView : UserControl
         var filterCategory = !IsAllCategorySelected(catNorm);
 
         if (filterCategory)
-            clauses.Add("IFNULL(pc.Name,'') = @cat COLLATE NOCASE");
+            clauses.Add("unicode_upper(IFNULL(pc.Name,'')) = @cat");
 
         var hasSearch = !string.IsNullOrWhiteSpace(searchText);
 
@@ -292,11 +295,11 @@ public partial class ProductsView : UserControl
         {
             clauses.Add(
             @"(
-    p.Sku LIKE @q ESCAPE '\'
- OR p.Name LIKE @q ESCAPE '\'
- OR IFNULL(pc.Name,'') LIKE @q ESCAPE '\'
- OR IFNULL(p.Barcode,'') LIKE @q ESCAPE '\'
- OR IFNULL(p.Description,'') LIKE @q ESCAPE '\')");
+    unicode_upper(p.Sku) LIKE @q ESCAPE '\'
+ OR unicode_upper(p.Name) LIKE @q ESCAPE '\'
+ OR unicode_upper(IFNULL(pc.Name,'')) LIKE @q ESCAPE '\'
+ OR unicode_upper(IFNULL(p.Barcode,'')) LIKE @q ESCAPE '\'
+ OR unicode_upper(IFNULL(p.Description,'')) LIKE @q ESCAPE '\')");
         }
 
         var where = clauses.Count == 0

@@ -495,11 +495,12 @@ public partial class SalesOrderView : UserControl
         if (string.IsNullOrWhiteSpace(text))
             return DateTime.UtcNow;
 
+        // The document keeps the date typed, as every picked date is kept.
         if (DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.AssumeLocal, out var parsedLocal))
-            return parsedLocal.ToUniversalTime();
+            return DateTime.SpecifyKind(parsedLocal.Date, DateTimeKind.Utc);
 
         if (DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var parsedInvariant))
-            return parsedInvariant.ToUniversalTime();
+            return DateTime.SpecifyKind(parsedInvariant.Date, DateTimeKind.Utc);
 
         return DateTime.UtcNow;
     }
