@@ -234,18 +234,12 @@ public partial class CancelGrvWindow : Window
         }
     }
 
-    // Meets each refusal of a GRV's reversal before anything is moved or posted: the posting period of the reversal's
-    // date and the system validation, as AddJournalEntry checks them, and the stock of every line, as AddStockMovement checks it.
+    // Meets each refusal of a GRV's reversal before anything is moved or posted: AddJournalEntry's for the reversal's
+    // date (the active period and the system validation), and the stock of every line, as AddStockMovement checks it.
     internal static async Task EnsureGrvCanBeReversedAsync(RetailErpDbContext db, GrvHeaderEntity header)
     {
         using (var scope = App.Services.CreateScope())
-        {
-            await scope.ServiceProvider.GetRequiredService<EnsurePostingAllowedInCurrentFinancialPeriod>().ExecuteAsync(DateTime.UtcNow);
-            var validation = await scope.ServiceProvider.GetRequiredService<RunSystemValidationCheck>().ExecuteAsync();
-            if (validation.HasErrors)
-                throw new InvalidOperationException("System validation failed. Journal posting has been blocked." + Environment.NewLine + Environment.NewLine +
-                    string.Join(Environment.NewLine, validation.Errors.Select(x => $"{x.Code}: {x.Message}")));
-        }
+            await scope.ServiceProvider.GetRequiredService<AddJournalEntry>().EnsurePostingAllowedAsync(DateTime.UtcNow);
         foreach (var lines in header.Lines.GroupBy(l => l.ProductId))
         {
             var stock = await db.Products.AsNoTracking().Where(p => p.Id == lines.Key && p.Class == 1)

@@ -35,18 +35,7 @@ public sealed class AddJournalEntry
         if (string.IsNullOrWhiteSpace(dto.Reference)) throw new ArgumentException("Reference is required.", nameof(dto));
         if (dto.Lines == null || dto.Lines.Count == 0) throw new ArgumentException("Journal entry must contain at least one line.", nameof(dto));
 
-        await _ensurePostingAllowed.ExecuteAsync(dto.PostedUtc, cancellationToken);
-
-        // Posting gate: run validation and block if any errors exist.
-        if (_validationCheck != null)
-        {
-            var vr = await _validationCheck.ExecuteAsync(cancellationToken);
-            if (vr.HasErrors)
-            {
-                var msg = string.Join(Environment.NewLine, vr.Errors.Select(x => $"{x.Code}: {x.Message}"));
-                throw new InvalidOperationException("System validation failed. Journal posting has been blocked." + Environment.NewLine + Environment.NewLine + msg);
-            }
-        }
+        await EnsurePostingAllowedAsync(dto.PostedUtc, cancellationToken);
 
         foreach (var l in dto.Lines)
         {
@@ -80,5 +69,22 @@ public sealed class AddJournalEntry
         await _unitOfWork.SaveChangesAsync(cancellationToken);
 
         return created;
+    }
+
+    // The refusals a journal dated postedUtc meets before it is posted: the active period, then the system validation.
+    public async Task EnsurePostingAllowedAsync(DateTime postedUtc, CancellationToken cancellationToken = default)
+    {
+        await _ensurePostingAllowed.ExecuteAsync(postedUtc, cancellationToken);
+
+        // Posting gate: run validation and block if any errors exist.
+        if (_validationCheck != null)
+        {
+            var vr = await _validationCheck.ExecuteAsync(cancellationToken);
+            if (vr.HasErrors)
+            {
+                var msg = string.Join(Environment.NewLine, vr.Errors.Select(x => $"{x.Code}: {x.Message}"));
+                throw new InvalidOperationException("System validation failed. Journal posting has been blocked." + Environment.NewLine + Environment.NewLine + msg);
+            }
+        }
     }
 }

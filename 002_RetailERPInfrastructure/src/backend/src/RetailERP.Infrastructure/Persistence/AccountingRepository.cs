@@ -394,9 +394,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
             .AsNoTracking()
             .Where(e =>
                 e.EntryDateUtc >= fromUtc &&
-                e.EntryDateUtc <= toUtc &&
-                e.Lines.Any(l => l.Account.SubLedgerType == "Supplier" && (l.Credit > 0 || l.TaxAmount < 0 ||
-                    l.JournalEntry.Reference!.StartsWith("DN|") || l.JournalEntry.Reference!.StartsWith("CRN|") || l.JournalEntry.Reference!.EndsWith("|REV"))))
+                e.EntryDateUtc <= toUtc)
             .SelectMany(e => e.Lines
                 .Where(l => l.Account.SubLedgerType == "Supplier" && (l.Credit > 0 || l.TaxAmount < 0 ||
                     l.JournalEntry.Reference!.StartsWith("DN|") || l.JournalEntry.Reference!.StartsWith("CRN|") || l.JournalEntry.Reference!.EndsWith("|REV"))), (e, l) => new
