@@ -253,7 +253,7 @@ public sealed class GetGeneralLedger
                 s,
                 "yyyy-MM-dd",
                 System.Globalization.CultureInfo.InvariantCulture,
-                System.Globalization.DateTimeStyles.AssumeUniversal,
+                System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal,
                 out var d))
         {
             utcDate = DateTime.SpecifyKind(d, DateTimeKind.Utc);
