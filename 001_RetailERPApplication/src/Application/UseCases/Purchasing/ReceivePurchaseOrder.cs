@@ -208,7 +208,7 @@ public sealed class ReceivePurchaseOrder
             if (totalNetRounded == 0 && totalVatRounded == 0)
                 return;
 
-            var vatRate = totalNetRounded == 0 ? 0m : DecimalRound2(totalVatRounded / totalNetRounded);
+            var vatRate = totalNetRounded == 0 ? 0m : totalVatRounded / totalNetRounded;
 
             var company = await _companySettings.GetAsync(ct).ConfigureAwait(false);
 
