@@ -14,6 +14,16 @@ public static class ProductPricingCalculator
                 return ProductPricingResult.Fail("Enter a selling price for non-stock items.");
 
             var roundedSell = RoundMoney(sell.Value);
+            var roundedSellEx = roundedSell;
+            var roundedSellIncl = roundedSell;
+            if (request.VatApplicable && request.VatRate > 0)
+            {
+                if (request.SellInclVat is not null)
+                    roundedSellEx = RoundMoney(roundedSell / (1m + request.VatRate));
+                else
+                    roundedSellIncl = RoundMoney(roundedSell * (1m + request.VatRate));
+            }
+
             return new ProductPricingResult(
                 true,
                 null,
@@ -21,8 +31,8 @@ public static class ProductPricingCalculator
                 null,
                 null,
                 null,
-                roundedSell,
-                roundedSell,
+                roundedSellEx,
+                roundedSellIncl,
                 SellPriceOverridden: true);
         }
 
