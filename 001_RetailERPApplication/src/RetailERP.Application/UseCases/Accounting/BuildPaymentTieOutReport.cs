@@ -232,7 +232,7 @@ public static class BuildPaymentTieOutReport
                 $"Bank credits exceed via BANK receipts by {amt:N2}. Post missing receipt / overpayment slice.",
             BucketEftIn =>
                 $"via BANK receipts exceed bank credits by {amt:N2}. Check timing or misclassified card.",
-            BucketPaymentsOut when variance < 0 =>
+            BucketPaymentsOut when variance > 0 =>
                 $"GL payments exceed statement outflows by {amt:N2}.",
             BucketPaymentsOut =>
                 $"Statement outflows exceed GL payments by {amt:N2}. Post missing supplier/DD/expense.",
