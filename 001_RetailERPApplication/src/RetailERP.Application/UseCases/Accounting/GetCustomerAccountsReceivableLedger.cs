@@ -93,6 +93,26 @@ public sealed class GetCustomerAccountsReceivableLedger
 
         var rows = new List<Row>(ordered.Count);
         decimal running = 0m;
+        if (fromUtc.HasValue)
+        {
+            // Opening balance: AR movements for this customer posted before the requested start.
+            var priorEntries = await _accounting.SearchJournalEntriesAsync(
+                null,
+                fromUtc,
+                reference: marker,
+                skip: 0,
+                take: 2000,
+                ct).ConfigureAwait(false);
+            foreach (var prior in priorEntries)
+            {
+                if (prior.PostedUtc >= fromUtc.Value || prior.Lines == null) continue;
+                foreach (var priorLine in prior.Lines)
+                {
+                    if (priorLine.AccountId != ar.Id) continue;
+                    running += priorLine.Debit - priorLine.Credit;
+                }
+            }
+        }
         foreach (var entry in ordered)
         {
             decimal debit = 0m;
