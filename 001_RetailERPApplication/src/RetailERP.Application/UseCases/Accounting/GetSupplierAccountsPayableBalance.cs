@@ -45,29 +45,44 @@ public sealed class GetSupplierAccountsPayableBalance
         }
 
         var reference = $"SUP:{sup}|";
-        var list = await _accounting
-            .SearchJournalEntriesAsync(null, null, reference, skip: 0, take: 500, ct)
-            .ConfigureAwait(false);
+        const int pageSize = 500;
+        var skip = 0;
 
         decimal totalCredit = 0m;
         decimal totalDebit = 0m;
-        foreach (var e in list)
+        while (true)
         {
-            if (e.Lines is null)
-            {
-                continue;
-            }
+            var list = await _accounting
+                .SearchJournalEntriesAsync(null, null, reference, skip: skip, take: pageSize, ct)
+                .ConfigureAwait(false);
 
-            foreach (var line in e.Lines)
+            var count = 0;
+            foreach (var e in list)
             {
-                if (line.AccountId != ap.Id)
+                count++;
+                if (e.Lines is null)
                 {
                     continue;
                 }
 
-                totalDebit += line.Debit;
-                totalCredit += line.Credit;
+                foreach (var line in e.Lines)
+                {
+                    if (line.AccountId != ap.Id)
+                    {
+                        continue;
+                    }
+
+                    totalDebit += line.Debit;
+                    totalCredit += line.Credit;
+                }
             }
+
+            if (count < pageSize)
+            {
+                break;
+            }
+
+            skip += pageSize;
         }
 
         return totalCredit - totalDebit;
