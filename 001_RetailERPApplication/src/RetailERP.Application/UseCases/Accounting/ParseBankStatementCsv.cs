@@ -235,6 +235,7 @@ namespace RetailERP.Application.UseCases.Accounting
 
         private static bool HeadersMatch(string header, string candidate)
         {
+            if (string.IsNullOrEmpty(header)) return false;
             if (string.Equals(header, candidate, StringComparison.OrdinalIgnoreCase)) return true;
             if (header.Contains(candidate, StringComparison.OrdinalIgnoreCase)) return true;
             if (candidate.Contains(header, StringComparison.OrdinalIgnoreCase)) return true;
