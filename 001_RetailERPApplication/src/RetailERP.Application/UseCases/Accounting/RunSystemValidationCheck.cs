@@ -579,32 +579,48 @@ public sealed class RunSystemValidationCheck
     {
         DateTime fromDate = currentPeriod.StartDate;
         DateTime toDate = currentPeriod.EndDate;
+        int skip = 0;
 
-        var entries = await _accountingRepository.SearchJournalEntriesAsync(
-            fromUtc: fromDate,
-            toUtc: toDate,
-            reference: null,
-            skip: 0,
-            take: 10000,
-            cancellationToken: ct);
-
-        foreach (JournalEntryDto entry in entries)
+        while (true)
         {
-            // Debit == Credit validation with rounding
-            if (Math.Round(entry.TotalDebit, 2) !=
-                Math.Round(entry.TotalCredit, 2))
+            var entries = await _accountingRepository.SearchJournalEntriesAsync(
+                fromUtc: fromDate,
+                toUtc: toDate,
+                reference: null,
+                skip: skip,
+                take: JournalPageSize,
+                cancellationToken: ct);
+
+            if (entries.Count == 0)
             {
-                errors.Add(new ValidationItem(
-                    "UNBALANCED_JOURNAL",
-                    $"Journal {entry.JournalNumber} not balanced."));
+                break;
             }
 
-            if (entry.Lines is null || entry.Lines.Count == 0)
+            foreach (JournalEntryDto entry in entries)
             {
-                errors.Add(new ValidationItem(
-                    "EMPTY_JOURNAL",
-                    $"Journal {entry.JournalNumber} has no lines."));
+                // Debit == Credit validation with rounding
+                if (Math.Round(entry.TotalDebit, 2) !=
+                    Math.Round(entry.TotalCredit, 2))
+                {
+                    errors.Add(new ValidationItem(
+                        "UNBALANCED_JOURNAL",
+                        $"Journal {entry.JournalNumber} not balanced."));
+                }
+
+                if (entry.Lines is null || entry.Lines.Count == 0)
+                {
+                    errors.Add(new ValidationItem(
+                        "EMPTY_JOURNAL",
+                        $"Journal {entry.JournalNumber} has no lines."));
+                }
             }
+
+            if (entries.Count < JournalPageSize)
+            {
+                break;
+            }
+
+            skip += entries.Count;
         }
     }
 
