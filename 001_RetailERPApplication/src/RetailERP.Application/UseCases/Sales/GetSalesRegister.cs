@@ -59,7 +59,7 @@ public sealed class GetSalesRegister
         foreach (var row in detailRows)
         {
             row.ReportKey = row.InvoiceNumber;
-            row.ReportDescription = BuildDetailDescription(row);
+            row.ReportDescription = string.IsNullOrWhiteSpace(row.ReportDescription) ? BuildDetailDescription(row) : row.ReportDescription;
             row.IsSummaryRow = false;
         }
 
