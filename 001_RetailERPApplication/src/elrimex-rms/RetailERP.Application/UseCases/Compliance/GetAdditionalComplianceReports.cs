@@ -236,9 +236,12 @@ public sealed class GetAdditionalComplianceReports
         return string.IsNullOrWhiteSpace(fromLineMemo) ? (journal.Reference ?? journal.JournalNumber) : fromLineMemo!;
     }
 
+    // Every character that is not a letter or digit reads as a space, so " ic " finds IC as a word
+    // (after a space, '|', ':' or '/', or at either end) but not at the end of "public" or "electric".
     private static bool ContainsAny(string? value, IReadOnlyList<string> keywords) =>
         !string.IsNullOrWhiteSpace(value) &&
-        keywords.Any(k => value.Contains(k, StringComparison.OrdinalIgnoreCase));
+        keywords.Any(k => (" " + new string(value.Select(c => char.IsLetterOrDigit(c) ? c : ' ').ToArray()) + " ")
+            .Contains(k, StringComparison.OrdinalIgnoreCase));
 
     private static HashSet<string> ParseCodes(string? text) =>
         (text ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
@@ -265,7 +268,7 @@ public sealed class GetAdditionalComplianceReports
 
     private static decimal Round2(decimal value) => Math.Round(value, 2, MidpointRounding.AwayFromZero);
 
-    private static readonly string[] IntercompanyKeywords = { "intercompany", "ic ", "group loan", "due to group", "due from group" };
+    private static readonly string[] IntercompanyKeywords = { "intercompany", " ic ", "group loan", "due to group", "due from group" };
     private static readonly string[] DividendKeywords = { "dividend", "dwt", "withholding" };
     private static readonly string[] InterestKeywords = { "interest", "it3b" };
     private static readonly string[] RoyaltyKeywords = { "royalty", "it3c" };
