@@ -78,12 +78,10 @@ public sealed class CustomerRepository : ICustomerRepository
         var term = searchText.Trim();
 
         var candidates = await query
-            .Skip(skip)
-            .Take(Math.Max(take * 5, 200))
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
 
-        var filtered = candidates.Where(e => MatchesTerm(e, term)).Take(take);
+        var filtered = candidates.Where(e => MatchesTerm(e, term)).Skip(skip).Take(take);
 
         return filtered.Select(MapToDto).ToList();
     }
