@@ -24,9 +24,27 @@ public sealed partial class AccountingRepository : IAccountingRepository
             .ConfigureAwait(false);
         if (apAccountId == Guid.Empty)
             throw new InvalidOperationException($"Accounts Payable control account ({apCode}) not found in Chart of Accounts.");
-        var apLines = _db.JournalEntryLines.AsNoTracking()
-            .Where(l => l.AccountId == apAccountId && l.JournalEntry.Reference!.Contains(key));
-        return await apLines.Select(l => l.Credit - l.Debit).SumAsync(cancellationToken).ConfigureAwait(false);
+        var apLines = await _db.JournalEntryLines.AsNoTracking()
+            .Where(l => l.AccountId == apAccountId && l.JournalEntry.Reference!.Contains(key))
+            .Select(l => new { l.JournalEntry.Reference, Amount = l.Credit - l.Debit })
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+        return apLines.Where(l => ReferenceHasSupplierKey(l.Reference, key)).Sum(l => l.Amount);
+    }
+
+    private static bool ReferenceHasSupplierKey(string? reference, string key)
+    {
+        if (string.IsNullOrEmpty(reference)) return false;
+        var idx = reference.IndexOf(key, StringComparison.OrdinalIgnoreCase);
+        while (idx >= 0)
+        {
+            var end = idx + key.Length;
+            if (end >= reference.Length) return true;
+            var next = reference[end];
+            if (!char.IsLetterOrDigit(next) && next != '-' && next != '_') return true;
+            idx = reference.IndexOf(key, idx + 1, StringComparison.OrdinalIgnoreCase);
+        }
+        return false;
     }
 
     public async Task<IReadOnlyList<CustomerReceiptAllocationDto>> GetCustomerReceiptAllocationsAsync(DateTime asOfUtc, CancellationToken cancellationToken = default)
