@@ -58,8 +58,6 @@ public sealed partial class AccountingRepository : IAccountingRepository
                       && inv.Status == "Issued"
                       && (inv.DocumentType == "SalesInvoice" || inv.DocumentType == "CreditNote")
                       && inv.CustomerId != Guid.Empty
-                      && inv.ArAllocationPreset != null
-                      && inv.ArAllocationPreset != ""
                 group inv by inv.CustomerId into g
                 select new
                 {
@@ -73,7 +71,6 @@ public sealed partial class AccountingRepository : IAccountingRepository
                 from cs in _db.Sales.AsNoTracking()
                 where cs.CreatedUtc >= fromUtc
                       && cs.CreatedUtc <= toUtc
-                      && cs.CustomerId != Guid.Empty
                 group cs by cs.CustomerId into g
                 select new
                 {
@@ -116,7 +113,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
             };
         }
 
-        var byCategory = new Dictionary<decimal, (decimal Total, string Label)>();
+        var byCategory = new Dictionary<(decimal Rate, string Label), (decimal Total, string Label)>();
 
         foreach (var x in merged)
         {
@@ -133,20 +130,20 @@ public sealed partial class AccountingRepository : IAccountingRepository
             var rate = cat?.RatePercent ?? 16m;
             var label = cat?.Code is { Length: > 0 } code ? DisplayLabel(code) : "Standard";
 
-            if (!byCategory.TryGetValue(rate, out var existing))
+            if (!byCategory.TryGetValue((rate, label), out var existing))
             {
-                byCategory[rate] = (0m, label);
+                byCategory[(rate, label)] = (0m, label);
             }
 
-            byCategory[rate] = (existing.Total + x.TotalSales, label);
+            byCategory[(rate, label)] = (existing.Total + x.TotalSales, label);
         }
 
         return byCategory
-            .OrderByDescending(kvp => kvp.Key)
+            .OrderByDescending(kvp => kvp.Key.Rate)
             .Select(kvp => new VatSalesCategoryTotalDto(
                 kvp.Value.Label,
-                kvp.Value.Total * 100m / (100m + kvp.Key),
-                kvp.Value.Total * kvp.Key / (100m + kvp.Key),
+                kvp.Value.Total * 100m / (100m + kvp.Key.Rate),
+                kvp.Value.Total * kvp.Key.Rate / (100m + kvp.Key.Rate),
                 kvp.Value.Total))
             .ToArray();
     }
@@ -225,11 +222,23 @@ public sealed partial class AccountingRepository : IAccountingRepository
             .Where(x => x.ToBePaid > 0m)
             .ToList();
 
-        if (customerAgg.Count == 0) return Array.Empty<VatOutputScheduleLineDto>();
+        if (customerAgg.Count == 0
+            && !await _db.Sales.AsNoTracking().AnyAsync(cs => cs.CreatedUtc >= fromUtc && cs.CreatedUtc <= toUtc && cs.CustomerId != Guid.Empty, cancellationToken).ConfigureAwait(false)
+            && !await _db.Invoices.AsNoTracking().AnyAsync(inv => inv.InvoiceDate >= fromUtc && inv.InvoiceDate <= toUtc && inv.Status == "Issued" && inv.DocumentType == "SalesInvoice" && inv.CustomerId != Guid.Empty && inv.TaxTotal > 0m, cancellationToken).ConfigureAwait(false))
+            return Array.Empty<VatOutputScheduleLineDto>();
 
         var customerIds = customerAgg.Select(x => x.CustomerId).ToList();
         var customers = await _db.Customers.AsNoTracking()
-            .Where(c => customerIds.Contains(c.Id))
+            .Where(c => customerIds.Contains(c.Id)
+                        || _db.Invoices.Any(inv => inv.CustomerId == c.Id
+                                                   && inv.InvoiceDate >= fromUtc
+                                                   && inv.InvoiceDate <= toUtc
+                                                   && inv.Status == "Issued"
+                                                   && inv.DocumentType == "SalesInvoice"
+                                                   && inv.TaxTotal > 0m)
+                        || _db.Sales.Any(cs => cs.CustomerId == c.Id
+                                               && cs.CreatedUtc >= fromUtc
+                                               && cs.CreatedUtc <= toUtc))
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
 
