@@ -52,8 +52,10 @@ public sealed class AuditRepository : IAuditRepository
         if (take <= 0) take = 200;
         if (take > 5000) take = 5000;
 
+        var companyId = CompanySession.ActiveCompanyId;
         var query = _db.AuditEntries
             .AsNoTracking()
+            .Where(x => x.CompanyId == companyId)
             .AsQueryable();
 
         if (fromUtc.HasValue)
