@@ -104,13 +104,12 @@ namespace RetailERP.Infrastructure.Persistence
 
             // Keeping this flexible during model changes.
             var entities = await query
-                .Skip(skip)
-                .Take(Math.Max(take * 5, 200))
                 .ToListAsync(cancellationToken)
                 .ConfigureAwait(false);
                 
             var filtered = entities
                 .Where(e => MatchesTerm(e, term))
+                .Skip(skip)
                 .Take(take)
                 .ToList();
 
