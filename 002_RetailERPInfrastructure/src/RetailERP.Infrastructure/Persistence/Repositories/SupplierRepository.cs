@@ -87,13 +87,12 @@ namespace RetailERP.Infrastructure.Persistence
             var term = searchText.Trim();
 
             var raw = await query
-                .Skip(skip)
-                .Take(Math.Max(take * 5, 200))
                 .ToListAsync(cancellationToken)
                 .ConfigureAwait(false);
 
             var filtered = raw
                 .Where(e => MatchesTerm(e, term))
+                .Skip(skip)
                 .Take(take)
                 .ToList();
 
