@@ -170,8 +170,8 @@ public sealed class SalesRepository : ISalesRepository
         var term = searchText.Trim();
 
         // Filter after load to avoid hard-coupling to string properties on SaleEntity.
-        var candidates = await query.Skip(skip).Take(Math.Max(take * 5, 200)).ToListAsync(cancellationToken).ConfigureAwait(false);
-        var filtered = candidates.Where(s => MatchesTerm(s, term)).Take(take);
+        var candidates = await query.ToListAsync(cancellationToken).ConfigureAwait(false);
+        var filtered = candidates.Where(s => MatchesTerm(s, term)).Skip(skip).Take(take);
 
         return filtered.Select(MapSaleDto).ToList();
     }
