@@ -71,10 +71,10 @@ public sealed partial class AccountingRepository : IAccountingRepository
         }
 
         var grouped = await lines
-            .GroupBy(x => new { x.Account.Code, x.Account.Name })
+            .GroupBy(x => x.Account.Code ?? string.Empty)
             .Select(g => new
             {
-                g.Key.Code,
+                Code = g.Key,
                 Debit = g.Sum(x => x.Debit),
                 Credit = g.Sum(x => x.Credit)
             })
