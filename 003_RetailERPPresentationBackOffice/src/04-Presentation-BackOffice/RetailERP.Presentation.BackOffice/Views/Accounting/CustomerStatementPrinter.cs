@@ -75,8 +75,10 @@ namespace RetailERP.Presentation.BackOffice.Views.Accounting
             double firstHeaderH = MeasureFirstPageHeader(company, customerCode, fromDate, toDate);
             double footerH = 20;
 
-            double firstAvail = PageH - firstHeaderH - footerH - (MB + MT);
-            double contAvail = PageH - footerH - (MB + MT);
+            double tableHdrH = HdrRowH + 2;
+            double totalsH = HdrRowH + 4;
+            double firstAvail = PageH - firstHeaderH - footerH - (MB + MT) - tableHdrH - totalsH;
+            double contAvail = PageH - footerH - (MB + MT) - tableHdrH - totalsH;
             int firstRows = Math.Max(1, (int)(firstAvail / RowH));
             int contRows = Math.Max(1, (int)(contAvail / RowH));
 
