@@ -240,6 +240,9 @@ public partial class SupplierExpensesWindow : Window
                 TotalCredit     = total
             };
 
+            if (expenseAccount is null || apAccount is null)
+                throw new InvalidOperationException($"Expense account or Accounts Payable account {GlAccountService.Current.AccountsPayable} not found in Chart of Accounts.");
+
             if (expenseAccount is not null && apAccount is not null)
             {
                 journal.Lines = new List<JournalEntryLineEntity>
