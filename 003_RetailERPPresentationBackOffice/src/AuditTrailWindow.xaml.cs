@@ -183,14 +183,14 @@ namespace RetailERP.Presentation.BackOffice.Views.Reporting
                 if (this.DpFrom.SelectedDate.HasValue)
                 {
                     DateTime d = this.DpFrom.SelectedDate.Value.Date;
-                    fromUtc = DateTime.SpecifyKind(d, DateTimeKind.Utc);
+                    fromUtc = DateTime.SpecifyKind(d, DateTimeKind.Local).ToUniversalTime();
                 }
 
                 DateTime? toUtc = null;
                 if (this.DpTo.SelectedDate.HasValue)
                 {
                     DateTime d = this.DpTo.SelectedDate.Value;
-                    toUtc = new DateTime(d.Year, d.Month, d.Day, 23, 59, 59, 999, DateTimeKind.Utc);
+                    toUtc = new DateTime(d.Year, d.Month, d.Day, 23, 59, 59, 999, DateTimeKind.Local).ToUniversalTime();
                 }
 
                 string? entityFilter = this.CboEntity.SelectedItem as string;
@@ -234,7 +234,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Reporting
                 this._lastRows = rows;
 
                 string periodRangeText = fromUtc.HasValue && toUtc.HasValue
-                    ? $"{fromUtc.Value:dd MMM yyyy} – {toUtc.Value:dd MMM yyyy}"
+                    ? $"{fromUtc.Value.ToLocalTime():dd MMM yyyy} – {toUtc.Value.ToLocalTime():dd MMM yyyy}"
                     : "All Periods";
                 string entityLabel = entityFilter ?? "All Entities";
                 string actionLabel = actionFilter ?? "All Actions";
