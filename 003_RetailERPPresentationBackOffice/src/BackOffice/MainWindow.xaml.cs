@@ -494,6 +494,9 @@ public partial class MainWindow : Window
 
     private void ShowItemTransfers()
     {
+        if (!EnsurePermission("Item Transfers", "You do not have permission to access Item Transfers.", "inventory.stock_transfer"))
+            return;
+
         CollapseToFlyout();
         var scope = App.Services.CreateScope();
         try
@@ -511,6 +514,9 @@ public partial class MainWindow : Window
 
     private void OpenStockTakeWindow()
     {
+        if (!EnsurePermission("Stock Take", "You do not have permission to access Stock Take.", "inventory.stock_take"))
+            return;
+
         CollapseToFlyout();
         var scope = App.Services.CreateScope();
         try
