@@ -25,10 +25,13 @@ public partial class ReclassifyPaymentJournalsWindow : Window
 
         InitializeComponent();
 
-        if (!EnsurePermission())
+        Loaded += (_, _) =>
         {
-            Close();
-        }
+            if (!EnsurePermission())
+            {
+                Close();
+            }
+        };
     }
 
     private bool EnsurePermission()
