@@ -54,7 +54,7 @@ public partial class SuppliersView : UserControl
 
     private async void NewSupplier_Click(object sender, RoutedEventArgs e)
     {
-        if (!EnsureSuppliersAccess("New Supplier"))
+        if (!EnsureSuppliersMaintenance("New Supplier"))
             return;
 
         try
@@ -97,7 +97,7 @@ public partial class SuppliersView : UserControl
 
     private async Task OpenEditDialogAsync()
     {
-        if (!EnsureSuppliersAccess("Edit Supplier"))
+        if (!EnsureSuppliersMaintenance("Edit Supplier"))
             return;
 
         if (SuppliersGrid.SelectedItem is not SupplierRow row)
@@ -217,6 +217,30 @@ public partial class SuppliersView : UserControl
         {
             MessageBox.Show(
                 "You do not have permission to access Suppliers.",
+                title,
+                MessageBoxButton.OK,
+                MessageBoxImage.Warning);
+
+            return false;
+        }
+
+        return true;
+    }
+
+    private static bool CanMaintainSuppliers()
+    {
+        if (CanAccessPermission("master.supplier_maintenance"))
+            return true;
+
+        return CanOpenAsAdministrator(ResolveCurrentUserContext());
+    }
+
+    private bool EnsureSuppliersMaintenance(string title)
+    {
+        if (!CanMaintainSuppliers())
+        {
+            MessageBox.Show(
+                "You do not have permission to maintain Suppliers.",
                 title,
                 MessageBoxButton.OK,
                 MessageBoxImage.Warning);
