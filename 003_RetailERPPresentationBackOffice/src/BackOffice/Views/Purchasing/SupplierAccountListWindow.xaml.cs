@@ -36,7 +36,7 @@ public partial class SupplierAccountListWindow : Window
         InitializeComponent();
         if (!EnsurePermission())
         {
-            Close();
+            Loaded += (_, _) => Close();
             return;
         }
 
