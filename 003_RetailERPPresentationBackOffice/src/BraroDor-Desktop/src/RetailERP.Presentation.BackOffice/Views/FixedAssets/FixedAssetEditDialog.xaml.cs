@@ -90,7 +90,7 @@ namespace RetailERP.Presentation.BackOffice.Views.FixedAssets
             TxtOpeningAccum.Text = asset.OpeningAccumulatedDepreciation.ToString("N2", CultureInfo.InvariantCulture);
             TxtResidual.Text = asset.ResidualValue.ToString("N2", CultureInfo.InvariantCulture);
             TxtUsefulLife.Text = asset.UsefulLifeMonths.ToString(CultureInfo.InvariantCulture);
-            DpAcquisition.SelectedDate = asset.AcquisitionDateUtc.ToLocalTime().Date;
+            DpAcquisition.SelectedDate = asset.AcquisitionDateUtc.Date;
             SelectCategory(asset.Category);
             PnlFinancialFields.IsEnabled = false;
             ChkOpeningBalance.IsEnabled = false;
