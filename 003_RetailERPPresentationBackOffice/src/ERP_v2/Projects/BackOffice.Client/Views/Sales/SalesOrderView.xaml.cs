@@ -458,11 +458,12 @@ LIMIT 1;";
                     tb.Text = text.ToUpperInvariant();
             }
 
-            if (e.Column.DisplayIndex == 0)
+            if (e.Column.DisplayIndex == 0 && e.EditAction == DataGridEditAction.Commit)
             {
                 var itemText = (e.EditingElement as TextBox)?.Text ?? row.ItemNumber;
                 var normalizedItem = InvoiceProductResolutionService.NormalizeProductCode(itemText);
-                ResetRowForUnresolvedProduct(row, normalizedItem, string.IsNullOrWhiteSpace(normalizedItem));
+                if (!string.Equals(normalizedItem, InvoiceProductResolutionService.NormalizeProductCode(row.ItemNumber), StringComparison.Ordinal))
+                    ResetRowForUnresolvedProduct(row, normalizedItem, string.IsNullOrWhiteSpace(normalizedItem));
             }
 
             row.Recalculate();
