@@ -102,14 +102,19 @@ public partial class ReceiveCustomerPaymentDialog : Window
         DgAllocations.CurrentCellChanged += (_, _) => UpdateTotals();
 
         Loaded += ReceiveCustomerPaymentDialog_Loaded;
+        DateTime? autoDate = PaymentDatePicker.SelectedDate;
         Activated += (_, _) =>
         {
             // Refresh the date each time the dialog window is brought back into
-            // focus. Otherwise, if the user opens the dialog and leaves it open
+            // focus, unless the user has picked a date. Otherwise, if the user opens the dialog and leaves it open
             // overnight, the receipt date keeps whatever DateTime.Today was at
             // construction time (yesterday's date in a long-running session)
             // and posts a backdated journal entry for that next-day receipt.
-            PaymentDatePicker.SelectedDate = DateTime.Today;
+            if (PaymentDatePicker.SelectedDate != autoDate)
+                return;
+
+            autoDate = DateTime.Today;
+            PaymentDatePicker.SelectedDate = autoDate;
         };
     }
 
@@ -1112,9 +1117,7 @@ ORDER BY IsDefault DESC, Code ASC;";
             .Select(alloc =>
             {
                 originalByInvoice.TryGetValue(alloc.InvoiceId, out var original);
-                var outstanding = alloc.OutstandingAmount
-                    + (original?.PaidAmount ?? 0m)
-                    + (original?.DiscountAmount ?? 0m);
+                var outstanding = alloc.OutstandingAmount;
 
                 return alloc with { OutstandingAmount = outstanding };
             })
@@ -1258,7 +1261,10 @@ ORDER BY IsDefault DESC, Code ASC;";
 
     private void UpdateSummary()
     {
-        CustomerSummaryText.Text = string.IsNullOrWhiteSpace(TxtCustomerCode.Text) ? "-" : TxtCustomerCode.Text.Trim();
+        var summaryCode = (TxtCustomerCode.Text ?? string.Empty).Trim();
+        if (summaryCode.Length == 0 ||
+            !(CustomerSummaryText.Text ?? string.Empty).StartsWith(summaryCode + " - ", StringComparison.Ordinal))
+            CustomerSummaryText.Text = string.IsNullOrWhiteSpace(TxtCustomerCode.Text) ? "-" : TxtCustomerCode.Text.Trim();
         MethodSummaryText.Text = (CmbPaymentMethod.SelectedItem as PaymentMethodRow)?.Description ?? "-";
         ReferenceSummaryText.Text = string.IsNullOrWhiteSpace(TxtReference.Text) ? "-" : TxtReference.Text.Trim();
     }
