@@ -230,7 +230,7 @@ public static class UserActivityPrinter
     private sealed class VisualHost : System.Windows.FrameworkElement
     {
         private readonly DrawingVisual _v;
-        public VisualHost(DrawingVisual v) => _v = v;
+        public VisualHost(DrawingVisual v) { _v = v; AddVisualChild(v); }
         protected override int VisualChildrenCount => 1;
         protected override Visual GetVisualChild(int index) => _v;
     }
