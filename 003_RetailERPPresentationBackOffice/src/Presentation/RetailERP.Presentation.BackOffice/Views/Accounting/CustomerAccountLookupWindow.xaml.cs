@@ -385,7 +385,7 @@ public partial class CustomerAccountLookupWindow : Window
             rows.Add(new[] { "", "", "", "", label, "", val });
 
             var title = _fromDate.HasValue && _toDate.HasValue
-                ? $"{_customerDisplayName} · {_fromDate.Value:yyyy-MM-dd} to {_toDate.Value:yyyy-MM-dd}"
+                ? $"{_customerDisplayName} · {_fromDate.Value.ToLocalTime():yyyy-MM-dd} to {_toDate.Value.ToLocalTime():yyyy-MM-dd}"
                 : _customerDisplayName;
 
             
@@ -452,7 +452,7 @@ public partial class CustomerAccountLookupWindow : Window
             y += 20;
 
             var dateRange = _fromDate.HasValue && _toDate.HasValue
-                ? $"DEBTOR ACCOUNT ENQUIRY  {_fromDate.Value:dd/MM/yyyy} TO {_toDate.Value:dd/MM/yyyy}"
+                ? $"DEBTOR ACCOUNT ENQUIRY  {_fromDate.Value.ToLocalTime():dd/MM/yyyy} TO {_toDate.Value.ToLocalTime():dd/MM/yyyy}"
                 : "DEBTOR ACCOUNT ENQUIRY — ALL PERIODS";
 
             gfx.DrawString(DateTime.Now.ToString("dd/MM/yyyy HH:mm"), fontSmall, new XSolidBrush(colGrey),
