@@ -133,7 +133,7 @@ public sealed class ParseCapitecBankStatementPdf
             {
                 var secondLast = ParseMoney(valueMatches[^2].Value);
                 var last = ParseMoney(valueMatches[^1].Value);
-                if (Math.Abs(last) <= 10m && last <= 0m && Math.Abs(secondLast) > Math.Abs(last))
+                if (last <= 0m && Math.Abs(secondLast) > Math.Abs(last))
                 {
                     amount = secondLast;
                     fee = last;
