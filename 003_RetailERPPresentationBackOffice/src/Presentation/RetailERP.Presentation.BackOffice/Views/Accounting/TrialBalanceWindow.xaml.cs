@@ -112,7 +112,7 @@ public partial class TrialBalanceWindow : Window
             rows.Add(new[] { "", "TOTAL", _lastResult.TotalDebit.ToString("N2"), _lastResult.TotalCredit.ToString("N2"), "", "" });
 
             var period = _lastFromDate.HasValue || _lastToDate.HasValue
-                ? $"{_lastFromDate?.ToLocalTime():yyyy-MM-dd} to {_lastToDate?.ToLocalTime():yyyy-MM-dd}"
+                ? $"{_lastFromDate:yyyy-MM-dd} to {_lastToDate:yyyy-MM-dd}"
                 : null;
 
             await AccountingReportEmailHelper.SendAsync(this,
