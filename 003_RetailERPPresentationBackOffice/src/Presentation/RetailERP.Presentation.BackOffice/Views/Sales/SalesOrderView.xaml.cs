@@ -523,10 +523,14 @@ public partial class SalesOrderView : UserControl
         if (customer != null)
             return customer;
 
-        return await db.Customers
+        var partial = await db.Customers
+            .Where(c => c.CustomerCode.Contains(term) || c.DisplayName.Contains(term))
             .OrderByDescending(c => c.CreatedUtc)
-            .FirstOrDefaultAsync(c => c.CustomerCode.Contains(term) || c.DisplayName.Contains(term))
+            .Take(2)
+            .ToListAsync()
             .ConfigureAwait(false);
+
+        return partial.Count == 1 ? partial[0] : null;
     }
 
     private void TxtAccount_PreviewKeyDown(object sender, KeyEventArgs e)
