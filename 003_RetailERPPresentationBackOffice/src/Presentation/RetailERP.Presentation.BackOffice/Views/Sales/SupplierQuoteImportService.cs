@@ -235,7 +235,10 @@ public static class SupplierQuoteImportService
             }
             else if (!isStockItem)
             {
-                sellIncl = product.SellInclVat ?? product.SellExVat ?? product.Price;
+                sellIncl = product.SellInclVat
+                    ?? (product.SellExVat is { } nonStockSellExVat
+                        ? VatMath.InclFromExcl(nonStockSellExVat, companyVatRegistered, vatRate, product.VatApplicable)
+                        : product.Price);
                 costBase = ResolveCostBase(line.UnitCostExVat, companyVatRegistered, vatRate, lineVatApplicable);
                 if (sellIncl <= 0m)
                 {
@@ -564,6 +567,8 @@ public static class SupplierQuoteImportService
         var fields = new List<string>();
         var current = new StringBuilder();
         var inQuotes = false;
+        var headerLine = text.Split('\n', 2)[0];
+        var delimiter = headerLine.Count(c => c == ';') > headerLine.Count(c => c == ',') ? ';' : ',';
 
         void CommitField()
         {
@@ -596,7 +601,7 @@ public static class SupplierQuoteImportService
                 continue;
             }
 
-            if (!inQuotes && (ch == ',' || ch == ';'))
+            if (!inQuotes && ch == delimiter)
             {
                 CommitField();
                 continue;
