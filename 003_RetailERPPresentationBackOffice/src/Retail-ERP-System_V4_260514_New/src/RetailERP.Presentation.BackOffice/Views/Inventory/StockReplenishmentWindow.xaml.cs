@@ -37,7 +37,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Inventory
             ChkUrgentOnly.Checked += (_, __) => ApplyFilter();
             ChkUrgentOnly.Unchecked += (_, __) => ApplyFilter();
 
-            if (!EnsurePermission()) { Close(); return; }
+            if (!EnsurePermission()) { Loaded += (_, __) => Close(); return; }
 
             DpTo.SelectedDate = DateTime.Today;
             DpFrom.SelectedDate = DateTime.Today.AddDays(-6);
