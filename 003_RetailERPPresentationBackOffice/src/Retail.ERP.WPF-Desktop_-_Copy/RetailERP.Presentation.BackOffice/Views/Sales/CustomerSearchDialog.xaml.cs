@@ -182,7 +182,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Sales
 
             await using var db = new RetailErpDbContext(options);
 
-            var q = db.Customers.AsNoTracking().OrderBy(c => c.CustomerCode).Take(400);
+            var q = db.Customers.AsNoTracking().OrderBy(c => c.CustomerCode);
             var list = await q.ToListAsync().ConfigureAwait(false);
 
             if (!string.IsNullOrWhiteSpace(term))
@@ -196,6 +196,8 @@ namespace RetailERP.Presentation.BackOffice.Views.Sales
                     Contains(c, "Phone", t)
                 ).ToList();
             }
+
+            list = list.Take(400).ToList();
 
             return list.Select(c =>
             {
