@@ -548,6 +548,18 @@ public partial class ItemTransfersWindow : Window
                 CreatedBy = postedBy
             };
 
+            // Meet AddStockMovement's refusals for both movements before either is posted,
+            // so a refused IN cannot leave the OUT posted alone.
+            if (fromProduct is null || toProduct is null)
+                throw new InvalidOperationException("The FROM or TO product could not be found.");
+            foreach (var (product, delta) in new[] { (fromProduct, -qty), (toProduct, qty) })
+            {
+                var stock = product.StockOnHand ?? 0m;
+                if (product.Class == 1 && stock + delta < 0m)
+                    throw new InvalidOperationException(
+                        $"Insufficient stock for ProductId={product.Id}. Current={stock:0.##}, Delta={delta:0.##}, Result={stock + delta:0.##}.");
+            }
+
             await _addStockMovement.ExecuteAsync(outMovement).ConfigureAwait(true);
             await _addStockMovement.ExecuteAsync(inMovement).ConfigureAwait(true);
 
