@@ -46,13 +46,15 @@ public static class WindowSizeGuard
             if (window.MinHeight > 0 && window.Height < window.MinHeight)
                 window.Height = window.MinHeight;
 
-            if (window.Width > maxW || double.IsNaN(window.Width))
+            if (window.Width > maxW || (double.IsNaN(window.Width) && window.ActualWidth > maxW))
                 window.Width = maxW;
-            if (window.Height > maxH || double.IsNaN(window.Height))
+            if (window.Height > maxH || (double.IsNaN(window.Height) && window.ActualHeight > maxH))
                 window.Height = maxH;
 
-            var left = screen.Left + (screen.Width - window.Width) / 2;
-            var top = screen.Top + (screen.Height - window.Height) / 2;
+            var w = double.IsNaN(window.Width) ? window.ActualWidth : window.Width;
+            var h = double.IsNaN(window.Height) ? window.ActualHeight : window.Height;
+            var left = screen.Left + (screen.Width - w) / 2;
+            var top = screen.Top + (screen.Height - h) / 2;
             window.Left = Math.Max(screen.Left, left);
             window.Top = Math.Max(screen.Top, top);
         }
