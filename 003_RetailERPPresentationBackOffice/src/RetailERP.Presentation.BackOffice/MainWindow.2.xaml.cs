@@ -29,7 +29,7 @@ namespace RetailERP.Presentation.BackOffice
                 var connectionString = ResolveConnectionString();
                 var options = new DbContextOptionsBuilder<RetailErpDbContext>().UseBooks(connectionString).Options;
                 await using var db = new RetailErpDbContext(options);
-                var entity = await db.SalesOrders.FirstOrDefaultAsync(q => q.Id == selected.SalesOrderId).ConfigureAwait(false);
+                var entity = await db.SalesOrders.FirstOrDefaultAsync(q => q.Id == selected.SalesOrderId).ConfigureAwait(true);
                 if (entity == null)
                 {
                     MessageBox.Show("The selected sales order could not be found.", "Cancel Sales Order", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -37,7 +37,7 @@ namespace RetailERP.Presentation.BackOffice
                 }
 
                 entity.Status = "Cancelled";
-                await db.SaveChangesAsync().ConfigureAwait(false);
+                await db.SaveChangesAsync().ConfigureAwait(true);
                 MessageBox.Show($"Sales Order {entity.SalesOrderNumber} marked as Cancelled.", "Cancel Sales Order", MessageBoxButton.OK, MessageBoxImage.Information);
                 OpenSalesOrderSecondaryFlyout();
             }
@@ -58,7 +58,7 @@ namespace RetailERP.Presentation.BackOffice
                 var connectionString = ResolveConnectionString();
                 var options = new DbContextOptionsBuilder<RetailErpDbContext>().UseBooks(connectionString).Options;
                 await using var db = new RetailErpDbContext(options);
-                var entity = await db.SalesOrders.FirstOrDefaultAsync(q => q.Id == selected.SalesOrderId).ConfigureAwait(false);
+                var entity = await db.SalesOrders.FirstOrDefaultAsync(q => q.Id == selected.SalesOrderId).ConfigureAwait(true);
                 if (entity == null)
                 {
                     MessageBox.Show("The selected sales order could not be found.", "Clean Sales Order", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -84,7 +84,7 @@ namespace RetailERP.Presentation.BackOffice
                     return;
 
                 entity.Status = "Cleaned";
-                await db.SaveChangesAsync().ConfigureAwait(false);
+                await db.SaveChangesAsync().ConfigureAwait(true);
                 MessageBox.Show($"Sales Order {entity.SalesOrderNumber} marked as Cleaned.", "Clean Sales Order", MessageBoxButton.OK, MessageBoxImage.Information);
                 OpenSalesOrderSecondaryFlyout();
             }
@@ -302,7 +302,7 @@ namespace RetailERP.Presentation.BackOffice
                 var connectionString = ResolveConnectionString();
                 var options = new DbContextOptionsBuilder<RetailErpDbContext>().UseBooks(connectionString).Options;
                 await using var db = new RetailErpDbContext(options);
-                var entity = await db.Invoices.FirstOrDefaultAsync(q => q.Id == selected.InvoiceId).ConfigureAwait(false);
+                var entity = await db.Invoices.FirstOrDefaultAsync(q => q.Id == selected.InvoiceId).ConfigureAwait(true);
                 if (entity == null)
                 {
                     MessageBox.Show("The selected invoice could not be found.", "Clean Invoice", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -340,7 +340,7 @@ namespace RetailERP.Presentation.BackOffice
 
                 entity.Status = "Cleaned";
                 entity.ModifiedOnUtc = DateTime.UtcNow;
-                await db.SaveChangesAsync().ConfigureAwait(false);
+                await db.SaveChangesAsync().ConfigureAwait(true);
                 MessageBox.Show($"Invoice {entity.InvoiceNumber} marked as Cleaned.", "Clean Invoice", MessageBoxButton.OK, MessageBoxImage.Information);
                 OpenInvoiceSecondaryFlyout();
             }
