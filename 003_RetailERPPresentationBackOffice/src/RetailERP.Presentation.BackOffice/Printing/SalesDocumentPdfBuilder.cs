@@ -122,31 +122,40 @@ public static class SalesDocumentPdfBuilder
         pdfDoc.Info.Title  = doc.DocumentTitle + " " + doc.DocumentNumber;
         pdfDoc.Info.Author = company.TradingName;
 
-        var page = pdfDoc.AddPage();
-        page.Width  = PageWidth;
-        page.Height = PageHeight;
+        var remaining = doc.Lines;
+        int pageIndex = 0;
+        do
+        {
+            var page = pdfDoc.AddPage();
+            page.Width  = PageWidth;
+            page.Height = PageHeight;
 
-        using var gfx = XGraphics.FromPdfPage(page);
+            using var gfx = XGraphics.FromPdfPage(page);
+            var pageDoc = doc with { PageNumber = doc.PageNumber + pageIndex++ };
 
-        double y = MarginTop;
+            double y = MarginTop;
 
-        // ---- Header ---------------------------------------------------
-        y = DrawCompanyHeader(gfx, company, y);
+            // ---- Header ---------------------------------------------------
+            y = DrawCompanyHeader(gfx, company, y);
 
-        // ---- Document title -------------------------------------------
-        y = DrawDocumentTitle(gfx, doc, y);
+            // ---- Document title -------------------------------------------
+            y = DrawDocumentTitle(gfx, pageDoc, y);
 
-        // ---- Customer block | Doc meta --------------------------------
-        y = DrawCustomerAndDocumentBlock(gfx, doc, y);
+            // ---- Customer block | Doc meta --------------------------------
+            y = DrawCustomerAndDocumentBlock(gfx, pageDoc, y);
 
-        // ---- Line items table ----------------------------------------
-        y = DrawLineItemsTable(gfx, doc, y, showVatBreakdown);
+            // ---- Line items table (rows that fit above totals and footer) --
+            int fit = Math.Max(1, (int)((PageHeight - 80 - y - 90) / 14));
+            y = DrawLineItemsTable(gfx, pageDoc with { Lines = remaining.Take(fit).ToList() }, y, showVatBreakdown);
+            remaining = remaining.Skip(fit).ToList();
 
-        // ---- Totals ---------------------------------------------------
-        y = DrawTotals(gfx, doc, y, showVatBreakdown);
+            // ---- Totals (last page only) ----------------------------------
+            if (remaining.Count == 0)
+                y = DrawTotals(gfx, doc, y, showVatBreakdown);
 
-        // ---- Footer ---------------------------------------------------
-        DrawFooter(gfx, doc, y);
+            // ---- Footer ---------------------------------------------------
+            DrawFooter(gfx, doc, y);
+        } while (remaining.Count > 0);
 
         using var ms = new MemoryStream();
         pdfDoc.Save(ms, false);
