@@ -342,7 +342,7 @@ internal static class TabularReportPrinter
     private sealed class VisualHost : FrameworkElement
     {
         private readonly DrawingVisual _v;
-        public VisualHost(DrawingVisual v) { _v = v; }
+        public VisualHost(DrawingVisual v) { _v = v; AddVisualChild(v); }
         protected override int VisualChildrenCount => 1;
         protected override Visual GetVisualChild(int index) => _v;
     }
