@@ -964,6 +964,14 @@ public sealed class DataImportService
         if (journalLines.Count == 0)
             return (0, skipped, "No non-zero debtor balances to post.");
 
+        var existingJournal = await db.JournalEntries.AsNoTracking()
+            .Where(j => j.Reference == "MIGRATION-DEBTORS")
+            .Select(j => j.JournalNumber)
+            .FirstOrDefaultAsync();
+
+        if (existingJournal != null)
+            return (0, 0, $"Not posted: debtor balances were already imported (journal {existingJournal}).");
+
         await AddSuspenseLineAsync(db, journalLines, $"Debtor opening balances → {TakeOnDocuments.SuspenseAccountCode}");
         var nextNo = await NextJournalNumberAsync(db);
 
@@ -1077,6 +1085,14 @@ public sealed class DataImportService
 
         if (journalLines.Count == 0)
             return (0, skipped, "No non-zero creditor balances to post.");
+
+        var existingJournal = await db.JournalEntries.AsNoTracking()
+            .Where(j => j.Reference == "MIGRATION-CREDITORS")
+            .Select(j => j.JournalNumber)
+            .FirstOrDefaultAsync();
+
+        if (existingJournal != null)
+            return (0, 0, $"Not posted: creditor balances were already imported (journal {existingJournal}).");
 
         await AddSuspenseLineAsync(db, journalLines, $"Creditor opening balances → {TakeOnDocuments.SuspenseAccountCode}");
         var nextNo = await NextJournalNumberAsync(db);
