@@ -30,6 +30,7 @@ public static class DataGridColumnLayoutPersistence
 
     private static readonly object FileLock = new();
     private static readonly ConditionalWeakTable<DataGrid, GridHookState> States = new();
+    private static readonly ConditionalWeakTable<System.Collections.ObjectModel.ObservableCollection<DataGridColumn>, DataGrid> ColumnOwners = new();
     private static bool _hooked;
     private static System.Threading.Timer? _saveTimer;
     private static bool _savePending;
@@ -135,6 +136,7 @@ public static class DataGridColumnLayoutPersistence
 
         if (grid.Columns.Count == 0)
         {
+            ColumnOwners.AddOrUpdate(grid.Columns, grid);
             grid.Columns.CollectionChanged -= OnColumnsCollectionChanged;
             grid.Columns.CollectionChanged += OnColumnsCollectionChanged;
             return;
@@ -145,7 +147,8 @@ public static class DataGridColumnLayoutPersistence
 
     private static void OnColumnsCollectionChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
     {
-        if (sender is not DataGrid grid)
+        if (sender is not System.Collections.ObjectModel.ObservableCollection<DataGridColumn> columns
+            || !ColumnOwners.TryGetValue(columns, out var grid))
         {
             return;
         }
@@ -160,8 +163,15 @@ public static class DataGridColumnLayoutPersistence
             return;
         }
 
+        // Columns made from the data are added one at a time; hook once the whole set is in.
         grid.Columns.CollectionChanged -= OnColumnsCollectionChanged;
-        HookGrid(grid);
+        grid.Dispatcher.BeginInvoke(new Action(() =>
+        {
+            if (grid.IsLoaded && GetIsEnabled(grid) && grid.Columns.Count > 0)
+            {
+                HookGrid(grid);
+            }
+        }), System.Windows.Threading.DispatcherPriority.Loaded);
     }
 
     private static void HookGrid(DataGrid grid)
