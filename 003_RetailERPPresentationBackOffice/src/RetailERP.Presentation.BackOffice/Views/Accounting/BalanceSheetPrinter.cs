@@ -35,7 +35,7 @@ public static class BalanceSheetPrinter
     private const double FooterH = 22.0;
     private const double PageFtr = 16.0;
 
-    private static readonly double[] CX = [ML, ML + 72, ML + 490];
+    private static readonly double[] CX = [ML, ML + 72, ML + 72 + 490];
     private static readonly double[] CWd = [72, 490, CW - 72 - 490];
 
     private static readonly Color Navy = Color.FromRgb(30, 58, 95);
@@ -374,7 +374,11 @@ public static class BalanceSheetPrinter
     private sealed class VisualHost : FrameworkElement
     {
         private readonly DrawingVisual _v;
-        public VisualHost(DrawingVisual v) => _v = v;
+        public VisualHost(DrawingVisual v)
+        {
+            _v = v;
+            AddVisualChild(v);
+        }
         protected override int VisualChildrenCount => 1;
         protected override Visual GetVisualChild(int index) => _v;
     }
