@@ -73,7 +73,7 @@ public partial class BankReconciliationWindow : Window
             existingKeys.Add(key);
         }
 
-        await db.SaveChangesAsync().ConfigureAwait(false);
+        await db.SaveChangesAsync().ConfigureAwait(true);
 
         var matched = 0;
         if (autoMatchAfterImport && importedEntities.Count > 0)
