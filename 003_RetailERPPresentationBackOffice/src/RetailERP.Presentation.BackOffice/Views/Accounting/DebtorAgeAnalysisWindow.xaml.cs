@@ -192,7 +192,7 @@ public partial class DebtorAgeAnalysisWindow : Window
             });
 
             var asOfLine = _asOfDate.HasValue
-                ? $"As at {_asOfDate.Value.ToLocalTime():yyyy-MM-dd}"
+                ? $"As at {_asOfDate.Value:yyyy-MM-dd}"
                 : null;
 
             await AccountingReportEmailHelper.SendAsync(
