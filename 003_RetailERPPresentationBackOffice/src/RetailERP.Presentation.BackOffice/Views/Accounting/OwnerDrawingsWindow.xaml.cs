@@ -54,7 +54,8 @@ public partial class OwnerDrawingsWindow : Window
             if (_profiles.Count == 0)
             {
                 await SeedDefaultProfilesAsync();
-                StatusText.Text = "Default drawing profiles created. Update the director names to match your company.";
+                if (_profiles.Count > 0)
+                    StatusText.Text = "Default drawing profiles created. Update the director names to match your company.";
             }
             else
             {
