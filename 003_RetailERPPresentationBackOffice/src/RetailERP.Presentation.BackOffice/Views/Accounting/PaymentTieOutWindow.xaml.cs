@@ -48,7 +48,14 @@ public partial class PaymentTieOutWindow : Window
 
         DpTo.SelectedDate = DateTime.Today;
         DpFrom.SelectedDate = DateTime.Today.AddMonths(-1);
-        await LoadBankAccountsAsync().ConfigureAwait(true);
+        try
+        {
+            await LoadBankAccountsAsync().ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, ex.Message, "Payment Tie-Out", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     private async Task LoadBankAccountsAsync()
