@@ -251,6 +251,8 @@ public partial class PeriodControlDashboardWindow : Window
             {
                 return previousYearPeriod;
             }
+
+            return null;
         }
 
         return await _accountingRepository
