@@ -95,7 +95,16 @@ public partial class PeriodControlWindow : Window
         {
             SetBusyState(isBusy: false);
 
+            string resultText = ResultTextBlock.Text;
+            string warningText = WarningTextBlock.Text;
+
             await LoadCurrentPeriodAsync();
+
+            ResultTextBlock.Text = resultText;
+            if (string.IsNullOrEmpty(WarningTextBlock.Text))
+            {
+                WarningTextBlock.Text = warningText;
+            }
         }
     }
 
