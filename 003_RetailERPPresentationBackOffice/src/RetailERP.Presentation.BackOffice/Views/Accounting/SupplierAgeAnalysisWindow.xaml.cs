@@ -26,7 +26,7 @@ public partial class SupplierAgeAnalysisWindow : Window
         BtnPrint.Click += BtnPrint_Click;
         BtnClose.Click += (_, _) => Close();
 
-        if (!EnsurePermission()) { Close(); return; }
+        if (!EnsurePermission()) { Loaded += (_, _) => Close(); return; }
         Loaded += async (_, _) => await LoadAsync();
     }
 
@@ -179,7 +179,7 @@ public partial class SupplierAgeAnalysisWindow : Window
             var grandTotal = _printRows.Sum(r => r.Total);
             rows.Add(new[] { "TOTAL", "", "", "", "", grandTotal.ToString("N2") });
 
-            var includeSummary = (_asOfDate.HasValue ? $"As at {_asOfDate.Value.ToLocalTime():yyyy-MM-dd}" : null);
+            var includeSummary = (_asOfDate.HasValue ? $"As at {_asOfDate.Value:yyyy-MM-dd}" : null);
             await AccountingReportEmailHelper.SendAsync(this,
                 reportTitle:    "Supplier Age Analysis",
                 fileName: "SupplierAgeAnalysis",
