@@ -95,8 +95,8 @@ public static class SupplierStatementPrinter
 
         double headerBlockH = MeasureFirstPageHeader(company);
         double footerBlockH = 20;
-        double firstPageDataH = (PageH - MT) - headerBlockH - footerBlockH - 36;
-        double otherPageDataH = (PageH - MT) - footerBlockH - 36;
+        double firstPageDataH = (PageH - MT) - headerBlockH - footerBlockH - 36 - (HdrRowH + 2) - (HdrRowH + 4);
+        double otherPageDataH = (PageH - MT) - footerBlockH - 36 - (HdrRowH + 2) - (HdrRowH + 4);
 
         int firstPageRowCount = Math.Max(1, (int)(firstPageDataH / RowH));
         int otherPageRowCount = Math.Max(1, (int)(otherPageDataH / RowH));
