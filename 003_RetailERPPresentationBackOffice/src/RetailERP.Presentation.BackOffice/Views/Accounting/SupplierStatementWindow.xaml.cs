@@ -203,8 +203,8 @@ public partial class SupplierStatementWindow : Window
                 r.RunningBalance.ToString("N2")
             }).ToList();
 
-            DateTime? fromDate = _lastFromUtc?.ToLocalTime().Date;
-            DateTime? toDate = _lastToUtc?.ToLocalTime().Date;
+            DateTime? fromDate = _lastFromUtc?.Date;
+            DateTime? toDate = _lastToUtc?.Date;
             var periodText = fromDate != null || toDate != null
                 ? $"Supplier {_lastSupplierCode} · {fromDate:yyyy-MM-dd} to {toDate:yyyy-MM-dd}"
                 : $"Supplier {_lastSupplierCode}";
