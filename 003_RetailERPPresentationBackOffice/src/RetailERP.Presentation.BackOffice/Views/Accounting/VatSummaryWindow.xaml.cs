@@ -44,7 +44,16 @@ public partial class VatSummaryWindow : Window
 
     private async void VatSummaryWindow_Loaded(object sender, RoutedEventArgs e)
     {
-        var company = await LoadCompanySettingsAsync().ConfigureAwait(true);
+        CompanyInfo? company = null;
+        try
+        {
+            company = await LoadCompanySettingsAsync().ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            StatusText.Text = ex.Message;
+            MessageBox.Show(this, ex.Message, "Load failed", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
         if (company is not null)
         {
             TxtVatNumber.Text = string.IsNullOrWhiteSpace(company.VatNumber)
