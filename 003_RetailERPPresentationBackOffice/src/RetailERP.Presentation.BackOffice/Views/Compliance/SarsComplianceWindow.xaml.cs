@@ -109,7 +109,7 @@ public partial class SarsComplianceWindow : Window
 
         // EMP201 / PAYE: 7th of following month
         var emp201Due = new DateTime(today.Year, today.Month, 7);
-        if (today.Day >= 7) emp201Due = emp201Due.AddMonths(1);
+        if (today.Day > 7) emp201Due = emp201Due.AddMonths(1);
         SetDeadline(Emp201Strip, Emp201DueDateText, Emp201StatusText, emp201Due, today);
 
         // EMP501 Part 1 (Interim): 31 Oct
