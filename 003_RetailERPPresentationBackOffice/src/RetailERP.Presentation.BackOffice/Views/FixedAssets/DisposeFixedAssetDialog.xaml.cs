@@ -41,7 +41,15 @@ public partial class DisposeFixedAssetDialog : Window
 
     private async void DisposeFixedAssetDialog_Loaded(object sender, RoutedEventArgs e)
     {
-        await LoadAccountsAsync().ConfigureAwait(true);
+        try
+        {
+            await LoadAccountsAsync().ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, ex.Message,
+                "Dispose Asset", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     private async Task LoadAccountsAsync()
@@ -112,6 +120,11 @@ public partial class DisposeFixedAssetDialog : Window
                 && !decimal.TryParse(TxtProceeds.Text, NumberStyles.Number,
                     CultureInfo.CurrentCulture, out proceeds))
             {
+                if (!string.IsNullOrWhiteSpace(TxtProceeds.Text))
+                {
+                    throw new InvalidOperationException("Enter a valid proceeds amount.");
+                }
+
                 proceeds = 0m;
             }
 
