@@ -59,10 +59,10 @@ public partial class SalesSummaryWindow : Window
         try
         {
             DateTime? fromUtc = DpFrom.SelectedDate is { } f
-                ? DateTime.SpecifyKind(f.Date, DateTimeKind.Utc)
+                ? DateTime.SpecifyKind(f.Date, DateTimeKind.Local).ToUniversalTime()
                 : null;
             DateTime? toUtc = DpTo.SelectedDate is { } t
-                ? DateTime.SpecifyKind(t.Date.AddDays(1).AddTicks(-1), DateTimeKind.Utc)
+                ? DateTime.SpecifyKind(t.Date.AddDays(1).AddTicks(-1), DateTimeKind.Local).ToUniversalTime()
                 : null;
 
             string connectionString = ResolveConnectionString();
