@@ -52,7 +52,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Inventory
             // Permission check
             if (!EnsurePermission())
             {
-                Close();
+                Loaded += (s, e) => Close();
                 return;
             }
 
