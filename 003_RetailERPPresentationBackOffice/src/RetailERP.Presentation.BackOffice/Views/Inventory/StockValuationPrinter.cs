@@ -474,7 +474,7 @@ public static class StockValuationPrinter
     {
         private readonly DrawingVisual _v;
 
-        public VisualHost(DrawingVisual v) => _v = v;
+        public VisualHost(DrawingVisual v) { _v = v; AddVisualChild(v); }
 
         protected override int   VisualChildrenCount         => 1;
         protected override Visual? GetVisualChild(int index) => _v;
