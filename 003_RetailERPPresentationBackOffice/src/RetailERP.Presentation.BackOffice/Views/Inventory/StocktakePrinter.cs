@@ -324,9 +324,14 @@ public static class StocktakePrinter
     }
 
     // ── Visual host ───────────────────────────────────────────────────────────────
-    private sealed class VisualHost(DrawingVisual v) : FrameworkElement
+    private sealed class VisualHost : FrameworkElement
     {
-        private readonly DrawingVisual _v = v;
+        private readonly DrawingVisual _v;
+        public VisualHost(DrawingVisual v)
+        {
+            _v = v;
+            AddVisualChild(v);
+        }
         protected override int VisualChildrenCount => 1;
         protected override Visual GetVisualChild(int index) => _v;
     }
