@@ -262,7 +262,7 @@ namespace RetailERP.Presentation.BackOffice.Views.MasterData
                 return null;
             }
 
-            if (decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out var invariant))
+            if (decimal.TryParse(raw, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var invariant))
             {
                 return invariant;
             }
@@ -270,6 +270,11 @@ namespace RetailERP.Presentation.BackOffice.Views.MasterData
             if (decimal.TryParse(raw, NumberStyles.Number, CultureInfo.CurrentCulture, out var current))
             {
                 return current;
+            }
+
+            if (decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out invariant))
+            {
+                return invariant;
             }
 
             return null;
