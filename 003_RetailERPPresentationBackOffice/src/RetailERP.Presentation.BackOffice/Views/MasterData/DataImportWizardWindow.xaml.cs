@@ -315,7 +315,7 @@ namespace RetailERP.Presentation.BackOffice.Views.MasterData
 
         private int ParsePeriodNo()
         {
-            return int.TryParse(TxtPeriodNo?.Text?.Trim(), out int n) ? n : 1;
+            return int.TryParse(TxtPeriodNo?.Text?.Trim(), out int n) ? n : 0;
         }
 
         private sealed class GlAccountItem
