@@ -188,9 +188,11 @@ public partial class ProductCategoriesWindow : Window
         cmd.CommandText = @"
 SELECT Id, Name, IsActive, CreatedUtc
 FROM ProductCategories
+WHERE CompanyId = @CompanyId
 ORDER BY Name ASC;
 ";
         cmd.CommandType = System.Data.CommandType.Text;
+        var pCompany = cmd.CreateParameter(); pCompany.ParameterName = "@CompanyId"; pCompany.Value = RetailERP.Application.Companies.CompanySession.ActiveCompanyId; cmd.Parameters.Add(pCompany);
 
         var result = new List<CategoryRow>();
         await using var reader = await cmd.ExecuteReaderAsync();
@@ -227,12 +229,16 @@ ORDER BY Name ASC;
             check.CommandText = @"
 SELECT COUNT(1)
 FROM ProductCategories
-WHERE Name = @Name COLLATE NOCASE;
+WHERE Name = @Name COLLATE NOCASE AND CompanyId = @CompanyId;
 ";
             var p = check.CreateParameter();
             p.ParameterName = "@Name";
             p.Value = name;
             check.Parameters.Add(p);
+            var pc = check.CreateParameter();
+            pc.ParameterName = "@CompanyId";
+            pc.Value = RetailERP.Application.Companies.CompanySession.ActiveCompanyId;
+            check.Parameters.Add(pc);
 
             var count = Convert.ToInt32(await check.ExecuteScalarAsync(), System.Globalization.CultureInfo.InvariantCulture);
             if (count > 0)
