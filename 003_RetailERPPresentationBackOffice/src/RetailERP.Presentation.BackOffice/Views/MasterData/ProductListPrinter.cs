@@ -275,7 +275,7 @@ public static class ProductListPrinter
     private sealed class VisualHost : FrameworkElement
     {
         private readonly DrawingVisual _v;
-        public VisualHost(DrawingVisual v) { _v = v; }
+        public VisualHost(DrawingVisual v) { _v = v; AddVisualChild(_v); }
         protected override int   VisualChildrenCount         => 1;
         protected override Visual GetVisualChild(int index)  => _v;
     }
