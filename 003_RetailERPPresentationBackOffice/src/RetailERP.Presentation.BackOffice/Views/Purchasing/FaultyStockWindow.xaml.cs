@@ -41,7 +41,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Purchasing
 
             if (!EnsurePermission())
             {
-                Close();
+                Loaded += (sender, args) => Close();
                 return;
             }
 
