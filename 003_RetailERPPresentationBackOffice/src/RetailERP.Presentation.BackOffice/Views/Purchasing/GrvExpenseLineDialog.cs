@@ -252,8 +252,8 @@ public sealed class GrvExpenseLineDialog : Window
                 return;
             }
             decimal residual;
-            if (!decimal.TryParse(_txtResidual.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out residual) &&
-                !decimal.TryParse(_txtResidual.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out residual))
+            if (!decimal.TryParse(_txtResidual.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out residual) &&
+                !decimal.TryParse(_txtResidual.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out residual))
                 residual = 0m;
             if (residual >= ex.Value)
             {
@@ -296,8 +296,8 @@ public sealed class GrvExpenseLineDialog : Window
     private static decimal? ParseDecimal(string value)
     {
         if (string.IsNullOrWhiteSpace(value)) return null;
-        return decimal.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out var d) ? d :
-               decimal.TryParse(value, NumberStyles.Any, CultureInfo.CurrentCulture,   out d) ? d : (decimal?)null;
+        return decimal.TryParse(value, NumberStyles.Any, CultureInfo.CurrentCulture,   out var d) ? d :
+               decimal.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out d) ? d : (decimal?)null;
     }
 
     public sealed class AccountItem
