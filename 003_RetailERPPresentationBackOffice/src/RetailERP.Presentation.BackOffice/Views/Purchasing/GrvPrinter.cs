@@ -425,8 +425,16 @@ public static class GrvPrinter
         string C3 = "", string C4 = "",
         bool Striped = false);
 
-    private sealed class VisualHost(DrawingVisual v) : FrameworkElement
+    private sealed class VisualHost : FrameworkElement
     {
+        private readonly DrawingVisual v;
+
+        public VisualHost(DrawingVisual v)
+        {
+            this.v = v;
+            AddVisualChild(v);
+        }
+
         protected override int VisualChildrenCount => 1;
         protected override Visual GetVisualChild(int index) => v;
     }
