@@ -410,7 +410,11 @@ public static class PurchaseOrderPrinter
     private sealed class VisualHost : System.Windows.FrameworkElement
     {
         private readonly System.Windows.Media.DrawingVisual _v;
-        public VisualHost(System.Windows.Media.DrawingVisual v) => _v = v;
+        public VisualHost(System.Windows.Media.DrawingVisual v)
+        {
+            _v = v;
+            AddVisualChild(_v);
+        }
 
         protected override int VisualChildrenCount => 1;
         protected override System.Windows.Media.Visual GetVisualChild(int index) => _v;
