@@ -61,7 +61,7 @@ public partial class ReceivePurchaseOrderDialog : Window
             var columnName = candidate.Column.Replace("]", "]]");
 
             await using var command = db.Database.GetDbConnection().CreateCommand();
-            command.CommandText = $"\r\nSELECT [{columnName}]\r\nFROM [{tableName}]\r\nWHERE [{columnName}] IS NOT NULL\r\n  AND UPPER(CAST([{columnName}] AS NVARCHAR(100))) LIKE '{prefix}%'\r\nLIMIT 500;";
+            command.CommandText = $"\r\nSELECT [{columnName}]\r\nFROM [{tableName}]\r\nWHERE [{columnName}] IS NOT NULL\r\n  AND UPPER(CAST([{columnName}] AS NVARCHAR(100))) LIKE '{prefix}%';";
             await using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
             while (await reader.ReadAsync().ConfigureAwait(false))
             {
@@ -85,7 +85,6 @@ public partial class ReceivePurchaseOrderDialog : Window
             .AsNoTracking()
             .Where(j => (j.Reference != null && j.Reference.Contains(prefix)) || (j.JournalNumber != null && j.JournalNumber.StartsWith(prefix)))
             .Select(j => new { j.Reference, j.JournalNumber })
-            .Take(5000)
             .ToListAsync()
             .ConfigureAwait(false);
 
