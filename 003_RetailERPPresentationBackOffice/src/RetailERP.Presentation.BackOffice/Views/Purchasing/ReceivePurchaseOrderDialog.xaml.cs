@@ -191,7 +191,7 @@ public partial class ReceivePurchaseOrderDialog : Window
                     var journal = new InfrastructureJournalEntryEntity
                     {
                         Id = journalId,
-                        EntryDateUtc = utcNow,
+                        EntryDateUtc = grvDate,
                         JournalNumber = $"EXP-{reference}",
                         Reference = $"EXP|SUP:{supplier.SupplierCode.Trim()}|REF:{reference}",
                         Memo = _expenseLines.Any(x => x.IsCapitalAsset)
@@ -218,6 +218,7 @@ public partial class ReceivePurchaseOrderDialog : Window
                         });
                     }
 
+                    var vatPosted = false;
                     if (vatInput > 0m && _isVatRegistered)
                     {
                         var vatInputAccount = await db.Accounts
@@ -235,6 +236,16 @@ public partial class ReceivePurchaseOrderDialog : Window
                                 Debit = vatInput,
                                 Credit = 0m
                             });
+                            vatPosted = true;
+                        }
+                    }
+
+                    if (!vatPosted)
+                    {
+                        foreach (var (jl, el) in journal.Lines.Zip(_expenseLines))
+                        {
+                            jl.Debit += el.Total - el.AmountExVat;
+                            jl.TaxAmount = 0m;
                         }
                     }
 
@@ -285,7 +296,7 @@ public partial class ReceivePurchaseOrderDialog : Window
                                     AssetAccountId: line.AccountId,
                                     AccumulatedDepreciationAccountId: assetAccount.Id,
                                     DepreciationExpenseAccountId: deprAccount.Id,
-                                    AcquisitionDateUtc: utcNow,
+                                    AcquisitionDateUtc: grvDate,
                                     AcquisitionCost: line.AmountExVat,
                                     0m,
                                     ResidualValue: line.ResidualValue ?? 0m,
