@@ -66,7 +66,13 @@ public partial class ReceiveSrvDialog : Window
 
         TransactionFormNavigationHelper.WireEnterMovesNext(txtSupplierInvNo, txtDate);
 
-        _lines.CollectionChanged += (_, _) => RecalcFooter();
+        _lines.CollectionChanged += (_, e) =>
+        {
+            if (e.NewItems is not null)
+                foreach (SrvLineRow row in e.NewItems)
+                    row.PropertyChanged += (_, _) => RecalcFooter();
+            RecalcFooter();
+        };
     }
 
     // ═══════════════════════════════════════════════════════════════════════
@@ -499,6 +505,12 @@ public partial class ReceiveSrvDialog : Window
                 current = _lines.Count > 0 ? _lines[0] : null!;
             if (current is not null)
             {
+                if (accountType != SrvSearchOptionsDialog.AccountTypeOption.Ledger)
+                {
+                    MessageBox.Show(this, "Please select a ledger account for the line.",
+                        "Account Search", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
                 current.AccountId      = dlg.SelectedId;
                 current.AccountDisplay = $"{dlg.SelectedAccNo} {dlg.SelectedName}".Trim();
                 if (_lines.LastOrDefault()?.IsEmpty == false)
@@ -526,7 +538,7 @@ public partial class ReceiveSrvDialog : Window
             return;
         }
 
-        var supplierCode  = txtAccount.Text.Trim();
+        var supplierCode  = txtCode.Text.Trim();
         var supplierInvNo = txtSupplierInvNo.Text.Trim();
 
         if (string.IsNullOrWhiteSpace(supplierInvNo))
