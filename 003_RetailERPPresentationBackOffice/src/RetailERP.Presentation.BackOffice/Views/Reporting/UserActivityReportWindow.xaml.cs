@@ -25,6 +25,10 @@ namespace RetailERP.Presentation.BackOffice.Views.Reporting
 
         // ?? State ?????????????????????????????????????????????????????????????
         private System.Collections.Generic.List<ActivityRow> _allRows = new();
+        private string? _printUserFilter;
+        private string? _printTypeFilter;
+        private DateTime? _printFrom;
+        private DateTime? _printTo;
 
         // ?? Constants ?????????????????????????????????????????????????????????
         private static readonly string[] TransactionTypes =
@@ -104,6 +108,11 @@ namespace RetailERP.Presentation.BackOffice.Views.Reporting
 
                 string? typeFilter = CboType.SelectedItem as string;
                 if (typeFilter == "All Types") typeFilter = null;
+
+                _printUserFilter = userFilter;
+                _printTypeFilter = typeFilter;
+                _printFrom = DpFrom.SelectedDate;
+                _printTo = DpTo.SelectedDate;
 
                 DateTime fromLocal = DpFrom.SelectedDate ?? DateTime.Today.AddMonths(-1);
                 DateTime toLocal = DpTo.SelectedDate ?? DateTime.Today;
@@ -238,14 +247,14 @@ namespace RetailERP.Presentation.BackOffice.Views.Reporting
                 return;
             }
 
-            string? userFilter = CboUser.SelectedItem as string;
+            string? userFilter = _printUserFilter;
             if (userFilter == "All Users") userFilter = null;
 
-            string? typeFilter = CboType.SelectedItem as string;
+            string? typeFilter = _printTypeFilter;
             if (typeFilter == "All Types") typeFilter = null;
 
-            DateTime? fromUtc = DpFrom.SelectedDate?.ToUniversalTime();
-            DateTime? toUtc = DpTo.SelectedDate?.ToUniversalTime();
+            DateTime? fromUtc = _printFrom;
+            DateTime? toUtc = _printTo;
 
             var printRows = _allRows.Select(r => new UserActivityPrinter.ActivityPrintRow(
                 r.DateText,
