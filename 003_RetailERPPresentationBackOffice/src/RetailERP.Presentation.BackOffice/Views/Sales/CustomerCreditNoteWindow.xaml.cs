@@ -186,8 +186,12 @@ public partial class CustomerCreditNoteWindow : Window
 
         CmbOrigInvoice.ItemsSource = null;
         if (CmbCustomer.SelectedValue is not Guid customerId) return;
-        using var db = CreateDb();
-        await PopulateInvoiceListAsync(db, customerId).ConfigureAwait(true);
+        try
+        {
+            using var db = CreateDb();
+            await PopulateInvoiceListAsync(db, customerId).ConfigureAwait(true);
+        }
+        catch (Exception ex) { MessageBox.Show($"Error loading invoices: {ex.Message}", "Error"); }
     }
 
     private void BtnAddLine_Click(object sender, RoutedEventArgs e)
