@@ -26,7 +26,17 @@ public partial class ProformaInvoiceWindow : Window
         HelpContextHelper.Attach(this, "sales-proforma");
         GridProformas.ItemsSource = _rows;
         _permissionEvaluator = App.Services.GetRequiredService<PermissionEvaluator>();
-        Loaded += async (_, _) => await RefreshAsync().ConfigureAwait(true);
+        Loaded += async (_, _) =>
+        {
+            try
+            {
+                await RefreshAsync().ConfigureAwait(true);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, ex.ToString(), "Proforma Invoice", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        };
     }
 
     private UserContext CurrentUser => CurrentUserSession.Current;
@@ -53,7 +63,17 @@ public partial class ProformaInvoiceWindow : Window
     private static RetailErpDbContext CreateDb() =>
         new(new DbContextOptionsBuilder<RetailErpDbContext>().UseBooks(ResolveConnectionString()).Options);
 
-    private async void BtnRefresh_Click(object sender, RoutedEventArgs e) => await RefreshAsync().ConfigureAwait(true);
+    private async void BtnRefresh_Click(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            await RefreshAsync().ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, ex.ToString(), "Proforma Invoice", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+    }
 
     private async Task RefreshAsync()
     {
@@ -371,7 +391,17 @@ public partial class ProformaInvoiceWindow : Window
         }
     }
 
-    private async void GridProformas_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e) => await BtnPrint_Click_Safe().ConfigureAwait(true);
+    private async void GridProformas_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    {
+        try
+        {
+            await BtnPrint_Click_Safe().ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, ex.ToString(), "Print Proforma", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+    }
 
     private async Task BtnPrint_Click_Safe()
     {
