@@ -21,6 +21,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Shared
 
         private bool _isInitializing;
         private bool _isLoadingCustomers;
+        private Task _customersLoadTask = Task.CompletedTask;
 
         public AccountSearchAction Action { get; private set; } = AccountSearchAction.Cancel;
         public object? SelectedCustomer { get; private set; }
@@ -218,11 +219,13 @@ namespace RetailERP.Presentation.BackOffice.Views.Shared
 
         private async Task LoadCustomersAsyncInternal()
         {
-            if (_isLoadingCustomers)
+            while (_isLoadingCustomers)
             {
-                return;
+                await _customersLoadTask.ConfigureAwait(true);
             }
 
+            var loadCompletion = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            _customersLoadTask = loadCompletion.Task;
             _isLoadingCustomers = true;
 
             try
@@ -250,6 +253,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Shared
             finally
             {
                 _isLoadingCustomers = false;
+                loadCompletion.SetResult(true);
             }
         }
 
