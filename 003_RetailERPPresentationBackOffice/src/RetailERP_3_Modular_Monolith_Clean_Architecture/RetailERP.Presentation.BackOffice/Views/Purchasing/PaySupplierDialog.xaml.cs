@@ -23,6 +23,7 @@ public partial class PaySupplierDialog : Window
     private AccountDto[] _accounts = [];
     private readonly List<AllocationRow> _allocations = [];
     private readonly List<PaymentMethodRow> _paymentMethods = [];
+    private string _loadedSupplierCode = string.Empty;
 
     private readonly SemaphoreSlim _invoiceLoadLock = new(1, 1);
 
@@ -66,7 +67,16 @@ public partial class PaySupplierDialog : Window
         AllocationsDataGrid.CellEditEnding += AllocationsDataGrid_CellEditEnding;
         AllocationsDataGrid.CurrentCellChanged += (_, _) => UpdateTotals();
         Loaded += PaySupplierDialog_Loaded;
-        Activated += (_, _) => PaymentDatePicker.SelectedDate = DateTime.Today;
+        DateTime? autoDate = PaymentDatePicker.SelectedDate;
+        Activated += (_, _) =>
+        {
+            // Keep today's date current if the dialog stays open past midnight, unless the user has picked a date.
+            if (PaymentDatePicker.SelectedDate != autoDate)
+                return;
+
+            autoDate = DateTime.Today;
+            PaymentDatePicker.SelectedDate = autoDate;
+        };
     }
 
     private bool CanEnterSupplierPayments()
@@ -206,6 +216,7 @@ ORDER BY
     private async Task LoadInvoicesAsync()
     {
         var supplierCode = (SupplierCodeTextBox.Text ?? string.Empty).Trim();
+        _loadedSupplierCode = supplierCode;
 
         DetachAllocationEvents();
         _allocations.Clear();
@@ -475,6 +486,12 @@ ORDER BY
             if (string.IsNullOrWhiteSpace(supplierCode))
             {
                 MessageBox.Show(this, "Supplier code is required.", "Validation", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            if (!string.Equals(supplierCode, _loadedSupplierCode, StringComparison.OrdinalIgnoreCase))
+            {
+                MessageBox.Show(this, "The supplier code has changed. Press Enter to load this supplier's invoices, then allocate again.", "Validation", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
