@@ -29,8 +29,8 @@ public static class CompanyVatContext
     {
         get
         {
-            _ = TryGet(out var r, out var v);
-            return (r, v);
+            var gl = GlAccountService.Current;
+            return (gl.IsVatRegistered, gl.VatRateDecimal);
         }
     }
 
