@@ -20,7 +20,7 @@ public partial class AmendCustomerPaymentWindow : Window
 
         if (!EnsurePermission())
         {
-            Close();
+            Loaded += (_, _) => Close();
             return;
         }
 
