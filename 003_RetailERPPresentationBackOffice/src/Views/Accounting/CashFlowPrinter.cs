@@ -350,7 +350,7 @@ public static class CashFlowPrinter
     private sealed class VisualHost : FrameworkElement
     {
         private readonly DrawingVisual _v;
-        public VisualHost(DrawingVisual v) => _v = v;
+        public VisualHost(DrawingVisual v) { _v = v; AddVisualChild(v); }
         protected override int VisualChildrenCount => 1;
         protected override Visual GetVisualChild(int index) => _v;
     }
