@@ -248,7 +248,38 @@ public partial class DebtorAccountReconWindow : Window
                 })
                 .ToList();
 
-            decimal runningBalance = 0m;
+            decimal openingBalance = 0m;
+            if (fromUtc.HasValue)
+            {
+                var openFrom = fromUtc.Value;
+                var openInvoiced = await db.Invoices.AsNoTracking()
+                    .Where(i => i.CustomerId == _selectedCustomerId && i.Status != "Cancelled" && i.InvoiceDate < openFrom)
+                    .Select(i => i.Total)
+                    .ToListAsync();
+                var openAllocs = await db.CustomerReceiptAllocations.AsNoTracking()
+                    .Where(r => r.CustomerId == _selectedCustomerId && r.ReceiptDateUtc < openFrom)
+                    .Select(r => new { r.PaidAmount, r.DiscountAmount })
+                    .ToListAsync();
+                var openCredits = await db.CustomerCreditNoteHeaders.AsNoTracking()
+                    .Where(cn => cn.CustomerId == _selectedCustomerId && cn.IsPosted && cn.CreditNoteDate < openFrom)
+                    .Select(cn => cn.TotalAmount)
+                    .ToListAsync();
+                var openTakeOns = await db.JournalEntries.AsNoTracking()
+                    .Where(j => (j.Reference.StartsWith(takeOnFilter) || j.Reference.StartsWith(takeOnReversalFilter)) && j.EntryDateUtc < openFrom)
+                    .Select(j => new { j.Reference, j.TotalDebit })
+                    .ToListAsync();
+
+                openingBalance = openInvoiced.Sum() - openAllocs.Sum(a => a.PaidAmount + a.DiscountAmount) - openCredits.Sum();
+                foreach (var tj in openTakeOns)
+                {
+                    if (!TakeOnDocuments.TryParse(tj.Reference!, out _, out _, out _, out var openIsCredit))
+                        continue;
+                    var openIsDebit = openIsCredit == TakeOnDocuments.IsReversal(tj.Reference!);
+                    openingBalance += openIsDebit ? tj.TotalDebit : -tj.TotalDebit;
+                }
+            }
+
+            decimal runningBalance = openingBalance;
             foreach (var row in rows)
             {
                 runningBalance += row.Debit - row.Credit - row.Discount;
@@ -263,7 +294,7 @@ public partial class DebtorAccountReconWindow : Window
             var totalReceipts   = allocs.Sum(r => r.PaidAmount);
             var totalDiscounts  = allocs.Sum(r => r.DiscountAmount);
             var totalCreditNotes = creditNotes.Sum(cn => cn.TotalAmount) + takeOnCredit;
-            var outstanding     = totalInvoiced - totalReceipts - totalDiscounts - totalCreditNotes;
+            var outstanding     = openingBalance + totalInvoiced - totalReceipts - totalDiscounts - totalCreditNotes;
 
             TxtTotalInvoiced.Text    = totalInvoiced.ToString("0.00",    CultureInfo.InvariantCulture);
             TxtTotalReceipts.Text    = totalReceipts.ToString("0.00",    CultureInfo.InvariantCulture);
