@@ -49,7 +49,7 @@ public static class IncomeStatementPrinter
     {
         private readonly DrawingVisual _v;
 
-        public VisualHost(DrawingVisual v) => _v = v;
+        public VisualHost(DrawingVisual v) { _v = v; AddVisualChild(v); }
         protected override int    VisualChildrenCount    => 1;
         protected override Visual GetVisualChild(int i)  => _v;
     }
