@@ -7,6 +7,7 @@ public partial class DepreciationRunWindow : Window
 {
     private readonly RunFixedAssetDepreciation _runDepreciation;
     private readonly System.Collections.ObjectModel.ObservableCollection<PreviewRow> _preview = new();
+    private DateTime? _previewedPeriod;
 
     public DepreciationRunWindow(RunFixedAssetDepreciation runDepreciation)
     {
@@ -28,7 +29,9 @@ public partial class DepreciationRunWindow : Window
     {
         try
         {
+            var period = (DpPeriod.SelectedDate ?? DateTime.Today).Date;
             var lines = await _runDepreciation.PreviewAsync(BuildRequest());
+            _previewedPeriod = null;
             _preview.Clear();
             foreach (var line in lines)
             {
@@ -41,6 +44,7 @@ public partial class DepreciationRunWindow : Window
                 });
             }
 
+            _previewedPeriod = period;
             var total = lines.Sum(x => x.Amount);
             TxtStatus.Text = lines.Count == 0
                 ? "No depreciation due for this period."
@@ -54,7 +58,8 @@ public partial class DepreciationRunWindow : Window
 
     private async void BtnPost_Click(object? sender, RoutedEventArgs e)
     {
-        if (_preview.Count == 0)
+        // The run posts a whole month, so another day of the previewed month posts the previewed lines.
+        if (_preview.Count == 0 || _previewedPeriod?.ToString("yyyy-MM") != (DpPeriod.SelectedDate ?? DateTime.Today).ToString("yyyy-MM"))
         {
             MessageBox.Show(this, "Preview the depreciation run first.", "Depreciation", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
