@@ -30,7 +30,7 @@ public partial class CancelCustomerCashPaymentWindow : Window
 
         if (!EnsurePermission())
         {
-            Close();
+            Loaded += (_, _) => Close();
             return;
         }
 
