@@ -162,6 +162,8 @@ public partial class DebitNoteWindow : Window
                             AccountId = (vatInputAccount ?? throw new InvalidOperationException($"VAT Input account {GlAccountService.Current.VatInput} not found in Chart of Accounts.")).Id,
                             Description = $"DN {dnNumber} — VAT input", Debit = 0, Credit = vatAmount });
             }
+            else
+                throw new InvalidOperationException($"Accounts Payable {GlAccountService.Current.AccountsPayable} or Cost of Goods Sold {GlAccountService.Current.CostOfGoodsSold} account not found in Chart of Accounts.");
 
             db.JournalEntries.Add(jrn);
             await db.SaveChangesAsync().ConfigureAwait(true);
