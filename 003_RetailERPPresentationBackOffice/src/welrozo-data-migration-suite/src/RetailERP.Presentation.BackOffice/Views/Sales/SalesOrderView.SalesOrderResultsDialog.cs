@@ -46,7 +46,10 @@ public partial class SalesOrderView
         {
             try
             {
-                _grid.ItemsSource = await SearchSalesOrdersAsync((_searchBox.Text ?? string.Empty).Trim());
+                var search = (_searchBox.Text ?? string.Empty).Trim();
+                var rows = await SearchSalesOrdersAsync(search);
+                if (search == (_searchBox.Text ?? string.Empty).Trim())
+                    _grid.ItemsSource = rows;
             }
             catch (Exception ex)
             {
