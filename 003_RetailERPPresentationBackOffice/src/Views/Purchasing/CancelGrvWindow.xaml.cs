@@ -40,7 +40,7 @@ public partial class CancelGrvWindow : Window
         InitializeComponent();
         if (!EnsurePermission())
         {
-            Close();
+            Loaded += (_, _) => Close();
             return;
         }
         DpFrom.SelectedDate = DateTime.Today.AddMonths(-3);

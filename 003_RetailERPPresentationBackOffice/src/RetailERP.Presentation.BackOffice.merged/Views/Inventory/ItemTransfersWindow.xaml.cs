@@ -54,7 +54,7 @@ public partial class ItemTransfersWindow : Window
 
         if (!EnsurePermission())
         {
-            Close();
+            Loaded += (_, _) => Close();
             return;
         }
 

@@ -35,7 +35,7 @@ public partial class DebtorAgeAnalysisWindow : Window
 
         if (!EnsurePermission())
         {
-            Close();
+            Loaded += (_, _) => Close();
             return;
         }
 

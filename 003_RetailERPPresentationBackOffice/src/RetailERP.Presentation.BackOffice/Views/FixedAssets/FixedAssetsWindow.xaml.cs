@@ -24,7 +24,7 @@ public partial class FixedAssetsWindow : Window
         InitializeComponent();
         if (!EnsurePermission("fixed_assets.view_register"))
         {
-            Close();
+            Loaded += (_, _) => Close();
             return;
         }
         GridAssets.ItemsSource = _rows;

@@ -36,7 +36,7 @@ public partial class StockTakeWindow : Window
 
         if (!EnsurePermission())
         {
-            Close();
+            Loaded += (_, _) => Close();
             return;
         }
 

@@ -39,7 +39,7 @@ public partial class AmendGrvWindow : Window
         InitializeComponent();
         if (!EnsureGrvPermission())
         {
-            Close();
+            Loaded += (_, _) => Close();
             return;
         }
 

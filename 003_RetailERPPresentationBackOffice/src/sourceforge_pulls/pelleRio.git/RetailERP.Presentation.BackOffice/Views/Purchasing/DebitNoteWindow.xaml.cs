@@ -20,7 +20,7 @@ public partial class DebitNoteWindow : Window
         InitializeComponent();
         if (!EnsurePermission())
         {
-            Close();
+            Loaded += (_, _) => Close();
             return;
         }
         DpDate.SelectedDate = DateTime.Today;

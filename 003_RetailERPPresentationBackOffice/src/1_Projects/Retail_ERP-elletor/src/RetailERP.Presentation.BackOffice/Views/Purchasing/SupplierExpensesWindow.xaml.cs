@@ -22,7 +22,7 @@ public partial class SupplierExpensesWindow : Window
 
         if (!EnsurePermission())
         {
-            Close();
+            Loaded += (_, _) => Close();
             return;
         }
 
