@@ -62,10 +62,7 @@ public sealed class AuditRepository : IAuditRepository
             query = query.Where(x => x.OccurredUtc >= fromUtc.Value);
 
         if (toUtc.HasValue)
-        {
-            var toExclusive = toUtc.Value.Date.AddDays(1);
-            query = query.Where(x => x.OccurredUtc < toExclusive);
-        }
+            query = query.Where(x => x.OccurredUtc <= toUtc.Value);
 
         if (financialYear.HasValue)
             query = query.Where(x => x.FinancialYear == financialYear.Value);

@@ -156,7 +156,7 @@ public sealed class GetTrialBalance
             s.Trim(),
             "yyyy-MM-dd",
             System.Globalization.CultureInfo.InvariantCulture,
-            System.Globalization.DateTimeStyles.AssumeUniversal,
+            System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal,
             out utcDate);
     }
 

@@ -42,8 +42,8 @@ public sealed class GetAuditTrail
                 .ConfigureAwait(false);
             if (period is not null)
             {
-                fromUtc = period.StartDate.Date;
-                toUtc = period.EndDate.Date;
+                fromUtc = DateTime.SpecifyKind(period.StartDate.Date, DateTimeKind.Local).ToUniversalTime();
+                toUtc = DateTime.SpecifyKind(period.EndDate.Date.AddDays(1), DateTimeKind.Local).ToUniversalTime().AddTicks(-1);
             }
         }
 

@@ -308,8 +308,8 @@ public partial class GeneralLedgerWindow : Window
                     r.RunningBalance.ToString("N2"),
                 }).ToList();
 
-            var fromLocal = _lastFromDate?.ToLocalTime().Date;
-            var toLocal = _lastToDate?.ToLocalTime().Date;
+            var fromLocal = _lastFromDate?.Date;
+            var toLocal = _lastToDate?.Date;
             var emailFilter = new List<string>();
             if (!string.IsNullOrWhiteSpace(_lastAccountCode))
             {

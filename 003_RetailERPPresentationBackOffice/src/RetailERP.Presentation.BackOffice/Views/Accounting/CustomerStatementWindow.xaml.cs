@@ -206,7 +206,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Accounting
                 return;
             }
 
-            CustomerStatementPrinter.PrintDirect(_lastCustomerCode, _lastRows, _lastFromUtc, _lastToUtc);
+            CustomerStatementPrinter.PrintDirect(_lastCustomerCode, _lastRows, _lastFromUtc?.ToLocalTime().Date, _lastToUtc?.ToLocalTime().Date);
         }
 
         private async void BtnEmail_Click(object sender, RoutedEventArgs e)

@@ -61,7 +61,7 @@ public partial class FixedAssetsWindow : Window
                     Description = a.Description,
                     CategoryText = FixedAssetCategoryDefaults.Describe(a.Category),
                     Location = a.Location,
-                    AcquiredText = a.AcquisitionDateUtc.ToLocalTime().ToString("yyyy-MM-dd"),
+                    AcquiredText = a.AcquisitionDateUtc.ToString("yyyy-MM-dd"),
                     CostText = a.AcquisitionCost.ToString("N2", CultureInfo.InvariantCulture),
                     AccumDepText = a.TotalAccumulatedDepreciation.ToString("N2", CultureInfo.InvariantCulture),
                     NetBookValueText = a.NetBookValue.ToString("N2", CultureInfo.InvariantCulture),

@@ -581,7 +581,9 @@ public partial class ReceiveSrvDialog : Window
         }
 
         var srvNumber = txtSrvNumber.Text.Trim();
-        var nowUtc    = DateTime.UtcNow;
+        var nowUtc    = DateTime.TryParse(txtDate.Text, out var srvDate)
+            ? DateTime.SpecifyKind(srvDate.Date, DateTimeKind.Utc)
+            : DateTime.UtcNow;
 
         var gl = GlAccountService.Current;
 
