@@ -287,10 +287,13 @@ public partial class EditProductDialog : Window
         if (string.IsNullOrWhiteSpace(normalized))
             return null;
 
-        if (decimal.TryParse(normalized, NumberStyles.Number, CultureInfo.InvariantCulture, out var value))
+        if (decimal.TryParse(normalized, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var value))
             return value;
 
         if (decimal.TryParse(normalized, NumberStyles.Number, CultureInfo.CurrentCulture, out value))
+            return value;
+
+        if (decimal.TryParse(normalized, NumberStyles.Number, CultureInfo.InvariantCulture, out value))
             return value;
 
         return null;

@@ -439,7 +439,7 @@ public partial class PurchasePriceCorrectionWindow : Window
         var value = (text ?? string.Empty).Trim();
         if (string.IsNullOrWhiteSpace(value)) return null;
 
-        if (decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out var invariantParsed))
+        if (decimal.TryParse(value, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var invariantParsed))
         {
             return invariantParsed;
         }
@@ -447,6 +447,11 @@ public partial class PurchasePriceCorrectionWindow : Window
         if (decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out var currentParsed))
         {
             return currentParsed;
+        }
+
+        if (decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out invariantParsed))
+        {
+            return invariantParsed;
         }
 
         return null;

@@ -356,7 +356,9 @@ public partial class SupplierExpensesWindow : Window
     {
         if (string.IsNullOrWhiteSpace(value)) return null;
         // InvariantCulture, so "2500.00" parses consistently on any locale.
-        if (decimal.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out var r)) return r;
+        if (decimal.TryParse(value, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var r)) return r;
+        if (decimal.TryParse(value, NumberStyles.Any, CultureInfo.CurrentCulture, out r)) return r;
+        if (decimal.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out r)) return r;
         return null;
     }
 
