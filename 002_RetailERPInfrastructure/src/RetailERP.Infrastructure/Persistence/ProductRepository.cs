@@ -711,7 +711,7 @@ LIMIT 1;
             var normalized = categoryName.Trim().ToUpperInvariant();
             var existing = await _db.ProductCategories
                 .AsNoTracking()
-                .FirstOrDefaultAsync(x => x.Name == normalized, cancellationToken)
+                .FirstOrDefaultAsync(x => x.Name == normalized && x.CompanyId == CompanySession.ActiveCompanyId, cancellationToken)
                 .ConfigureAwait(false);
             if (existing is not null)
                 return existing.Id;

@@ -707,10 +707,11 @@ namespace RetailERP.Presentation.BackOffice.Views.MasterData
             cmd.CommandText = @"
 SELECT Id, Name
 FROM ProductCategories
-WHERE IsActive = 1
+WHERE IsActive = 1 AND CompanyId = @CompanyId
 ORDER BY Name ASC;
 ";
             cmd.CommandType = System.Data.CommandType.Text;
+            var pCompany = cmd.CreateParameter(); pCompany.ParameterName = "@CompanyId"; pCompany.Value = RetailERP.Application.Companies.CompanySession.ActiveCompanyId; cmd.Parameters.Add(pCompany);
 
             var list = new List<CategoryOption>();
             await using var reader = await cmd.ExecuteReaderAsync().ConfigureAwait(false);

@@ -614,10 +614,11 @@ public partial class EditProductDialog : Window
         cmd.CommandText = @"
 SELECT Id, Name
 FROM ProductCategories
-WHERE IsActive = 1
+WHERE IsActive = 1 AND CompanyId = @CompanyId
 ORDER BY Name ASC;
 ";
         cmd.CommandType = System.Data.CommandType.Text;
+        var pCompany = cmd.CreateParameter(); pCompany.ParameterName = "@CompanyId"; pCompany.Value = RetailERP.Application.Companies.CompanySession.ActiveCompanyId; cmd.Parameters.Add(pCompany);
 
         var list = new List<CategoryOption>();
 
