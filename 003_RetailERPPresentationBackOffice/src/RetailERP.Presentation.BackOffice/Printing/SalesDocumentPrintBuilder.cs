@@ -95,43 +95,53 @@ public static class SalesDocumentPrintBuilder
         var fixedDoc = new FixedDocument();
         fixedDoc.DocumentPaginator.PageSize = new System.Windows.Size(PageWidth, PageHeight);
 
-        // Build the page visual with DrawingVisual
-        var page = new FixedPage { Width = PageWidth, Height = PageHeight };
-
-        // Create a DrawingVisual to render onto
-        var visual = new DrawingVisual();
-        using (DrawingContext ctx = visual.RenderOpen())
+        var remaining = doc.Lines;
+        int pageIndex = 0;
+        do
         {
-            // Letterhead; returns the y where the content block begins.
-            double y = MarginTop;
-            y = DrawCompanyHeader(ctx, company, y);
+            // Build the page visual with DrawingVisual
+            var page = new FixedPage { Width = PageWidth, Height = PageHeight };
+            var pageDoc = doc with { PageNumber = doc.PageNumber + pageIndex++ };
 
-            // Centered document title (bold)
-            y = DrawDocumentTitle(ctx, doc, y);
-            y = DrawCustomerBlock(ctx, doc, y);
+            // Create a DrawingVisual to render onto
+            var visual = new DrawingVisual();
+            using (DrawingContext ctx = visual.RenderOpen())
+            {
+                // Letterhead; returns the y where the content block begins.
+                double y = MarginTop;
+                y = DrawCompanyHeader(ctx, company, y);
 
-            // Table header
-            y = DrawLineItemsTable(ctx, doc, y, showVatBreakdown);
+                // Centered document title (bold)
+                y = DrawDocumentTitle(ctx, pageDoc, y);
+                y = DrawCustomerBlock(ctx, pageDoc, y);
 
-            // Totals
-            y = DrawTotals(ctx, doc, y, showVatBreakdown);
+                // Table header and the rows that fit above the table rules, totals (66), notes (50) and the footer rule
+                double bottom = string.IsNullOrWhiteSpace(doc.FooterText) ? 1098.5 : 1032.5;
+                int fit = Math.Max(1, (int)((bottom - 8 - y - 22 - 10 - 66 - 50) / 17));
+                y = DrawLineItemsTable(ctx, pageDoc with { Lines = remaining.Take(fit).ToList() }, y, showVatBreakdown);
+                remaining = remaining.Skip(fit).ToList();
 
-            // Free-text note, printed under the totals
-            y = DrawDocumentNotes(ctx, doc, y);
+                // Totals and the free-text note under them, on the last page only
+                if (remaining.Count == 0)
+                {
+                    y = DrawTotals(ctx, doc, y, showVatBreakdown);
+                    y = DrawDocumentNotes(ctx, doc, y);
+                }
 
-            // Footer text
-            DrawFooter(ctx, doc, y);
-        }
+                // Footer text
+                DrawFooter(ctx, doc, y);
+            }
 
-        // Host the visual at full page size.
-        var visualHost = new VisualHost(visual) { Width = PageWidth, Height = PageHeight };
-        FixedPage.SetLeft(visualHost, 0);
-        FixedPage.SetTop(visualHost, 0);
-        page.Children.Add(visualHost);
+            // Host the visual at full page size.
+            var visualHost = new VisualHost(visual) { Width = PageWidth, Height = PageHeight };
+            FixedPage.SetLeft(visualHost, 0);
+            FixedPage.SetTop(visualHost, 0);
+            page.Children.Add(visualHost);
 
-        var pageContent = new PageContent();
-        ((IAddChild)pageContent).AddChild(page);
-        fixedDoc.Pages.Add(pageContent);
+            var pageContent = new PageContent();
+            ((IAddChild)pageContent).AddChild(page);
+            fixedDoc.Pages.Add(pageContent);
+        } while (remaining.Count > 0);
 
         return fixedDoc;
     }

@@ -64,7 +64,13 @@ public sealed class GetSupplierAccountsPayableLedger
             .ToList();
 
         var rows = new List<Row>(filtered.Count);
-        decimal running = 0m;
+        // Opening balance: this supplier's AP movements posted before the requested start.
+        decimal running = fromUtc is null
+            ? 0m
+            : list.Where(e => e.PostedUtc < fromUtc.Value && e.Lines is not null)
+                .SelectMany(e => e.Lines)
+                .Where(l => l.AccountId == ap.Id)
+                .Sum(l => l.Credit - l.Debit);
         foreach (var e in filtered)
         {
             decimal debit = 0;

@@ -77,7 +77,7 @@ public partial class SupplierAccountLookupWindow : Window
 
             // Build flat data rows first to capture raw balance
             var flatRows = new List<RowVM>();
-            decimal runningBalance = 0m;
+            decimal runningBalance = rows.Count > 0 ? rows[0].RunningBalance - (rows[0].Credit - rows[0].Debit) : 0m;
             int flatLineNo = 1;
             foreach (var r in rows)
             {

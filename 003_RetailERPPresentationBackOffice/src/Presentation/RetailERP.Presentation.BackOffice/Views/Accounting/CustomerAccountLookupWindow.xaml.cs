@@ -89,7 +89,8 @@ public partial class CustomerAccountLookupWindow : Window
             _customerDisplayName = c != null ? $"{c.CustomerCode} - {c.DisplayName}" : code;
             var description      = c?.DisplayName ?? code;
 
-            var running = 0m;
+            // Open with the balance brought forward to the first row, as the ledger's running balance does.
+            var running = rows.Count > 0 ? rows[0].RunningBalance - (rows[0].Debit - rows[0].Credit) : 0m;
             var details = new List<RowVM>();
             var lineNo        = 1;
 
