@@ -271,4 +271,11 @@ public sealed class AccountingTests : IDisposable
         var tb = await Tb();
         Assert.Equal((300m, -300m), (tb["1100"], tb["1110"]));
     }
+
+    [Fact]
+    public void BankCsvWithATrailingCommaReadsItsDebitAndCreditColumns()
+    {
+        var result = new ParseBankStatementCsv().Execute("Date,Description,Debit,Credit,\n2025-03-03,Coffee,10.00,,\n2025-03-04,Deposit,,250.00,\n");
+        Assert.Equal([-10.00m, 250.00m], result.Lines.Select(l => l.Amount));
+    }
 }

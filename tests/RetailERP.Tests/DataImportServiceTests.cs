@@ -98,6 +98,12 @@ public sealed class DataImportServiceTests : IDisposable
             await Assert.ThrowsAnyAsync<Exception>(() => service.CommitAsync(_csvFile, type, new DateTime(2026, 3, 1), glAccountId: account));
         }
 
+        // The same debtor balances committed again post nothing more.
+        File.WriteAllLines(_csvFile, ["ACCNO,NAME,AMOUNT", "C100,FIRST,7500", "C200,SECOND,5000"]);
+        var (imported, _, summary) = await service.CommitAsync(_csvFile, DataImportType.DebtorBalances, new DateTime(2026, 3, 1), glAccountId: accounts["1200"]);
+        Assert.Equal(0, imported);
+        Assert.StartsWith("Not posted: debtor balances were already imported", summary);
+
         var lines = await db.JournalEntryLines.AsNoTracking().Select(l => new { l.JournalEntry.Reference, l.Account.Code, l.Debit, l.Credit }).ToListAsync();
         Assert.Equal([("MIGRATION-CREDITORS", 8000m, 8000m), ("MIGRATION-DEBTORS", 12500m, 12500m), ("MIGRATION-OPENBAL", 12500m, 12500m)],
             lines.GroupBy(l => l.Reference).OrderBy(j => j.Key).Select(j => (j.Key, j.Sum(l => l.Debit), j.Sum(l => l.Credit))));

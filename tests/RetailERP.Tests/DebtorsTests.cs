@@ -135,6 +135,11 @@ public sealed class DebtorsTests : IDisposable
         Assert.Equal(
             [(115m, 0m, 115m, null), (230m, 0m, 345m, null), (0m, 100m, 245m, "INV002")],
             rows.Select(x => (x.Debit, x.Credit, x.RunningBalance, x.AllocatedInvoiceNumber)));
+
+        // From a date between the invoices, the balance brought forward opens the running balance.
+        var from = DateTime.SpecifyKind(DateTime.Today.AddDays(-5).AddHours(12), DateTimeKind.Utc);
+        rows = await Get<GetCustomerAccountsReceivableLedger>().ExecuteAsync("CUS001", null, from, null);
+        Assert.Equal([345m, 245m], rows.Select(x => x.RunningBalance));
     }
 
     [Fact]

@@ -92,6 +92,16 @@ public sealed class MasterDataTests : IDisposable
             (found.CustomerCode, found.DisplayName, found.Email, found.VatNumber, found.IsActive));
         Assert.Equal(["CUS002"], (await Run<ICustomerRepository, IReadOnlyList<CustomerDto>>(r => r.SearchAsync("beta"))).Select(c => c.CustomerCode));
         Assert.Equal(["CUS001", "CUS002"], await CustomerCodesAsync());
+
+        // Found still when 250 customers stand before it in the stored order.
+        await Run<RetailErpDbContext, int>(db =>
+        {
+            for (var i = 1; i <= 250; i++)
+                db.Customers.Add(new CustomerEntity { Id = Guid.Parse($"00000000-0000-0000-0000-{i:D12}"), CustomerCode = $"C{i:D3}",
+                    DisplayName = "OTHER STORES", IsActive = true, CompanyId = CompanySession.ActiveCompanyId, CreatedUtc = DateTime.UtcNow });
+            return db.SaveChangesAsync();
+        });
+        Assert.Equal(["CUS002"], (await Run<ICustomerRepository, IReadOnlyList<CustomerDto>>(r => r.SearchAsync("beta"))).Select(c => c.CustomerCode));
     }
 
     [Fact]

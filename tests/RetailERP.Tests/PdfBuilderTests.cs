@@ -1,7 +1,11 @@
 using RetailERP.Application.Dtos.Setup;
 using RetailERP.Application.UseCases.Accounting;
 using RetailERP.Presentation.BackOffice.Printing;
+using RetailERP.Presentation.BackOffice.Views.Accounting;
 using UglyToad.PdfPig;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
 
 namespace RetailERP.Tests;
 
@@ -41,6 +45,15 @@ public class PdfBuilderTests
         Assert.Contains(200m.ToString("N2"), text);
         Assert.Contains(30m.ToString("N2"), text);
         Assert.Contains(230m.ToString("N2"), text);
+
+        // Eighty lines run onto more pages, the totals on the last only.
+        var lines = Enumerable.Range(1, 80).Select(i => new SalesDocumentPdfBuilder.LineItem($"ITM{i:000}", $"ITEM {i}", "EA", 1m, 10m, 10m)).ToList();
+        using var document = PdfDocument.Open(SalesDocumentPdfBuilder.Build(Company, data with { Lines = lines, SubtotalExcl = 800m, TaxTotal = 120m, GrandTotal = 920m }));
+        var pages = document.GetPages().ToList();
+        Assert.True(pages.Count > 1);
+        Assert.Contains("ITM080", pages[^1].Text);
+        Assert.Contains(920m.ToString("N2"), pages[^1].Text);
+        Assert.DoesNotContain(920m.ToString("N2"), pages[0].Text);
     }
 
     [Fact]
@@ -61,5 +74,20 @@ public class PdfBuilderTests
         Assert.Contains("RCT00000007", text);
         Assert.Contains(130m.ToString("N2"), text);
         Assert.Contains("CLOSING", text);
+    }
+
+    [Fact]
+    public void CapitecStatementKeepsTheAmountOfARowWithAFeeAboveTenRand()
+    {
+        var builder = new PdfDocumentBuilder();
+        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        var page = builder.AddPage(595, 842);
+        page.AddText("Transaction History", 10, new PdfPoint(40, 800), font);
+        page.AddText("05/03/2026 Cash Deposit 5000.00 -25.00 12345.67", 10, new PdfPoint(40, 780), font);
+
+        var result = new ParseCapitecBankStatementPdf().Execute(builder.Build());
+
+        Assert.Equal([5000.00m, -25.00m], result.Lines.Select(l => l.Amount));
+        Assert.Equal("FEE", result.Lines[1].Reference);
     }
 }

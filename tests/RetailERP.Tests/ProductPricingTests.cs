@@ -46,6 +46,16 @@ public class ProductPricingTests
     }
 
     [Fact]
+    public void NonStockItemWithVatBacksVatOutOfAnInclusiveSellAndAddsItToAnExclusiveOne()
+    {
+        var incl = ProductPricingCalculator.Calculate(new(false, true, 0.15m, null, null, ProductPricingDriver.SellingPrice, null, null, 230m));
+        var ex = ProductPricingCalculator.Calculate(new(false, true, 0.15m, null, null, ProductPricingDriver.SellingPrice, null, 200m, null));
+
+        Assert.Equal((200.00m, 230.00m), (incl.SellExVat, incl.SellInclVat));
+        Assert.Equal((200.00m, 230.00m), (ex.SellExVat, ex.SellInclVat));
+    }
+
+    [Fact]
     public void InvalidInputsFailWithReason()
     {
         Assert.Equal("Margin on sell must be less than 100%.",

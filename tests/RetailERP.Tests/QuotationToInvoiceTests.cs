@@ -7,6 +7,7 @@ using RetailERP.Application.UseCases.Accounting;
 using RetailERP.Application.UseCases.Sales;
 using RetailERP.Infrastructure.Configuration;
 using RetailERP.Infrastructure.Persistence;
+using RetailERP.Presentation.BackOffice.Views.Sales;
 
 namespace RetailERP.Tests;
 
@@ -183,5 +184,20 @@ public class QuotationToInvoiceTests : IDisposable
         Assert.Equal("Sales Order SO00000001 is Converted and cannot be amended.", refused.Message);
         var salesOrder = await books.Run<RetailErpDbContext, SalesOrderEntity>(db => db.SalesOrders.AsNoTracking().Include(s => s.Lines).SingleAsync());
         Assert.Equal(("Converted", 115m, 1m), (salesOrder.Status, salesOrder.GrandTotal, salesOrder.Lines.Single().Quantity));
+    }
+
+    [Fact]
+    public void SemicolonSupplierQuoteKeepsDecimalCommaNumbersWhole()
+    {
+        var csv = Path.Combine(Path.GetTempPath(), $"quote-{Guid.NewGuid():N}.csv");
+        File.WriteAllLines(csv, ["Id;Description;QReq;UnitPr", "HAM01;Claw hammer;2,5;12,50"]);
+        try
+        {
+            var result = SupplierQuoteImportService.ParseFile(csv);
+            Assert.Null(result.Error);
+            var line = Assert.Single(result.Lines);
+            Assert.Equal((2.5m, 12.50m), (line.Quantity, line.UnitCostExVat));
+        }
+        finally { File.Delete(csv); }
     }
 }
