@@ -20,8 +20,6 @@ using PdfSharpCore.Pdf;
 using PdfSharpCore.Pdf.IO;
 using UglyToad.PdfPig;
 using System.Windows.Threading;
-using ClosedPdfDocument = PdfSharpCore.Pdf.PdfDocument;
-using PdfPigDocument = UglyToad.PdfPig.PdfDocument;
 using System.Security.Cryptography;
 using ClosedXML.Excel;
 
@@ -475,13 +473,13 @@ public partial class MainWindow : Window
         {
             try
             {
-                var pproformaWindow = System.Windows.Application.Current.Windows
+                var proformaWindow = System.Windows.Application.Current.Windows
                     .OfType<RetailERP.Presentation.BackOffice.Views.Sales.ProformaInvoiceWindow>()
                     .FirstOrDefault(w => w.IsLoaded);
-                if (pproformaWindow is null)
+                if (proformaWindow is null)
                     return;
 
-                await pproformaWindow.StartConvertFromQuotationAsync();
+                await proformaWindow.StartConvertFromQuotationAsync();
             }
             catch (Exception ex)
             {

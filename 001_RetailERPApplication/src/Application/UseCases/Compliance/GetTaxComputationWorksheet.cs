@@ -55,8 +55,8 @@ public sealed class GetTaxComputationWorksheet
 
         var allowanceApplied = capitalAllowancesOverride ?? allowanceOut;
 
-        var nda = income.NetProfitOrLoss;
-        var taxable = nda + nonDeductibleExpenses - allowanceApplied;
+        var profitBeforeTax = income.NetProfitOrLoss;
+        var taxable = profitBeforeTax + nonDeductibleExpenses - allowanceApplied;
 
         var rate = DefaultCompanyTaxRate;
         var tax = Math.Round(taxable * rate / 100m, 2, MidpointRounding.AwayFromZero);
@@ -64,7 +64,7 @@ public sealed class GetTaxComputationWorksheet
         return new TaxComputationWorksheetDto(
             financialYear,
             settings?.TradingName,
-            nda,
+            profitBeforeTax,
             nonDeductibleExpenses,
             allowanceApplied,
             allowanceOut,

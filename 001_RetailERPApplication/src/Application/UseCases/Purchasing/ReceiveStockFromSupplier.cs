@@ -32,7 +32,7 @@ public sealed class ReceiveStockFromSupplier
 
         var reason = "PurchaseReceipt";
 
-        var reference2 = BuildReference(supplierCode, reference, notes);
+        var movementReference = BuildReference(supplierCode, reference, notes);
 
         var dto = new StockMovementDto(
             Id: Guid.NewGuid(),
@@ -40,7 +40,7 @@ public sealed class ReceiveStockFromSupplier
             QuantityDelta: quantityReceived,
             MovedUtc: movedUtc == default ? DateTime.UtcNow : movedUtc,
             Reason: reason,
-            Reference: reference2);
+            Reference: movementReference);
 
         await _addStockMovement.ExecuteAsync(dto, ct).ConfigureAwait(false);
     }

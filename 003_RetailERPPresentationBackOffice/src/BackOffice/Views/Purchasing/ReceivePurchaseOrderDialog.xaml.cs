@@ -17,43 +17,43 @@ public partial class ReceivePurchaseOrderDialog : Window
         decimal DefaultCostExcl,
         decimal DefaultTax)
     {
-        private readonly string gup = Sku;
-        private readonly string guq = Name;
-        private readonly decimal gur = DefaultCostIncl;
-        private readonly decimal gus = DefaultCostExcl;
-        private readonly decimal gut = DefaultTax;
+        private readonly string _sku = Sku;
+        private readonly string _name = Name;
+        private readonly decimal _defaultCostIncl = DefaultCostIncl;
+        private readonly decimal _defaultCostExcl = DefaultCostExcl;
+        private readonly decimal _defaultTax = DefaultTax;
     }
 
     public sealed partial record ProductLookupItem
     {
         public string Sku
         {
-            get => gup;
-            init => gup = value;
+            get => _sku;
+            init => _sku = value;
         }
 
         public string Name
         {
-            get => guq;
-            init => guq = value;
+            get => _name;
+            init => _name = value;
         }
 
         public decimal DefaultCostIncl
         {
-            get => gur;
-            init => gur = value;
+            get => _defaultCostIncl;
+            init => _defaultCostIncl = value;
         }
 
         public decimal DefaultCostExcl
         {
-            get => gus;
-            init => gus = value;
+            get => _defaultCostExcl;
+            init => _defaultCostExcl = value;
         }
 
         public decimal DefaultTax
         {
-            get => gut;
-            init => gut = value;
+            get => _defaultTax;
+            init => _defaultTax = value;
         }
 
         public string Display => $"{Sku} - {Name}";
@@ -70,7 +70,7 @@ public partial class ReceivePurchaseOrderDialog : Window
         private decimal _discount;
         private string? _notes;
         private string _itemNumber = string.Empty;
-        private string _gr = string.Empty;
+        private string _description = string.Empty;
         private bool _isResolvingProduct = false;
         private readonly Func<Guid, ProductLookupItem?> _resolveProduct;
 
@@ -118,11 +118,11 @@ public partial class ReceivePurchaseOrderDialog : Window
 
         public string Gr
         {
-            get => _gr;
+            get => _description;
             set
             {
                 var normalized = (value ?? string.Empty).Trim().ToUpperInvariant();
-                _gr = normalized;
+                _description = normalized;
                 OnPropertyChanged(nameof(Gr));
             }
         }

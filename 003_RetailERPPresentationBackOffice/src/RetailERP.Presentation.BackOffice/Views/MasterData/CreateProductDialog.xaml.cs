@@ -536,23 +536,23 @@ namespace RetailERP.Presentation.BackOffice.Views.MasterData
 
                 try
                 {
-                    var finalItem = sku.Trim().ToUpperInvariant();
-                    var name2 = name.Trim().ToUpperInvariant();
-                    var barcode2 = string.IsNullOrWhiteSpace(barcode) ? null : barcode.Trim().ToUpperInvariant();
-                    var description2 = string.IsNullOrWhiteSpace(description) ? null : description.Trim().ToUpperInvariant();
+                    var normalizedSku = sku.Trim().ToUpperInvariant();
+                    var normalizedName = name.Trim().ToUpperInvariant();
+                    var normalizedBarcode = string.IsNullOrWhiteSpace(barcode) ? null : barcode.Trim().ToUpperInvariant();
+                    var normalizedDescription = string.IsNullOrWhiteSpace(description) ? null : description.Trim().ToUpperInvariant();
 
                     IsEnabled = false;
                     StatusText.Text = "Validating product...";
 
-                    await ValidateBeforeCloseAsync(finalItem, barcode2).ConfigureAwait(true);
+                    await ValidateBeforeCloseAsync(normalizedSku, normalizedBarcode).ConfigureAwait(true);
 
                     SelectedCategoryName = selectedCategory.Name;
                     Result = new CreateProductDto(
-                        finalItem,
-                        name2,
+                        normalizedSku,
+                        normalizedName,
                         selectedCategory.Id,
-                        barcode2,
-                        description2,
+                        normalizedBarcode,
+                        normalizedDescription,
                         isActive,
                         productClass,
                         vatApplicable,

@@ -128,14 +128,14 @@ public static class IncomeStatementPrinter
         while (cursor < items.Count)
         {
             pageNum++;
-            bool isFirt = pageNum == 1;
+            bool isFirst = pageNum == 1;
 
             var visual = new DrawingVisual();
             using (var dc = visual.RenderOpen())
             {
                 double y = MT;
 
-                if (isFirt)
+                if (isFirst)
                     DrawTitle(dc, result.FinancialYear.ToString(), tfBold, ref y);
                 else
                     DrawContinuationHeader(dc, result.FinancialYear.ToString(), pageNum, tfBold, ref y);

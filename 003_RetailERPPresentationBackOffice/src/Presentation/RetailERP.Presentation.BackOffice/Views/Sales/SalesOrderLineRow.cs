@@ -12,7 +12,7 @@ public sealed class SalesOrderLineRow : INotifyPropertyChanged
 
     private Guid _productId;
     private string _itemNumber = string.Empty;
-    private string _gr = string.Empty;
+    private string _description = string.Empty;
     private decimal _quantity;
     private decimal _priceIncl;
     private decimal _priceIncl2;
@@ -43,8 +43,8 @@ public sealed class SalesOrderLineRow : INotifyPropertyChanged
 
     public string Gr
     {
-        get => _gr;
-        set { _gr = value ?? string.Empty; OnPropertyChanged(); }
+        get => _description;
+        set { _description = value ?? string.Empty; OnPropertyChanged(); }
     }
 
     public decimal Quantity
