@@ -1,7 +1,7 @@
 using RetailERP.Application.Dtos.Setup;
 using RetailERP.Application.UseCases.Accounting;
 using System.Globalization;
-using PageUnit = PdfSharpCore.PageSize;
+using PageSize = PdfSharpCore.PageSize;
 using PdfDocument = PdfSharpCore.Pdf.PdfDocument;
 using XBrushes = PdfSharpCore.Drawing.XBrushes;
 using XFont = PdfSharpCore.Drawing.XFont;
@@ -24,7 +24,7 @@ public static class CustomerStatementPdfBuilder
     {
         using var document = new PdfDocument();
         var page = document.AddPage();
-        page.Size = PageUnit.A4;
+        page.Size = PageSize.A4;
         var gfx = XGraphics.FromPdfPage(page);
 
         var fontTitle = new XFont("Arial", 14, XFontStyle.Bold);
@@ -60,7 +60,7 @@ public static class CustomerStatementPdfBuilder
             if (y > (double)page.Height - 64)
             {
                 page = document.AddPage();
-                page.Size = PageUnit.A4;
+                page.Size = PageSize.A4;
                 gfx = XGraphics.FromPdfPage(page);
                 y = 36;
                 y = DrawTableHeader(gfx, fontBold, left, y, width, headers, cols);
@@ -84,7 +84,7 @@ public static class CustomerStatementPdfBuilder
             if (y > (double)page.Height - 48)
             {
                 page = document.AddPage();
-                page.Size = PageUnit.A4;
+                page.Size = PageSize.A4;
                 gfx = XGraphics.FromPdfPage(page);
                 y = 36;
             }

@@ -2,7 +2,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Extensions.DependencyInjection;
-using PdfSng = PdfSharpCore.Pdf;
+using PdfSharpCore.Pdf;
 using PdfSharpCore.Drawing;
 using RetailERP.Application.Abstractions.Persistence;
 using RetailERP.Application.UseCases.Accounting;
@@ -281,8 +281,8 @@ public partial class SupplierAccountLookupWindow : Window
             XStringFormats.CenterRight, XStringFormats.CenterRight
         };
 
-        using var doc = new PdfSng.PdfDocument();
-        PdfSng.PdfPage? page = null;
+        using var doc = new PdfDocument();
+        PdfPage? page = null;
         XGraphics? gfx = null;
         double y = 0;
         int pageNo = 1;

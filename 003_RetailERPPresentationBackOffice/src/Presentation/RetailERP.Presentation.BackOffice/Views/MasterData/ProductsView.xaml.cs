@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using MicrosoftEntityFrameworkCoreOptionsBuilder = Microsoft.EntityFrameworkCore.DbContextOptionsBuilder<RetailERP.Infrastructure.Persistence.RetailErpDbContext>;
 using System.Windows.Controls;
 
 namespace RetailERP.Presentation.BackOffice.Views.MasterData;
@@ -266,7 +265,7 @@ public partial class ProductsView : UserControl
         string? searchText)
     {
         var cs = ResolveConnectionString();
-        var options = new MicrosoftEntityFrameworkCoreOptionsBuilder().UseBooks(cs).Options;
+        var options = new DbContextOptionsBuilder<RetailErpDbContext>().UseBooks(cs).Options;
 
         await using var db = new RetailErpDbContext(options);
         var conn = db.Database.GetDbConnection();
@@ -357,11 +356,11 @@ ORDER BY IFNULL(pc.Name,'') ASC, p.Name ASC, p.Sku ASC;";
                 reader.IsDBNull(1) ? Guid.Empty : reader.GetGuid(1),
                 productClass,
                 !reader.IsDBNull(3) && reader.GetBoolean(3),
-                reader.IsDBNull(4) ? (decimal?)null : reader.GetDecimal(4),
-                reader.IsDBNull(5) ? (decimal?)null : reader.GetDecimal(5),
-                reader.IsDBNull(6) ? (decimal?)null : reader.GetDecimal(6),
-                reader.IsDBNull(7) ? (decimal?)null : reader.GetDecimal(7),
-                reader.IsDBNull(8) ? (decimal?)null : reader.GetDecimal(8),
+                reader.IsDBNull(4) ? null : reader.GetDecimal(4),
+                reader.IsDBNull(5) ? null : reader.GetDecimal(5),
+                reader.IsDBNull(6) ? null : reader.GetDecimal(6),
+                reader.IsDBNull(7) ? null : reader.GetDecimal(7),
+                reader.IsDBNull(8) ? null : reader.GetDecimal(8),
                 !reader.IsDBNull(9) && reader.GetBoolean(9),
                 NormalizeClassDisplay(matchHint),
                 sku,
@@ -614,7 +613,7 @@ ORDER BY IFNULL(pc.Name,'') ASC, p.Name ASC, p.Sku ASC;";
     private static async Task<List<string>> QueryActiveCategoryNamesAsync()
     {
         var cs = ResolveConnectionString();
-        var options = new MicrosoftEntityFrameworkCoreOptionsBuilder().UseBooks(cs).Options;
+        var options = new DbContextOptionsBuilder<RetailErpDbContext>().UseBooks(cs).Options;
 
         await using var db = new RetailErpDbContext(options);
         var conn = db.Database.GetDbConnection();
