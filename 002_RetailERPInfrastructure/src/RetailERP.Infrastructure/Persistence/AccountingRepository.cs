@@ -372,7 +372,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
     public Task<int> EnsureFinancialYearPeriodsAsync(
         int financialYear,
         CancellationToken cancellationToken = default)
-        => EnsureFinancialYearPeriodsAsync(financialYear, startMonth: 3, cancellationToken);
+        => EnsureFinancialYearPeriodsAsync(financialYear, startMonth: FinancialYearCalendar.DefaultStartMonth, cancellationToken);
 
     public async Task<int> GetFinancialYearStartMonthAsync(CancellationToken cancellationToken = default)
     {
@@ -386,7 +386,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
             .FirstOrDefaultAsync(cancellationToken)
             .ConfigureAwait(false);
 
-        return anchor?.Month ?? 3;
+        return anchor?.Month ?? FinancialYearCalendar.DefaultStartMonth;
     }
 
     public Task<bool> AnyJournalEntriesAsync(CancellationToken cancellationToken = default)

@@ -1,3 +1,5 @@
+using RetailERP.Application.Accounting;
+
 namespace RetailERP.Infrastructure.Persistence;
 
 public sealed class SupplierEntity
@@ -16,7 +18,7 @@ public sealed class SupplierEntity
     public string? VatNumber { get; set; }
     public string? CompanyRegistrationNumber { get; set; }
     public Guid? SarsVatCategoryId { get; set; }
-    public int PaymentTermsDays { get; set; } = 30;
+    public int PaymentTermsDays { get; set; } = SupplierPaymentTerms.DefaultDays;
     public bool IsActive { get; set; } = true;
     public Guid CompanyId { get; set; }
     public DateTime CreatedUtc { get; set; }

@@ -1,3 +1,5 @@
+using RetailERP.Application.Accounting;
+
 namespace RetailERP.Application.Dtos.Suppliers;
 
 public sealed record CreateSupplierDto(
@@ -13,4 +15,4 @@ public sealed record CreateSupplierDto(
     string? Phone,
     string? VatNumber,
     string? CompanyRegistrationNumber,
-    int PaymentTermsDays = 30);
+    int PaymentTermsDays = SupplierPaymentTerms.DefaultDays);

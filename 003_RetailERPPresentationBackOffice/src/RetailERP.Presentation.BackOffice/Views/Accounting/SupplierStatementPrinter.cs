@@ -162,7 +162,7 @@ public static class SupplierStatementPrinter
         h += meta.Count * 14;
         h += 10;
         h += 16 * 3;
-        h += 6;
+        h += SecGap;
         return h;
     }
 

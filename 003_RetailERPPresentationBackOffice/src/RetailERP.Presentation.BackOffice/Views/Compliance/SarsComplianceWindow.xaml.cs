@@ -33,7 +33,7 @@ public partial class SarsComplianceWindow : Window
     private Vat201CompletionDto? _loadedVat201;
     private VatReconciliationCertificateDto? _loadedCertificate;
     private AnnualFinancialStatementsDto? _loadedAfs;
-    private int _financialYearStartMonth = 3;
+    private int _financialYearStartMonth = FinancialYearCalendar.DefaultStartMonth;
     private IReadOnlyList<VatInputScheduleLineDto> _loadedInputSchedule = Array.Empty<VatInputScheduleLineDto>();
 
     private static readonly string[] DefaultCapitalKeywords =
@@ -88,7 +88,7 @@ public partial class SarsComplianceWindow : Window
         }
         catch
         {
-            _financialYearStartMonth = 3;
+            _financialYearStartMonth = FinancialYearCalendar.DefaultStartMonth;
         }
 
         var now = DateTime.Today;

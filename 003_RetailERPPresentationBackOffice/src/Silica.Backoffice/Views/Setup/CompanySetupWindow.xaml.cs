@@ -517,7 +517,7 @@ public partial class CompanySetupWindow : Window
                 if (financialYearConfirmed is true)
                 {
                     await _audit.RecordAsync("Saved", "Company", result.Id.ToString(), result.TradingName,
-                        $"Financial year changed from {FinancialYearCalendar.Describe(_savedFinancialYearStartMonth ?? 3)} " +
+                        $"Financial year changed from {FinancialYearCalendar.Describe(_savedFinancialYearStartMonth ?? FinancialYearCalendar.DefaultStartMonth)} " +
                         $"to {FinancialYearCalendar.Describe(SelectedFinancialYearStartMonth)} (no transactions posted; periods recreated)");
                 }
             }
@@ -803,7 +803,7 @@ public partial class CompanySetupWindow : Window
     private int SelectedFinancialYearStartMonth =>
         cmbFinancialYearStart.SelectedValue is int month
             ? FinancialYearCalendar.Normalize(month)
-            : _savedFinancialYearStartMonth ?? 3;
+            : _savedFinancialYearStartMonth ?? FinancialYearCalendar.DefaultStartMonth;
 
     private int GetInitialFinancialYear() =>
         FinancialYearCalendar.FinancialYearFor(DateTime.Today, SelectedFinancialYearStartMonth);
@@ -825,7 +825,7 @@ public partial class CompanySetupWindow : Window
         _savedFinancialYearStartMonth = await _accountingRepository.FinancialPeriodsExistAsync()
             ? await _accountingRepository.GetFinancialYearStartMonthAsync()
             : null;
-        cmbFinancialYearStart.SelectedValue = _savedFinancialYearStartMonth ?? 3;
+        cmbFinancialYearStart.SelectedValue = _savedFinancialYearStartMonth ?? FinancialYearCalendar.DefaultStartMonth;
 
         _financialYearLocked = await _accountingRepository.AnyJournalEntriesAsync();
 

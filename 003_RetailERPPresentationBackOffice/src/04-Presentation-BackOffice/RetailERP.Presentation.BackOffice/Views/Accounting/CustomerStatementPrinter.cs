@@ -183,7 +183,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Accounting
 
             y += 4;
             ctx.DrawLine(PenLine, new Point(ML, y), new Point(PageW - MR, y));
-            y += 6;
+            y += SectionGap;
 
             void MetaRow(string label, string value)
             {
@@ -196,7 +196,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Accounting
             MetaRow("Period From:", fromDate.HasValue ? fromDate.Value.ToString("dd MMM yyyy") : "All");
             MetaRow("Period To:", toDate.HasValue ? toDate.Value.ToString("dd MMM yyyy") : "All");
 
-            y += 6;
+            y += SectionGap;
             return y;
         }
 

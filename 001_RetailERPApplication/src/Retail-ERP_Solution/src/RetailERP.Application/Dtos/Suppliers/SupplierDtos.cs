@@ -1,3 +1,5 @@
+using RetailERP.Application.Accounting;
+
 namespace RetailERP.Application.Dtos.Suppliers;
 
 public sealed record UpdateSupplierDto(
@@ -13,4 +15,4 @@ public sealed record UpdateSupplierDto(
     string? ContactName,
     string? VatNumber,
     string? CompanyRegistrationNumber,
-    int PaymentTermsDays = 30);
+    int PaymentTermsDays = SupplierPaymentTerms.DefaultDays);
