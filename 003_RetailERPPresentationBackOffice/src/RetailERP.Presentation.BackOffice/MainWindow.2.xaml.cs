@@ -205,7 +205,7 @@ namespace RetailERP.Presentation.BackOffice
                 return;
             Action closeFlyout = initialKind switch
             {
-                global::RetailERP.Presentation.BackOffice.Views.Sales.ReprintDocumentWindow.DocumentKind.Quotation => (Action)OpenQuotationSecondaryFlyout,
+                global::RetailERP.Presentation.BackOffice.Views.Sales.ReprintDocumentWindow.DocumentKind.Quotation => OpenQuotationSecondaryFlyout,
                 global::RetailERP.Presentation.BackOffice.Views.Sales.ReprintDocumentWindow.DocumentKind.SalesOrder => OpenSalesOrderSecondaryFlyout,
                 global::RetailERP.Presentation.BackOffice.Views.Sales.ReprintDocumentWindow.DocumentKind.Invoice => OpenInvoiceSecondaryFlyout,
                 global::RetailERP.Presentation.BackOffice.Views.Sales.ReprintDocumentWindow.DocumentKind.CreditNote => OpenInvoiceSecondaryFlyout,

@@ -71,7 +71,7 @@ public partial class CancelGrvWindow : Window
             BtnLoad.IsEnabled = false;
             DateTime? fromUtc = DpFrom.SelectedDate is { } from
                 ? DateTime.SpecifyKind(from.Date, DateTimeKind.Utc)
-                : (DateTime?)null;
+                : null;
 
             var connectionString = ResolveConnectionString();
             var options = new DbContextOptionsBuilder<RetailErpDbContext>()

@@ -66,9 +66,9 @@ public partial class ReceivePurchaseOrderDialog : Window
                 _expenseLines.Add(new ExpenseLine
                 {
                     IsCapitalAsset   = dlg.IsCapitalAsset,
-                    Category         = dlg.IsCapitalAsset ? (FixedAssetCategory?)dlg.SelectedCategory : null,
-                    UsefulLifeMonths = dlg.IsCapitalAsset ? (int?)dlg.UsefulLifeMonths : null,
-                    ResidualValue    = dlg.IsCapitalAsset ? (decimal?)dlg.ResidualValue : null,
+                    Category         = dlg.IsCapitalAsset ? dlg.SelectedCategory : null,
+                    UsefulLifeMonths = dlg.IsCapitalAsset ? dlg.UsefulLifeMonths : null,
+                    ResidualValue    = dlg.IsCapitalAsset ? dlg.ResidualValue : null,
                     AccountId        = dlg.SelectedAccountId,
                     AccountDisplay   = dlg.SelectedAccountDisplay,
                     Description      = dlg.EnteredDescription,

@@ -297,7 +297,7 @@ public sealed class GrvExpenseLineDialog : Window
     {
         if (string.IsNullOrWhiteSpace(value)) return null;
         return decimal.TryParse(value, NumberStyles.Any, CultureInfo.CurrentCulture,   out var d) ? d :
-               decimal.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out d) ? d : (decimal?)null;
+               decimal.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out d) ? d : null;
     }
 
     public sealed class AccountItem

@@ -836,7 +836,7 @@ public sealed partial class AccountingRepository : IAccountingRepository
                 .Where(p => p.Id == paymentId.Value)
                 .Select(p => _db.FinancialPeriods.Where(fp => fp.StartDate <= p.PaymentDateUtc && fp.EndDate >= p.PaymentDateUtc).Select(fp => (Guid?)fp.Id).FirstOrDefault())
                 .FirstOrDefaultAsync(cancellationToken)
-            : (Guid?)null;
+            : null;
 
         if (!workingPeriodId.HasValue || workingPeriodId == Guid.Empty)
         {

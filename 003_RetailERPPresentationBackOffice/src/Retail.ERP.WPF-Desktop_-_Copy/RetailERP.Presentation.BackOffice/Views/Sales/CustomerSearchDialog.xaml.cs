@@ -253,7 +253,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Sales
 
             await using var db = new RetailErpDbContext(options);
 
-            var entity = Activator.CreateInstance(typeof(CustomerEntity)) as object
+            var entity = Activator.CreateInstance(typeof(CustomerEntity))
                          ?? throw new InvalidOperationException("Failed to create CustomerEntity.");
 
             // Minimal safe assignment by property names

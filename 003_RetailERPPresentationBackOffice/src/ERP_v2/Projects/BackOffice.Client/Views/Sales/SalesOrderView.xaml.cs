@@ -550,7 +550,7 @@ LIMIT 1;";
                 var currentColumnIndex = await Dispatcher.InvokeAsync(() =>
                     grdLines.Columns.IndexOf(grdLines.CurrentCell.Column));
                 var currentRowIndex = await Dispatcher.InvokeAsync(() =>
-                    ((System.Windows.Data.CollectionView)grdLines.Items).IndexOf(grdLines.CurrentItem));
+                    grdLines.Items.IndexOf(grdLines.CurrentItem));
 
                 if (currentRowIndex < 0) currentRowIndex = 0;
                 if (currentColumnIndex < 0) currentColumnIndex = 0;

@@ -1152,14 +1152,14 @@ ORDER BY IsDefault DESC, Code ASC;";
         if (!string.Equals(e.Column.Header?.ToString() ?? string.Empty, "Paid", StringComparison.OrdinalIgnoreCase))
             return;
 
-        Dispatcher.BeginInvoke((Action)(() =>
+        Dispatcher.BeginInvoke(() =>
         {
             row.PaidAmount = value;
             NormalizeAllocationRow(row);
             SyncReceiptAmountFromManualAllocations();
             UpdateTotals();
             StatusText.Text = "Manual allocation updated. Confirm receipt Amount matches the invoices you selected.";
-        }));
+        });
     }
 
     private void AllocationRow_PropertyChanged(object? sender, PropertyChangedEventArgs e)
