@@ -434,28 +434,8 @@ public partial class PurchasePriceCorrectionWindow : Window
 
     private static decimal ResolveVatRateDecimal() => CompanyVatContext.Current.VatRateDecimal;
 
-    private static decimal? ParseOptionalDecimal(string? text)
-    {
-        var value = (text ?? string.Empty).Trim();
-        if (string.IsNullOrWhiteSpace(value)) return null;
-
-        if (decimal.TryParse(value, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var invariantParsed))
-        {
-            return invariantParsed;
-        }
-
-        if (decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out var currentParsed))
-        {
-            return currentParsed;
-        }
-
-        if (decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out invariantParsed))
-        {
-            return invariantParsed;
-        }
-
-        return null;
-    }
+    private static decimal? ParseOptionalDecimal(string? text) =>
+        Services.DecimalInputParser.Parse(text);
 
     private static string FormatOptional(decimal? value)
     {

@@ -255,30 +255,7 @@ namespace RetailERP.Presentation.BackOffice.Views.MasterData
             => RetailERP.Presentation.BackOffice.Services.CompanyVatContext.Current.Item2;
 
         private static decimal? ParseOptionalDecimalSilent(string? text)
-        {
-            var raw = (text ?? string.Empty).Trim();
-            if (string.IsNullOrWhiteSpace(raw))
-            {
-                return null;
-            }
-
-            if (decimal.TryParse(raw, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var invariant))
-            {
-                return invariant;
-            }
-
-            if (decimal.TryParse(raw, NumberStyles.Number, CultureInfo.CurrentCulture, out var current))
-            {
-                return current;
-            }
-
-            if (decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out invariant))
-            {
-                return invariant;
-            }
-
-            return null;
-        }
+            => Services.DecimalInputParser.Parse(text);
 
         private static string FormatOptional(decimal? value)
             => value.HasValue ? value.Value.ToString("0.00", CultureInfo.InvariantCulture) : string.Empty;

@@ -281,23 +281,8 @@ public partial class EditProductDialog : Window
         return vatRate;
     }
 
-    private static decimal? ParseOptionalDecimalSilent(string? text)
-    {
-        var normalized = (text ?? string.Empty).Trim();
-        if (string.IsNullOrWhiteSpace(normalized))
-            return null;
-
-        if (decimal.TryParse(normalized, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var value))
-            return value;
-
-        if (decimal.TryParse(normalized, NumberStyles.Number, CultureInfo.CurrentCulture, out value))
-            return value;
-
-        if (decimal.TryParse(normalized, NumberStyles.Number, CultureInfo.InvariantCulture, out value))
-            return value;
-
-        return null;
-    }
+    private static decimal? ParseOptionalDecimalSilent(string? text) =>
+        Services.DecimalInputParser.Parse(text);
 
     private static string FormatOptional(decimal? value) =>
         value.HasValue ? value.Value.ToString("0.00", CultureInfo.InvariantCulture) : string.Empty;

@@ -233,13 +233,8 @@ public partial class DebitNoteWindow : Window
         }
     }
 
-    private static decimal? ParseDecimal(string? text)
-    {
-        if (string.IsNullOrWhiteSpace(text)) return null;
-        if (decimal.TryParse(text.Trim(), NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var v)) return v;
-        if (decimal.TryParse(text.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out v)) return v;
-        return decimal.TryParse(text.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out v) ? v : null;
-    }
+    private static decimal? ParseDecimal(string? text) =>
+        Services.DecimalInputParser.Parse(text);
 
     private static string ResolveConnectionString()
     {

@@ -352,15 +352,9 @@ public partial class SupplierExpensesWindow : Window
         Close();
     }
 
-    private static decimal? ParseDecimal(string? value)
-    {
-        if (string.IsNullOrWhiteSpace(value)) return null;
-        // InvariantCulture, so "2500.00" parses consistently on any locale.
-        if (decimal.TryParse(value, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var r)) return r;
-        if (decimal.TryParse(value, NumberStyles.Any, CultureInfo.CurrentCulture, out r)) return r;
-        if (decimal.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out r)) return r;
-        return null;
-    }
+    // "2500.00" parses consistently on any locale.
+    private static decimal? ParseDecimal(string? value) =>
+        Services.DecimalInputParser.Parse(value, NumberStyles.Any);
 
     private static string ResolveConnectionString()
     {
