@@ -240,9 +240,6 @@ public partial class SupplierExpensesWindow : Window
                 TotalCredit     = total
             };
 
-            if (expenseAccount is null || apAccount is null)
-                throw new InvalidOperationException($"Expense account or Accounts Payable account {GlAccountService.Current.AccountsPayable} not found in Chart of Accounts.");
-
             if (expenseAccount is not null && apAccount is not null)
             {
                 journal.Lines = new List<JournalEntryLineEntity>
@@ -279,6 +276,8 @@ public partial class SupplierExpensesWindow : Window
                         Credit         = 0
                     });
             }
+            else
+                throw new InvalidOperationException($"Expense account or Accounts Payable account {GlAccountService.Current.AccountsPayable} not found in Chart of Accounts.");
 
             db.JournalEntries.Add(journal);
             await db.SaveChangesAsync().ConfigureAwait(true);
