@@ -956,8 +956,6 @@ ORDER BY IsDefault DESC, Code ASC;";
                 if (_amendReceipt is null)
                     throw new InvalidOperationException("Amend receipt service is not available.");
 
-                var amendAllocations = await BuildAmendAllocationsAsync(allocations, amendContext);
-
                 await _amendReceipt.ExecuteAsync(
                     amendContext.CustomerId,
                     amendContext.CustomerCode,
@@ -968,7 +966,7 @@ ORDER BY IsDefault DESC, Code ASC;";
                     paymentMethod,
                     ResolveGlCode(s => s.AccountsReceivable, "1200"),
                     selectedAccountId,
-                    amendAllocations);
+                    allocations);
             }
             else
             {
@@ -1100,28 +1098,6 @@ ORDER BY IsDefault DESC, Code ASC;";
         DgAllocations.ItemsSource = null;
         DgAllocations.ItemsSource = _allocations;
         UpdateTotals();
-    }
-
-    private async Task<IReadOnlyList<CustomerReceiptAllocationDto>> BuildAmendAllocationsAsync(
-        IReadOnlyList<CustomerReceiptAllocationDto> allocations,
-        AmendCustomerPaymentWindow.AmendReceiptContext amendContext)
-    {
-        var originalAllocations = await _customers.GetCustomerReceiptAllocationsByReferenceAsync(
-            amendContext.CustomerId,
-            amendContext.OriginalReceiptReference,
-            CancellationToken.None);
-
-        var originalByInvoice = originalAllocations.ToDictionary(x => x.InvoiceId);
-
-        return allocations
-            .Select(alloc =>
-            {
-                originalByInvoice.TryGetValue(alloc.InvoiceId, out var original);
-                var outstanding = alloc.OutstandingAmount;
-
-                return alloc with { OutstandingAmount = outstanding };
-            })
-            .ToArray();
     }
 
     private void DgAllocations_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
