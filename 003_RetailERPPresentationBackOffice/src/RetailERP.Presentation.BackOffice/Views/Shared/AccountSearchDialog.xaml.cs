@@ -20,7 +20,6 @@ namespace RetailERP.Presentation.BackOffice.Views.Shared
         private List<AccountSearchRow> _currentRows = new();
 
         private bool _isInitializing;
-        private bool _isLoadingCustomers;
         private Task _customersLoadTask = Task.CompletedTask;
 
         public AccountSearchAction Action { get; private set; } = AccountSearchAction.Cancel;
@@ -219,14 +218,13 @@ namespace RetailERP.Presentation.BackOffice.Views.Shared
 
         private async Task LoadCustomersAsyncInternal()
         {
-            while (_isLoadingCustomers)
+            while (!_customersLoadTask.IsCompleted)
             {
                 await _customersLoadTask.ConfigureAwait(true);
             }
 
             var loadCompletion = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             _customersLoadTask = loadCompletion.Task;
-            _isLoadingCustomers = true;
 
             try
             {
@@ -252,7 +250,6 @@ namespace RetailERP.Presentation.BackOffice.Views.Shared
             }
             finally
             {
-                _isLoadingCustomers = false;
                 loadCompletion.SetResult(true);
             }
         }
