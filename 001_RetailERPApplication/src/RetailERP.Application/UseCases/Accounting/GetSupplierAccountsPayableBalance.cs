@@ -56,10 +56,8 @@ public sealed class GetSupplierAccountsPayableBalance
                 .SearchJournalEntriesAsync(null, null, reference, skip: skip, take: pageSize, ct)
                 .ConfigureAwait(false);
 
-            var count = 0;
             foreach (var e in list)
             {
-                count++;
                 if (e.Lines is null)
                 {
                     continue;
@@ -77,7 +75,7 @@ public sealed class GetSupplierAccountsPayableBalance
                 }
             }
 
-            if (count < pageSize)
+            if (list.Count < pageSize)
             {
                 break;
             }
