@@ -222,11 +222,6 @@ public sealed partial class AccountingRepository : IAccountingRepository
             .Where(x => x.ToBePaid > 0m)
             .ToList();
 
-        if (customerAgg.Count == 0
-            && !await _db.Sales.AsNoTracking().AnyAsync(cs => cs.CreatedUtc >= fromUtc && cs.CreatedUtc <= toUtc && cs.CustomerId != Guid.Empty, cancellationToken).ConfigureAwait(false)
-            && !await _db.Invoices.AsNoTracking().AnyAsync(inv => inv.InvoiceDate >= fromUtc && inv.InvoiceDate <= toUtc && inv.Status == "Issued" && inv.DocumentType == "SalesInvoice" && inv.CustomerId != Guid.Empty && inv.TaxTotal > 0m, cancellationToken).ConfigureAwait(false))
-            return Array.Empty<VatOutputScheduleLineDto>();
-
         var customerIds = customerAgg.Select(x => x.CustomerId).ToList();
         var customers = await _db.Customers.AsNoTracking()
             .Where(c => customerIds.Contains(c.Id)
