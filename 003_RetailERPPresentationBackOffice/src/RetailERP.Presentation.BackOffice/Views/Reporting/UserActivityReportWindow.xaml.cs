@@ -247,15 +247,6 @@ namespace RetailERP.Presentation.BackOffice.Views.Reporting
                 return;
             }
 
-            string? userFilter = _printUserFilter;
-            if (userFilter == "All Users") userFilter = null;
-
-            string? typeFilter = _printTypeFilter;
-            if (typeFilter == "All Types") typeFilter = null;
-
-            DateTime? fromUtc = _printFrom;
-            DateTime? toUtc = _printTo;
-
             var printRows = _allRows.Select(r => new UserActivityPrinter.ActivityPrintRow(
                 r.DateText,
                 r.TransactionType,
@@ -264,7 +255,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Reporting
                 r.UserName ?? "",
                 r.AmountQty ?? "")).ToList();
 
-            UserActivityPrinter.PrintDirect(printRows, userFilter, typeFilter, fromUtc, toUtc);
+            UserActivityPrinter.PrintDirect(printRows, _printUserFilter, _printTypeFilter, _printFrom, _printTo);
         }
 
         private void BtnClose_Click(object sender, RoutedEventArgs e) => Close();
