@@ -338,12 +338,4 @@ internal static class TabularReportPrinter
                      : x;
         dc.DrawText(ft, new Point(drawX, y));
     }
-
-    private sealed class VisualHost : FrameworkElement
-    {
-        private readonly DrawingVisual _v;
-        public VisualHost(DrawingVisual v) { _v = v; AddVisualChild(v); }
-        protected override int VisualChildrenCount => 1;
-        protected override Visual GetVisualChild(int index) => _v;
-    }
 }

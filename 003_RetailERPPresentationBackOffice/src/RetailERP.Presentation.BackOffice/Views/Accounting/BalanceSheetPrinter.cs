@@ -143,7 +143,7 @@ public static class BalanceSheetPrinter
                     Brushes.Gray, PageW / 2, PageH - 32, centered: true);
             }
 
-            var host = new VisualHost(drawingVisual)
+            var host = new Printing.VisualHost(drawingVisual)
             {
                 Width = PageW,
                 Height = PageH
@@ -367,20 +367,6 @@ public static class BalanceSheetPrinter
                        centered    ? x - (double)ft.Width / 2.0 : x;
 
         dc.DrawText(ft, new Point(drawX, y));
-    }
-
-    // ── Private FixedPage visual host ────────────────────────────────────────
-
-    private sealed class VisualHost : FrameworkElement
-    {
-        private readonly DrawingVisual _v;
-        public VisualHost(DrawingVisual v)
-        {
-            _v = v;
-            AddVisualChild(v);
-        }
-        protected override int VisualChildrenCount => 1;
-        protected override Visual GetVisualChild(int index) => _v;
     }
 
     // ── Print item types ─────────────────────────────────────────────────────

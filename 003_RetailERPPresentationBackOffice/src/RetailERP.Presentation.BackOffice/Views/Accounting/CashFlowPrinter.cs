@@ -177,7 +177,7 @@ public static class CashFlowPrinter
                     PageW / 2, PageH - 32, centered: true);
             }
 
-            var host = new VisualHost(dv) { Width = PageW, Height = PageH };
+            var host = new Printing.VisualHost(dv) { Width = PageW, Height = PageH };
             var fp   = new FixedPage { Width = PageW, Height = PageH };
             fp.Children.Add(host);
             var pc = new PageContent();
@@ -344,14 +344,5 @@ public static class CashFlowPrinter
             : x;
 
         dc.DrawText(ft, new Point(drawX, y));
-    }
-
-    // ── Minimal host so FixedPage can consume a DrawingVisual ─────────
-    private sealed class VisualHost : FrameworkElement
-    {
-        private readonly DrawingVisual _v;
-        public VisualHost(DrawingVisual v) { _v = v; AddVisualChild(v); }
-        protected override int VisualChildrenCount => 1;
-        protected override Visual GetVisualChild(int index) => _v;
     }
 }

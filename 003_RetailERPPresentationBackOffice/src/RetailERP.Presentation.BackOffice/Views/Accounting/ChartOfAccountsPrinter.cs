@@ -119,7 +119,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Accounting
                         PageW / 2, PageH - MB + 4, centered: true);
                 }
 
-                var host = new VisualHost(v) { Width = PageW, Height = PageH };
+                var host = new Printing.VisualHost(v) { Width = PageW, Height = PageH };
                 var fe = new FixedPage { Width = PageW, Height = PageH };
                 fe.Children.Add(host);
                 var pc = new PageContent();
@@ -237,14 +237,6 @@ namespace RetailERP.Presentation.BackOffice.Views.Accounting
                          : centered ? x - ft.Width / 2
                          : x;
             dc.DrawText(ft, new Point(drawX, y));
-        }
-
-        private sealed class VisualHost : FrameworkElement
-        {
-            private readonly DrawingVisual _v;
-            public VisualHost(DrawingVisual v) { _v = v; AddVisualChild(v); }
-            protected override int VisualChildrenCount => 1;
-            protected override Visual GetVisualChild(int index) => _v;
         }
     }
 }

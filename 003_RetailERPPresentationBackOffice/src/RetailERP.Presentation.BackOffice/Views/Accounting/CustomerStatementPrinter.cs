@@ -116,7 +116,7 @@ namespace RetailERP.Presentation.BackOffice.Views.Accounting
                     DrawPageFooter(ctx, company, pageIdx + 1, totalPages);
                 }
 
-                var visual = new VisualHost(dv) { Width = PageW, Height = PageH };
+                var visual = new Printing.VisualHost(dv) { Width = PageW, Height = PageH };
                 FixedPage.SetLeft(visual, 0);
                 FixedPage.SetTop(visual, 0);
                 fp.Children.Add(visual);
@@ -406,14 +406,6 @@ namespace RetailERP.Presentation.BackOffice.Views.Accounting
             {
                 return new CompanyHeader("Silica Accounts Lite", null, null, null, null, null);
             }
-        }
-
-        private sealed class VisualHost : FrameworkElement
-        {
-            private readonly DrawingVisual _v;
-            public VisualHost(DrawingVisual v) { _v = v; AddVisualChild(v); }
-            protected override int VisualChildrenCount => 1;
-            protected override Visual GetVisualChild(int index) => index == 0 ? _v : throw new ArgumentOutOfRangeException(nameof(index));
         }
 
         internal sealed class StatementPreviewWindow : System.Windows.Window

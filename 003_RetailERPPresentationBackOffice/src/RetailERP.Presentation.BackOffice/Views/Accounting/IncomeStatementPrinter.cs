@@ -45,15 +45,6 @@ public static class IncomeStatementPrinter
         bool     Striped  = false,
         bool     IsProfit = true);
 
-    private sealed class VisualHost : FrameworkElement
-    {
-        private readonly DrawingVisual _v;
-
-        public VisualHost(DrawingVisual v) { _v = v; AddVisualChild(v); }
-        protected override int    VisualChildrenCount    => 1;
-        protected override Visual GetVisualChild(int i)  => _v;
-    }
-
     // ════════════════════════════════════════════════════════════════════════
     //  Public entry point
     // ════════════════════════════════════════════════════════════════════════
@@ -156,7 +147,7 @@ public static class IncomeStatementPrinter
                          Brushes.Gray, PageW / 2, PageH - MB + 4, centered: true);
             }
 
-            var host = new VisualHost(visual) { Width = PageW, Height = PageH };
+            var host = new Printing.VisualHost(visual) { Width = PageW, Height = PageH };
             var fp   = new FixedPage { Width = PageW, Height = PageH };
             fp.Children.Add(host);
             var pc = new PageContent();

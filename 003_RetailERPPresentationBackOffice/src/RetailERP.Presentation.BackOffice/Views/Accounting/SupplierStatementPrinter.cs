@@ -135,7 +135,7 @@ public static class SupplierStatementPrinter
                 DrawPageFooter(ctx, company, pg + 1, total);
             }
 
-            var host = new VisualHost(dv) { Width = PageW, Height = PageH };
+            var host = new Printing.VisualHost(dv) { Width = PageW, Height = PageH };
             FixedPage.SetLeft(host, 0);
             FixedPage.SetTop(host, 0);
             fp.Children.Add(host);
@@ -383,13 +383,4 @@ public static class SupplierStatementPrinter
         string? City,
         string? Telephone,
         string? Email);
-
-    private sealed class VisualHost : FrameworkElement
-    {
-        private readonly DrawingVisual _v;
-        public VisualHost(DrawingVisual v) { _v = v; AddVisualChild(v); }
-        protected override int VisualChildrenCount => 1;
-        protected override Visual GetVisualChild(int index)
-            => index == 0 ? _v : throw new ArgumentOutOfRangeException(nameof(index));
-    }
 }

@@ -161,7 +161,7 @@ public static class VatSummaryPrinter
                 page1 / 2, page2 - PageFtr * 2, centered: true);
         }
 
-        var host = new VisualHost(dv) { Width = page1, Height = page2 };
+        var host = new Printing.VisualHost(dv) { Width = page1, Height = page2 };
         var fp = new FixedPage { Width = page1, Height = page2 };
         fp.Children.Add(host);
 
@@ -380,16 +380,6 @@ public static class VatSummaryPrinter
             return new CompanyHeader("Silica Accounts Lite",
                 null, null, null, null, null, null, null, null);
         }
-    }
-
-    // ── Visual host ───────────────────────────────────────────────────────
-
-    private sealed class VisualHost : FrameworkElement
-    {
-        private readonly DrawingVisual _v;
-        public VisualHost(DrawingVisual v) { _v = v; AddVisualChild(_v); }
-        protected override int VisualChildrenCount => 1;
-        protected override Visual GetVisualChild(int index) => _v;
     }
 
     // ── Drawing helpers ───────────────────────────────────────────────────

@@ -160,7 +160,7 @@ public static class StockValuationPrinter
                     Brushes.Gray, PageW / 2, PageH - MB + 4, centered: true);
             }
 
-            var host = new VisualHost(visual)
+            var host = new Printing.VisualHost(visual)
             {
                 Width = PageW, Height = PageH,
             };
@@ -465,18 +465,5 @@ public static class StockValuationPrinter
             return new CompanyHeader(s.TradingName, s.AddressLine1, s.AddressLine2, s.City, s.Province, s.PostalCode, s.Telephone, s.VatNumber);
         }
         catch { return new CompanyHeader("Silica Accounts Lite", null, null, null, null, null, null); }
-    }
-
-    // ═══════════════════════════════════════════════════════════════════════════
-    // VISUAL HOST
-    // ═══════════════════════════════════════════════════════════════════════════
-    private sealed class VisualHost : FrameworkElement
-    {
-        private readonly DrawingVisual _v;
-
-        public VisualHost(DrawingVisual v) { _v = v; AddVisualChild(v); }
-
-        protected override int   VisualChildrenCount         => 1;
-        protected override Visual? GetVisualChild(int index) => _v;
     }
 }

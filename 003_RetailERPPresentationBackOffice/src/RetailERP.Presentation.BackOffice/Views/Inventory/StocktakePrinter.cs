@@ -124,7 +124,7 @@ public static class StocktakePrinter
                     PageW / 2.0, PageH - (PageFtr * 2), centered: true);
             }
 
-            var host = new VisualHost(dv) { Width = PageW, Height = PageH };
+            var host = new Printing.VisualHost(dv) { Width = PageW, Height = PageH };
             var fp = new FixedPage { Width = PageW, Height = PageH };
             fp.Children.Add(host);
             var pc = new PageContent();
@@ -321,18 +321,5 @@ public static class StocktakePrinter
                 s.City, s.Province, s.PostalCode, s.Telephone);
         }
         catch { return new CompanyHeader("Silica Accounts Lite", null, null, null, null, null); }
-    }
-
-    // ── Visual host ───────────────────────────────────────────────────────────────
-    private sealed class VisualHost : FrameworkElement
-    {
-        private readonly DrawingVisual _v;
-        public VisualHost(DrawingVisual v)
-        {
-            _v = v;
-            AddVisualChild(v);
-        }
-        protected override int VisualChildrenCount => 1;
-        protected override Visual GetVisualChild(int index) => _v;
     }
 }

@@ -130,7 +130,7 @@ public static class ProductListPrinter
                     PageW / 2, PageH - MB + 4, centered: true);
             }
 
-            var host = new VisualHost(visual) { Width = PageW, Height = PageH };
+            var host = new Printing.VisualHost(visual) { Width = PageW, Height = PageH };
             var page = new FixedPage { Width = PageW, Height = PageH };
             page.Children.Add(host);
             var pc = new PageContent();
@@ -271,12 +271,4 @@ public static class ProductListPrinter
         string   C4      = "",
         bool     Striped  = false,
         bool     Inactive = false);
-
-    private sealed class VisualHost : FrameworkElement
-    {
-        private readonly DrawingVisual _v;
-        public VisualHost(DrawingVisual v) { _v = v; AddVisualChild(_v); }
-        protected override int   VisualChildrenCount         => 1;
-        protected override Visual GetVisualChild(int index)  => _v;
-    }
 }

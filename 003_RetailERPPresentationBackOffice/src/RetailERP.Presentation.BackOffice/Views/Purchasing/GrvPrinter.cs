@@ -163,7 +163,7 @@ public static class GrvPrinter
                     Brushes.Gray, PageW / 2, PageH - MB + 4, centered: true);
             }
 
-            var host = new VisualHost(drawing) { Width = PageW, Height = PageH };
+            var host = new Printing.VisualHost(drawing) { Width = PageW, Height = PageH };
             var fp   = new FixedPage { Width = PageW, Height = PageH };
             fp.Children.Add(host);
             PageContent pc = new();
@@ -424,18 +424,4 @@ public static class GrvPrinter
         string C0 = "", string C1 = "", string C2 = "",
         string C3 = "", string C4 = "",
         bool Striped = false);
-
-    private sealed class VisualHost : FrameworkElement
-    {
-        private readonly DrawingVisual v;
-
-        public VisualHost(DrawingVisual v)
-        {
-            this.v = v;
-            AddVisualChild(v);
-        }
-
-        protected override int VisualChildrenCount => 1;
-        protected override Visual GetVisualChild(int index) => v;
-    }
 }

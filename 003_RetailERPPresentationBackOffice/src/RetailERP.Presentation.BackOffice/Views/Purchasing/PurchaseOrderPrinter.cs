@@ -139,7 +139,7 @@ public static class PurchaseOrderPrinter
                     PageW / 2, PageH - MB + 4, centered: true);
             }
 
-            var host = new VisualHost(dv) { Width = PageW, Height = PageH };
+            var host = new Printing.VisualHost(dv) { Width = PageW, Height = PageH };
             var fp   = new System.Windows.Documents.FixedPage { Width = PageW, Height = PageH };
             fp.Children.Add(host);
 
@@ -405,19 +405,6 @@ public static class PurchaseOrderPrinter
                      : x;
 
         dc.DrawText(ft, new System.Windows.Point(drawX, y));
-    }
-
-    private sealed class VisualHost : System.Windows.FrameworkElement
-    {
-        private readonly System.Windows.Media.DrawingVisual _v;
-        public VisualHost(System.Windows.Media.DrawingVisual v)
-        {
-            _v = v;
-            AddVisualChild(_v);
-        }
-
-        protected override int VisualChildrenCount => 1;
-        protected override System.Windows.Media.Visual GetVisualChild(int index) => _v;
     }
 
     private static string JoinNonEmpty(string sep, params string[] parts)

@@ -129,7 +129,7 @@ public static class AuditTrailPrinter
                          PageW / 2, PageH - MB + 4, centered: true);
             }
 
-            var host = new VisualHost(dv) { Width = PageW, Height = PageH };
+            var host = new Printing.VisualHost(dv) { Width = PageW, Height = PageH };
             var fp   = new FixedPage  { Width = PageW, Height = PageH };
             fp.Children.Add(host);
 
@@ -262,14 +262,5 @@ public static class AuditTrailPrinter
                           : x;
 
         dc.DrawText(ft, new Point(drawX, y));
-    }
-
-    // Visual host for FixedDocument paginator
-    private sealed class VisualHost : FrameworkElement
-    {
-        private readonly DrawingVisual _v;
-        public VisualHost(DrawingVisual v) { _v = v; AddVisualChild(v); }
-        protected override int VisualChildrenCount => 1;
-        protected override Visual GetVisualChild(int index) => _v;
     }
 }

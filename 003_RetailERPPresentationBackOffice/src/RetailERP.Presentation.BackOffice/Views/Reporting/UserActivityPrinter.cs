@@ -116,7 +116,7 @@ public static class UserActivityPrinter
                     System.Windows.Media.Brushes.Gray, PageW / 2, PageH - MB + 4, centered: true);
             }
 
-            var host = new VisualHost(visual) { Width = PageW, Height = PageH };
+            var host = new Printing.VisualHost(visual) { Width = PageW, Height = PageH };
             var fp   = new FixedPage { Width = PageW, Height = PageH };
             fp.Children.Add(host);
             var pc = new PageContent();
@@ -225,14 +225,6 @@ public static class UserActivityPrinter
         }
         double drawX = rightAligned ? x - ft.Width : centered ? x - ft.Width / 2 : x;
         dc.DrawText(ft, new Point(drawX, y));
-    }
-
-    private sealed class VisualHost : System.Windows.FrameworkElement
-    {
-        private readonly DrawingVisual _v;
-        public VisualHost(DrawingVisual v) { _v = v; AddVisualChild(v); }
-        protected override int VisualChildrenCount => 1;
-        protected override Visual GetVisualChild(int index) => _v;
     }
 
     private enum ItemKind { DataRow, Spacer, Footer }
