@@ -84,10 +84,12 @@ public class PdfBuilderTests
         var page = builder.AddPage(595, 842);
         page.AddText("Transaction History", 10, new PdfPoint(40, 800), font);
         page.AddText("05/03/2026 Cash Deposit 5000.00 -25.00 12345.67", 10, new PdfPoint(40, 780), font);
+        page.AddText("06/03/2026 Transfer Ref 12345 1 500.00 13 845.67", 10, new PdfPoint(40, 760), font);
 
         var result = new ParseCapitecBankStatementPdf().Execute(builder.Build());
 
-        Assert.Equal([5000.00m, -25.00m], result.Lines.Select(l => l.Amount));
+        Assert.Equal([5000.00m, -25.00m, 1500.00m], result.Lines.Select(l => l.Amount));
         Assert.Equal("FEE", result.Lines[1].Reference);
+        Assert.Equal("Transfer Ref 12345", result.Lines[2].Description);
     }
 }

@@ -17,7 +17,7 @@ public sealed class ParseCapitecBankStatementPdf
         RegexOptions.Compiled);
 
     private static readonly Regex MoneyToken = new(
-        @"-?\d[\d ]*\.\d{2}",
+        @"-?(?<!\d)(?:\d{1,3}(?: \d{3})+|\d+)\.\d{2}",
         RegexOptions.Compiled);
 
     private static readonly Regex HeaderChrome = new(
