@@ -802,11 +802,11 @@ ORDER BY Name ASC;
                     IsReadOnly = true
                 };
                 _grid.MouseDoubleClick += (_, _) => AcceptCurrent();
-                root.Children.Add(_grid);
 
                 var bottom = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0) };
                 DockPanel.SetDock(bottom, Dock.Bottom);
                 root.Children.Add(bottom);
+                root.Children.Add(_grid);
 
                 _btnOk = new Button { Content = "OK", Width = 90, Height = 28, Margin = new Thickness(0, 0, 8, 0) };
                 _btnOk.Click += (_, _) => AcceptCurrent();

@@ -101,7 +101,6 @@ public sealed class InvoiceResultsDialog : Window
             Width = 100
         });
         _grid.MouseDoubleClick += (_, __) => AcceptSelection();
-        root.Children.Add(_grid);
         
         var bottom = new StackPanel
         {
@@ -110,6 +109,7 @@ public sealed class InvoiceResultsDialog : Window
         };
         DockPanel.SetDock(bottom, Dock.Bottom);
         root.Children.Add(bottom);
+        root.Children.Add(_grid);
         
         var okButton = new Button { Content = "Select", Width = 90, Margin = new Thickness(0, 0, 8, 0) };
         okButton.Click += (_, __) => AcceptSelection();

@@ -129,11 +129,10 @@ public partial class SalesOrderView : UserControl
                     }
                 };
 
-                panel.Children.Add(grid);
-
                 var buttonPanel = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0) };
                 DockPanel.SetDock(buttonPanel, Dock.Bottom);
                 panel.Children.Add(buttonPanel);
+                panel.Children.Add(grid);
 
                 var importButton = new Button { Content = "Import", Width = 90, Height = 28, Margin = new Thickness(0, 0, 8, 0) };
                 importButton.Click += (_, __) =>
