@@ -101,17 +101,6 @@ public static class CompanyBootstrap
 
         if (existing is not null)
         {
-            existing.LoginName = SecondCompanyLoginName;
-            existing.PasswordHash = hash;
-            existing.IsActive = true;
-            existing.CanConfigureSystem = true;
-            existing.CanMasterData = true;
-            existing.CanPurchasing = true;
-            existing.CanSales = true;
-            existing.CanAccounting = true;
-            existing.CanPayroll = true;
-            existing.CanWorkshop = true;
-            existing.UpdatedUtc = now;
             return;
         }
 
