@@ -123,6 +123,7 @@ public sealed class AnnualSeedDataCleanup : IAnnualSeedDataCleanup
 
         var sales = await _db.Sales
             .Include(s => s.Lines)
+            .Where(s => _db.Customers.Any(c => c.Id == s.CustomerId && c.CustomerCode == "SEED-CUST"))
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
 
