@@ -96,13 +96,13 @@ public static class CompanyBootstrap
             SecondCompanyLoginName,
             StringComparison.OrdinalIgnoreCase));
 
-        var now = DateTime.UtcNow;
-        var hash = PasswordHasher.HashPassword(SecondCompanyPassword);
-
         if (existing is not null)
         {
             return;
         }
+
+        var now = DateTime.UtcNow;
+        var hash = PasswordHasher.HashPassword(SecondCompanyPassword);
 
         db.AppUsers.Add(new AppUserEntity
         {
